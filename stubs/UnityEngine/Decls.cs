@@ -1,0 +1,59 @@
+// Stand-in for UnityEngine (engine, UI, event system modules): type declarations; not Unity's code.
+using System;
+
+namespace UnityEngine
+{
+    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum HorizontalWrapMode { Wrap, Overflow }
+    public enum VerticalWrapMode { Truncate, Overflow }
+    public enum HideFlags { None = 0, HideAndDontSave = 61 }
+    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum TextureWrapMode { Repeat, Clamp }
+    public enum SpriteMeshType { FullRect, Tight }
+
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class DefaultExecutionOrder : Attribute
+    {
+        public DefaultExecutionOrder(int order) { this.order = order; }
+        public int order { get; }
+    }
+
+    public class Shader : Object { }
+    public class Material : Object { }
+    public class MaterialPropertyBlock { }
+    public class Renderer : Component { }
+    public class MeshRenderer : Renderer { }
+    public class MeshFilter : Component { }
+    public class Mesh : Object { }
+    public class Light : Behaviour { }
+    public class Camera : Behaviour { }
+    public class Canvas : Behaviour { }
+    public class CanvasGroup : Behaviour { }
+    public class CanvasRenderer : Component { }
+    public class Collider : Component { }
+    public class Texture : Object { }
+    public class Texture2D : Texture { }
+    public class RenderTexture : Texture { }
+    public class Sprite : Object { }
+    public class Font : Object { }
+    public class ComputeBuffer : IDisposable { public void Dispose() { } }
+    public static class Physics { }
+    public static class Resources { }
+    public static class Screen { }
+    public static class GUIUtility { }
+    public static class RectTransformUtility { }
+    public struct Bounds { }
+    public struct Pose { }
+    public struct Ray { }
+    public struct RaycastHit { }
+    public class RectOffset { }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum LightProbeUsage { Off, BlendProbes, UseProxyVolume, CustomProvided }
+}
