@@ -11,6 +11,7 @@ using System;
 using System.IO;
 using System.Text;
 using TitanWorlds.Diagnostics;
+using TitanWorlds.Models;
 
 namespace TitanWorlds.Configuration
 {

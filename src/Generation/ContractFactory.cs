@@ -115,7 +115,7 @@ namespace TitanWorlds.Generation
                 category == PlanetSizeCategory.IceGiant;
             // The category must agree with body.Gas, and a gas category is refused for moons and
             // the birth world.
-            if (category == PlanetSizeCategory.None ||
+            if (category == PlanetSizeCategory.Unknown ||
                 gas != body.Gas || (gas && (body.IsMoon || body.Birth)))
                 throw new TitanWorldsGenerationException(
                     "Size",

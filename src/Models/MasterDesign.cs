@@ -311,18 +311,18 @@ public sealed class MasterDesign
             Require(star is not null, path, "Star is missing.");
             Require(star.Id == i + 1, $"{path}.id", "Star IDs must be ordered from 1 to the selected star count.");
             Require(InRange(star.MassWeight, MinMassWeight, MaxMassWeight), $"{path}.massWeight", "Mass weight must be from 0.5 to 2.");
-            // The highest allowed spectrum depends on mode: K7 for galactic, L for other central
-            // designs and M for wide ones. The comparisons use the enum's declared order.
-            MasterSpectrum maxSpectrum = UsesGalaxyMultiplicity ? MasterSpectrum.K7 : (IsCentral ? MasterSpectrum.L : MasterSpectrum.M);
+            // The highest allowed spectrum depends on mode: every class for central designs and
+            // M for wide ones. The comparisons use the enum's declared order.
+            MasterSpectrum maxSpectrum = IsCentral ? MasterSpectrum.O : MasterSpectrum.M;
             Require(star.Spectrum >= MasterSpectrum.Vanilla && star.Spectrum <= maxSpectrum
                 && (i != 0 || star.Spectrum == MasterSpectrum.Vanilla), $"{path}.spectrum",
                 "The spectrum must be supported by this design revision and the first star keeps its native spectrum.");
             // A non-Vanilla stellar type is allowed only on a central companion that keeps the
             // Vanilla spectrum. That type may always be a white dwarf, and under galaxy-wide rules
-            // it may be any type from Neutron to Unipolar in enum order.
+            // it may be any type from RedGiant to BlueGiant in enum order.
             bool supportedCompanionType = IsCentral && i != 0 && star.Spectrum == MasterSpectrum.Vanilla
                 && (star.StellarType == MasterStellarType.WhiteDwarf || (UsesGalaxyMultiplicity
-                    && star.StellarType >= MasterStellarType.Neutron && star.StellarType <= MasterStellarType.Unipolar));
+                    && star.StellarType >= MasterStellarType.RedGiant && star.StellarType <= MasterStellarType.BlueGiant));
             Require(star.StellarType == MasterStellarType.Vanilla || supportedCompanionType, $"{path}.stellarType",
                 "Choose a supported companion type. A special companion uses its native spectrum.");
             // Central masses come from generation, so the weight must stay exactly 1.0.

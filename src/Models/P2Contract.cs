@@ -456,11 +456,11 @@ namespace TitanWorlds.Models
         /// </summary>
         private static void ValidateMultiplierBody(BodyContract body, P2Profile layout, string starPath, int bodyIndex, bool allowPending)
         {
-            if (allowPending && body.Gas && body.SizeCategory == PlanetSizeCategory.None && body.ActualRadius == 0d)
+            if (allowPending && body.Gas && body.SizeCategory == PlanetSizeCategory.Unknown && body.ActualRadius == 0d)
                 return;
             bool giant = body.SizeCategory == PlanetSizeCategory.GasGiant ||
                 body.SizeCategory == PlanetSizeCategory.IceGiant;
-            RequireBody(body.SizeCategory != PlanetSizeCategory.None && giant == body.Gas &&
+            RequireBody(body.SizeCategory != PlanetSizeCategory.Unknown && giant == body.Gas &&
                 (!giant || (!body.Birth && !body.IsMoon)), starPath, bodyIndex,
                 ".sizeCategory", "the final category must match the native body role.");
             // Giants start from the layout's giant steps, birth worlds and moons from 2, and other

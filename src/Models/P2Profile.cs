@@ -47,6 +47,10 @@ namespace TitanWorlds.Models
         public const string NaturalAstrophysicalGeneratorVersion = "titanworlds-layout-1-astro";
         public const string RandomSizeGeneratorVersion = "titanworlds-layout-2";
         public const string RandomSizeAstrophysicalGeneratorVersion = "titanworlds-layout-2-astro";
+        public const string OrderedSizeGeneratorVersion = "titanworlds-layout-3";
+        public const string OrderedSizeAstrophysicalGeneratorVersion = "titanworlds-layout-3-astro";
+        public const string BirthSizeGeneratorVersion = "titanworlds-layout-4";
+        public const string BirthSizeAstrophysicalGeneratorVersion = "titanworlds-layout-4-astro";
         public const string ScaledGeneratorVersion = "titanworlds-gen-3";
         public const string LegacyGeneratorVersion = "titanworlds-gen-1";
         /// <summary>
@@ -114,6 +118,17 @@ namespace TitanWorlds.Models
         }
 
         /// <summary>
+        /// A natural-layout profile stamped with the generator that matches the layout's version.
+        /// </summary>
+        public static P2Profile CreateNewGeneration(PlanetaryLayout layout)
+        {
+            P2Profile profile = CreateNewGeneration();
+            profile.PlanetaryLayout = layout;
+            profile.GeneratorVersionStamp = layout.GeneratorVersion(false);
+            return profile;
+        }
+
+        /// <summary>
         /// The families nest: every random-size stamp is natural and every natural stamp is a
         /// multiplier stamp. Known stamps are thus the multiplier family plus the scaled and legacy
         /// ones. A null value matches none of them.
@@ -142,7 +157,24 @@ namespace TitanWorlds.Models
         internal static bool IsRandomSizeGenerator(string value)
         {
             return value == RandomSizeGeneratorVersion
-                || value == RandomSizeAstrophysicalGeneratorVersion;
+                || value == RandomSizeAstrophysicalGeneratorVersion
+                || IsOrderedSizeGenerator(value);
+        }
+
+        /// <summary>
+        /// Ordered sizes (layout 3) keep random sizes, and birth sizes (layout 4) keep both.
+        /// </summary>
+        internal static bool IsOrderedSizeGenerator(string value)
+        {
+            return value == OrderedSizeGeneratorVersion
+                || value == OrderedSizeAstrophysicalGeneratorVersion
+                || IsBirthSizeGenerator(value);
+        }
+
+        internal static bool IsBirthSizeGenerator(string value)
+        {
+            return value == BirthSizeGeneratorVersion
+                || value == BirthSizeAstrophysicalGeneratorVersion;
         }
 
         /// <summary>
@@ -153,7 +185,9 @@ namespace TitanWorlds.Models
         {
             return value == AstrophysicalGeneratorVersion
                 || value == NaturalAstrophysicalGeneratorVersion
-                || value == RandomSizeAstrophysicalGeneratorVersion;
+                || value == RandomSizeAstrophysicalGeneratorVersion
+                || value == OrderedSizeAstrophysicalGeneratorVersion
+                || value == BirthSizeAstrophysicalGeneratorVersion;
         }
 
         /// <summary>

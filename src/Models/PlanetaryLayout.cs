@@ -301,4 +301,138 @@ namespace TitanWorlds.Models
             foreach (var n in names) P2Profile.Require(doc.Has(n), $"{path}.{n}", "This planetary layout field is required.");
         }
     }
+
+    /// <summary>
+    /// An inclusive range from Minimum to Maximum. When Weights is present it holds one entry per
+    /// value, at index value − Minimum; when it is null, every value in range weighs 1.
+    /// </summary>
+    public sealed class WeightedCount
+    {
+        public const int MaximumWeight = 1000;
+        public int Minimum;
+        public int Maximum;
+        public int[] Weights;
+
+        public WeightedCount(int minimum, int maximum, int[] weights = null)
+        {
+            Minimum = minimum;
+            Maximum = maximum;
+            Weights = weights;
+        }
+
+        public WeightedCount Clone()
+        {
+            return new WeightedCount(Minimum, Maximum, (int[])Weights?.Clone());
+        }
+
+        /// <summary>
+        /// A value is allowed only when it lies in range and has a weight above zero, so a zero
+        /// weight switches a single value off.
+        /// </summary>
+        public bool Allows(int value) { return Weight(value) > 0; }
+
+        /// <summary>
+        /// Relies on Validate having matched the array length to the range. Example: with Minimum 0
+        /// and weights {14, 28, 14, 4, 1}, Weight(1) is 28 and Weight(5) is 0.
+        /// </summary>
+        internal int Weight(int value)
+        {
+            if (value < Minimum || value > Maximum) return 0;
+            return Weights == null ? 1 : Weights[value - Minimum];
+        }
+
+        /// <summary>
+        /// Returns as soon as a second allowed value is found. A range such as 2..2, or one whose
+        /// other weights are all zero, returns false.
+        /// </summary>
+        internal bool HasMultipleValues()
+        {
+            int choices = 0;
+            for (int value = Minimum; value <= Maximum; value++)
+                if (Allows(value) && ++choices == 2) return true;
+            return false;
+        }
+
+        /// <summary>
+        /// Checks order and bounds first, then the array length, then each weight. The total must
+        /// be positive so that at least one value can be drawn. Example: minimum 2 and maximum 10
+        /// need 9 weights.
+        /// </summary>
+        internal void Validate(int lower, int upper, string path)
+        {
+            P2Profile.Require(Minimum >= lower && Maximum >= Minimum && Maximum <= upper, path,
+                string.Format("Choose an ordered range within {0}..{1}.", lower, upper));
+            if (Weights == null) return;
+            P2Profile.Require(Weights.Length == Maximum - Minimum + 1, path + ".weights",
+                "Supply one weight per value in the selected range.");
+            int total = 0;
+            foreach (int weight in Weights)
+            {
+                P2Profile.Require(weight >= 0 && weight <= MaximumWeight, path + ".weights",
+                    string.Format("Each weight must be from 0 to {0}.", MaximumWeight));
+                total += weight;
+            }
+            P2Profile.Require(total > 0, path + ".weights",
+                "At least one value must have positive weight.");
+        }
+
+        internal JsonValue ToJson()
+        {
+            // Null weights are written as JSON null and read back by AsIntArrayOrNull, so the
+            // uniform case survives a round trip.
+            JsonValue weights = Weights == null ? JsonValue.Null() : JsonValue.Array();
+            if (Weights != null) foreach (int weight in Weights) weights.Items.Add(JsonValue.Number(weight));
+            return JsonValue.Object().Add("minimum", JsonValue.Number(Minimum))
+                .Add("maximum", JsonValue.Number(Maximum)).Add("weights", weights);
+        }
+
+        /// <summary>
+        /// RequireFields rejects missing or extra members before any value is read.
+        /// </summary>
+        internal static WeightedCount FromJson(JsonValue doc, string path)
+        {
+            PlanetaryLayout.RequireFields(doc, path, "minimum", "maximum", "weights");
+            return new WeightedCount(doc.Get("minimum").AsInt(), doc.Get("maximum").AsInt(),
+                doc.Get("weights").AsIntArrayOrNull());
+        }
+    }
+
+    /// <summary>
+    /// Capacity is the number of moon slots per parent, from 0 to 8. In Fits only whether Affinity
+    /// is above zero matters, and zero removes that parent kind's slots.
+    /// </summary>
+    public sealed class MoonPreference
+    {
+        public int Capacity;
+        public int Affinity;
+
+        public MoonPreference(int capacity, int affinity)
+        {
+            Capacity = capacity;
+            Affinity = affinity;
+        }
+
+        public MoonPreference Clone() { return new MoonPreference(Capacity, Affinity); }
+
+        internal void Validate(string path)
+        {
+            P2Profile.Require(Capacity >= 0 && Capacity <= PlanetaryLayout.MaximumMoonsPerParent,
+                path + ".capacity", string.Format("Allow 0..{0} moon slots per parent.",
+                    PlanetaryLayout.MaximumMoonsPerParent));
+            P2Profile.Require(Affinity >= 0 && Affinity <= WeightedCount.MaximumWeight, path + ".affinity",
+                string.Format("Choose an affinity from 0 to {0}.", WeightedCount.MaximumWeight));
+        }
+
+        internal JsonValue ToJson()
+        {
+            return JsonValue.Object().Add("capacity", JsonValue.Number(Capacity))
+                .Add("affinity", JsonValue.Number(Affinity));
+        }
+
+        internal static MoonPreference FromJson(JsonValue doc, string path)
+        {
+            PlanetaryLayout.RequireFields(doc, path, "capacity", "affinity");
+            return new MoonPreference(doc.Get("capacity").AsInt(), doc.Get("affinity").AsInt());
+        }
+    }
 }

@@ -48,7 +48,7 @@ namespace TitanWorlds.Models
         {
             halfSteps = 0;
             // Rejects None, undefined enum values, NaN and infinite radii, leaving halfSteps at 0.
-            if (category == PlanetSizeCategory.None || !Enum.IsDefined(typeof(PlanetSizeCategory), category) ||
+            if (category == PlanetSizeCategory.Unknown || !Enum.IsDefined(typeof(PlanetSizeCategory), category) ||
                 double.IsNaN(radius) || double.IsInfinity(radius)) return false;
             // The unit is the 1× radius. Each half step is tried against it with a 1e-6 tolerance,
             // so a gas giant of radius 1200 matches 800 × 1.5 and yields 3. A radius between steps

@@ -57,3 +57,18 @@ namespace UnityEngine.Rendering
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
     public enum LightProbeUsage { Off, BlendProbes, UseProxyVolume, CustomProvided }
 }
+
+namespace UnityEngine
+{
+    public static class Application
+    {
+        /// <summary>The Unity runtime this plug-in targets; a host may set another to test the check.</summary>
+        public static string unityVersion { get; set; } = "2022.3.62f2";
+        public static string dataPath { get; set; } = "";
+        public static bool isPlaying => true;
+        public static event Action quitting;
+
+        /// <summary>Stand-in: runs the quit path (the quitting event) as the engine does on exit.</summary>
+        public static void Quit() => quitting?.Invoke();
+    }
+}
