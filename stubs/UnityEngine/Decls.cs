@@ -13,6 +13,7 @@ namespace UnityEngine
     public enum FilterMode { Point, Bilinear, Trilinear }
     public enum TextureWrapMode { Repeat, Clamp }
     public enum SpriteMeshType { FullRect, Tight }
+    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class DefaultExecutionOrder : Attribute
@@ -49,7 +50,15 @@ namespace UnityEngine
     public struct Pose { }
     public struct Ray { }
     public struct RaycastHit { }
-    public class RectOffset { }
+    public class RectOffset
+    {
+        public RectOffset() { }
+        public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
+        public int left { get; set; }
+        public int right { get; set; }
+        public int top { get; set; }
+        public int bottom { get; set; }
+    }
 }
 
 namespace UnityEngine.Rendering
