@@ -12,6 +12,7 @@ using System.IO;
 using TitanWorlds.Compatibility;
 using TitanWorlds.GameIntegration;
 using TitanWorlds.Models;
+using TitanWorlds.Validation;
 
 namespace TitanWorlds.Diagnostics
 {

@@ -66,9 +66,9 @@ namespace TitanWorlds.GameIntegration
             ReferenceCounts? reference = planet.algoId == 7 && Array.IndexOf(types, EVeinType.Bamboo, 0, count) >= 0
                 ? ReplaySolidReference(planet, expandMag) : null;
             ScaledVeinClusters.CompactNativePool(planet);
-            // With true, Append reports how many leading center slots are reserved; added clusters
-            // take the group indices that follow them.
-            int reservedCenters = CompanionRareVeinEnricher.Append(planet, centers, count, true);
+            // Append returns how many leading center slots are reserved; added clusters take the
+            // group indices that follow them.
+            int reservedCenters = CompanionRareVeinEnricher.Append(planet, centers, count);
             // Algorithm 7 planets query the live height data; the others query the base vein
             // height, which TryPlace then multiplies by scale.
             Func<Vector3, float> queryHeight = planet.algoId == 7 ? data.QueryHeight

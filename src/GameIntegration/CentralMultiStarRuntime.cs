@@ -162,7 +162,7 @@ namespace TitanWorlds.GameIntegration
             return true;
         }
 
-        private static void Detach(GalaxyData __instance)
+        internal static void Detach(GalaxyData __instance)
         {
             if (__instance == null) return;
             SimulationHosts hosts = Volatile.Read(ref _simulationHosts);

@@ -169,7 +169,7 @@ namespace TitanWorlds.GameIntegration
             out SceneMembers __state)
         {
             var local = GameMain.localStar;
-            CentralMultiStarSystem system;
+            CentralMultiStarSystem system = null;
             var hideAndRestore =
                 !ReferenceEquals(local?.galaxy, __instance.galaxyData) ||
                 (UIRoot.instance?.uiGame?.starmap?.active ?? false) ||

@@ -54,7 +54,7 @@ internal static class CentralStarmapPresentation
     {
         // Star priority: focused star, then viewed system, then viewed star, then the local star.
         var star = __instance.focusStar?.star ?? __instance.viewStarSystem ?? __instance.viewStar ?? GameMain.localStar;
-        if (!__instance.active || __instance.routeSelectMode != UIStarmap.ERouteSelect.None ||
+        if (!__instance.active || __instance.routeSelectMode != UIStarmap.RouteSelectMode.None ||
             !TryGetSystem(star, out var system))
         { HideMap(); return; }
         var style = UIRoot.instance?.uiGame?.starDetail?.typeText;

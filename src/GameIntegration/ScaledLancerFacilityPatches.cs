@@ -104,7 +104,7 @@ namespace TitanWorlds.GameIntegration
             Label empty = generator.DefineLabel();
             Label body = generator.DefineLabel();
             Label skip = generator.DefineLabel();
-            FieldInfo labels = PatchHelpers.DeclaredField(typeof(CodeInstruction), nameof(CodeInstruction.labels));
+            FieldInfo labels = PatchHelpers.DeclaredField(typeof(CodeInstruction), "labels");
             ((System.Collections.IList)labels.GetValue(code[query + 1])).Add(empty);
             ((System.Collections.IList)labels.GetValue(code[native])).Add(body);
             ((System.Collections.IList)labels.GetValue(code[cleanup + 1])).Add(skip);

@@ -147,7 +147,7 @@ namespace TitanWorlds.GameIntegration
                         DirectMoonCount = childCounts[planet.index],
                         RealRadius = planet.realRadius,
                         ThemeId = planet.theme, ThemeName = planet.typeString,
-                        WaterItemId = planet.waterItemId, Singularities = planet.singularity,
+                        WaterItemId = planet.waterItemId, Singularities = (StarmapSingularityFlags)planet.singularity,
                         WindStrength = planet.windStrength,
                         SolarLuminosity = planet.luminosity,
                         Observed = observed, Scanned = scanned,

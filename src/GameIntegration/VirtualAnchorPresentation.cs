@@ -534,7 +534,7 @@ namespace TitanWorlds.GameIntegration
             }
         }
 
-        private static string AnchorName()
+        internal static string AnchorName()
         {
             // The Chinese text is chosen only when the current LCID equals 2052; every other
             // language gets English.
@@ -546,7 +546,7 @@ namespace TitanWorlds.GameIntegration
             return Localization.CurrentLanguageLCID == 2052 ? AnchorLabelZh : AnchorLabelEn;
         }
 
-        private static string AnchorType()
+        internal static string AnchorType()
         {
             return Localization.CurrentLanguageLCID == 2052 ? AnchorTypeZh : AnchorTypeEn;
         }

@@ -73,7 +73,7 @@ namespace TitanWorlds.GameIntegration
                 FrozenNewGameSettings settings = selection.Settings;
                 // The frozen values must still equal the descriptor; if the frozen seed was 1234
                 // and the descriptor's seed changed since, this throws.
-                if (settings.Mode != NewGameMode.Simple || settings.Expanded ||
+                if (settings.Mode != GenerationMode.Simple || settings.Expanded ||
                     settings.CopyMaster() != null || settings.Seed != desc.galaxySeed ||
                     settings.StarCount != desc.starCount)
                 {

@@ -82,7 +82,7 @@ namespace TitanWorlds.UI
                         "已命中种子 " + request.Settings.Seed + "，共扫描 " + pending.Attempts + " 次。"), false);
                     // If the matched system is missing, the success notice is replaced by a
                     // warning and the preview is rebuilt without a jump.
-                    if (!JumpToHighlight(pending.Seed, pending.Preferred))
+                    if (!JumpToHighlight(pending.TargetStarId, pending.TargetBodyId))
                     {
                         SetNotice(L("The matched system could not be found in the full preview.",
                             "完整预览中未找到命中的星系。"), true);
@@ -213,8 +213,8 @@ namespace TitanWorlds.UI
             {
                 // If the same error text is already shown next to an active field, the status
                 // gives a short pointer instead of repeating it.
-                bool inline = _inlineErrors.Exists(field => field.Text != null && field.Text.gameObject.activeInHierarchy &&
-                    field.Text.text == inputError);
+                bool inline = _inlineErrors.Exists(field => field.Label != null && field.Label.gameObject.activeInHierarchy &&
+                    field.Label.text == inputError);
                 _status.text = inline ? L("Preview paused · check the marked field.", "预览已暂停 · 请检查标注的输入项。")
                     : inputError;
                 // In Master mode with detailed settings hidden, the hint to open them is added
@@ -446,12 +446,12 @@ namespace TitanWorlds.UI
             foreach (GenerationPreset preset in GameplayPresets)
                 _controls.StyledButton(presets, PresetName(preset), () =>
                 {
-                    // Browsing a preset works on a clone: Master becomes Normal, Expert stays
+                    // Browsing a preset works on a clone: Master becomes Simple, Expert stays
                     // Expert, rogue start is cleared and the preset applied. The draft is
                     // untouched until the user loads it.
                     NewGameSettings settings = _draft.Clone();
                     settings.Mode = settings.Mode == GenerationMode.Expert
-                        ? GenerationMode.Expert : GenerationMode.Normal;
+                        ? GenerationMode.Expert : GenerationMode.Simple;
                     settings.VirtualAnchor = false;
                     GenerationPresets.Apply(settings, preset);
                     BrowseProfile(settings, null, preset);

@@ -284,27 +284,27 @@ namespace TitanWorlds.UI
 
             foreach (KeyValuePair<Number, string> error in numberErrors)
             {
-                // Stars and Civilised errors are always eligible. Other layout numbers are skipped
+                // Stars and Seed errors are always eligible. Other layout numbers are skipped
                 // when a virtual anchor is set, when the outside settings are hidden (neither
                 // expanded nor Master), or when a planned planetary layout manages the planets.
-                if (error.Key != Number.Stars && error.Key != Number.Civilised &&
+                if (error.Key != Number.Stars && error.Key != Number.Seed &&
                     (draft?.VirtualAnchor == true || !outsideSettingsVisible || noviceManagesLayout))
                     continue;
 
                 // In Master mode with the outside card shown, that card's Master fields edit the
                 // outside layout, so errors from the layout-number inputs are not reported.
                 if (master && showsOutsideLayout && error.Key != Number.Stars &&
-                    error.Key != Number.Civilised)
+                    error.Key != Number.Seed)
                     continue;
 
                 // In Master mode without the outside card these fields can't be edited on this
                 // screen, so the message points to Expert mode.
-                if (master && error.Key != Number.Stars && error.Key != Number.Civilised)
+                if (master && error.Key != Number.Stars && error.Key != Number.Seed)
                     return error.Value + (zh ? " 请在专家模式中修正其余恒星的布局。" : " Fix the outside layout in Expert mode.");
 
-                // For example, in Novice mode with Expanded set, no planned layout and an error on
+                // For example, in Simple mode with Expanded set, no planned layout and an error on
                 // GasGiants, the checks above pass and the message gains the Expert-mode hint.
-                if (draft != null && draft.Mode == GenerationMode.Novice &&
+                if (draft != null && draft.Mode == GenerationMode.Simple &&
                     (error.Key == Number.GasGiants || error.Key == Number.ParentLimit))
                     return error.Value + (zh ? " 请切换到专家模式调整。" : " Edit this in Expert mode.");
 
@@ -509,18 +509,18 @@ namespace TitanWorlds.UI
             // A planned layout replaces the birth star's Master fields with planetary-layout rows.
             // This is why FindActiveInputError ignores "star.1." errors in that case.
             if (plannedOutsideLayout)
-                RenderPlanetaryLayout(master, design.Stars[0].Layout.PlanetaryLayout, birthStar: true);
+                RenderPlanetaryLayout(master, design.Stars[0].Layout.PlanetaryLayout, birth: true);
             else
-                RenderMasterLayout(master, "star.1.", design.Stars[0].Layout, showsOutsideLayout: ShowsOutsideLayout);
+                RenderMasterLayout(master, "star.1.", design.Stars[0].Layout, varied: ShowsOutsideLayout);
 
             if (ShowsOutsideLayout)
             {
                 RectTransform outside = _controls.Card(content, "Other system planets card",
                     L("Planets in all other systems", "其余星系行星"), null, 7);
                 if (plannedOutsideLayout)
-                    RenderPlanetaryLayout(outside, _draft.Layout.PlanetaryLayout, birthStar: false);
+                    RenderPlanetaryLayout(outside, _draft.Layout.PlanetaryLayout, birth: false);
                 else
-                    RenderMasterLayout(outside, OutsideMasterKeyPrefix, _draft.Layout, showsOutsideLayout: true);
+                    RenderMasterLayout(outside, OutsideMasterKeyPrefix, _draft.Layout, varied: true);
             }
         }
 
@@ -691,10 +691,9 @@ namespace TitanWorlds.UI
                 1.0, 8.0, orbit.PeriodMultiplier, value => orbit.PeriodMultiplier = value, step: 0.1);
             MasterNumberField(card, orbitPrefix + "inclination", OrbitField(orbit, L("Inclination (°)", "倾角（°）")),
                 -90.0, 90.0, orbit.InclinationDegrees, value => orbit.InclinationDegrees = value, step: 1.0);
-            // Phase wraps around, so values outside 0–360 are brought back into range instead of
-            // being rejected.
+            // Phase takes 0 up to but not including 360.
             MasterNumberField(card, orbitPrefix + "phase", OrbitField(orbit, L("Phase (°)", "相位（°）")),
-                0.0, 360.0, orbit.PhaseDegrees, value => orbit.PhaseDegrees = value, wraps: true, step: 1.0);
+                0.0, 360.0, orbit.PhaseDegrees, value => orbit.PhaseDegrees = value, upperExclusive: true, step: 1.0);
         }
 
         private void RenderCentralMembers(Transform content, MasterDesign design)
@@ -723,12 +722,12 @@ namespace TitanWorlds.UI
             }
             RectTransform basicTypes = SetupControls.Row(card);
             foreach (MasterSpectrum spectrum in BaseSpectra)
-                MasterChoice(basicTypes, spectrum == MasterSpectrum.Random
+                MasterChoice(basicTypes, spectrum == MasterSpectrum.Vanilla
                     ? L("Random main sequence", "随机主序")
                     : spectrum.ToString(),
                     star.StellarType == MasterStellarType.Vanilla && star.Spectrum == spectrum,
                     () => { star.StellarType = MasterStellarType.Vanilla; star.Spectrum = spectrum; },
-                    spectrum == MasterSpectrum.Random ? 152 : 0,
+                    spectrum == MasterSpectrum.Vanilla ? 152 : 0,
                     SpectrumColor(spectrum));
             if (design.UsesGalaxyMultiplicity)
             {
@@ -737,7 +736,7 @@ namespace TitanWorlds.UI
                     MasterChoice(extraTypes, spectrum.ToString(),
                         star.StellarType == MasterStellarType.Vanilla && star.Spectrum == spectrum,
                         () => { star.StellarType = MasterStellarType.Vanilla; star.Spectrum = spectrum; },
-                        color: SpectrumColor(spectrum));
+                        accent: SpectrumColor(spectrum));
             }
             RectTransform remnants = SetupControls.Row(card);
             MemberTypeChoice(remnants, star, MasterStellarType.WhiteDwarf, L("White dwarf", "白矮星"));

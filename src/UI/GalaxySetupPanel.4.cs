@@ -404,6 +404,22 @@ namespace TitanWorlds.UI
             OrbitLegend(dysonRow, central.MaximumDysonAu > 0 && central.MaximumDysonAu >= central.MinimumDysonAu ? L("Dyson range ", "戴森半径 ") + Au(central.MinimumDysonAu) + "–" + Au(central.MaximumDysonAu) : L("No usable Dyson radius", "没有可用戴森半径"), OrbitChart.DysonColor);
         }
 
+        /// <summary>
+        /// Draws the chart scaled to the stellar orbits alone or, with fullSystem, to the reference
+        /// rings as well; the chosen view's button is shown selected and the axis label gives the
+        /// plotted half-width and the member pairs.
+        /// </summary>
+        private void ShowOrbitView(OrbitChart graphic, Vector2[][] points, Text axis, List<string> pairs,
+            Button stars, Button system, CentralMultiStarContract central, bool fullSystem)
+        {
+            graphic.SetPoints(points, (float)central.CriticalRadiusAu, (float)central.InnermostOrbitAu,
+                (float)central.MinimumDysonAu, (float)central.MaximumDysonAu, fullSystem);
+            SetupControls.Choice(stars, !fullSystem);
+            SetupControls.Choice(system, fullSystem);
+            axis.text = L("X–Z plane · half-width ", "X–Z 平面 · 半宽 ") + Au(graphic.Extent) +
+                (pairs.Count > 0 ? " · " + string.Join(", ", pairs) : "");
+        }
+
         private void OrbitLegend(Transform row, string label, Color color)
         {
             _controls.Badge(row, label, DspTheme.WindowFill, color, color, 22, 0);
@@ -462,10 +478,10 @@ namespace TitanWorlds.UI
                 RenderPlanetaryChoice(content, key, exact, L("Fixed count", "固定数量"), L("Weighted range", "加权范围"), makeExact =>
                 {
                     // Switching to fixed keeps the current minimum. Switching to weighted widens
-                    // the bounds to the full allowed range and sets Weighted mode, leaving the
-                    // weights themselves untouched.
+                    // the bounds to the full allowed range, leaving the weights themselves
+                    // untouched.
                     if (makeExact) SetExact(counts, counts.Minimum);
-                    else { counts.Minimum = minimum; counts.Maximum = maximum; counts.Mode = WeightedCountMode.Weighted; }
+                    else { counts.Minimum = minimum; counts.Maximum = maximum; }
                 });
             if (exact || exactOnly)
             {
@@ -481,7 +497,7 @@ namespace TitanWorlds.UI
             // hence the ?. calls.
             var weights = (Transform)null;
             string rangeError = title + " (" + minimum + "–" + maximum + ") · " + L("Enter a range where the minimum is below the maximum and at least one weight is positive.", "范围下限须小于上限，且至少有一个正权重。");
-            PlanetaryNumber(content, key + "minimum", L("Minimum", "下限"), minimum, maximum - 1, counts.Minimum, value =>
+            PlanetaryNumber(content, key + "minimum", L("Minimum", "下限"), minimum, maximum - 1, counts.Minimum, () => counts.Minimum, value =>
             {
                 // Raising the minimum to or past the maximum pushes the maximum one above it; for
                 // example, min 3 and max 6 with min set to 6 gives max 7. The field caps the
@@ -494,7 +510,7 @@ namespace TitanWorlds.UI
                     weights?.gameObject.SetActive(false);
                 }
             });
-            PlanetaryNumber(content, key + "maximum", L("Maximum", "上限"), minimum + 1, maximum, counts.Maximum, value =>
+            PlanetaryNumber(content, key + "maximum", L("Maximum", "上限"), minimum + 1, maximum, counts.Maximum, () => counts.Maximum, value =>
             {
                 // This mirrors the minimum handler: lowering the maximum to or below the minimum
                 // pulls the minimum to one below it, and the floor of minimum + 1 keeps that in

@@ -32,8 +32,8 @@ namespace TitanWorlds.UI
             // exactly one of the pair is drawn as selected; the callback receives true for the
             // exact button and false for the range button.
             RectTransform row = SetupControls.Row(content);
-            _controls.StyledButton(row, exactLabel, ()=>change(true), 0, 32f, selected: exact);
-            _controls.StyledButton(row, rangeLabel, ()=>change(false), 0, 32f, selected: !exact);
+            _controls.StyledButton(row, exactLabel, ()=>change(true), 0, 32f, active: exact);
+            _controls.StyledButton(row, rangeLabel, ()=>change(false), 0, 32f, active: !exact);
         }
 
         private void RenderMoonParent(
@@ -331,6 +331,45 @@ namespace TitanWorlds.UI
                 }
             }
             return counts.Minimum;
+        }
+
+        /// <summary>
+        /// Checks a weighted range after one bound was moved in place. The edited bound must stay
+        /// within minimum..maximum less the one value kept for the other bound. The weights are
+        /// carried over from the end that was not edited, newly covered values start at 1, and at
+        /// least one must stay positive. A refusal is recorded under key+"range" and leaves the
+        /// weights alone; success clears it and drops weight drafts typed for the old range.
+        /// </summary>
+        private bool ConstrainWeightedBound(string key, WeightedCount counts, bool editingMinimum, int minimum, int maximum,
+            Dictionary<string, string> numberText, Dictionary<string, string> numberErrors, string label, string parentContribution)
+        {
+            string rangeKey = key+"range";
+            int lower = editingMinimum ? minimum : minimum+1;
+            int upper = editingMinimum ? maximum-1 : maximum;
+            int edited = editingMinimum ? counts.Minimum : counts.Maximum;
+            if (edited < lower || edited > upper) {
+                numberErrors[rangeKey] = SyntaxError(label, lower, upper, _zh);
+                return false;
+            }
+            if (counts.Weights != null) {
+                int length = counts.Weights.Length;
+                int oldMinimum = editingMinimum ? counts.Maximum-length+1 : counts.Minimum;
+                int[] weights = new int[counts.Maximum-counts.Minimum+1];
+                bool enabled = false;
+                for (int value = counts.Minimum; value <= counts.Maximum; value++) {
+                    int old = value-oldMinimum;
+                    weights[value-counts.Minimum] = old >= 0 && old < length ? counts.Weights[old] : 1;
+                    enabled |= weights[value-counts.Minimum] > 0;
+                }
+                if (!enabled) {
+                    numberErrors[rangeKey] = parentContribution;
+                    return false;
+                }
+                counts.Weights = weights;
+                RemovePrefixedKeys(numberText, key+"weight.");
+            }
+            numberErrors.Remove(rangeKey);
+            return true;
         }
 
         /// <summary>
@@ -750,13 +789,13 @@ namespace TitanWorlds.UI
             _controls.StyledButton(row, L("Locate", "定位查看"), () => JumpToHighlight(
                 rocky.StarId, rocky.BodyId), 82, 30f);
             // The "View all" button appears only when more than one body ties for largest.
-            // Birth-only lines filter by HasRockyGiant, and galaxy lines filter by
-            // HasLargestRocky.
+            // Birth-only lines filter by BirthLargestRocky, and galaxy lines filter by
+            // GalaxyLargestRocky.
             if (ties > 1) {
                 _controls.StyledButton(row, L(string.Format("View all {0}", ties),
                     string.Format("查看全部 {0} 颗", ties)), () => {
-                    _nav.Filter = birthOnly ? SystemListFilter.HasRockyGiant :
-                        SystemListFilter.HasLargestRocky;
+                    _nav.Filter = birthOnly ? SystemListFilter.BirthLargestRocky :
+                        SystemListFilter.GalaxyLargestRocky;
                     // Rebuilding with both flags set resets the scroll and then brings the
                     // filtered system list into view.
                     RebuildPreview(true, true);
@@ -837,10 +876,10 @@ namespace TitanWorlds.UI
             lineLayout.minHeight = 28f;
             lineLayout.preferredHeight = -1f;
             line.GetComponent<HorizontalLayoutGroup>().childForceExpandHeight = false;
-            RectTransform copy = PreviewCopy(line, text);
+            Text copy = PreviewCopy(line, text);
             copy.gameObject.AddComponent<LayoutElement>().flexibleWidth = 1f;
             _controls.StyledButton(line, jump, () => JumpToHighlight(starId, bodyId),
-                jumpWidth, 28f, selected: true);
+                jumpWidth, 28f, active: true);
         }
 
         private bool JumpToHighlight(int starId, int? bodyId)
@@ -859,14 +898,14 @@ namespace TitanWorlds.UI
             int count = preview.Systems.Count;
             RectTransform row = SetupControls.Row(content);
             _controls.StyledButton(row, L("Galaxy overview", "全银河概览"), BackToGalaxyOverview, 0,
-                32f, selected: _nav.SubView == PreviewSubView.Overview);
+                32f, active: _nav.SubView == PreviewSubView.Overview);
             // The position suffix such as " · 3 / 12" is added only when systems exist; with zero
             // systems the detail button is disabled.
             string detail = count > 0 ?
                 " · "+(_nav.SystemIndex+1)+" / "+count : "";
             _controls.StyledButton(row, L("System detail", "星系详情")+detail,
                 () => SelectPreviewSystem(_nav.SystemIndex, count), 0, 32f,
-                selected: _nav.SubView == PreviewSubView.Detail)
+                active: _nav.SubView == PreviewSubView.Detail)
                 .interactable = count > 0;
             // The previous button is disabled on the first system, and the next button is disabled
             // on the last.

@@ -35,12 +35,12 @@ internal sealed partial class GalaxySetupPanel : IDisposable
         {
             SetupControls.ScrollToChild(_rightScroll, list!);
         }, 154, 28);
-        // In Preset mode the size breakdown sits behind a collapsible toggle; in every other mode
+        // In Simple mode the size breakdown sits behind a collapsible toggle; in every other mode
         // it is always shown. Toggling flips the flag and rebuilds the preview with both
         // RebuildPreview flags false.
-        if (_draft.Mode == GalaxyMode.Preset)
+        if (_draft.Mode == GenerationMode.Simple)
             _controls.StyledButton(overview, (_showSizeBreakdown ? "▾ " : "▸ ") + L("Size distribution · multiplier / count", "尺寸分布 · 倍率 / 数量"), () => { _showSizeBreakdown = !_showSizeBreakdown; RebuildPreview(false, false); }, 0, 28);
-        if (_draft.Mode != GalaxyMode.Preset || _showSizeBreakdown) RenderCategorySizes(overview, preview);
+        if (_draft.Mode != GenerationMode.Simple || _showSizeBreakdown) RenderCategorySizes(overview, preview);
         list = _controls.Card(content, "System list", L("Systems", "星系列表"), null, 12, 6, 5);
         // Counts rendered entries, not systems: under a maximum filter one system with two tied
         // bodies adds 2.

@@ -426,7 +426,7 @@ internal sealed partial class GalaxySetupPanel
             () => { _showSimpleAdvanced = !advancedOpen; RenderTab(); }, 0f, 32f, false, advancedOpen).interactable = !_draft.VirtualAnchor;
         if (!advancedOpen) return;
         RenderVirtualAnchorSettings(advanced);
-        RenderModeShortcuts(advanced, includeAdvanced: true);
+        RenderModeShortcuts(advanced, includeMaster: true);
         // Layout sections need an expanded draft without a virtual anchor.
         if (!_draft.Expanded || _draft.VirtualAnchor) return;
 

@@ -356,6 +356,35 @@ internal sealed partial class GalaxySetupPanel : System.IDisposable
     }
 
     /// <summary>
+    /// Steps from the committed value, not from the typed text, clamped to min and max, and
+    /// commits it as if typed; the tab is drawn again so the field shows the new value.
+    /// </summary>
+    private void StepNumber(Number number, string label, int min, int max, int delta,
+        System.Func<int> get, System.Action<int> set)
+    {
+        EditNumber(number, label, min, max, System.Math.Max(min, System.Math.Min(max, get() + delta)).ToString(CultureInfo.InvariantCulture), get, set);
+        RenderTab();
+    }
+
+    /// <summary>
+    /// The message for a number with a recorded error, in the current language; null without one.
+    /// </summary>
+    private static string NumberError(System.Collections.Generic.Dictionary<Number, string> errors, Number number,
+        string label, int min, int max, bool zh) =>
+        errors.ContainsKey(number) ? SyntaxError(label, min, max, zh) : null;
+
+    private void ClearInputError(Number number) => _numberErrors.Remove(number);
+
+    /// <summary>
+    /// Whole numbers typed as digits only (`NumberStyles.None`) within min and max.
+    /// </summary>
+    private static class NumberEditor
+    {
+        internal static bool Parse(string text, int min, int max, out int value) =>
+            int.TryParse(text, NumberStyles.None, CultureInfo.InvariantCulture, out value) && value >= min && value <= max;
+    }
+
+    /// <summary>
     /// Typed text is parsed with `NumberStyles.None` and checked against min and max. Out-of-range
     /// or malformed text only records an error and leaves the draft unchanged.
     /// </summary>
@@ -407,6 +436,15 @@ internal sealed partial class GalaxySetupPanel : System.IDisposable
         layout.BirthSizeSteps = steps;
         if (otherLayout?.UsesBirthSize == true) otherLayout.BirthSizeSteps = steps;
         return changed;
+    }
+
+    /// <summary>
+    /// A refused or unchanged size leaves the preview alone; the tab is drawn again either way.
+    /// </summary>
+    private void ChangeBirthSize(int steps)
+    {
+        if (SetBirthSize(_draft, steps)) SchedulePreview();
+        RenderTab();
     }
 
     /// <summary>

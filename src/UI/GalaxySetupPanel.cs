@@ -14,7 +14,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using TitanWorlds.Configuration;
-using TitanWorlds.Gameplay;
+//using TitanWorlds.Gameplay;
 using TitanWorlds.Models;
 using TitanWorlds.Plugin;
 using TitanWorlds.Preview;
@@ -103,7 +103,7 @@ internal sealed partial class GalaxySetupPanel : IDisposable
     /// A hunt result waiting to be jumped to; it is dropped on Close and on every
     /// ResetPreviewRequest, so a stale jump cannot follow a settings change.
     /// </summary>
-    private (PreviewRequest Request, int EarlyPages, int? Seed, int ImmaturePages)? _pendingHuntJump;
+    private (PreviewRequest Request, int TargetStarId, int? TargetBodyId, int Attempts)? _pendingHuntJump;
     private bool _hunterExpanded;
     private RectTransform _hunterDrawer;
     private int _huntWrapWidth;
@@ -173,7 +173,7 @@ internal sealed partial class GalaxySetupPanel : IDisposable
             _profileListScroll = SetupControls.Scroll(BuildPane(_profilePanes, "Saved profiles", 0.42f));
             _profileEditorScroll = SetupControls.Scroll(BuildPane(_profilePanes, "Profile editor", 0.58f));
             _profilePanes.gameObject.SetActive(false);
-            RectTransform notice = _controls.Card(_window, "Inline notice", accent: DspTheme.ActiveBorder);
+            RectTransform notice = _controls.Card(_window, "Inline notice", accentColor: DspTheme.ActiveBorder);
             // Card returns its inner content, so the strip that gets toggled is the card's parent
             // frame; the same pattern is used for the confirmation card below.
             _noticeStrip = (RectTransform)notice.parent;
@@ -189,7 +189,7 @@ internal sealed partial class GalaxySetupPanel : IDisposable
             _confirmPrompt = _controls.Label(confirmRow, "", color: DspTheme.Amber);
             _confirmPrompt.verticalOverflow = VerticalWrapMode.Overflow;
             _confirmPrompt.gameObject.AddComponent<LayoutElement>().flexibleWidth = 1f;
-            _confirmButton = _controls.StyledButton(confirmRow, L("Confirm", "确认"), Confirm, 104, 32, primary: true, accent: DspTheme.Amber);
+            _confirmButton = _controls.StyledButton(confirmRow, L("Confirm", "确认"), Confirm, 104, 32, primary: true, accentOverride: DspTheme.Amber);
             _controls.StyledButton(confirmRow, L("Cancel", "取消"), CancelConfirmation, 84, 32);
             _confirm.gameObject.SetActive(false);
             RectTransform footer = SetupControls.Row(_window);
@@ -197,16 +197,16 @@ internal sealed partial class GalaxySetupPanel : IDisposable
             _status = _controls.Label(footer, "", color: DspTheme.Muted);
             SetupControls.Size(_status.rectTransform, 44, 0);
             // Retry simply reschedules the current draft; it starts hidden.
-            _retryButton = _controls.StyledButton(footer, L("Retry", "重试"), SchedulePreview, 88, 36, primary: true, accent: DspTheme.Amber);
+            _retryButton = _controls.StyledButton(footer, L("Retry", "重试"), SchedulePreview, 88, 36, primary: true, accentOverride: DspTheme.Amber);
             _retryButton.gameObject.SetActive(false);
             _startButton = _controls.StyledButton(footer, L("Start new game ▶", "开始新游戏 ▶"), Start,
-                192, 44, true, accent: DspTheme.Cyan);
+                192, 44, true, accentOverride: DspTheme.Cyan);
             RectTransform back = owner.backBtnRect;
             // The launcher sits in the back button's parent with copied anchors, a bottom-center
             // pivot and ignoreLayout, so a layout group on that parent does not move it;
             // PositionLauncher sets the actual position.
             _launcher = (RectTransform)_controls.StyledButton(back.parent, "Titan Worlds", Open, 160, 35,
-                primary: true, accent: DspTheme.Cyan).transform;
+                primary: true, accentOverride: DspTheme.Cyan).transform;
             _launcher.anchorMin = back.anchorMin;
             _launcher.anchorMax = _launcher.anchorMin;
             _launcher.pivot = new(0.5f, 0f);
@@ -343,7 +343,7 @@ internal sealed partial class GalaxySetupPanel : IDisposable
         try { Close(); }
         finally
         {
-            LogPreviewTimings();
+            LogPreviewTimings(null);
             Destroy(_launcher);
             Destroy(_overlay);
             _controls.Dispose();
@@ -567,7 +567,7 @@ internal sealed partial class GalaxySetupPanel : IDisposable
         if (mode == GenerationMode.Master)
         {
             NewGameSettings draft = _draft;
-            draft.Master ??= MasterDesign.CreateGalacticTemplate();
+            draft.Master ??= MasterDesign.CreateGalacticTemplate(1);
             PrepareMasterBirthLayout(_draft, _draft.Master);
         }
         bool wantsVariedSurface = mode == GenerationMode.Master && (_draft.Master?.UsesVariedSurface ?? false);

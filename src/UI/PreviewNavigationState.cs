@@ -10,6 +10,10 @@ using System;
 
 namespace TitanWorlds.UI;
 
+internal enum PreviewSubView { Overview, Detail }
+
+internal enum SystemListFilter { All, MultiStar, LargeRocky3x, RareReserve, BirthLargestRocky, GalaxyLargestRocky }
+
 internal sealed class PreviewNavigationState
 {
     internal PreviewSubView SubView { get; private set; }

@@ -3,46 +3,503 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public struct EntityData { }
-public struct PrebuildData { }
-public struct CraftData { }
-public struct ShipData { }
-public struct EnemyData { }
-public struct DroneData { }
-public struct ColliderData { }
-public struct PowerGeneratorComponent { }
-public struct EnemyUnitComponent { }
-public class DFRelayComponent { }
-public class DispenserComponent { }
-public class StationComponent { }
-public class PlanetFactory { }
-public class PlanetTransport { }
-public class PlanetPhysics { }
-public class PlanetGrid { }
-public class PlatformSystem { }
-public class PowerSystem { }
-public class CargoTraffic { }
-public class GalacticTransport { }
-public class EnemyDFHiveSystem { }
-public class SkillSystem { }
-public class DysonSphere { }
-public class UniverseSimulator : MonoBehaviour { }
-public class StarSimulator : MonoBehaviour { }
-public class PlanetSimulator : MonoBehaviour { }
-public class Player { }
-public class PlayerController { }
-public class PlayerMove_Sail { }
-public class PlayerMove_Fly { }
-public class RaycastLogic { }
-public class NearColliderLogic { }
-public class GraticulePoser { }
-public class BuildPreview { }
-public class BuildTool { }
-public class BuildTool_Click : BuildTool { }
+public struct EntityData
+{
+    public int inserterId;
+    public int powerConId;
+    public int turretId;
+    public int id;
+    public int protoId;
+    public short modelIndex;
+    public Vector3 pos;
+    public Quaternion rot;
+    public float alt;
+    public int beltId;
+    public int spraycoaterId;
+    public int hashAddress;
+    public int entityId;
+    public SimpleHash simpleHash;
+}
+public struct PrebuildData
+{
+    public int id;
+    public short protoId;
+    public short modelIndex;
+    public Vector3 pos;
+    public Quaternion rot;
+    public Vector3 pos2;
+    public int filterId;
+    public int paramCount;
+    public int[] parameters;
+    public int hashAddress;
+    public SimpleHash hash;
+}
+public struct CraftData
+{
+    public int id;
+    public int astroId;
+    public int owner;
+    public VectorLF3 pos;
+    public Vector3 vel;
+}
+public struct ShipData
+{
+    public int planetA;
+    public int planetB;
+    public int direction;
+    public float uSpeed;
+    public VectorLF3 uPos;
+    public Vector3 uVel;
+}
+public struct EnemyData
+{
+    public int id;
+    public int astroId;
+    public VectorLF3 pos;
+    public Vector3 vel;
+}
+public struct DroneData
+{
+    public Vector3 begin;
+    public Vector3 end;
+    public int direction;
+    public float t;
+    public float maxt;
+}
+public struct ColliderData
+{
+    public int id;
+    public int link;
+    public Vector3 pos;
+    public ColliderData BindToObject(int objId, int oldColliderId, EObjectType objType, Vector3 pos, Quaternion rot) { ColliderData data = this; data.pos = pos; data.link = oldColliderId; return data; }
+}
+public struct PowerGeneratorComponent
+{
+    public float x;
+    public float y;
+    public float z;
+    public long genEnergyPerTick;
+    public float currentStrength;
+    public long capacityCurrentTick;
+    public long EnergyCap_PV(float sx, float sy, float sz, float luminosity) { return capacityCurrentTick = (long)(currentStrength * genEnergyPerTick); }
+}
+public struct EnemyUnitComponent
+{
+    public EnemyUnitAssault assaults;
+    public EnemyUnitHatred hatred;
+    public void CheckVisible(StarData star, SpaceSector sector, ref VectorLF3 upos, ref VectorLF3 target, int astroId) { }
+    public void RunBehavior_Engage_SLancer(SpaceSector sector, EnemyDFHiveSystem hive, ref EnemyData enemy) { }
+    public void SeekToHive_Space() { }
+    public void SeekToTargetPoint_Space() { }
+}
+public class DFRelayComponent
+{
+    public EnemyDFHiveSystem hive;
+    public int targetAstroId;
+    public int searchAstroId;
+    public int dstMarkerAstroId;
+    public void CarrierSailLogic(long time) { }
+    public void RelaySailLogic(SpaceSector sector, bool keyFrame) { }
+    public void SetCarrierRealized(bool realized, SpaceSector sector, int astroId) { }
+}
+public class DispenserComponent
+{
+    public long energyMax;
+    public long energyPerTick;
+    public int id;
+    public int pcId;
+    public int entityId;
+    public DeliveryPackage deliveryPackage;
+    public DeliveryLogisticOrder[] orders;
+    public SupplyDemandPair[] pairs;
+    public int playerPairCount;
+    public CourierData[] workCourierDatas;
+}
+public class StationComponent
+{
+    public int id;
+    public int planetId;
+    public void CalcArrivalRemainingTime(AstroData[] astros, StationComponent other, float speed, float warpSpeed, int index) { }
+    public void CalcRemoteSingleTripTime(AstroData[] astros, StationComponent other, float speed, float warpSpeed, bool warp, int a, int b) { }
+    public void DispatchDemandShip() { }
+    public void DispatchSupplyShip() { }
+    public void InternalTickRemote(PlanetFactory factory, int timeGene, float shipSailSpeed, float shipWarpSpeed, int shipCarries, StationComponent[] gStationPool, AstroData[] astroPoses, VectorLF3 relativePos, Quaternion relativeRot, bool starmap, int[] consumeRegister) { }
+    public void RematchRemotePairs() { }
+}
+public class PlanetFactory
+{
+    public PlanetData planet;
+    public EntityData[] entityPool = new EntityData[1];
+    public int entityCursor = 1;
+    public int entityCount;
+    public AnimData[] entityAnimPool = new AnimData[1];
+    public SignData[] entitySignPool = new SignData[1];
+    public PrebuildData[] prebuildPool = new PrebuildData[1];
+    public int prebuildCursor = 1;
+    public int prebuildCount;
+    public VeinData[] veinPool = new VeinData[1];
+    public int veinCursor = 1;
+    public HashSystem hashSystemStatic = new HashSystem();
+    public CargoTraffic cargoTraffic;
+    public FactorySystem factorySystem;
+    public PowerSystem powerSystem;
+    public PlanetTransport transport;
+    public DefenseSystem defenseSystem;
+    public PlatformSystem platformSystem;
+    public static PrefabDesc[] PrefabDescByModelIndex = new PrefabDesc[0];
+    public void Import(int index, GameData data, System.IO.Stream s, System.IO.BinaryReader r) { }
+    public int AddEntityDataWithComponents(EntityData entity, int prebuildId) { return 0; }
+    public void RemoveEntityWithComponents(int id, bool cascade) { }
+    public void ReconstructTargetFinally(int id) { }
+    public void ReadObjectConn(int objId, int slot, out bool isOutput, out int otherObjId, out int otherSlot) { isOutput = false; otherObjId = 0; otherSlot = 0; }
+    public void CheckDysonSphereConditionAfterConstruction() { }
+    public void FlattenTerrain() { }
+    public void FlattenTerrainOffline() { }
+    public void EndFlattenTerrain() { }
+    public void ComputeFlattenTerrainReform() { }
+    public void FlattenTerrainReform() { }
+    public void ComputeRestoreTerrainReform() { }
+}
+public class PlanetTransport
+{
+    public PlanetFactory factory;
+    public DispenserComponent[] dispenserPool = new DispenserComponent[1];
+    public bool playerDeliveryEnabled;
+    public void RefreshDispenserOnStoragePrebuildBuild(int storageId) { }
+}
+public class PlanetPhysics
+{
+    public NearColliderLogic nearColliderLogic;
+    public int AddColliderData(ColliderData data) { return 0; }
+    public ref ColliderData GetColliderDataRef(int id) { return ref _colliders[0]; }
+    public void RemoveLinkedColliderData(int id) { }
+    public static int HashPhysBlock(Vector3 pos) { return 0; }
+    private ColliderData[] _colliders = new ColliderData[1];
+}
+public class PlanetGrid
+{
+    public int segment;
+    public static int DetermineLngSegmentCountFromRad(float latRad, int segment) { return segment; }
+}
+public class PlatformSystem
+{
+    public PlanetData planet;
+    public int maxReformCount;
+    public int[] reformOffsets;
+    public byte[] reformData;
+}
+public class PowerSystem
+{
+    public PlanetData planet;
+    public PlanetFactory factory;
+    public PowerConsumerComponent[] consumerPool = new PowerConsumerComponent[1];
+    public float CalculateGeothermalStrength(Vector3 pos, Quaternion rot, int protoId) { return 1f; }
+    public void RequestDysonSpherePower() { }
+}
+public class CargoTraffic
+{
+    public PlanetFactory factory;
+    public PlanetData planet;
+    public BeltComponent[] beltPool = new BeltComponent[1];
+    public int beltCursor = 1;
+    public CargoPath[] pathPool = new CargoPath[1];
+    public int pathCursor = 1;
+    public SpraycoaterComponent[] spraycoaterPool = new SpraycoaterComponent[1];
+    public int spraycoaterCursor = 1;
+}
+public class GalacticTransport
+{
+    public GameData gameData;
+    public bool IsAstro2AstroBanExist(int itemId, int astroA, int astroB) { return false; }
+}
+public class EnemyDFHiveSystem
+{
+    public GalaxyData galaxy;
+    public SpaceSector sector;
+    public StarData starData;
+    public int rtseed;
+}
+public class SkillSystem
+{
+    public SpaceSector sector;
+    public PlanetFactory[] astroFactories;
+}
+public class DysonSphere
+{
+    public StarData starData;
+    public float minOrbitRadius;
+    public float maxOrbitRadius;
+    public float defOrbitRadius;
+    public float avoidOrbitRadius;
+    public float gravity;
+    public long energyGenPerSail;
+    public long energyGenPerNode;
+    public long energyGenPerFrame;
+    public long energyGenPerShell;
+    public void Init(GameData data, StarData star) { starData = star; }
+}
+public class UniverseSimulator : MonoBehaviour
+{
+    public GalaxyData galaxyData;
+    public StarSimulator starPrefab;
+    public StarSimulator[] starSimulators = new StarSimulator[0];
+    public static void VirtualMapping(double x, double y, double z, Vector3 center, out Vector3 pos, out double scale, double factor) { pos = new Vector3((float)(x / factor), (float)(y / factor), (float)(z / factor)) - center; scale = 1.0 / factor; }
+}
+public class StarSimulator : MonoBehaviour
+{
+    public StarData starData;
+    public UniverseSimulator universeSimulator;
+    public Light sunLight;
+    public Renderer sunFlare;
+    public BlackHoleSimulator blackHole;
+    public NeutronStarSimulator neutronStar;
+    public void SetStarData(StarData star) { starData = star; }
+    public void UpdateUniversalPosition(Vector3 playerLPos, VectorLF3 playerUPos, Vector3 cameraPos, Quaternion cameraRot) { }
+}
+public class PlanetSimulator : MonoBehaviour
+{
+    public PlanetData planetData;
+    public Material atmoMat;
+    public Material atmoMatLate;
+    public Vector4 atmoMatRadiusParam;
+    public void UpdateUniversalPosition() { }
+}
+public class Player
+{
+    public int inhandItemId;
+    public PlayerNavigation navigation;
+    public int planetId;
+    public PlanetData planetData;
+    public PlayerController controller;
+    public bool isAlive = true;
+    public bool sailing;
+    public bool warping;
+    public bool fastTravelling;
+    public VectorLF3 uPosition;
+    public VectorLF3 uVelocity;
+    public Vector3 position;
+    public int inhandItemCount;
+}
+public class PlayerController
+{
+    public CommandState cmd;
+    public Player player;
+    public GameData gameData;
+    public VectorLF3 universalGravity;
+    public PlayerAction_Build actionBuild;
+    public void ApplyGravity() { }
+    public void UpdatePhysicsDirect() { }
+}
+public class PlayerMove_Sail
+{
+    public static bool dndMode;
+    public Player player;
+    public PlayerController controller;
+    public double input_aff_1;
+    public double input_aff_2;
+    public SailPoser sailPoser;
+    public void GameTick(long timei) { }
+    public void SoftLimit(VectorLF3 center, double hitRadius, double softRadius, float strength, ref VectorLF3 position, ref VectorLF3 velocity) { }
+    public void UseSailEnergy(ref VectorLF3 change, double ratio) { }
+    public void UseSailEnergy(ref VectorLF3 change, double dt, double ratio) { }
+    public void ThrowSolarSailLogic_Sandbox() { }
+}
+public class PlayerMove_Fly
+{
+    public Player player;
+    public float currentAltitude;
+    public void GameTick(long timei) { }
+}
+public class RaycastLogic
+{
+    public PlanetData planet;
+}
+public class NearColliderLogic
+{
+    public PlanetData planet;
+    public int GetVeinsInAreaNonAlloc(Vector3 center, float radius, ref int[] veinIds) { return 0; }
+}
+public class GraticulePoser
+{
+    public float planetRadius = 200f;
+    public float altitude;
+    public float altitudeWanted;
+    public float altitudeMin;
+    public float altitudeMax;
+}
+public class BuildPreview
+{
+    public PrefabDesc desc;
+    public int filterId;
+    public Vector3 lpos;
+    public BuildPreview output;
+}
+public class BuildTool
+{
+    public PlanetData planet;
+    public PlanetFactory factory;
+}
+public class BuildTool_Click : BuildTool
+{
+    public List<BuildPreview> buildPreviews = new List<BuildPreview>();
+    public void CreatePrebuilds() { }
+}
 public class BuildTool_Path : BuildTool { }
 public class BuildTool_Addon : BuildTool { }
-public class BuildTool_BlueprintPaste : BuildTool { }
-public enum EBlueprintPasteResult { Success }
-public class BlueprintData { }
-public class Bomb_EMCapsule { }
-public class StarGraphNode { }
+public class BuildTool_BlueprintPaste : BuildTool
+{
+    public BlueprintData blueprint;
+    public BuildPreview[] bpPool = new BuildPreview[0];
+    public int bpCursor;
+    public byte[] previewReform;
+    public int estReformCount;
+    public int estNeedSandCount;
+    public EBlueprintPasteResult result;
+    public bool usePalette;
+    public void CheckBuildConditions() { }
+    public void CreatePrebuilds() { }
+    public void DetermineReforms() { }
+    public void ComputeFlattenTerrainReform() { }
+    public void TryComputeFlattenTerrainReform() { }
+    public void TryComputeFlattenTerrainReformOnOrigin() { }
+}
+public enum EBlueprintPasteResult { Success, Stage, SandCheck }
+public class BlueprintData
+{
+    public BlueprintBuilding[] buildings = new BlueprintBuilding[0];
+    public BPReformData reformData;
+}
+public class Bomb_EMCapsule
+{
+    public int nearPlanetAstroId;
+}
+public class StarGraphNode
+{
+    public int index;
+    public VectorLF3 pos;
+}
+public enum EObjectType { Entity, Prebuild, Vein, Vegetable }
+public enum EMinerType { None, Water, Vein, Oil }
+public enum EAddonType { None, Belt, Storage }
+public enum ECommand { None, Build }
+public enum EBlueprintMode { None, Copy, Paste }
+public enum EAggressiveLevel { Dummy, Passive, Torpid, Normal, Sharp, Rampage }
+public enum ESpaceGuideType { None, Star, Planet }
+public struct AnimData { public float time; public uint state; }
+public struct SignData { public uint signType; public uint iconId0; public float x; public float y; public float z; }
+public struct TrashData { public VectorLF3 uPos; public int nearPlanetId; }
+public struct VegeData { public int id; public Vector3 pos; }
+public struct SkillTarget { public int id; public int astroId; }
+public struct CourierData { public Vector3 begin; public Vector3 end; public float t; public float maxt; public int direction; public int endId; public int itemId; public int itemCount; }
+public struct DeliveryLogisticOrder { public int otherId; public int itemId; public int thisOrdered; public int otherOrdered; }
+public struct SupplyDemandPair { public int supplyId; public int demandId; }
+public struct DFCarrierData { public VectorLF3 upos; public int astroId; }
+public struct RCHCPU { public Vector3 point; public float dist; }
+public struct CombatUpgradeData { public float kineticDamageScale; }
+public struct PowerConsumerComponent { public int id; public long workEnergyPerTick; public Vector3 plugPos; public float plugAlt; }
+public struct SpraycoaterComponent { public int id; public int entityId; public int incommingBeltId; public int outgoingBeltId; public int cargoBeltId; public int incBeltId; public static Vector3 GetReshapeData(Vector3 pos, Quaternion rot) => pos + rot * Vector3.forward; public void Reshape(PlanetFactory factory, AnimData[] animPool) { } }
+public struct MinerComponent { public int id; public static bool IsTargetVeinInRange(Vector3 veinPos, Pose pose, PrefabDesc desc) { return (veinPos - pose.position).sqrMagnitude <= 100f; } }
+public struct EjectorComponent { public int id; public int planetId; }
+public struct TurretComponent { public int id; public Vector3 muzzleWPos; public Vector3 CalculateMuzzleWorldPosition(float muzzleY, ref EntityData entity) => entity.pos + entity.rot * new Vector3(0f, muzzleY, 0f); }
+public struct UnitComponent { public int id; }
+public struct FleetComponent { public int id; }
+public struct DFTinderComponent { public int id; public void TinderSailLogic(SpaceSector sector, AstroData[] astroPoses, AstroData[] galaxyAstros, ref EnemyData enemy, ref AnimData anim) { } }
+public struct DFGTurretComponent { public int id; }
+public struct EnemyBuilderComponent { public int id; }
+public class DFGBaseComponent { }
+public class ConstructionModuleComponent { }
+public class CargoPath { public int id; public int pathLength; public Vector3[] pointPos = new Vector3[0]; public void PresentCargos() { } }
+public class BlueprintBuilding { public int index; public int areaIndex; public int modelIndex; public float localOffset_z; public float localOffset_z2; }
+public class BPReformData
+{
+    public int customReformColorMask;
+    public Color32[] customReformColors;
+}
+public class BuildingParameters { }
+public class BlueprintUtils
+{
+    public static float GetLatitudeRad(Vector3 pos) => (float)Math.Asin(Mathf.Clamp(pos.normalized.y, -1f, 1f));
+    public static float GetLatitudeRadPerGrid(int segment) => (float)(Math.PI * 2.0 / segment);
+}
+public class TrashSystem { }
+public class SectorPhysics { }
+public class PlayerAction { public Player player; }
+public class PlayerAction_Build : PlayerAction
+{
+    public EBlueprintMode blueprintMode;
+}
+public class PlayerAction_Combat : PlayerAction { }
+public class Mecha { }
+public class Bomb_Explosive { }
+public class Bomb_Liquid { }
+public class GeneralProjectile { }
+public class GeneralMissile { }
+public class GeneralExpImpProjectile { }
+public class LocalGeneralProjectile { }
+public class LocalLaserOneShot { }
+public class LocalLaserContinuous { }
+public class SpaceLaserOneShot { }
+public class DysonSwarm { }
+public class CombatSpaceSystem { }
+public class GameLogic { }
+public class SpaceCapsule : MonoBehaviour { }
+public class LogisticDroneRenderer { }
+public class PlayerFootsteps : MonoBehaviour { }
+public class PlayerControlGizmo : MonoBehaviour { }
+public class ProductionStatistics { }
+public class SunLightHandler : MonoBehaviour { }
+public class CutsceneExecutor
+{
+    public void ForceLightDirection() { }
+}
+public class CustomMission { public PlanetData localPlanet; }
+public class DESelection
+{
+    public StarData viewStar;
+}
+public class BuildTool_Inserter : BuildTool { }
+public class BuildTool_BlueprintCopy : BuildTool { }
+public static class Maths
+{
+    public static double Clamp01(double v) => v < 0 ? 0 : v > 1 ? 1 : v;
+    public static Vector3 Forward(Quaternion q) => q * Vector3.forward;
+    public static Vector3 QInvRotate(Quaternion q, Vector3 v) => Quaternion.Inverse(q) * v;
+    public static VectorLF3 QRotateLF(Quaternion q, VectorLF3 v) => (VectorLF3)(q * (Vector3)v);
+    public static VectorLF3 QInvRotateLF(Quaternion q, VectorLF3 v) => (VectorLF3)(Quaternion.Inverse(q) * (Vector3)v);
+    public static void QRotateLF_ref(ref Quaternion q, ref VectorLF3 v, ref VectorLF3 result) { result = QRotateLF(q, v); }
+    public static void QInvRotateLF_refout(ref Quaternion q, ref VectorLF3 v, ref VectorLF3 result) { result = QInvRotateLF(q, v); }
+}
+public static class Phys
+{
+    public static bool RayCastSphere(Vector3 origin, Vector3 dir, float length, Vector3 center, float radius) { RCHCPU hit = default; return RayCastSphere(ref origin, ref dir, length, ref center, radius, ref hit); }
+    public static bool RayCastSphere(ref Vector3 origin, ref Vector3 dir, float length, ref Vector3 center, float radius, ref RCHCPU hit) { Vector3 o = origin - center; float b = Vector3.Dot(o, dir); float c = o.sqrMagnitude - radius * radius; float d = b * b - c; if (d < 0f) return false; float t = -b - Mathf.Sqrt(d); return t >= 0f && t <= length; }
+}
+public static class RandomTable
+{
+    public static int Integer(ref int seed, int range) { seed = (int)((uint)(seed * 1103515245 + 12345) & 0x7fffffff); return range <= 0 ? 0 : seed % range; }
+}
+public struct SimpleHash
+{
+    public uint bits;
+    public void InitHashBits(float x, float y, float z) { bits = (uint)(Math.Floor(x) * 73856093d) ^ (uint)(Math.Floor(y) * 19349663d) ^ (uint)(Math.Floor(z) * 83492791d); }
+    public static uint GenerateHashMask(float x, float y, float z, int radius) { return 0u; }
+}
+public static class CommonUtils { public static string ValidFileName(string name) { foreach (char c in System.IO.Path.GetInvalidFileNameChars()) name = name.Replace(c, '_'); return name; } }
+public struct EnemyUnitAssault { public int targetAstroId; }
+public struct EnemyUnitHatred { public HatredTarget max; }
+public struct HatredTarget { public int objectId; }
+public class DeliveryPackage { public DeliveryGrid[] grids = new DeliveryGrid[0]; }
+public struct DeliveryGrid { public int itemId; public int count; }
+public struct BeltComponent { public int id; public int entityId; }
+public class FactorySystem { public InserterComponent[] inserterPool = new InserterComponent[1]; public InserterPoseData[] inserterPosePool = new InserterPoseData[1]; }
+public struct InserterComponent { public int id; public int entityId; public int pickTarget; public int insertTarget; }
+public class DefenseSystem { public DataPool<TurretComponent> turrets = new DataPool<TurretComponent>(); }
+public class DataPool<T> where T : struct { public T[] buffer = new T[1]; public int cursor = 1; }
+public class BlackHoleSimulator : MonoBehaviour { public Renderer blackRenderer; }
+public class NeutronStarSimulator : MonoBehaviour { public StarData starData; public GalaxyData galaxyData; }
+public class SailPoser { public Quaternion targetURot = Quaternion.identity; public Quaternion targetURotWanted = Quaternion.identity; }
+public class AmbientDesc { }
+public class PlayerNavigation { public int indicatorAstroId; }
+public struct CommandState { public ECommand type; }
+public struct InserterPoseData { public Vector3 pos; public Quaternion rot; public Vector3 pos2; public Quaternion rot2; }
+public class CameraPose { public Vector3 position { get; set; } public Quaternion rotation { get; set; } }

@@ -7,27 +7,144 @@ public enum EStarType { MainSeqStar, GiantStar, WhiteDwarf, NeutronStar, BlackHo
 public enum ESpectrType { M, K, G, F, A, B, O, X }
 public enum EPlanetType { None, Vocano, Ocean, Desert, Ice, Gas }
 [Flags]
-public enum EPlanetSingularity { None = 0, TidalLocked = 1, TidalLocked2 = 2, TidalLocked4 = 4 }
+public enum EPlanetSingularity { None = 0, TidalLocked = 1, TidalLocked2 = 2, TidalLocked4 = 4, LaySide = 8, ClockwiseRotate = 16, MultipleSatellites = 32 }
 public enum EVeinType { None, Iron, Copper, Silicium, Titanium, Stone, Coal, Oil, Fireice, Diamond, Fractal, Crysrub, Grat, Bamboo, Mag, Max }
 public enum EAstroType { None, Star, Planet }
 public enum EThemeDistribute { Default, Birth, Interstellar, Rare }
 
 public struct VectorLF3
 {
+    public VectorLF3(double x, double y, double z) { this.x = x; this.y = y; this.z = z; }
+    public static VectorLF3 zero => new VectorLF3(0, 0, 0);
+    public double sqrMagnitude => x * x + y * y + z * z;
+    public double magnitude => Math.Sqrt(sqrMagnitude);
+    public VectorLF3 normalized { get { double m = magnitude; return m > 1e-300 ? new VectorLF3(x / m, y / m, z / m) : zero; } }
+    public static double Dot(VectorLF3 a, VectorLF3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
+    public static VectorLF3 operator +(VectorLF3 a, VectorLF3 b) => new VectorLF3(a.x + b.x, a.y + b.y, a.z + b.z);
+    public static VectorLF3 operator -(VectorLF3 a, VectorLF3 b) => new VectorLF3(a.x - b.x, a.y - b.y, a.z - b.z);
+    public static VectorLF3 operator -(VectorLF3 a) => new VectorLF3(-a.x, -a.y, -a.z);
+    public static VectorLF3 operator *(VectorLF3 a, double d) => new VectorLF3(a.x * d, a.y * d, a.z * d);
+    public static VectorLF3 operator *(double d, VectorLF3 a) => a * d;
+    public static VectorLF3 operator /(VectorLF3 a, double d) => new VectorLF3(a.x / d, a.y / d, a.z / d);
+    public static bool operator ==(VectorLF3 a, VectorLF3 b) => a.x == b.x && a.y == b.y && a.z == b.z;
+    public static bool operator !=(VectorLF3 a, VectorLF3 b) => !(a == b);
+    public override bool Equals(object obj) => obj is VectorLF3 v && v == this;
+    public override int GetHashCode() => x.GetHashCode() ^ y.GetHashCode() * 31 ^ z.GetHashCode() * 17;
+    public static implicit operator VectorLF3(Vector3 v) => new VectorLF3(v.x, v.y, v.z);
+    public static explicit operator Vector3(VectorLF3 v) => new Vector3((float)v.x, (float)v.y, (float)v.z);
     public double x;
     public double y;
     public double z;
 }
 
-public struct VeinData { }
-public struct AstroData { }
-public class AstroOrbitData { }
+public struct VeinData
+{
+    public int id;
+    public EVeinType type;
+    public short modelIndex;
+    public short groupIndex;
+    public int amount;
+    public int productId;
+    public Vector3 pos;
+    public int minerCount;
+    public int minerId0;
+    public int minerId1;
+    public int minerId2;
+    public int minerId3;
+    public int colliderId;
+    public int hashAddress;
+    public int minerBaseModelId;
+    public int minerCircleModelId0;
+    public int minerCircleModelId1;
+    public int minerCircleModelId2;
+    public int minerCircleModelId3;
+}
+public struct AstroData
+{
+    public void VelocityU(ref Vector3 localPos, ref Vector3 uVel) { uVel = (Vector3)(uPosNext - uPos) * 60f; }
+    public int id;
+    public EAstroType type;
+    public int parentId;
+    public float uRadius;
+    public VectorLF3 uPos;
+    public VectorLF3 uPosNext;
+    public Quaternion uRot;
+    public Quaternion uRotNext;
+}
+public class AstroOrbitData
+{
+    public float orbitRadius;
+    public float orbitInclination;
+    public float orbitLongitude;
+    public double orbitalPeriod;
+    public float orbitPhase;
+    public VectorLF3 orbitNormal;
+    public Quaternion orbitRotation;
+}
 
-public class GameMain : MonoBehaviour { }
-public class GameData { }
-public class GalaxyData { }
+public class GameMain : MonoBehaviour
+{
+    public static GameData data;
+    public static long gameTick;
+    public static bool isRunning;
+    public static bool sandboxToolsEnabled;
+    public static GalaxyData galaxy => data?.galaxy;
+    public static GameHistoryData history => data?.history;
+    public static PlanetData localPlanet => data?.localPlanet;
+    public static StarData localStar => data?.localStar;
+    public static Player mainPlayer => data?.mainPlayer;
+    public static UniverseSimulator universeSimulator;
+}
+public class GameData
+{
+    public GameDesc gameDesc;
+    public GalaxyData galaxy;
+    public GameHistoryData history;
+    public PlanetData localPlanet;
+    public StarData localStar;
+    public Player mainPlayer;
+    public bool guideRunning;
+    public bool disableController;
+    public PlanetFactory[] factories = new PlanetFactory[0];
+    public int factoryCount;
+    public DysonSphere[] dysonSpheres = new DysonSphere[0];
+    public DysonSphere CreateDysonSphere(int starIndex) { return dysonSpheres[starIndex] = new DysonSphere(); }
+}
+public class GalaxyData
+{
+    public int seed;
+    public int starCount;
+    public StarData[] stars;
+    public int birthStarId;
+    public int birthPlanetId;
+    public AstroData[] astrosData;
+    public StarGraphNode[] graphNodes;
+    public StarData StarById(int starId) { int i = starId - 1; return stars != null && i >= 0 && i < stars.Length ? stars[i] : null; }
+    public PlanetData PlanetById(int planetId)
+    {
+        StarData star = StarById(planetId / 100);
+        int i = planetId % 100 - 1;
+        return star != null && i >= 0 && i < star.planets.Length ? star.planets[i] : null;
+    }
+    public void UpdatePoses(double time) { }
+    public void GameTick(GameData data, long time, long frame) { }
+    public void Free() { stars = null; astrosData = null; graphNodes = null; }
+}
 public class StarData
 {
+    public string overrideName = "";
+    public string displayName => string.IsNullOrEmpty(overrideName) ? name : overrideName;
+    public VectorLF3 position;
+    public float physicsRadius;
+    public float viewRadius => radius * 800f;
+    public string typeString => type == EStarType.MainSeqStar ? spectr + "-type star" : type.ToString();
+    public float asterBelt1OrbitIndex;
+    public float asterBelt1Radius;
+    public float asterBelt2OrbitIndex;
+    public float asterBelt2Radius;
+    public AstroOrbitData[] hiveAstroOrbits;
+    public int initialHiveCount;
+    public int maxHiveCount;
     public int id;
     public int index;
     public int seed;
@@ -57,11 +174,120 @@ public class StarData
     public PlanetData[] planets = new PlanetData[0];
     public int astroId => id * 100;
 }
-public class PlanetData { }
-public class PlanetRawData { }
-public class PlanetAuxData { }
+public class PlanetData
+{
+    public AmbientDesc ambientDesc;
+    public PlanetPhysics physics;
+    public Vector3 runtimeLocalSunDirection;
+    public bool scanned;
+    public string typeString = "";
+    public int id;
+    public int index;
+    public int seed;
+    public int infoSeed;
+    public int number;
+    public int orbitAround;
+    public int orbitIndex;
+    public int theme;
+    public int algoId;
+    public int style;
+    public string name = "";
+    public string overrideName = "";
+    public string displayName => string.IsNullOrEmpty(overrideName) ? name : overrideName;
+    public GalaxyData galaxy;
+    public StarData star;
+    public PlanetData orbitAroundPlanet;
+    public EPlanetType type;
+    public EPlanetSingularity singularity;
+    public float orbitRadius;
+    public double orbitInclination;
+    public double orbitLongitude;
+    public double orbitalPeriod;
+    public double orbitPhase;
+    public double obliquity;
+    public double rotationPeriod;
+    public double rotationPhase;
+    public float radius = 200f;
+    public float scale = 1f;
+    public float sunDistance;
+    public double mod_x;
+    public double mod_y;
+    public float luminosity;
+    public float temperatureBias;
+    public float windStrength;
+    public float waterHeight;
+    public int waterItemId;
+    public int precision = 200;
+    public int segment = 5;
+    public int[] gasItems;
+    public float[] gasSpeeds;
+    public float[] gasHeatValues;
+    public double gasTotalHeat;
+    public float realRadius => radius * scale;
+    public int astroId => id;
+    public Vector3 birthPoint;
+    public Vector3 birthResourcePoint0;
+    public Vector3 birthResourcePoint1;
+    public VectorLF3 uPosition;
+    public VectorLF3 uPositionNext;
+    public Quaternion runtimeRotation = Quaternion.identity;
+    public PlanetRawData data;
+    public PlanetAuxData aux;
+    public PlanetFactory factory;
+    public byte[] modData;
+    public Material terrainMaterial;
+    public Material oceanMaterial;
+    public Material atmosMaterial;
+    public Material atmosMaterialLate;
+    public Material reformMaterial0;
+    public Material reformMaterial1;
+    public Material nephogramMaterial;
+    public static PlanetData GetUnloadedCopy(PlanetData planet) { return (PlanetData)planet.MemberwiseClone(); }
+    public static void ReleaseCopy(PlanetData copy) { if (copy != null) copy.data = null; }
+    public void RegenerateRawDataTerrainOnlyImmediately() { }
+    public void SummarizeVeinAmountsByFilter(ref long[] amounts, HashSet<int> hashes, int filter) { }
+}
+public class PlanetRawData
+{
+    public int precision;
+    public ushort[] heightData;
+    public Vector3[] vertices;
+    public int[] indexMap;
+    public byte[] modData;
+    public VeinData[] veinPool = new VeinData[1];
+    public int veinCursor = 1;
+    public PlanetRawData(int precision) { this.precision = precision; }
+    public float QueryHeight(Vector3 position) { return 0f; }
+    public float QueryModifiedHeight(Vector3 position) { return QueryHeight(position); }
+    public int AddVeinData(VeinData vein)
+    {
+        if (veinCursor >= veinPool.Length) Array.Resize(ref veinPool, veinPool.Length * 2);
+        vein.id = veinCursor;
+        veinPool[veinCursor] = vein;
+        return veinCursor++;
+    }
+    public void EraseVegetableAtPoint(Vector3 position) { }
+}
+public class PlanetAuxData
+{
+    public PlanetData planet;
+    public PlanetAuxData(PlanetData planet) { this.planet = planet; }
+    public PlanetGrid mainGrid;
+    public PlanetGrid[] customGrids;
+    public PlanetGrid activeGrid;
+}
 public class GameDesc
 {
+    public Version creationVersion = GameConfig.gameVersion;
+    public bool isCombatMode => !isPeaceMode;
+    public int starNameLCID;
+    public void CopyTo(GameDesc other)
+    {
+        other.galaxyAlgo = galaxyAlgo; other.galaxySeed = galaxySeed; other.starCount = starCount;
+        other.resourceMultiplier = resourceMultiplier; other.playerProto = playerProto; other.isPeaceMode = isPeaceMode;
+        other.isSandboxMode = isSandboxMode; other.savedThemeIds = savedThemeIds; other.combatSettings = combatSettings;
+        other.creationVersion = creationVersion; other.starNameLCID = starNameLCID;
+    }
     public int galaxyAlgo;
     public int galaxySeed;
     public int starCount;
@@ -72,14 +298,48 @@ public class GameDesc
     public int[] savedThemeIds;
     public CombatSettings combatSettings;
 }
-public static class UniverseGen { }
-public static class StarGen { }
-public static class PlanetGen { }
-public class DotNet35Random { }
-public class SimplexNoise { }
-public class GameSave { }
+public static class UniverseGen
+{
+    public static int algoVersion = 20200403;
+    public static GalaxyData CreateGalaxy(GameDesc desc) { return null; }
+    public static void CreateGalaxyStarGraph(GalaxyData galaxy) { }
+}
+public static class StarGen
+{
+    public static bool[] hiveOrbitCondition = new bool[8];
+    public static float[] hiveOrbitRadius = new float[8];
+    public static int[] planet2HiveOrbitTable = new int[0];
+    public static StarData CreateStar(GalaxyData galaxy, VectorLF3 pos, GameDesc desc, int id, int seed, EStarType needType, ESpectrType needSpectr = ESpectrType.X) { return null; }
+}
+public static class PlanetGen
+{
+    public static float gasCoef = 1f;
+    public static PlanetData CreatePlanet(GalaxyData galaxy, StarData star, GameDesc desc, int[] themeIds, int index, int orbitAround, int orbitIndex, int number, bool gasGiant, int infoSeed, int genSeed) { return null; }
+}
+public class DotNet35Random
+{
+    public DotNet35Random(int seed) { }
+    public int Next() { return 0; }
+    public int Next(int max) { return 0; }
+    public int Next(int min, int max) { return min; }
+    public double NextDouble() { return 0; }
+}
+public class SimplexNoise
+{
+    public double Noise(double x, double y, double z) { return 0; }
+    public double Noise3DFBM(double x, double y, double z, int octaves, double deltaAmp = 0.5, double deltaWLen = 2.0) { return 0; }
+    public double Noise3DFBMInitialAmp(double x, double y, double z, int octaves, double deltaAmp, double deltaWLen, double initialAmp) { return 0; }
+    public double RidgedNoise(double x, double y, double z, int octaves, double deltaAmp, double deltaWLen, double startAmp) { return 0; }
+}
+public class GameSave
+{
+    public static string SavePath(string saveName) { return System.IO.Path.Combine(GameConfig.gameSaveFolder, saveName + GameSave.saveExt); }
+    public const string saveExt = ".dsv";
+    public static GameDesc LoadGameDesc(string saveName) { return null; }
+}
 public static class GameConfig
 {
+    public static string gameSaveFolder = "";
     /// <summary>Stand-in: the game build this stand-in plays; a host may set another.</summary>
     public static Version gameVersion = new Version(0, 10, 33, 27026);
 }
@@ -103,21 +363,119 @@ public struct Version
 
     public override string ToString() => ToFullString();
 }
-public class Configs { }
-public static class LDB { }
-public class PrefabDesc { }
-public class Proto { }
-public class ThemeProto : Proto { }
-public class VeinProto : Proto { }
-public static class Localization { }
-public class DSPGame { }
-public class GameHistoryData { }
-public class SpaceSector { }
-public class HashSystem { }
-public static class PlanetModelingManager { }
-public struct CombatSettings { }
+public class Configs
+{
+    public static Configs builtin;
+    public static ModeConfig freeMode = new ModeConfig();
+    public UIButtonTip uiButtonTipPrefab;
+}
+public static class LDB
+{
+    public static ProtoSet<ItemProto> items = new ProtoSet<ItemProto>();
+    public static ProtoSet<ThemeProto> themes = new ProtoSet<ThemeProto>();
+    public static ProtoSet<VeinProto> veins = new ProtoSet<VeinProto>();
+}
+public class PrefabDesc
+{
+    public long workEnergyPerTick;
+    public bool isBelt;
+    public bool isInserter;
+    public bool isVeinCollector;
+    public bool veinMiner;
+    public bool oilMiner;
+    public bool geothermal;
+    public bool multiLevel;
+    public bool isEjector;
+    public bool isSilo;
+    public bool gammaRayReceiver;
+    public EMinerType minerType;
+    public EAddonType addonType;
+    public Vector3 lapJoint;
+    public float turretMuzzleY;
+    public ColliderData[] colliders = new ColliderData[0];
+}
+public class Proto
+{
+    public int ID;
+    public string Name = "";
+}
+public class ThemeProto : Proto
+{
+    public Material[] atmosMat;
+    public static int[] themeIds;
+    public EPlanetType PlanetType;
+    public EThemeDistribute Distribute;
+    public float Temperature;
+    public float Wind = 1f;
+}
+public class VeinProto : Proto
+{
+    public int MinerBaseModelIndex;
+    public int MinerCircleModelIndex;
+    public PrefabDesc prefabDesc;
+}
+public static class Localization
+{
+    public static int CurrentLanguageLCID = 1033;
+    public static Action OnLanguageChange;
+    public static string Translate(string key) { return key; }
+}
+public class DSPGame
+{
+    public static bool IsMenuDemo;
+}
+public class GameHistoryData
+{
+    public GameData gameData;
+    public int universeObserveLevel;
+    public void UnregEvents() { }
+}
+public class SpaceSector
+{
+    public SkillSystem skillSystem;
+    public GalaxyData galaxy;
+    public AstroData[] galaxyAstros;
+    public static bool IsGalaxyAstro(int astroId) { return astroId > 0 && astroId < 1000000; }
+    public void TransformFromAstro_ref(int astroId, ref VectorLF3 upos, ref VectorLF3 lpos) { }
+    public void InverseTransformToAstro_ref(int astroId, ref VectorLF3 upos, ref VectorLF3 lpos) { }
+}
+public class HashSystem
+{
+    public int UpdateObjectHashAddress(int hashAddress, int objId, Vector3 pos, EObjectType type) { return hashAddress; }
+    public void ClearActiveBuckets() { }
+    public void GetBucketIdxesInArea(Vector3 center, float radius) { }
+}
+public static class PlanetModelingManager
+{
+    public static int[] veinModelIndexs = new int[16];
+    public static int[] veinModelCounts = new int[16];
+    public static int[] veinProducts = new int[16];
+    public static PlanetAlgorithm Algorithm(PlanetData planet) { return new PlanetAlgorithm0(); }
+    public static void RequestScanStar(StarData star) { }
+    public static void ModelingPlanetMain(PlanetData planet) { }
+}
+public struct CombatSettings
+{
+    public float aggressiveness;
+    public float initialLevel;
+    public float initialGrowth;
+    public float initialColonize;
+    public float maxDensity;
+    public float growthSpeedFactor;
+    public float powerThreatFactor;
+    public float battleThreatFactor;
+    public float battleExpFactor;
+    public static bool operator ==(CombatSettings a, CombatSettings b) => a.Equals(b);
+    public static bool operator !=(CombatSettings a, CombatSettings b) => !a.Equals(b);
+    public override bool Equals(object obj) => obj is CombatSettings o && aggressiveness == o.aggressiveness && initialLevel == o.initialLevel && initialGrowth == o.initialGrowth && initialColonize == o.initialColonize && maxDensity == o.maxDensity && growthSpeedFactor == o.growthSpeedFactor && powerThreatFactor == o.powerThreatFactor && battleThreatFactor == o.battleThreatFactor && battleExpFactor == o.battleExpFactor;
+    public override int GetHashCode() => aggressiveness.GetHashCode() ^ maxDensity.GetHashCode();
+    public void SetDefault() { aggressiveness = 1f; initialLevel = 0f; initialGrowth = 1f; initialColonize = 1f; maxDensity = 1f; growthSpeedFactor = 1f; powerThreatFactor = 1f; battleThreatFactor = 1f; battleExpFactor = 1f; }
+}
 
-public abstract class PlanetAlgorithm { }
+public abstract class PlanetAlgorithm
+{
+    public virtual void GenerateVeins() { }
+}
 public class PlanetAlgorithm0 : PlanetAlgorithm { }
 public class PlanetAlgorithm1 : PlanetAlgorithm { }
 public class PlanetAlgorithm2 : PlanetAlgorithm { }
@@ -133,3 +491,20 @@ public class PlanetAlgorithm11 : PlanetAlgorithm { }
 public class PlanetAlgorithm12 : PlanetAlgorithm { }
 public class PlanetAlgorithm13 : PlanetAlgorithm { }
 public class PlanetAlgorithm14 : PlanetAlgorithm { }
+public class ModeConfig
+{
+    public long solarSailEnergyPerTick;
+    public long dysonNodeEnergyPerTick;
+    public long dysonFrameEnergyPerTick;
+    public long dysonShellEnergyPerTick;
+}
+public class ProtoSet<T> where T : Proto
+{
+    public T[] dataArray = new T[0];
+    public int Length => dataArray.Length;
+    public T Select(int id) { foreach (T proto in dataArray) if (proto.ID == id) return proto; return null; }
+}
+public class ItemProto : Proto
+{
+    public PrefabDesc prefabDesc;
+}

@@ -39,6 +39,21 @@ namespace UnityEngine
 
         public static void DontDestroyOnLoad(Object obj) { }
 
+        public static T Instantiate<T>(T original, Transform parent) where T : Object
+        {
+            if (original is GameObject go)
+            {
+                return (T)(Object)go.CloneTree(parent);
+            }
+
+            if (original is Component c)
+            {
+                return (T)(Object)c.gameObject.CloneTree(parent).GetComponent(c.GetType());
+            }
+
+            return (T)original.MemberwiseClone();
+        }
+
         public static bool operator ==(Object a, Object b)
         {
             bool aNull = a is null || a.destroyed;
@@ -87,6 +102,13 @@ namespace UnityEngine
         public string tag { get; set; } = "Untagged";
 
         internal virtual void Attached() { }
+
+        internal virtual Component CloneFor(GameObject go)
+        {
+            var copy = (Component)MemberwiseClone();
+            copy.gameObject = go;
+            return copy;
+        }
 
         internal virtual void Destroyed()
         {
@@ -138,6 +160,13 @@ namespace UnityEngine
                     return;
                 }
             }
+        }
+
+        internal override Component CloneFor(GameObject go)
+        {
+            var copy = (MonoBehaviour)base.CloneFor(go);
+            copy.awoken = copy.started = false;
+            return copy;
         }
 
         internal override void Attached()
@@ -308,6 +337,7 @@ namespace UnityEngine
         public static float time { get; private set; }
         public static float unscaledTime => time;
         public static float realtimeSinceStartup => time;
+        public static double unscaledTimeAsDouble => time;
         public static int frameCount { get; private set; }
 
         internal static void Advance(float dt)

@@ -151,6 +151,28 @@ namespace UnityEngine
             return default;
         }
 
+        /// <summary>Stand-in for Instantiate: copies the tree, each component a field-by-field copy.</summary>
+        internal GameObject CloneTree(Transform parent)
+        {
+            var copy = new GameObject(name) { activeSelfValue = false };
+            copy.components.Clear();
+            copy.components.AddRange(components.Select(c => c.CloneFor(copy)));
+            copy.transform = (Transform)copy.components[components.IndexOf(transform)];
+            copy.transform.SetParent(parent, false);
+            foreach (Transform child in transform.Children.ToArray())
+            {
+                child.gameObject.CloneTree(copy.transform);
+            }
+
+            foreach (Component c in copy.components.ToArray())
+            {
+                c.Attached();
+            }
+
+            copy.SetActive(activeSelfValue);
+            return copy;
+        }
+
         internal void DestroyTree()
         {
             foreach (Transform child in transform.Children.ToArray())
@@ -182,10 +204,18 @@ namespace UnityEngine
 
     public class Transform : Component, IEnumerable
     {
-        private readonly List<Transform> children = new List<Transform>();
+        private List<Transform> children = new List<Transform>();
         private Transform parentValue;
 
         internal List<Transform> Children => children;
+
+        internal override Component CloneFor(GameObject go)
+        {
+            var copy = (Transform)base.CloneFor(go);
+            copy.children = new List<Transform>();
+            copy.parentValue = null;
+            return copy;
+        }
 
         internal void Adopt(Transform old)
         {

@@ -29,7 +29,20 @@ namespace UnityEngine.Events
 
 namespace UnityEngine.EventSystems
 {
-    public class UIBehaviour : MonoBehaviour { }
+    public class UIBehaviour : MonoBehaviour
+    {
+        protected virtual void OnEnable() { }
+        protected virtual void OnDisable() { }
+        public virtual bool IsActive() => isActiveAndEnabled;
+    }
+    /// <summary>Stand-in: the selected object only; a host or test selects by code.</summary>
+    public class EventSystem : UIBehaviour
+    {
+        public static EventSystem current { get; set; }
+        public GameObject currentSelectedGameObject { get; private set; }
+        public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
+    }
+
     public class BaseEventData { }
     public class PointerEventData : BaseEventData
     {
@@ -59,6 +72,7 @@ namespace UnityEngine.UI
         public bool raycastTarget { get; set; } = true;
         public Material material { get; set; }
         public RectTransform rectTransform => transform as RectTransform;
+        public Rect GetPixelAdjustedRect() => rectTransform != null ? rectTransform.rect : default;
         public void SetVerticesDirty() => dirty = true;
         public void SetAllDirty() => dirty = true;
         internal bool dirty;
@@ -106,6 +120,7 @@ namespace UnityEngine.UI
         public FillMethod fillMethod { get; set; }
         public float fillAmount { get; set; } = 1f;
         public bool preserveAspect { get; set; }
+        public float pixelsPerUnitMultiplier { get; set; } = 1f;
     }
 
     public class RawImage : MaskableGraphic
@@ -115,6 +130,9 @@ namespace UnityEngine.UI
 
     public class Text : MaskableGraphic
     {
+        public class MeshGenerator { public bool geometryInfo; public void EnableGeometryInfo() => geometryInfo = true; }
+        public bool useMeshGenerator { get; set; }
+        public MeshGenerator meshGenerator { get; } = new MeshGenerator();
         public string text { get; set; } = "";
         public Font font { get; set; }
         public int fontSize { get; set; } = 14;
@@ -124,6 +142,11 @@ namespace UnityEngine.UI
         public VerticalWrapMode verticalOverflow { get; set; }
         public bool supportRichText { get; set; } = true;
         public bool resizeTextForBestFit { get; set; }
+        public int resizeTextMinSize { get; set; } = 10;
+        public int resizeTextMaxSize { get; set; } = 40;
+        public bool truncateWithEllipsis { get; set; }
+        public object layoutLocaleSettings { get; set; }
+        public float localeApplyCoef { get; set; } = 1f;
         public float lineSpacing { get; set; } = 1f;
         public float preferredWidth => text.Length * fontSize * 0.5f;
         public float preferredHeight => fontSize * 1.2f * (1 + text.Split('\n').Length - 1);
@@ -133,7 +156,24 @@ namespace UnityEngine.UI
     {
         public bool interactable { get; set; } = true;
         public Graphic targetGraphic { get; set; }
+        public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
+        public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
         public Navigation navigation { get; set; }
+        public bool IsInteractable() => interactable;
+        public virtual void OnSelect(BaseEventData eventData) { }
+        public virtual void OnDeselect(BaseEventData eventData) { }
+    }
+
+    public struct ColorBlock
+    {
+        public Color normalColor { get; set; }
+        public Color highlightedColor { get; set; }
+        public Color pressedColor { get; set; }
+        public Color selectedColor { get; set; }
+        public Color disabledColor { get; set; }
+        public float colorMultiplier { get; set; }
+        public float fadeDuration { get; set; }
+        public static ColorBlock defaultColorBlock => new ColorBlock { normalColor = Color.white, highlightedColor = Color.white, pressedColor = Color.white, selectedColor = Color.white, disabledColor = Color.white, colorMultiplier = 1f, fadeDuration = 0.1f };
     }
 
     public struct Navigation
@@ -164,6 +204,11 @@ namespace UnityEngine.UI
         public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
         public class OnChangeEvent : UnityEvent<string> { }
         public class SubmitEvent : UnityEvent<string> { }
+        public delegate char OnValidateInput(string text, int charIndex, char addedChar);
+        public OnValidateInput onValidateInput { get; set; }
+        public bool wasCanceled { get; internal set; }
+        public bool m_ShouldActivateNextUpdate;
+        public Color selectionColor { get; set; }
         private string value = "";
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
         public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
@@ -175,6 +220,12 @@ namespace UnityEngine.UI
         public bool isFocused { get; internal set; }
         public bool readOnly { get; set; }
         public int caretPosition { get; set; }
+        public bool customCaretColor { get; set; }
+        public Color caretColor { get; set; } = Color.white;
+        public int caretWidth { get; set; } = 1;
+        public override void OnSelect(BaseEventData eventData) { if (IsActive() && IsInteractable()) ActivateInputField(); }
+        public virtual void OnPointerClick(PointerEventData eventData) { if (eventData.button == PointerEventData.InputButton.Left && IsActive() && IsInteractable()) ActivateInputField(); }
+        public override void OnDeselect(BaseEventData eventData) => DeactivateInputField();
         public string text
         {
             get => value;
@@ -189,7 +240,7 @@ namespace UnityEngine.UI
         }
         public void SetTextWithoutNotify(string v) { value = v ?? ""; if (textComponent != null) textComponent.text = value; }
         public void ActivateInputField() => isFocused = true;
-        public void DeactivateInputField() { if (isFocused) { isFocused = false; onEndEdit.Invoke(value); } }
+        public void DeactivateInputField(bool clearSelection = false) { if (isFocused) { isFocused = false; onEndEdit.Invoke(value); } }
     }
 
     public class Slider : Selectable
