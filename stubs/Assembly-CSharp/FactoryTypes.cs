@@ -121,10 +121,32 @@ public class StationComponent
     public int planetId;
     public void CalcArrivalRemainingTime(AstroData[] astros, StationComponent other, float speed, float warpSpeed, int index) { }
     public void CalcRemoteSingleTripTime(AstroData[] astros, StationComponent other, float speed, float warpSpeed, bool warp, int a, int b) { }
-    public void DispatchDemandShip() { }
-    public void DispatchSupplyShip() { }
+    public int gid;
+    public GalacticTransport galacticTransport;
+    public int[] supplyItems = new int[0];
+    public int[] demandItems = new int[0];
+    public SupplyDemandPair[] remotePairs = new SupplyDemandPair[0];
+    public bool DispatchDemandShip(StationComponent other) { return other != null && other.planetId != planetId; }
+    public bool DispatchSupplyShip(StationComponent other) { return other != null && other.planetId != planetId; }
     public void InternalTickRemote(PlanetFactory factory, int timeGene, float shipSailSpeed, float shipWarpSpeed, int shipCarries, StationComponent[] gStationPool, AstroData[] astroPoses, VectorLF3 relativePos, Quaternion relativeRot, bool starmap, int[] consumeRegister) { }
-    public void RematchRemotePairs() { }
+    /// <summary>Stand-in: pairs supplies and demands of one item with each other station over routes banned in neither direction.</summary>
+    public void RematchRemotePairs(StationComponent[] gStationPool)
+    {
+        var pairs = new List<SupplyDemandPair>();
+        foreach (StationComponent other in gStationPool)
+        {
+            if (other == null || other == this) continue;
+            foreach (int item in supplyItems)
+                if (Array.IndexOf(other.demandItems, item) >= 0 && !galacticTransport.IsAstro2AstroBanExist(planetId, other.planetId, item)
+                    && !galacticTransport.IsAstro2AstroBanExist(other.planetId, planetId, item))
+                    pairs.Add(new SupplyDemandPair { supplyId = gid, demandId = other.gid });
+            foreach (int item in demandItems)
+                if (Array.IndexOf(other.supplyItems, item) >= 0 && !galacticTransport.IsAstro2AstroBanExist(other.planetId, planetId, item)
+                    && !galacticTransport.IsAstro2AstroBanExist(planetId, other.planetId, item))
+                    pairs.Add(new SupplyDemandPair { supplyId = other.gid, demandId = gid });
+        }
+        remotePairs = pairs.ToArray();
+    }
 }
 public class PlanetFactory
 {
@@ -210,7 +232,8 @@ public class CargoTraffic
 public class GalacticTransport
 {
     public GameData gameData;
-    public bool IsAstro2AstroBanExist(int itemId, int astroA, int astroB) { return false; }
+    public HashSet<(int, int, int)> bans = new HashSet<(int, int, int)>();
+    public bool IsAstro2AstroBanExist(int fromAstroId, int toAstroId, int itemId) { return bans.Contains((fromAstroId, toAstroId, itemId)); }
 }
 public class EnemyDFHiveSystem
 {
@@ -243,6 +266,16 @@ public class UniverseSimulator : MonoBehaviour
     public GalaxyData galaxyData;
     public StarSimulator starPrefab;
     public StarSimulator[] starSimulators = new StarSimulator[0];
+    public void OnGameEnd() { foreach (StarSimulator star in starSimulators) if (star != null) star.gameObject.SetActive(false); }
+    public void OnGameShut() { foreach (StarSimulator star in starSimulators) if (star != null) Destroy(star.gameObject); starSimulators = new StarSimulator[0]; }
+    /// <summary>Stand-in: each tick places every star relative to the player.</summary>
+    public void GameTick(double time)
+    {
+        Player player = GameMain.mainPlayer;
+        VectorLF3 playerUPos = player != null ? player.uPosition : VectorLF3.zero;
+        foreach (StarSimulator star in starSimulators)
+            if (star != null) star.UpdateUniversalPosition(Vector3.zero, playerUPos, Vector3.zero, Quaternion.identity);
+    }
     public static void VirtualMapping(double x, double y, double z, Vector3 center, out Vector3 pos, out double scale, double factor) { pos = new Vector3((float)(x / factor), (float)(y / factor), (float)(z / factor)) - center; scale = 1.0 / factor; }
 }
 public class StarSimulator : MonoBehaviour
@@ -254,7 +287,24 @@ public class StarSimulator : MonoBehaviour
     public BlackHoleSimulator blackHole;
     public NeutronStarSimulator neutronStar;
     public void SetStarData(StarData star) { starData = star; }
-    public void UpdateUniversalPosition(Vector3 playerLPos, VectorLF3 playerUPos, Vector3 cameraPos, Quaternion cameraRot) { }
+    public float runtimeLuminosity;
+    /// <summary>Stand-in: places the star relative to the player and sets its brightness; the local star shines at full strength.</summary>
+    public void UpdateUniversalPosition(Vector3 playerLPos, VectorLF3 playerUPos, Vector3 cameraPos, Quaternion cameraRot)
+    {
+        VectorLF3 offset = starData.uPosition - playerUPos;
+        float luminosity = starData.luminosity;
+        if (starData != GameMain.localStar) luminosity *= 0.5f;
+        runtimeLuminosity = luminosity;
+        transform.position = (Vector3)(offset * 0.00025) - cameraPos;
+    }
+    /// <summary>Stand-in: publishes the sun direction of the natural light and of the star itself.</summary>
+    private void LateUpdate()
+    {
+        Vector3 natural = sunLight != null ? sunLight.transform.forward : Vector3.forward;
+        Vector3 studio = transform.forward;
+        Shader.SetGlobalVector("_Global_SunDir", new Vector4(natural.x, natural.y, natural.z, 0f));
+        Shader.SetGlobalVector("_Global_StudioSunDir", new Vector4(studio.x, studio.y, studio.z, 0f));
+    }
 }
 public class PlanetSimulator : MonoBehaviour
 {
@@ -270,7 +320,7 @@ public class Player
     public PlayerNavigation navigation;
     public int planetId;
     public PlanetData planetData;
-    public PlayerController controller;
+    public PlayerController controller { get; set; }
     public bool isAlive = true;
     public bool sailing;
     public bool warping;

@@ -1,5 +1,6 @@
 // Stand-in for the game's galaxy data types (Assembly-CSharp); not the game's code.
 using System;
+using System.IO;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -94,6 +95,17 @@ public class GameMain : MonoBehaviour
     public static StarData localStar => data?.localStar;
     public static Player mainPlayer => data?.mainPlayer;
     public static UniverseSimulator universeSimulator;
+    /// <summary>Stand-in: the universe simulator of the current game, made from its galaxy.</summary>
+    public static void CreateUniverseSimulator(GalaxyData galaxy)
+    {
+        universeSimulator = new GameObject("Universe").AddComponent<UniverseSimulator>();
+        universeSimulator.galaxyData = galaxy;
+    }
+    private void OnDestroy()
+    {
+        if (mainPlayer != null && mainPlayer.controller != null)
+            mainPlayer.controller.player = null;
+    }
 }
 public class GameData
 {
@@ -108,6 +120,30 @@ public class GameData
     public PlanetFactory[] factories = new PlanetFactory[0];
     public int factoryCount;
     public DysonSphere[] dysonSpheres = new DysonSphere[0];
+    public bool NewGame(GameDesc _gameDesc)
+    {
+        gameDesc = _gameDesc;
+        galaxy = UniverseGen.CreateGalaxy(_gameDesc);
+        return galaxy != null;
+    }
+    public void Destroy()
+    {
+        if (history != null) history.UnregEvents();
+        galaxy?.Free();
+        galaxy = null;
+    }
+    public void Import(BinaryReader r)
+    {
+        gameDesc = new GameDesc();
+        gameDesc.Import(r);
+        galaxy = UniverseGen.CreateGalaxy(gameDesc);
+    }
+    /// <summary>Stand-in: the star nearest the player and, within it, the nearest planet.</summary>
+    public void GetNearestStarPlanet(ref StarData nearestStar, ref PlanetData nearestPlanet)
+    {
+        nearestStar = localStar;
+        nearestPlanet = localPlanet;
+    }
     public DysonSphere CreateDysonSphere(int starIndex) { return dysonSpheres[starIndex] = new DysonSphere(); }
 }
 public class GalaxyData
@@ -176,6 +212,14 @@ public class StarData
 }
 public class PlanetData
 {
+    /// <summary>Stand-in: the position on its orbit at a time, in universe space.</summary>
+    public void PredictUPose(double time, ref VectorLF3 uPos, ref Quaternion uRot)
+    {
+        double angle = orbitalPeriod > 0 ? time / orbitalPeriod * 2.0 * Math.PI + orbitPhase * Math.PI / 180.0 : 0.0;
+        VectorLF3 center = orbitAroundPlanet != null ? orbitAroundPlanet.uPosition : star != null ? star.uPosition : VectorLF3.zero;
+        uPos = center + new VectorLF3(Math.Cos(angle) * orbitRadius * 40000.0, 0.0, Math.Sin(angle) * orbitRadius * 40000.0);
+        uRot = Quaternion.identity;
+    }
     public AmbientDesc ambientDesc;
     public PlanetPhysics physics;
     public Vector3 runtimeLocalSunDirection;
@@ -297,11 +341,21 @@ public class GameDesc
     public bool isSandboxMode;
     public int[] savedThemeIds;
     public CombatSettings combatSettings;
+    public void Export(BinaryWriter w)
+    {
+        w.Write(galaxyAlgo); w.Write(galaxySeed); w.Write(starCount); w.Write(resourceMultiplier); w.Write(playerProto);
+        w.Write(isPeaceMode); w.Write(isSandboxMode); w.Write(starNameLCID);
+    }
+    public void Import(BinaryReader r)
+    {
+        galaxyAlgo = r.ReadInt32(); galaxySeed = r.ReadInt32(); starCount = r.ReadInt32(); resourceMultiplier = r.ReadSingle(); playerProto = r.ReadInt32();
+        isPeaceMode = r.ReadBoolean(); isSandboxMode = r.ReadBoolean(); starNameLCID = r.ReadInt32();
+    }
 }
 public static class UniverseGen
 {
     public static int algoVersion = 20200403;
-    public static GalaxyData CreateGalaxy(GameDesc desc) { return null; }
+    public static GalaxyData CreateGalaxy(GameDesc gameDesc) { return null; }
     public static void CreateGalaxyStarGraph(GalaxyData galaxy) { }
 }
 public static class StarGen
@@ -309,7 +363,8 @@ public static class StarGen
     public static bool[] hiveOrbitCondition = new bool[8];
     public static float[] hiveOrbitRadius = new float[8];
     public static int[] planet2HiveOrbitTable = new int[0];
-    public static StarData CreateStar(GalaxyData galaxy, VectorLF3 pos, GameDesc desc, int id, int seed, EStarType needType, ESpectrType needSpectr = ESpectrType.X) { return null; }
+    public static StarData CreateStar(GalaxyData galaxy, VectorLF3 pos, GameDesc gameDesc, int id, int seed, EStarType needtype, ESpectrType needSpectr = ESpectrType.X) { return null; }
+    public static void CreateStarPlanets(GalaxyData galaxy, StarData star, GameDesc gameDesc) { }
 }
 public static class PlanetGen
 {
@@ -423,12 +478,15 @@ public static class Localization
 public class DSPGame
 {
     public static bool IsMenuDemo;
+    /// <summary>Stand-in: the game's handler for the application's quit; the host hooks it to Application.quitting.</summary>
+    public static void HandleMonoApplicationQuit() { }
 }
 public class GameHistoryData
 {
+    public bool eventsRegistered;
+    public void UnregEvents() => eventsRegistered = false;
     public GameData gameData;
     public int universeObserveLevel;
-    public void UnregEvents() { }
 }
 public class SpaceSector
 {

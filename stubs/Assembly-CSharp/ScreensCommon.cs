@@ -7,13 +7,53 @@ public class ManualBehaviour : MonoBehaviour
     public bool active => gameObject.activeSelf;
     public bool created;
     public object data;
-    public void _Create() => created = true;
-    public void _Init(object data) => this.data = data;
-    public void _Open() => gameObject.SetActive(true);
+    /// <summary>Stand-in: the game's screen life cycle; each step calls its _On hook.</summary>
+    public void _Create() { created = true; _OnCreate(); }
+    public void _Init(object data) { this.data = data; _OnInit(); }
+    public void _Open() { gameObject.SetActive(true); _OnOpen(); }
+    public void _Close() { _OnClose(); gameObject.SetActive(false); }
+    public void _Update() { if (active) _OnUpdate(); }
+    public void _LateUpdate() { if (active) _OnLateUpdate(); }
+    public void _Destroy() { _OnDestroy(); Destroy(gameObject); }
+    public void _Free() => _OnFree();
+    protected virtual void _OnCreate() { }
+    protected virtual void _OnInit() { }
+    protected virtual void _OnOpen() { }
+    protected virtual void _OnClose() { }
+    protected virtual void _OnUpdate() { }
+    protected virtual void _OnLateUpdate() { }
+    protected virtual void _OnDestroy() { }
+    protected virtual void _OnFree() { }
 }
 
 public class UIStarmap : ManualBehaviour
 {
+    public bool hoverOnMarkerIcon;
+    public VectorLF3 fastTravelRightTarget;
+    public PlanetData fastTravelRightTargetPlanet;
+    public StarData fastTravelRightTargetStar;
+    protected override void _OnOpen() { }
+    protected override void _OnLateUpdate() { }
+    protected override void _OnClose() { }
+    protected override void _OnFree() { }
+    /// <summary>Stand-in: the star whose map object the mouse ray hits becomes the hovered star.</summary>
+    public void MouseHoverCheck()
+    {
+        mouseHoverStar = null;
+        if (screenCamera == null || !Physics.Raycast(new Ray(screenCamera.transform.position, screenCamera.transform.forward), out RaycastHit hit, 10000f, -1, QueryTriggerInteraction.Collide)) return;
+        GameObject target = hit.collider.gameObject;
+        foreach (UIStarmapStar star in starUIs)
+            if (star != null && star.starObject != null && star.starObject.gameObject == target) mouseHoverStar = star;
+    }
+    /// <summary>Stand-in: a right click on the map targets the focused star or planet for fast travel.</summary>
+    public bool CalcRightClickFastTravelTarget(Vector3 screenPos)
+    {
+        fastTravelRightTargetPlanet = focusPlanet?.planet;
+        fastTravelRightTargetStar = fastTravelRightTargetPlanet == null ? focusStar?.star : null;
+        if (fastTravelRightTargetPlanet == null && fastTravelRightTargetStar == null) return false;
+        fastTravelRightTarget = fastTravelRightTargetPlanet != null ? fastTravelRightTargetPlanet.uPosition : fastTravelRightTargetStar.uPosition;
+        return true;
+    }
     public VectorLF3 viewTargetUPos;
     public static bool isChangingToMilkyWay;
     public bool isFullOpened;
@@ -47,7 +87,18 @@ public class UIGalaxySelect : ManualBehaviour
     public RectTransform backBtnRect;
     public RectTransform startButtonRect;
     public Text startButtonText;
-    public void ApplySetting() { }
+    public GameDesc gameDesc;
+    public GalaxyData galaxyData;
+    /// <summary>Stand-in: the screen's own preview galaxy, generated from its descriptor.</summary>
+    public void SetStarmapGalaxy() { galaxyData = UniverseGen.CreateGalaxy(gameDesc); }
+    protected override void _OnOpen() { if (gameDesc == null) gameDesc = new GameDesc { galaxySeed = 1, starCount = 64, galaxyAlgo = UniverseGen.algoVersion }; SetStarmapGalaxy(); }
+    protected override void _OnUpdate() { }
+    protected override void _OnLateUpdate() { }
+    protected override void _OnClose() { }
+    protected override void _OnDestroy() { }
+    /// <summary>Stand-in: starting hands the descriptor to goal selection.</summary>
+    public void ApplySetting() { GoalSetting.gameDesc = gameDesc; GoalSetting._Open(); }
+    public void OnDarkFogToggleValueChanged(bool isOn) { gameDesc.isPeaceMode = !isOn; SetStarmapGalaxy(); }
 }
 public class UIVirtualStarmap : ManualBehaviour
 {
@@ -72,15 +123,31 @@ public class UIStarmapStar : ManualBehaviour
     public UIStarmapStarObject starObject;
     public bool projected;
     public Vector2 projectedCoord;
+    /// <summary>Stand-in: the label shows unless a collider other than the star's own lies between it and the camera.</summary>
+    protected override void _OnLateUpdate()
+    {
+        bool occluded = false;
+        if (starmap != null && starmap.screenCamera != null && starObject != null
+            && Physics.Raycast(new Ray(starmap.screenCamera.transform.position, starObject.transform.position - starmap.screenCamera.transform.position), out RaycastHit hit, 10000f, -1, QueryTriggerInteraction.Collide))
+            occluded = hit.collider.gameObject != starObject.gameObject;
+        if (nameText != null) nameText.gameObject.SetActive(!occluded);
+    }
+    protected override void _OnClose() { }
+    protected override void _OnFree() { }
 }
 public class UIStarmapStarObject : ManualBehaviour
 {
     public StarData star;
+    public UIStarmap starmap;
+    /// <summary>Stand-in: the map object sits at the star's position scaled to map space around the view target.</summary>
+    protected override void _OnLateUpdate()
+    {
+        VectorLF3 center = starmap != null ? starmap.viewTargetUPos : VectorLF3.zero;
+        transform.localPosition = (Vector3)((star.uPosition - center) * 0.00025);
+    }
     public Renderer spotObj;
     public Renderer massObj;
     public Renderer blackObj;
-    public void _LateUpdate() { }
-    public void _Destroy() { }
 }
 public class UIStarmapPlanet : ManualBehaviour
 {
@@ -104,6 +171,8 @@ public class UIPlanetDetail : ManualBehaviour
 public class UIStarDetail : ManualBehaviour
 {
     public StarData star;
+    protected override void _OnUpdate() { }
+    protected override void _OnClose() { }
     public InputField nameInput;
     public Text typeText;
     public Text massValueText;
@@ -146,7 +215,9 @@ public class UIGoalSetting : ManualBehaviour
 {
     public UIGalaxySelect galaxySelect;
     public GameDesc gameDesc;
-    public void _Close() { gameObject.SetActive(false); }
+    protected override void _OnClose() { }
+    /// <summary>Stand-in: a goal button hands the descriptor on to a new game.</summary>
+    public void OnGoalButtonClick(int index) { GameMain.data = new GameData(); GameMain.data.NewGame(gameDesc); }
 }
 public class UIBuildingGrid : MonoBehaviour
 {
@@ -193,7 +264,12 @@ public class UIControlPanelDispenserInspector : ManualBehaviour
     public PowerSystem powerSystem;
     public Slider maxChargePowerSlider;
 }
-public class UICombatSettingsDF : ManualBehaviour { }
+public class UICombatSettingsDF : ManualBehaviour
+{
+    public CombatSettings combatSettings;
+    public GameDesc gameDesc;
+    public void ApplySettings() { if (gameDesc != null) gameDesc.combatSettings = combatSettings; }
+}
 public class UIMessageBox : ManualBehaviour
 {
     public static int activeCount;
@@ -213,7 +289,11 @@ public class UIDialogGroup : MonoBehaviour
     public static UIDialogGroup Instance;
 }
 public class UISailIndicator : ManualBehaviour { }
-public class UIStationWindow : ManualBehaviour { }
+public class UIStationWindow : ManualBehaviour
+{
+    public StationComponent station;
+    protected override void _OnOpen() { }
+}
 public class UIBlockZone : MonoBehaviour { }
 public class UIScrollZone : MonoBehaviour { }
 public class StarmapCamera : MonoBehaviour

@@ -217,7 +217,12 @@ namespace UnityEngine
         public Vector3 up => rotation * Vector3.up;
     }
 
-    public struct Ray { }
+    public struct Ray
+    {
+        public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
+        public Vector3 origin { get; set; }
+        public Vector3 direction { get; set; }
+    }
     public struct RaycastHit { public Collider collider { get; set; } public Vector3 point { get; set; } public float distance { get; set; } }
     public class RectOffset
     {
