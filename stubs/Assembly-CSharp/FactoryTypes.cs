@@ -5,6 +5,7 @@ using UnityEngine;
 
 public struct EntityData
 {
+    public int dispenserId;
     public int inserterId;
     public int powerConId;
     public int turretId;
@@ -81,7 +82,15 @@ public struct PowerGeneratorComponent
     public long genEnergyPerTick;
     public float currentStrength;
     public long capacityCurrentTick;
-    public long EnergyCap_PV(float sx, float sy, float sz, float luminosity) { return capacityCurrentTick = (long)(currentStrength * genEnergyPerTick); }
+    public int id;
+    public bool photovoltaic;
+    /// <summary>Stand-in: a panel's output follows how squarely it faces the sun direction and the star's luminosity.</summary>
+    public long EnergyCap_PV(float sx, float sy, float sz, float luminosity)
+    {
+        float facing = Mathf.Clamp01((sx * x + sy * y + sz * z) / Mathf.Max(1e-6f, Mathf.Sqrt(x * x + y * y + z * z)));
+        currentStrength = facing * luminosity;
+        return capacityCurrentTick = (long)(currentStrength * genEnergyPerTick);
+    }
 }
 public struct EnemyUnitComponent
 {
@@ -110,10 +119,34 @@ public class DispenserComponent
     public int pcId;
     public int entityId;
     public DeliveryPackage deliveryPackage;
-    public DeliveryLogisticOrder[] orders;
+    public DeliveryLogisticOrder[] orders = new DeliveryLogisticOrder[0];
     public SupplyDemandPair[] pairs;
     public int playerPairCount;
-    public CourierData[] workCourierDatas;
+    public CourierData[] workCourierDatas = new CourierData[0];
+    public int workCourierCount;
+    /// <summary>
+    /// Stand-in: each outbound courier heads for the player's position on the surface (argument 4)
+    /// and flies courierSpeed per tick (argument 7); t is the distance flown, maxt the path length.
+    /// </summary>
+    public void InternalTick(PlanetFactory factory, EntityData[] entityPool, PowerConsumerComponent[] consumerPool, Vector3 playerPos, long gameTick, float power, float courierSpeed)
+    {
+        float radius = factory.planet.realRadius;
+        for (int i = 0; i < workCourierCount; i++)
+        {
+            if (workCourierDatas[i].direction <= 0f) continue;
+            ref Vector3 end = ref workCourierDatas[i].end;
+            end = playerPos.normalized * (radius + 2f);
+            float t = courierSpeed + workCourierDatas[i].t;
+            workCourierDatas[i].t = t < workCourierDatas[i].maxt ? t : workCourierDatas[i].maxt;
+        }
+    }
+    /// <summary>Stand-in: a rematch for a special key (below -100) drops the orders that still name another party.</summary>
+    public void OnRematchPairs(PlanetFactory factory, DispenserComponent[] dispenserPool, int keyId, int courierCarries)
+    {
+        for (int i = 0; i < orders.Length; i++)
+            if (orders[i].otherId != 0 && keyId < -100)
+                orders[i] = default;
+    }
 }
 public class StationComponent
 {
@@ -122,6 +155,8 @@ public class StationComponent
     public void CalcArrivalRemainingTime(AstroData[] astros, StationComponent other, float speed, float warpSpeed, int index) { }
     public void CalcRemoteSingleTripTime(AstroData[] astros, StationComponent other, float speed, float warpSpeed, bool warp, int a, int b) { }
     public int gid;
+    public DroneData[] workDroneDatas = new DroneData[0];
+    public int workDroneCount;
     public GalacticTransport galacticTransport;
     public int[] supplyItems = new int[0];
     public int[] demandItems = new int[0];
@@ -185,8 +220,18 @@ public class PlanetFactory
 public class PlanetTransport
 {
     public PlanetFactory factory;
+    public StationComponent[] stationPool = new StationComponent[1];
     public DispenserComponent[] dispenserPool = new DispenserComponent[1];
+    public int dispenserCursor = 1;
     public bool playerDeliveryEnabled;
+    /// <summary>Stand-in: a new dispenser takes its capacity and charge from its prefab.</summary>
+    public int NewDispenserComponent(int entityId, int pcId, PrefabDesc desc)
+    {
+        if (dispenserCursor >= dispenserPool.Length) Array.Resize(ref dispenserPool, dispenserPool.Length * 2);
+        int id = dispenserCursor++;
+        dispenserPool[id] = new DispenserComponent { id = id, entityId = entityId, pcId = pcId, energyMax = desc.workEnergyPerTick * 60, energyPerTick = desc.workEnergyPerTick };
+        return id;
+    }
     public void RefreshDispenserOnStoragePrebuildBuild(int storageId) { }
 }
 public class PlanetPhysics
@@ -215,6 +260,17 @@ public class PowerSystem
     public PlanetData planet;
     public PlanetFactory factory;
     public PowerConsumerComponent[] consumerPool = new PowerConsumerComponent[1];
+    public PowerGeneratorComponent[] genPool = new PowerGeneratorComponent[1];
+    public int genCursor = 1;
+    /// <summary>Stand-in: each tick every photovoltaic panel takes its capacity from the planet's sun direction.</summary>
+    public void GameTick(long time, bool isActive, bool isMultithreadMode, int threadOrdinal)
+    {
+        Vector3 sun = factory.planet.runtimeLocalSunDirection;
+        float luminosity = factory.planet.star != null ? factory.planet.star.luminosity : 1f;
+        for (int i = 1; i < genCursor; i++)
+            if (genPool[i].id == i && genPool[i].photovoltaic)
+                genPool[i].EnergyCap_PV(sun.x, sun.y, sun.z, luminosity);
+    }
     public float CalculateGeothermalStrength(Vector3 pos, Quaternion rot, int protoId) { return 1f; }
     public void RequestDysonSpherePower() { }
 }
@@ -323,7 +379,7 @@ public class Player
     public PlayerController controller { get; set; }
     public bool isAlive = true;
     public bool sailing;
-    public bool warping;
+    public bool warping { get; set; }
     public bool fastTravelling;
     public VectorLF3 uPosition;
     public VectorLF3 uVelocity;
@@ -337,19 +393,69 @@ public class PlayerController
     public GameData gameData;
     public VectorLF3 universalGravity;
     public PlayerAction_Build actionBuild;
-    public void ApplyGravity() { }
+    /// <summary>Stand-in: the local star pulls the player, never harder than at its physics radius; no pull in dnd mode.</summary>
+    public void ApplyGravity()
+    {
+        StarData star = gameData?.localStar;
+        if (star == null) { universalGravity = VectorLF3.zero; return; }
+        VectorLF3 offset = star.uPosition - player.uPosition;
+        double distance = offset.magnitude;
+        double clamped = distance < star.physicsRadius ? star.physicsRadius : distance;
+        VectorLF3 gravity = offset.normalized * (star.mass * 1000.0 / (clamped * clamped));
+        if (PlayerMove_Sail.dndMode) gravity = VectorLF3.zero;
+        universalGravity = gravity;
+    }
     public void UpdatePhysicsDirect() { }
 }
-public class PlayerMove_Sail
+public class PlayerMove_Sail : PlayerAction
 {
     public static bool dndMode;
-    public Player player;
     public PlayerController controller;
+    public VectorLF3 uForce;
+    public VectorLF3 visual_uvel;
     public double input_aff_1;
     public double input_aff_2;
     public SailPoser sailPoser;
-    public void GameTick(long timei) { }
-    public void SoftLimit(VectorLF3 center, double hitRadius, double softRadius, float strength, ref VectorLF3 position, ref VectorLF3 velocity) { }
+    /// <summary>
+    /// Stand-in: one sailing tick. The visual velocity is taken against the frame, planets and the
+    /// local star hold the player off their surfaces, and near the local star (not warping) the
+    /// sail is pulled toward its orbit and turned to face it.
+    /// </summary>
+    public void GameTick(long timei)
+    {
+        if (!player.sailing) return;
+        VectorLF3 frame = VectorLF3.zero;
+        StarData star = GameMain.localStar;
+        visual_uvel = player.uVelocity - frame;
+        VectorLF3 position = player.uPosition;
+        VectorLF3 velocity = player.uVelocity + uForce;
+        uForce = VectorLF3.zero;
+        PlanetData planet = GameMain.localPlanet;
+        if (planet != null)
+        {
+            SoftLimit(planet.uPosition, planet.realRadius, planet.realRadius + 100.0, 1f, ref position, ref velocity);
+            if (planet.orbitAroundPlanet != null)
+                SoftLimit(planet.orbitAroundPlanet.uPosition, planet.orbitAroundPlanet.realRadius, planet.orbitAroundPlanet.realRadius + 100.0, 1f, ref position, ref velocity);
+        }
+        if (star != null && !player.warping)
+            velocity = velocity + (star.uPosition - position).normalized * (input_aff_1 * 0.01);
+        if (star != null && !player.warping)
+            sailPoser?.FaceTowards(star.uPosition - position);
+        if (star != null)
+            SoftLimit(star.uPosition, star.viewRadius, star.viewRadius * 1.5, 1f, ref position, ref velocity);
+        player.uPosition = position + velocity * 0.016666666666666666;
+        player.uVelocity = velocity;
+    }
+    /// <summary>Stand-in: inside softRadius the velocity is pushed outward; inside hitRadius the position is put back on it.</summary>
+    public void SoftLimit(VectorLF3 center, double hitRadius, double softRadius, float strength, ref VectorLF3 position, ref VectorLF3 velocity)
+    {
+        VectorLF3 offset = position - center;
+        double distance = offset.magnitude;
+        if (distance >= softRadius || distance <= 0.0) return;
+        VectorLF3 outward = offset / distance;
+        if (distance < hitRadius) position = center + outward * hitRadius;
+        velocity = velocity + outward * ((softRadius - distance) / softRadius * strength);
+    }
     public void UseSailEnergy(ref VectorLF3 change, double ratio) { }
     public void UseSailEnergy(ref VectorLF3 change, double dt, double ratio) { }
     public void ThrowSolarSailLogic_Sandbox() { }
@@ -377,8 +483,10 @@ public class GraticulePoser
     public float altitudeMin;
     public float altitudeMax;
 }
+public enum EBuildCondition { Ok = 0, NeedEquator = 38 }
 public class BuildPreview
 {
+    public EBuildCondition condition;
     public PrefabDesc desc;
     public int filterId;
     public Vector3 lpos;
@@ -388,14 +496,42 @@ public class BuildTool
 {
     public PlanetData planet;
     public PlanetFactory factory;
+    public Vector3 cursorTarget;
+    /// <summary>Stand-in: orbital collectors on a giant must sit within a tenth of its radius of the equator.</summary>
+    protected static bool NeedsEquator(BuildPreview preview, PlanetData planet) => preview.desc != null && preview.desc.isCollectStation && planet != null && planet.type == EPlanetType.Gas;
 }
 public class BuildTool_Click : BuildTool
 {
     public List<BuildPreview> buildPreviews = new List<BuildPreview>();
     public void CreatePrebuilds() { }
+    public bool CheckBuildConditions()
+    {
+        bool ok = true;
+        float radius = planet != null ? planet.realRadius : 200f;
+        foreach (BuildPreview preview in buildPreviews)
+        {
+            preview.condition = EBuildCondition.Ok;
+            if (NeedsEquator(preview, planet) && Mathf.Abs(cursorTarget.y) > radius * 0.1f)
+            {
+                preview.condition = EBuildCondition.NeedEquator;
+                ok = false;
+            }
+        }
+        return ok;
+    }
 }
 public class BuildTool_Path : BuildTool { }
-public class BuildTool_Addon : BuildTool { }
+public class BuildTool_Addon : BuildTool
+{
+    public int[] defaultParams = new int[4];
+    /// <summary>Stand-in: a hand-placed add-on starts with its prefab's charge power.</summary>
+    public void SetDefaultParams(int itemId)
+    {
+        PrefabDesc desc = LDB.items.Select(itemId)?.prefabDesc;
+        if (desc == null) return;
+        defaultParams[2] = (int)desc.workEnergyPerTick;
+    }
+}
 public class BuildTool_BlueprintPaste : BuildTool
 {
     public BlueprintData blueprint;
@@ -405,8 +541,23 @@ public class BuildTool_BlueprintPaste : BuildTool
     public int estReformCount;
     public int estNeedSandCount;
     public EBlueprintPasteResult result;
+    public bool CheckBuildConditions()
+    {
+        bool ok = true;
+        float radius = planet != null ? planet.realRadius : 200f;
+        for (int i = 0; i < bpCursor; i++)
+        {
+            BuildPreview preview = bpPool[i];
+            preview.condition = EBuildCondition.Ok;
+            if (NeedsEquator(preview, planet) && Mathf.Abs(cursorTarget.y) > radius * 0.1f)
+            {
+                preview.condition = EBuildCondition.NeedEquator;
+                ok = false;
+            }
+        }
+        return ok;
+    }
     public bool usePalette;
-    public void CheckBuildConditions() { }
     public void CreatePrebuilds() { }
     public void DetermineReforms() { }
     public void ComputeFlattenTerrainReform() { }
@@ -465,7 +616,25 @@ public class BPReformData
     public int customReformColorMask;
     public Color32[] customReformColors;
 }
-public class BuildingParameters { }
+public class BuildingParameters
+{
+    public int[] parameters = new int[4];
+    /// <summary>Stand-in: pasting copies the charge power (parameter 2) onto the object's dispenser.</summary>
+    public bool PasteToFactoryObject(int objectId, PlanetFactory factory)
+    {
+        DispenserComponent dispenser = factory.transport.dispenserPool[factory.entityPool[objectId].dispenserId];
+        if (dispenser == null) return false;
+        factory.powerSystem.consumerPool[dispenser.pcId].workEnergyPerTick = parameters[2];
+        return true;
+    }
+    /// <summary>Stand-in: a built prebuild's parameters give its dispenser its charge power (parameter 2).</summary>
+    public static void ApplyPrebuildParametersToEntity(int entityId, int recipeId, int filterId, int[] parameters, string paramsString, PlanetFactory factory)
+    {
+        DispenserComponent dispenser = factory.transport.dispenserPool[factory.entityPool[entityId].dispenserId];
+        if (dispenser == null || parameters == null || parameters.Length < 3) return;
+        factory.powerSystem.consumerPool[dispenser.pcId].workEnergyPerTick = parameters[2];
+    }
+}
 public class BlueprintUtils
 {
     public static float GetLatitudeRad(Vector3 pos) => (float)Math.Asin(Mathf.Clamp(pos.normalized.y, -1f, 1f));
@@ -493,7 +662,28 @@ public class DysonSwarm { }
 public class CombatSpaceSystem { }
 public class GameLogic { }
 public class SpaceCapsule : MonoBehaviour { }
-public class LogisticDroneRenderer { }
+public class LogisticDroneRenderer
+{
+    public PlanetTransport transport;
+    public DroneData[] dronesArr = new DroneData[0];
+    public int droneCount;
+    public ComputeBuffer dronesBuffer;
+    /// <summary>Stand-in: gathers the working drones of the planet's stations and uploads them for drawing.</summary>
+    public void Update()
+    {
+        droneCount = 0;
+        if (transport == null) return;
+        foreach (StationComponent station in transport.stationPool)
+        {
+            if (station == null || station.workDroneCount == 0) continue;
+            if (droneCount + station.workDroneCount > dronesArr.Length) Array.Resize(ref dronesArr, droneCount + station.workDroneCount);
+            Array.Copy(station.workDroneDatas, 0, dronesArr, droneCount, station.workDroneCount);
+            droneCount += station.workDroneCount;
+        }
+        if (dronesBuffer == null || dronesBuffer.count < dronesArr.Length) dronesBuffer = new ComputeBuffer(Math.Max(1, dronesArr.Length), 64);
+        dronesBuffer.SetData(dronesArr, 0, 0, droneCount);
+    }
+}
 public class PlayerFootsteps : MonoBehaviour { }
 public class PlayerControlGizmo : MonoBehaviour { }
 public class ProductionStatistics { }
@@ -547,7 +737,7 @@ public class DefenseSystem { public DataPool<TurretComponent> turrets = new Data
 public class DataPool<T> where T : struct { public T[] buffer = new T[1]; public int cursor = 1; }
 public class BlackHoleSimulator : MonoBehaviour { public Renderer blackRenderer; }
 public class NeutronStarSimulator : MonoBehaviour { public StarData starData; public GalaxyData galaxyData; }
-public class SailPoser { public Quaternion targetURot = Quaternion.identity; public Quaternion targetURotWanted = Quaternion.identity; }
+public class SailPoser { public Quaternion targetURot = Quaternion.identity; public Quaternion targetURotWanted = Quaternion.identity; public void FaceTowards(VectorLF3 direction) { targetURotWanted = Quaternion.LookRotation((Vector3)direction); } }
 public class AmbientDesc { }
 public class PlayerNavigation { public int indicatorAstroId; }
 public struct CommandState { public ECommand type; }

@@ -171,7 +171,7 @@ public class StarData
     public string overrideName = "";
     public string displayName => string.IsNullOrEmpty(overrideName) ? name : overrideName;
     public VectorLF3 position;
-    public float physicsRadius;
+    public float physicsRadius => radius * 1200f;
     public float viewRadius => radius * 800f;
     public string typeString => type == EStarType.MainSeqStar ? spectr + "-type star" : type.ToString();
     public float asterBelt1OrbitIndex;
@@ -436,6 +436,7 @@ public class PrefabDesc
     public bool isBelt;
     public bool isInserter;
     public bool isVeinCollector;
+    public bool isCollectStation;
     public bool veinMiner;
     public bool oilMiner;
     public bool geothermal;

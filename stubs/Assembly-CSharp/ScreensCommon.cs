@@ -225,6 +225,15 @@ public class UIBuildingGrid : MonoBehaviour
 }
 public class UIGame : ManualBehaviour
 {
+    /// <summary>Stand-in: the star detail shows while the player is inside the local star's physics radius.</summary>
+    protected override void _OnUpdate()
+    {
+        StarData star = gameData?.localStar;
+        Player player = GameMain.mainPlayer;
+        if (star == null || player == null || starDetail == null) return;
+        bool inside = (player.uPosition - star.uPosition).magnitude < star.physicsRadius;
+        if (inside != starDetail.active) { if (inside) starDetail._Open(); else starDetail._Close(); }
+    }
     public UIStarmap starmap;
     public UIStarDetail starDetail;
     public UIPlanetDetail planetDetail;
@@ -251,6 +260,14 @@ public class UIEnemyBriefInfo : ManualBehaviour
 }
 public class UIDispenserWindow : ManualBehaviour
 {
+    /// <summary>Stand-in: the charge slider shows the dispenser's charge power in steps of 5000.</summary>
+    public void OnDispenserIdChange()
+    {
+        DispenserComponent dispenser = transport?.dispenserPool[dispenserId];
+        if (dispenser == null || maxChargePowerSlider == null) return;
+        maxChargePowerSlider.maxValue = 100f;
+        maxChargePowerSlider.value = factory.powerSystem.consumerPool[dispenser.pcId].workEnergyPerTick / 5000f;
+    }
     public int dispenserId;
     public PlanetFactory factory;
     public PlanetTransport transport;
@@ -258,6 +275,14 @@ public class UIDispenserWindow : ManualBehaviour
 }
 public class UIControlPanelDispenserInspector : ManualBehaviour
 {
+    /// <summary>Stand-in: the charge slider shows the dispenser's charge power in steps of 5000.</summary>
+    public void OnDispenserIdChange()
+    {
+        DispenserComponent dispenser = transport?.dispenserPool[dispenserId];
+        if (dispenser == null || maxChargePowerSlider == null) return;
+        maxChargePowerSlider.maxValue = 100f;
+        maxChargePowerSlider.value = factory.powerSystem.consumerPool[dispenser.pcId].workEnergyPerTick / 5000f;
+    }
     public int dispenserId;
     public PlanetFactory factory;
     public PlanetTransport transport;
@@ -333,7 +358,13 @@ public class GameCamera : MonoBehaviour
 public class GuideMissionStandardMode : CustomMission
 {
     public Vector3 closeupLPos;
-    public void CalculateCurve() { }
+    public float flybyRadius;
+    /// <summary>Stand-in: the opening flyby passes the birth star just outside its physics radius.</summary>
+    public void CalculateCurve()
+    {
+        StarData star = localPlanet?.star;
+        if (star != null) flybyRadius = star.physicsRadius * 1.25f;
+    }
 }
 public class GPUInstancingManager
 {
