@@ -315,7 +315,18 @@ public class DysonSphere
     public long energyGenPerNode;
     public long energyGenPerFrame;
     public long energyGenPerShell;
-    public void Init(GameData data, StarData star) { starData = star; }
+    /// <summary>Stand-in: a sphere's orbit range lies outside the star's physics radius and its yields follow the star's dyson luminosity.</summary>
+    public void Init(GameData data, StarData star)
+    {
+        starData = star;
+        minOrbitRadius = star.physicsRadius * 1.5f;
+        maxOrbitRadius = star.physicsRadius * 40f;
+        defOrbitRadius = (minOrbitRadius + maxOrbitRadius) * 0.5f;
+        energyGenPerSail = (long)(400 * star.dysonLumino);
+        energyGenPerNode = (long)(1500 * star.dysonLumino);
+        energyGenPerFrame = (long)(1500 * star.dysonLumino);
+        energyGenPerShell = (long)(300 * star.dysonLumino);
+    }
 }
 public class UniverseSimulator : MonoBehaviour
 {

@@ -202,7 +202,7 @@ public class StarData
     public float habitableRadius;
     public float orbitScaler;
     public float dysonRadius;
-    public float dysonLumino;
+    public float dysonLumino => (float)Math.Round(Math.Pow(luminosity, 0.33) * 1000.0) / 1000f;
     public float classFactor;
     public float resourceCoef;
     public float safetyFactor;

@@ -206,6 +206,11 @@ public class UIDysonEditor : ManualBehaviour
     public DESelection selection;
     public StarMaterials starMats;
     public Renderer starRenderer;
+    public StarData viewStar;
+    protected override void _OnLateUpdate() { }
+    protected override void _OnClose() { }
+    protected override void _OnDestroy() { }
+    public void OnViewStarChange() { viewStar = selection?.viewStar; }
 }
 public class UIDETopFunction : ManualBehaviour
 {
