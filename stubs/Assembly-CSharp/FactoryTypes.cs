@@ -379,7 +379,18 @@ public class PlanetSimulator : MonoBehaviour
     public Material atmoMat;
     public Material atmoMatLate;
     public Vector4 atmoMatRadiusParam;
-    public void UpdateUniversalPosition() { }
+    public Vector3 sunDirection;
+    /// <summary>Stand-in: places the planet relative to the player and points its light away from its star.</summary>
+    public void UpdateUniversalPosition(Vector3 playerLPos, VectorLF3 playerUPos, Vector3 cameraPos)
+    {
+        transform.position = (Vector3)((planetData.uPosition - playerUPos) * 0.00025) - cameraPos;
+        LateRefresh();
+    }
+    public void LateRefresh()
+    {
+        VectorLF3 star = planetData.star != null ? planetData.star.uPosition : VectorLF3.zero;
+        sunDirection = (Vector3)(planetData.uPosition - star).normalized;
+    }
 }
 public class Player
 {
@@ -611,7 +622,70 @@ public struct CombatUpgradeData { public float kineticDamageScale; }
 public struct PowerConsumerComponent { public int id; public long workEnergyPerTick; public Vector3 plugPos; public float plugAlt; }
 public struct SpraycoaterComponent { public int id; public int entityId; public int incommingBeltId; public int outgoingBeltId; public int cargoBeltId; public int incBeltId; public static Vector3 GetReshapeData(Vector3 pos, Quaternion rot) => pos + rot * Vector3.forward; public void Reshape(PlanetFactory factory, AnimData[] animPool) { } }
 public struct MinerComponent { public int id; public static bool IsTargetVeinInRange(Vector3 veinPos, Pose pose, PrefabDesc desc) { return (veinPos - pose.position).sqrMagnitude <= 100f; } }
-public struct EjectorComponent { public int id; public int planetId; }
+public struct EjectorComponent
+{
+    public int id;
+    public int planetId;
+    public int orbitId;
+    public int runtimeOrbitId;
+    public bool autoOrbit;
+    public int bulletCount;
+    public int targetState;
+    public double targetDist;
+    public Vector3 localPosN;
+    public int time;
+    public int chargeSpend;
+    /// <summary>
+    /// Stand-in: aims along the planet's up direction at the chosen orbit and checks that the
+    /// launch segment keeps 120 units clear of the star's other planets; a blocked or empty
+    /// launcher holds fire.
+    /// </summary>
+    public void InternalUpdate(float power, long tick, DysonSwarm swarm, AstroData[] astroPoses, AnimData[] animPool, int[] consumeRegister)
+    {
+        float speed = power * 0.5f + 0.5f;
+        int orbit = autoOrbit ? runtimeOrbitId : orbitId;
+        SailOrbit[] orbits = swarm.orbits;
+        bool ready = orbit > 0 && orbit < orbits.Length;
+        int starAstroId = planetId / 100 * 100;
+        AstroData planetPose = astroPoses[planetId];
+        AstroData starPose = astroPoses[starAstroId];
+        VectorLF3 start = planetPose.uPos + Maths.QRotateLF(planetPose.uRot, (VectorLF3)localPosN);
+        VectorLF3 up = Maths.QRotateLF(planetPose.uRot, (VectorLF3)localPosN.normalized);
+        double orbitRadius = ready ? orbits[orbit].radius : 0.0;
+        VectorLF3 orbitCenter = starPose.uPos;
+        double height = Math.Sqrt(VectorLF3.Dot(start - orbitCenter, start - orbitCenter));
+        VectorLF3 manualDirection = up;
+        double manualDist = orbitRadius - height;
+        double manualCos = height > 0.0 ? VectorLF3.Dot(manualDirection, start - orbitCenter) / height : 1.0;
+        VectorLF3 toCenter = orbitCenter - start;
+        double reach = toCenter.magnitude + orbitRadius;
+        double sin = Math.Sqrt(Math.Max(0.0, 1.0 - manualCos * manualCos));
+        double slack = reach - manualDist;
+        int sailCount = ready ? orbits[orbit].count : 0;
+        VectorLF3 autoDirection = up + toCenter.normalized * sin;
+        double autoDist = manualDist + slack * sin;
+        double clearance = 0.0;
+        bool blocked = false;
+        for (int j = starAstroId + 1; j <= planetId + 2; j++)
+        {
+            if (j == planetId || j >= astroPoses.Length || astroPoses[j].uRadius <= 0f) continue;
+            VectorLF3 toPlanet = astroPoses[j].uPos - start;
+            double along = VectorLF3.Dot(toPlanet, autoDirection);
+            if (along > 0.0 && along < autoDist && (toPlanet - autoDirection * along).magnitude < astroPoses[j].uRadius + 120.0)
+                blocked = true;
+        }
+        if (blocked) targetState = 0;
+        {
+            bool loaded = bulletCount > 0;
+            if (autoOrbit)
+                targetState = ready && loaded && !blocked ? 1 : 0;
+            else
+                targetState = ready && loaded && manualDist > clearance ? 1 : 0;
+        }
+        targetDist = autoOrbit ? autoDist : manualDist;
+        if (targetState == 1 && tick % 60 == 0 && sailCount >= 0) { bulletCount--; time = (int)(speed * 100f); chargeSpend += (int)(reach + height); }
+    }
+}
 public struct TurretComponent { public int id; public Vector3 muzzleWPos; public Vector3 CalculateMuzzleWorldPosition(float muzzleY, ref EntityData entity) => entity.pos + entity.rot * new Vector3(0f, muzzleY, 0f); }
 public struct UnitComponent { public int id; }
 public struct FleetComponent { public int id; }
@@ -669,7 +743,8 @@ public class LocalGeneralProjectile { }
 public class LocalLaserOneShot { }
 public class LocalLaserContinuous { }
 public class SpaceLaserOneShot { }
-public class DysonSwarm { }
+public class DysonSwarm { public StarData starData; public SailOrbit[] orbits = new SailOrbit[1]; }
+public struct SailOrbit { public float radius; public int count; }
 public class CombatSpaceSystem { }
 public class GameLogic { }
 public class SpaceCapsule : MonoBehaviour { }
@@ -698,7 +773,17 @@ public class LogisticDroneRenderer
 public class PlayerFootsteps : MonoBehaviour { }
 public class PlayerControlGizmo : MonoBehaviour { }
 public class ProductionStatistics { }
-public class SunLightHandler : MonoBehaviour { }
+public class SunLightHandler : MonoBehaviour
+{
+    public Light sunlight;
+    /// <summary>Stand-in: the sunlight points from the local star toward the player.</summary>
+    private void LateUpdate()
+    {
+        StarData star = GameMain.localStar;
+        Player player = GameMain.mainPlayer;
+        if (star != null && player != null && sunlight != null) sunlight.transform.forward = (Vector3)(player.uPosition - star.uPosition).normalized;
+    }
+}
 public class CutsceneExecutor
 {
     public void ForceLightDirection() { }
@@ -707,6 +792,7 @@ public class CustomMission { public PlanetData localPlanet; }
 public class DESelection
 {
     public StarData viewStar;
+    public void SetViewStar(StarData starData) { viewStar = starData; }
 }
 public class BuildTool_Inserter : BuildTool { }
 public class BuildTool_BlueprintCopy : BuildTool { }

@@ -144,7 +144,12 @@ public class GameData
         nearestStar = localStar;
         nearestPlanet = localPlanet;
     }
-    public DysonSphere CreateDysonSphere(int starIndex) { return dysonSpheres[starIndex] = new DysonSphere(); }
+    public DysonSphere CreateDysonSphere(int starIndex)
+    {
+        var sphere = new DysonSphere();
+        sphere.Init(this, galaxy.stars[starIndex]);
+        return dysonSpheres[starIndex] = sphere;
+    }
 }
 public class GalaxyData
 {

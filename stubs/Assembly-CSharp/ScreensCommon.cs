@@ -1,4 +1,5 @@
 // Stand-in for the game's UI screen types (Assembly-CSharp); not the game's code.
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -36,6 +37,25 @@ public class UIStarmap : ManualBehaviour
     protected override void _OnLateUpdate() { }
     protected override void _OnClose() { }
     protected override void _OnFree() { }
+    public Text cursorViewText;
+    /// <summary>Stand-in: the cursor panel names the hovered star, the focused star and the local star, with the hovered star's type.</summary>
+    public void UpdateCursorView()
+    {
+        StarData hover = mouseHoverStar?.star;
+        StarData focus = focusStar?.star;
+        StarData local = GameMain.localStar;
+        if (cursorViewText == null) return;
+        cursorViewText.text = (hover != null ? hover.displayName + " · " + hover.typeString : "")
+            + (focus != null ? "\n" + focus.displayName : "") + (local != null ? "\n" + local.displayName : "");
+    }
+    /// <summary>Stand-in: in sandbox a right click moves the player to the focused star at once.</summary>
+    public void SandboxRightClickFastTravelLogic()
+    {
+        StarData target = focusStar?.star;
+        if (target == null || GameMain.mainPlayer == null) return;
+        GameMain.mainPlayer.uPosition = target.uPosition;
+        UIRealtimeTip.Popup(target.displayName);
+    }
     /// <summary>Stand-in: the star whose map object the mouse ray hits becomes the hovered star.</summary>
     public void MouseHoverCheck()
     {
@@ -112,6 +132,17 @@ public class UIVirtualStarmap : ManualBehaviour
         public Renderer pointRenderer;
         public string textContent;
     }
+    private List<StarNode> starPool = new List<StarNode>();
+    public GalaxyData galaxyData;
+    /// <summary>Stand-in: one node per star of the preview galaxy, named after it.</summary>
+    public void OnGalaxyDataReset()
+    {
+        starPool = new List<StarNode>();
+        if (galaxyData?.stars == null) return;
+        foreach (StarData star in galaxyData.stars)
+            starPool.Add(new StarNode { active = true, starData = star, textContent = star.displayName });
+    }
+    protected override void _OnLateUpdate() { }
 }
 public class UIStarmapStar : ManualBehaviour
 {
@@ -183,7 +214,8 @@ public class UIStarDetail : ManualBehaviour
     public Text ageValueText;
     public UIButton baseInfoBtn;
     public RectTransform rectTrans;
-    public void OnStarDataSet() { }
+    public void OnStarDataSet() { if (star != null && nameInput != null) nameInput.text = star.displayName; RefreshDynamicProperties(); }
+    public void RefreshDynamicProperties() { if (star != null && luminoValueText != null) luminoValueText.text = star.luminosity.ToString("0.000"); }
 }
 public class UISpaceGuide : ManualBehaviour
 {
@@ -191,6 +223,8 @@ public class UISpaceGuide : ManualBehaviour
 }
 public class UISpaceGuideEntry : ManualBehaviour
 {
+    public void OnObjectChange() { StarData star = parent?.galaxy?.StarById(objId); if (star != null && nameText != null) nameText.text = star.displayName; }
+    protected override void _OnLateUpdate() { }
     public UISpaceGuide parent;
     public ESpaceGuideType guideType;
     public int objId;
@@ -207,6 +241,7 @@ public class UIDysonEditor : ManualBehaviour
     public StarMaterials starMats;
     public Renderer starRenderer;
     public StarData viewStar;
+    protected override void _OnOpen() { selection?.SetViewStar(GameMain.data.galaxy.stars[0]); }
     protected override void _OnLateUpdate() { }
     protected override void _OnClose() { }
     protected override void _OnDestroy() { }
@@ -214,7 +249,28 @@ public class UIDysonEditor : ManualBehaviour
 }
 public class UIDETopFunction : ManualBehaviour
 {
-    public void UpdateViewStar() { }
+    public DysonSphere sphere;
+    public StarData viewStar;
+    public string comboText = "";
+    /// <summary>Stand-in: the star combo box starts on the first star and its sphere.</summary>
+    public void ResetDysonComboBox()
+    {
+        GameData data = GameMain.data;
+        sphere = data.dysonSpheres[0] ?? data.CreateDysonSphere(0);
+        viewStar = data.galaxy.stars[0];
+    }
+    public void RefreshDysonComboBox()
+    {
+        GameData data = GameMain.data;
+        DysonSphere first = data.dysonSpheres[0] ?? data.CreateDysonSphere(0);
+        comboText = data.galaxy.stars[0].displayName + (first == sphere ? " *" : "");
+    }
+    public void UpdateViewStar()
+    {
+        GameData data = GameMain.data;
+        if (viewStar == null) viewStar = data.galaxy.stars[0];
+        if (sphere == null) sphere = data.dysonSpheres[0];
+    }
 }
 public class UIGoalSetting : ManualBehaviour
 {
@@ -256,7 +312,9 @@ public class UIPlanetGlobe : ManualBehaviour
 {
     public InputField nameInput;
     public Text nameInputTruncateText;
-    public void OnAstroNameChange() { }
+    public PlanetData planet;
+    public void OnAstroNameChange() { if (planet != null && nameInput != null) nameInput.text = planet.displayName; }
+    protected override void _OnUpdate() { }
 }
 public class UIEnemyBriefInfo : ManualBehaviour
 {
@@ -318,7 +376,19 @@ public class UIDialogGroup : MonoBehaviour
 {
     public static UIDialogGroup Instance;
 }
-public class UISailIndicator : ManualBehaviour { }
+public class UISailIndicator : ManualBehaviour
+{
+    public Text targetText;
+    public bool visible;
+    /// <summary>Stand-in: the indicator shows while sailing, labelled with the local star.</summary>
+    public void DetermineVisible()
+    {
+        Player player = GameMain.mainPlayer;
+        StarData star = GameMain.localStar;
+        visible = player != null && player.sailing && star != null;
+        if (visible && targetText != null) targetText.text = star.displayName;
+    }
+}
 public class UIStationWindow : ManualBehaviour
 {
     public StationComponent station;
