@@ -41,6 +41,7 @@ public struct CraftData
     public int astroId;
     public int owner;
     public VectorLF3 pos;
+    public Quaternion rot;
     public Vector3 vel;
 }
 public struct ShipData
@@ -57,6 +58,7 @@ public struct EnemyData
     public int id;
     public int astroId;
     public VectorLF3 pos;
+    public Quaternion rot;
     public Vector3 vel;
 }
 public struct DroneData
@@ -96,6 +98,28 @@ public struct EnemyUnitComponent
 {
     public EnemyUnitAssault assaults;
     public EnemyUnitHatred hatred;
+    /// <summary>Stand-in: a lancer approaching its target stays at least 200.5 from the target's centre.</summary>
+    public void ApproachToTargetPoint_SLancer(SpaceSector sector, EnemyDFHiveSystem hive, ref EnemyData enemy)
+    {
+        VectorLF3 target = sector.galaxyAstros[assaults.targetAstroId].uPos;
+        VectorLF3 offset = enemy.pos - target;
+        float floor = 200.5f;
+        if (offset.magnitude < floor) enemy.pos = target + offset.normalized * floor;
+    }
+    /// <summary>Stand-in: an attacking lancer turns back when closer than 200.5 to its hated target's centre.</summary>
+    public void Attack_SLancer(SpaceSector sector, EnemyDFHiveSystem hive, ref EnemyData enemy)
+    {
+        double distance = (enemy.pos - sector.galaxyAstros[hatred.max.objectId].uPos).magnitude;
+        if (distance < 200.5) enemy.vel = -enemy.vel;
+    }
+    /// <summary>Stand-in: an orbiting lancer is held 200.5 from its target's centre.</summary>
+    public void RunBehavior_OrbitTarget_SLancer(SpaceSector sector, EnemyDFHiveSystem hive, ref EnemyData enemy)
+    {
+        VectorLF3 target = sector.galaxyAstros[assaults.targetAstroId].uPos;
+        VectorLF3 offset = enemy.pos - target;
+        double floor = 200.5;
+        if (offset.magnitude < floor) enemy.pos = target + offset.normalized * floor;
+    }
     public void CheckVisible(StarData star, SpaceSector sector, ref VectorLF3 upos, ref VectorLF3 target, int astroId) { }
     public void RunBehavior_Engage_SLancer(SpaceSector sector, EnemyDFHiveSystem hive, ref EnemyData enemy) { }
     public void SeekToHive_Space() { }
@@ -107,9 +131,258 @@ public class DFRelayComponent
     public int targetAstroId;
     public int searchAstroId;
     public int dstMarkerAstroId;
-    public void CarrierSailLogic(long time) { }
-    public void RelaySailLogic(SpaceSector sector, bool keyFrame) { }
-    public void SetCarrierRealized(bool realized, SpaceSector sector, int astroId) { }
+    public DFCarrierData[] carriers = new DFCarrierData[1];
+    public Vector3 searchPoint;
+    public uint searchMask;
+    public float searchHover;
+    /// <summary>Stand-in: a relay looking for a landing place hashes the cell around its search point and hovers 270 units above it.</summary>
+    public void SearchTargetPlaceProcess()
+    {
+        searchMask = SimpleHash.GenerateHashMask(searchPoint.x, searchPoint.y, searchPoint.z, 1);
+        searchHover = 270f + searchPoint.magnitude;
+    }
+    /// <summary>
+    /// Stand-in: the relay's carrier sails from the relay toward the target astro, steering around
+    /// the nearest astro ahead, and docks once within 340 units of the target's hover height. Its
+    /// locals sit in the game method's slots (carrier 7, position 26, step start 29, heading 33,
+    /// step 34, host id 37, nearest 49, margin 53, candidate 54, obstacle 60), which the plug-in's
+    /// transpilers check; the spare slots hold nothing.
+    /// </summary>
+    public void CarrierSailLogic(long time, AstroData[] astroPoses, AstroData[] galaxyAstros)
+    {
+        int spare0 = 0;
+        int spare1 = 0;
+        int spare2 = 0;
+        int spare3 = 0;
+        int spare4 = 0;
+        int spare5 = 0;
+        int spare6 = 0;
+        ref DFCarrierData carrier = ref carriers[0];
+        int spare8 = 0;
+        int spare9 = 0;
+        int spare10 = 0;
+        int spare11 = 0;
+        int spare12 = 0;
+        int spare13 = 0;
+        int spare14 = 0;
+        int spare15 = 0;
+        int spare16 = 0;
+        int spare17 = 0;
+        int spare18 = 0;
+        int spare19 = 0;
+        int spare20 = 0;
+        int spare21 = 0;
+        int spare22 = 0;
+        int spare23 = 0;
+        int spare24 = 0;
+        int spare25 = 0;
+        VectorLF3 position = carrier.upos;
+        int spare27 = 0;
+        int spare28 = 0;
+        double remaining = 0.0;
+        int spare30 = 0;
+        int spare31 = 0;
+        int spare32 = 0;
+        Vector3 heading = Vector3.forward;
+        VectorLF3 step = VectorLF3.zero;
+        int spare35 = 0;
+        int spare36 = 0;
+        int hostId = hive.starData.astroId;
+        int spare38 = 0;
+        int spare39 = 0;
+        int spare40 = 0;
+        int spare41 = 0;
+        int spare42 = 0;
+        int spare43 = 0;
+        int spare44 = 0;
+        int spare45 = 0;
+        int spare46 = 0;
+        int spare47 = 0;
+        int spare48 = 0;
+        int nearest = -1;
+        int spare50 = 0;
+        int spare51 = 0;
+        double speed = time % 2 == 0 ? 1.0 : 0.5;
+        float margin = 0f;
+        int candidate = 0;
+        int spare55 = 0;
+        int spare56 = 0;
+        int spare57 = 0;
+        int spare58 = 0;
+        int spare59 = 0;
+        ref AstroData obstacle = ref astroPoses[hostId];
+        VectorLF3 toTarget = galaxyAstros[targetAstroId].uPos - position;
+        remaining = toTarget.magnitude;
+        heading = (Vector3)toTarget.normalized;
+        margin = 5000f * (float)speed;
+        double nearestDistance = double.MaxValue;
+        for (candidate = hostId + 1; candidate < astroPoses.Length && candidate < hostId + 100; candidate++)
+        {
+            float radius = astroPoses[candidate].uRadius;
+            if (radius <= 0f) continue;
+            VectorLF3 offset = astroPoses[candidate].uPos - position;
+            double along = VectorLF3.Dot(offset, (VectorLF3)heading);
+            if (along > 0.0 && along < margin + radius && along < nearestDistance) { nearest = candidate; nearestDistance = along; }
+        }
+        if (nearest > 0)
+        {
+            obstacle = ref astroPoses[nearest];
+            heading = (heading + (Vector3)(position - obstacle.uPos).normalized).normalized;
+        }
+        double hoverGap = remaining - 270.0;
+        step = (VectorLF3)heading * Math.Min(hoverGap, 60.0 * speed);
+        carrier.upos.x = position.x + step.x;
+        carrier.upos.y = position.y + step.y;
+        carrier.upos.z = position.z + step.z;
+        if (remaining > 6.0 && remaining - 270.0 > 340.0) carrier.astroId = 0;
+        else carrier.astroId = targetAstroId;
+        anim = spare0 + spare27 + spare35 + spare50;
+    }
+    public int anim;
+    /// <summary>
+    /// Stand-in: a carrier realized at a star is placed at its stored point, pushed out of any of
+    /// the star's astros it would sit inside. Its point sits in slot 12 and the scanned astro in
+    /// slot 24, as in the game's method, which the plug-in's transpiler checks.
+    /// </summary>
+    public void SetCarrierRealized(bool realized, SpaceSector sector, int starAstroId, AstroData[] astroPoses)
+    {
+        int spare0 = 0;
+        int spare1 = 0;
+        int spare2 = 0;
+        int spare3 = 0;
+        int spare4 = 0;
+        int spare5 = 0;
+        int spare6 = 0;
+        ref DFCarrierData carrier = ref carriers[0];
+        int spare8 = 0;
+        int spare9 = 0;
+        int spare10 = 0;
+        int spare11 = 0;
+        VectorLF3 point = carrier.upos;
+        int spare13 = 0;
+        int spare14 = 0;
+        int spare15 = 0;
+        int spare16 = 0;
+        int spare17 = 0;
+        int spare18 = 0;
+        int spare19 = 0;
+        int spare20 = 0;
+        int spare21 = 0;
+        int spare22 = 0;
+        int spare23 = 0;
+        int astro = 0;
+        if (!realized) return;
+        for (astro = starAstroId; astro < astroPoses.Length && astro < starAstroId + 100; astro++)
+        {
+            float radius = astroPoses[astro].uRadius;
+            VectorLF3 offset = point - astroPoses[astro].uPos;
+            if (radius > 0f && offset.magnitude < radius) point = astroPoses[astro].uPos + offset.normalized * radius;
+        }
+        carrier.upos = point;
+        anim = spare0 + spare11 + spare23;
+    }
+    /// <summary>Stand-in: landing needs no vegetation within 5 units of the landing point among the first 150 scanned.</summary>
+    public bool CheckLandCondition(PlanetFactory factory, Vector3 landPos)
+    {
+        int scanned = 0;
+        for (int i = 1; i < factory.vegePool.Length; i++)
+        {
+            if (scanned + 1 > 150) break;
+            scanned++;
+            if (factory.vegePool[i].id != 0 && (factory.vegePool[i].pos - landPos).sqrMagnitude < 25f) return false;
+        }
+        return true;
+    }
+    /// <summary>Stand-in: landing clears vegetation within 5 units of the landing point among the first 150 scanned.</summary>
+    public void EraseLandingObstacles(PlanetFactory factory, Vector3 landPos)
+    {
+        int scanned = 0;
+        for (int i = 1; i < factory.vegePool.Length; i++)
+        {
+            if (scanned + 1 > 150) break;
+            scanned++;
+            if (factory.vegePool[i].id != 0 && (factory.vegePool[i].pos - landPos).sqrMagnitude < 25f) factory.vegePool[i] = default;
+        }
+    }
+    /// <summary>
+    /// Stand-in: a relay sails toward its target, steering around the nearest astro ahead within a
+    /// lookahead margin, and slows to hover 270 units out. Its locals sit in the game method's
+    /// slots (host id 2, position 11, heading 15, nearest 23, margin 27, candidate 41, obstacle
+    /// 47), which the plug-in's transpilers check; the spare slots hold nothing.
+    /// </summary>
+    public void RelaySailLogic(SpaceSector sector, AstroData[] astroPoses, AstroData[] galaxyAstros, ref EnemyData enemy, ref AnimData anim, bool keyFrame)
+    {
+        int spare0 = 0;
+        int spare1 = 0;
+        int hostId = hive.starData.astroId;
+        int spare3 = 0;
+        int spare4 = 0;
+        int spare5 = 0;
+        int spare6 = 0;
+        int spare7 = 0;
+        int spare8 = 0;
+        int spare9 = 0;
+        int spare10 = 0;
+        VectorLF3 position = enemy.pos;
+        int spare12 = 0;
+        int spare13 = 0;
+        int spare14 = 0;
+        VectorLF3 heading = ((VectorLF3)enemy.vel).normalized;
+        int spare16 = 0;
+        int spare17 = 0;
+        int spare18 = 0;
+        int spare19 = 0;
+        int spare20 = 0;
+        int spare21 = 0;
+        int spare22 = 0;
+        int nearest = -1;
+        int spare24 = 0;
+        int spare25 = 0;
+        int spare26 = 0;
+        float margin = 0f;
+        int spare28 = 0;
+        int spare29 = 0;
+        int spare30 = 0;
+        int spare31 = 0;
+        int spare32 = 0;
+        int spare33 = 0;
+        int spare34 = 0;
+        int spare35 = 0;
+        int spare36 = 0;
+        int spare37 = 0;
+        int spare38 = 0;
+        int spare39 = 0;
+        int spare40 = 0;
+        int candidate = 0;
+        int spare42 = 0;
+        int spare43 = 0;
+        int spare44 = 0;
+        int spare45 = 0;
+        int spare46 = 0;
+        ref AstroData obstacle = ref astroPoses[hostId];
+        float speed = keyFrame ? 1f : 0.5f;
+        margin = 5000f * speed;
+        double nearestDistance = double.MaxValue;
+        for (candidate = hostId + 1; candidate < astroPoses.Length && candidate < hostId + 100; candidate++)
+        {
+            float radius = astroPoses[candidate].uRadius;
+            if (radius <= 0f) continue;
+            VectorLF3 offset = astroPoses[candidate].uPos - position;
+            double along = VectorLF3.Dot(offset, heading);
+            if (along > 0.0 && along < margin + radius && along < nearestDistance) { nearest = candidate; nearestDistance = along; }
+        }
+        if (nearest > 0)
+        {
+            obstacle = ref astroPoses[nearest];
+            heading = (heading + (position - obstacle.uPos).normalized).normalized;
+        }
+        float toTarget = (float)(galaxyAstros[targetAstroId].uPos - position).magnitude;
+        float hover = toTarget - 270f;
+        position = position + heading * Math.Min(hover, enemy.vel.magnitude) * speed;
+        Quaternion rotation = Quaternion.LookRotation((Vector3)heading);
+        sector.InverseTransformToAstro_ref(hostId, ref position, ref rotation, ref enemy.pos, ref enemy.rot);
+        anim.time += spare0 + spare1;
+    }
 }
 public class DispenserComponent
 {
@@ -195,6 +468,7 @@ public class PlanetFactory
     public int prebuildCursor = 1;
     public int prebuildCount;
     public VeinData[] veinPool = new VeinData[1];
+    public VegeData[] vegePool = new VegeData[1];
     public int veinCursor = 1;
     public HashSystem hashSystemStatic = new HashSystem();
     public CargoTraffic cargoTraffic;
@@ -595,6 +869,29 @@ public class BlueprintData
 public class Bomb_EMCapsule
 {
     public int nearPlanetAstroId;
+    public VectorLF3 uPos;
+    public bool exploded;
+    public int hits;
+    /// <summary>Stand-in: the capsule goes off once it falls within 270 units of its planet's centre.</summary>
+    public void TickSkillLogic(SkillSystem skillSystem)
+    {
+        float distance = (float)(uPos - skillSystem.sector.galaxyAstros[nearPlanetAstroId].uPos).magnitude;
+        if (!exploded && distance < 270f) { exploded = true; BombFactoryObjects(skillSystem); }
+    }
+    /// <summary>Stand-in: the blast reaches the planet's objects between its surface (200) and 270 units out.</summary>
+    public void BombFactoryObjects(SkillSystem skillSystem)
+    {
+        PlanetFactory factory = skillSystem.astroFactories?[nearPlanetAstroId];
+        if (factory == null) return;
+        float surface = 200f;
+        float ceiling = 270f;
+        hits = 0;
+        for (int i = 1; i < factory.entityCursor; i++)
+        {
+            float height = factory.entityPool[i].pos.magnitude;
+            if (factory.entityPool[i].id == i && height >= surface - 5f && height <= ceiling) hits++;
+        }
+    }
 }
 public class StarGraphNode
 {
@@ -734,8 +1031,33 @@ public class PlayerAction_Build : PlayerAction
 }
 public class PlayerAction_Combat : PlayerAction { }
 public class Mecha { }
-public class Bomb_Explosive { }
-public class Bomb_Liquid { }
+public class Bomb_Explosive
+{
+    public int nearPlanetAstroId;
+    public VectorLF3 uPos;
+    public bool exploded;
+    public float blastRadius;
+    /// <summary>Stand-in: the bomb goes off within 270 units of its planet's centre; its blast reaches up to that height.</summary>
+    public void TickSkillLogic(SkillSystem skillSystem)
+    {
+        float distance = (float)(uPos - skillSystem.sector.galaxyAstros[nearPlanetAstroId].uPos).magnitude;
+        if (exploded || distance >= 270f) return;
+        exploded = true;
+        blastRadius = 270f - distance;
+    }
+}
+public class Bomb_Liquid
+{
+    public int nearPlanetAstroId;
+    public VectorLF3 uPos;
+    public bool spilled;
+    /// <summary>Stand-in: the liquid spills once within 270 units of its planet's centre.</summary>
+    public void TickSkillLogic(SkillSystem skillSystem)
+    {
+        float distance = (float)(uPos - skillSystem.sector.galaxyAstros[nearPlanetAstroId].uPos).magnitude;
+        if (distance < 270f) spilled = true;
+    }
+}
 public class GeneralProjectile { }
 public class GeneralMissile { }
 public class GeneralExpImpProjectile { }

@@ -502,6 +502,12 @@ public class SpaceSector
     public static bool IsGalaxyAstro(int astroId) { return astroId > 0 && astroId < 1000000; }
     public void TransformFromAstro_ref(int astroId, ref VectorLF3 upos, ref VectorLF3 lpos) { }
     public void InverseTransformToAstro_ref(int astroId, ref VectorLF3 upos, ref VectorLF3 lpos) { }
+    /// <summary>Stand-in: a universe pose as seen from an astro (its position offset removed).</summary>
+    public void InverseTransformToAstro_ref(int astroId, ref VectorLF3 upos, ref Quaternion urot, ref VectorLF3 lpos, ref Quaternion lrot)
+    {
+        lpos = upos - galaxyAstros[astroId].uPos;
+        lrot = urot;
+    }
 }
 public class HashSystem
 {
