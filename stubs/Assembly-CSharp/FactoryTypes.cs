@@ -98,27 +98,87 @@ public struct EnemyUnitComponent
 {
     public EnemyUnitAssault assaults;
     public EnemyUnitHatred hatred;
-    /// <summary>Stand-in: a lancer approaching its target stays at least 200.5 from the target's centre.</summary>
+    public int facilityId;
+    /// <summary>
+    /// Stand-in: a lancer approaching its target planet picks the first facility within 150 of its
+    /// landing point and stays at least 200.5 from the planet's centre.
+    /// </summary>
     public void ApproachToTargetPoint_SLancer(SpaceSector sector, EnemyDFHiveSystem hive, ref EnemyData enemy)
     {
         VectorLF3 target = sector.galaxyAstros[assaults.targetAstroId].uPos;
         VectorLF3 offset = enemy.pos - target;
         float floor = 200.5f;
         if (offset.magnitude < floor) enemy.pos = target + offset.normalized * floor;
+        PlanetFactory factory = sector.skillSystem.astroFactories[assaults.targetAstroId];
+        if (factory == null) return;
+        EntityData[] pool = factory.entityPool;
+        HashSystem hash = factory.hashSystemStatic;
+        Vector3 landing = (Vector3)offset.normalized * floor;
+        hash.GetBucketIdxesInArea(landing, 150f);
+        for (int k = 0; k < hash.activeCount; k++)
+        {
+            int id = hash.activeIds[k];
+            ref EntityData entity = ref pool[id];
+            if (entity.id != id) continue;
+            facilityId = id;
+            break;
+        }
+        hash.ClearActiveBuckets();
     }
-    /// <summary>Stand-in: an attacking lancer turns back when closer than 200.5 to its hated target's centre.</summary>
+    /// <summary>
+    /// Stand-in: an attacking lancer turns back when closer than 200.5 to its hated target's
+    /// centre, and picks the first built facility (proto above 2024) within 50 of itself.
+    /// </summary>
     public void Attack_SLancer(SpaceSector sector, EnemyDFHiveSystem hive, ref EnemyData enemy)
     {
-        double distance = (enemy.pos - sector.galaxyAstros[hatred.max.objectId].uPos).magnitude;
+        VectorLF3 target = sector.galaxyAstros[hatred.max.objectId].uPos;
+        double distance = (enemy.pos - target).magnitude;
         if (distance < 200.5) enemy.vel = -enemy.vel;
+        PlanetFactory factory = sector.skillSystem.astroFactories[hatred.max.objectId];
+        if (factory == null) return;
+        EntityData[] pool = factory.entityPool;
+        HashSystem hash = factory.hashSystemStatic;
+        hash.GetBucketIdxesInArea((Vector3)(enemy.pos - target), 50f);
+        for (int k = 0; k < hash.activeCount; k++)
+        {
+            int id = hash.activeIds[k];
+            ref EntityData entity = ref pool[id];
+            if (entity.id != id) continue;
+            if (entity.protoId > 2024)
+            {
+                facilityId = id;
+                break;
+            }
+        }
+        hash.ClearActiveBuckets();
     }
-    /// <summary>Stand-in: an orbiting lancer is held 200.5 from its target's centre.</summary>
+    /// <summary>
+    /// Stand-in: an orbiting lancer is held 200.5 from its target's centre and picks the first
+    /// built facility (proto above 2024) within 50 of itself.
+    /// </summary>
     public void RunBehavior_OrbitTarget_SLancer(SpaceSector sector, EnemyDFHiveSystem hive, ref EnemyData enemy)
     {
         VectorLF3 target = sector.galaxyAstros[assaults.targetAstroId].uPos;
         VectorLF3 offset = enemy.pos - target;
         double floor = 200.5;
         if (offset.magnitude < floor) enemy.pos = target + offset.normalized * floor;
+        PlanetFactory factory = sector.skillSystem.astroFactories[assaults.targetAstroId];
+        if (factory == null) return;
+        EntityData[] pool = factory.entityPool;
+        HashSystem hash = factory.hashSystemStatic;
+        hash.GetBucketIdxesInArea((Vector3)offset, 50f);
+        for (int k = 0; k < hash.activeCount; k++)
+        {
+            int id = hash.activeIds[k];
+            ref EntityData entity = ref pool[id];
+            if (entity.id != id) continue;
+            if (entity.protoId > 2024)
+            {
+                facilityId = id;
+                break;
+            }
+        }
+        hash.ClearActiveBuckets();
     }
     public void CheckVisible(StarData star, SpaceSector sector, ref VectorLF3 upos, ref VectorLF3 target, int astroId) { }
     public void RunBehavior_Engage_SLancer(SpaceSector sector, EnemyDFHiveSystem hive, ref EnemyData enemy) { }
@@ -458,7 +518,7 @@ public class StationComponent
 }
 public class PlanetFactory
 {
-    public PlanetData planet;
+    public PlanetData planet { get; set; }
     public EntityData[] entityPool = new EntityData[1];
     public int entityCursor = 1;
     public int entityCount;
@@ -866,20 +926,142 @@ public class BlueprintData
     public BlueprintBuilding[] buildings = new BlueprintBuilding[0];
     public BPReformData reformData;
 }
-public class Bomb_EMCapsule
+public struct Bomb_EMCapsule
 {
     public int nearPlanetAstroId;
     public VectorLF3 uPos;
+    public VectorLF3 uVel;
+    public float blastRadius1;
     public bool exploded;
+    public bool grounded;
+    public bool burst;
+    public int life;
     public int hits;
-    /// <summary>Stand-in: the capsule goes off once it falls within 270 units of its planet's centre.</summary>
-    public void TickSkillLogic(SkillSystem skillSystem)
+    /// <summary>
+    /// Stand-in: an EM capsule. The bomb falls toward the nearest planet; near it (800) drag
+    /// grows, under 210 it samples the ground, a solid (shell at most 600) planet stops it, and it
+    /// bursts in the ground band (200 less its blast radius to 250). Its locals sit in the game
+    /// method's slots (galaxy 3, astro 94, radius 95, distance 97), which the plug-in's transpilers
+    /// check; the spare slots hold nothing.
+    /// </summary>
+    public void TickSkillLogic(SkillSystem skillSystem, long time)
     {
-        float distance = (float)(uPos - skillSystem.sector.galaxyAstros[nearPlanetAstroId].uPos).magnitude;
-        if (!exploded && distance < 270f) { exploded = true; BombFactoryObjects(skillSystem); }
+        int spare0 = 0;
+        int spare1 = 0;
+        int spare2 = 0;
+        GalaxyData galaxy = skillSystem.sector.galaxy;
+        int spare4 = 0;
+        int spare5 = 0;
+        int spare6 = 0;
+        int spare7 = 0;
+        int spare8 = 0;
+        int spare9 = 0;
+        int spare10 = 0;
+        int spare11 = 0;
+        int spare12 = 0;
+        int spare13 = 0;
+        int spare14 = 0;
+        int spare15 = 0;
+        int spare16 = 0;
+        int spare17 = 0;
+        int spare18 = 0;
+        int spare19 = 0;
+        int spare20 = 0;
+        int spare21 = 0;
+        int spare22 = 0;
+        int spare23 = 0;
+        int spare24 = 0;
+        int spare25 = 0;
+        int spare26 = 0;
+        int spare27 = 0;
+        int spare28 = 0;
+        int spare29 = 0;
+        int spare30 = 0;
+        int spare31 = 0;
+        int spare32 = 0;
+        int spare33 = 0;
+        int spare34 = 0;
+        int spare35 = 0;
+        int spare36 = 0;
+        int spare37 = 0;
+        int spare38 = 0;
+        int spare39 = 0;
+        int spare40 = 0;
+        int spare41 = 0;
+        int spare42 = 0;
+        int spare43 = 0;
+        int spare44 = 0;
+        int spare45 = 0;
+        int spare46 = 0;
+        int spare47 = 0;
+        int spare48 = 0;
+        int spare49 = 0;
+        int spare50 = 0;
+        int spare51 = 0;
+        int spare52 = 0;
+        int spare53 = 0;
+        int spare54 = 0;
+        int spare55 = 0;
+        int spare56 = 0;
+        int spare57 = 0;
+        int spare58 = 0;
+        int spare59 = 0;
+        int spare60 = 0;
+        int spare61 = 0;
+        int spare62 = 0;
+        int spare63 = 0;
+        int spare64 = 0;
+        int spare65 = 0;
+        int spare66 = 0;
+        int spare67 = 0;
+        int spare68 = 0;
+        int spare69 = 0;
+        int spare70 = 0;
+        int spare71 = 0;
+        int spare72 = 0;
+        int spare73 = 0;
+        int spare74 = 0;
+        int spare75 = 0;
+        int spare76 = 0;
+        int spare77 = 0;
+        int spare78 = 0;
+        int spare79 = 0;
+        int spare80 = 0;
+        int spare81 = 0;
+        int spare82 = 0;
+        int spare83 = 0;
+        int spare84 = 0;
+        int spare85 = 0;
+        int spare86 = 0;
+        int spare87 = 0;
+        int spare88 = 0;
+        int spare89 = 0;
+        int spare90 = 0;
+        int spare91 = 0;
+        int spare92 = 0;
+        int spare93 = 0;
+        int astro = nearPlanetAstroId;
+        double radius = 0.0;
+        int spare96 = 0;
+        double distance = 0.0;
+        PlanetData planet = galaxy.PlanetById(astro);
+        radius = planet != null ? planet.realRadius : 0.0;
+        VectorLF3 center = planet != null ? planet.uPosition : VectorLF3.zero;
+        distance = (uPos - center).magnitude;
+        double shell = planet != null && planet.type == EPlanetType.Gas ? 800.0 : radius;
+        double drag = 0.0;
+        if (distance < 800.0) drag = 10.0 * (800.0 - distance);
+        uVel = uVel * (1.0 - drag * 1e-6);
+        if (distance < 210.0) grounded = true;
+        if (shell <= 600.0) { if (grounded) uVel = VectorLF3.zero; }
+        float altitude = (float)distance;
+        if (!exploded && altitude < 270f) exploded = true;
+        if (altitude > 200f - blastRadius1 && altitude < 250f) burst = true;
+        uPos = uPos + uVel * (1.0 / 60.0);
+        life -= spare0 + spare96;
     }
-    /// <summary>Stand-in: the blast reaches the planet's objects between its surface (200) and 270 units out.</summary>
-    public void BombFactoryObjects(SkillSystem skillSystem)
+    /// <summary>Stand-in: the capsule's field reaches the planet's objects between its surface (200) and 270 units out.</summary>
+    public void BombFactoryObjects(SkillSystem skillSystem, float radius, ref Vector3 center)
     {
         PlanetFactory factory = skillSystem.astroFactories?[nearPlanetAstroId];
         if (factory == null) return;
@@ -889,7 +1071,7 @@ public class Bomb_EMCapsule
         for (int i = 1; i < factory.entityCursor; i++)
         {
             float height = factory.entityPool[i].pos.magnitude;
-            if (factory.entityPool[i].id == i && height >= surface - 5f && height <= ceiling) hits++;
+            if (factory.entityPool[i].id == i && height >= surface - 5f && height <= ceiling && (factory.entityPool[i].pos - center).magnitude <= radius) hits++;
         }
     }
 }
@@ -907,7 +1089,7 @@ public enum EAggressiveLevel { Dummy, Passive, Torpid, Normal, Sharp, Rampage }
 public enum ESpaceGuideType { None, Star, Planet }
 public struct AnimData { public float time; public uint state; }
 public struct SignData { public uint signType; public uint iconId0; public float x; public float y; public float z; }
-public struct TrashData { public VectorLF3 uPos; public int nearPlanetId; }
+public struct TrashData { public VectorLF3 uPos; public VectorLF3 uVel; public int nearPlanetId; public int itemId; public int count; public int life; public bool landed; }
 public struct VegeData { public int id; public Vector3 pos; }
 public struct SkillTarget { public int id; public int astroId; }
 public struct CourierData { public Vector3 begin; public Vector3 end; public float t; public float maxt; public int direction; public int endId; public int itemId; public int itemCount; }
@@ -983,7 +1165,14 @@ public struct EjectorComponent
         if (targetState == 1 && tick % 60 == 0 && sailCount >= 0) { bulletCount--; time = (int)(speed * 100f); chargeSpend += (int)(reach + height); }
     }
 }
-public struct TurretComponent { public int id; public Vector3 muzzleWPos; public Vector3 CalculateMuzzleWorldPosition(float muzzleY, ref EntityData entity) => entity.pos + entity.rot * new Vector3(0f, muzzleY, 0f); }
+public struct TurretComponent { public int id; public Vector3 muzzleWPos;
+    /// <summary>Stand-in: a turret locks an enemy in range that is less than its range above the planet's surface.</summary>
+    public bool CheckEnemyIsInAttackRange(PlanetFactory factory, Vector3 enemyPos, float range)
+    {
+        Vector3 local = enemyPos;
+        float altitude = local.magnitude - 200f;
+        return altitude < range && (local - muzzleWPos).sqrMagnitude <= range * range;
+    } public Vector3 CalculateMuzzleWorldPosition(float muzzleY, ref EntityData entity) => entity.pos + entity.rot * new Vector3(0f, muzzleY, 0f); }
 public struct UnitComponent { public int id; }
 public struct FleetComponent { public int id; }
 public struct DFTinderComponent { public int id; public void TinderSailLogic(SpaceSector sector, AstroData[] astroPoses, AstroData[] galaxyAstros, ref EnemyData enemy, ref AnimData anim) { } }
@@ -1022,40 +1211,437 @@ public class BlueprintUtils
     public static float GetLatitudeRad(Vector3 pos) => (float)Math.Asin(Mathf.Clamp(pos.normalized.y, -1f, 1f));
     public static float GetLatitudeRadPerGrid(int segment) => (float)(Math.PI * 2.0 / segment);
 }
-public class TrashSystem { }
+public class TrashSystem
+{
+    public GalaxyData galaxy;
+    public TrashData[] trashPool = new TrashData[1];
+    public int trashCursor = 1;
+    /// <summary>
+    /// Stand-in: one piece of trash falls toward its planet; near it (800) drag grows, on the local
+    /// planet under 210 it samples the terrain, and on a solid planet (shell over 600 is gas) it
+    /// comes to rest. Its locals sit in the game method's slots (astro 6, radius 7, distance 9),
+    /// which the plug-in's transpiler checks; the spare slots hold nothing.
+    /// </summary>
+    public void Gravity(ref TrashData trash, AstroData[] astroPoses, double dt, int localPlanetId, double localRadius, int localAstroId, PlanetRawData localRaw)
+    {
+        int spare0 = 0;
+        int spare1 = 0;
+        int spare2 = 0;
+        int spare3 = 0;
+        int spare4 = 0;
+        int spare5 = 0;
+        int astro = trash.nearPlanetId;
+        double radius = astro > 0 && astro < astroPoses.Length ? astroPoses[astro].uRadius : 0.0;
+        int spare8 = 0;
+        double distance = 0.0;
+        VectorLF3 center = astro > 0 && astro < astroPoses.Length ? astroPoses[astro].uPos : VectorLF3.zero;
+        distance = (trash.uPos - center).magnitude;
+        double shell = galaxy?.PlanetById(astro)?.type == EPlanetType.Gas ? 800.0 : radius;
+        double drag = 0.0;
+        if (distance < 800.0) drag = 10.0 * (800.0 - distance);
+        trash.uVel = trash.uVel * (1.0 - drag * 1e-6 * dt);
+        if (trash.nearPlanetId == localPlanetId && distance < 210.0) trash.landed = localRaw != null;
+        if (shell > 600.0) trash.landed = false;
+        else if (trash.landed) trash.uVel = VectorLF3.zero;
+        trash.uPos = trash.uPos + trash.uVel * dt;
+        trash.life -= spare0 + spare8;
+    }
+    /// <summary>Stand-in: trash dropped on a planet is only kept when it lands below 170 from the centre.</summary>
+    public int AddTrashOnPlanet(int itemId, int count, int inc, int objId, PlanetData planet)
+    {
+        VectorLF3 drop = planet.uPosition;
+        if (drop.magnitude < 170.0) return 0;
+        return NewTrash(itemId, count, planet.id);
+    }
+    /// <summary>Stand-in: trash left by a ground enemy, kept like trash dropped on its factory's planet.</summary>
+    public int AddTrashFromGroundEnemy(int itemId, int count, int inc, int enemyId, PlanetFactory factory)
+    {
+        VectorLF3 drop = factory.planet.uPosition;
+        if (drop.magnitude < 170.0) return 0;
+        return NewTrash(itemId, count, factory.planet.id);
+    }
+    /// <summary>Stand-in: trash thrown by the player near the local planet.</summary>
+    public int AddTrash(int itemId, int count, int inc, int objId, int life)
+    {
+        int astro = GameMain.localPlanet != null ? GameMain.localPlanet.id : 0;
+        PlanetData planet = GameMain.localPlanet;
+        VectorLF3 drop = planet != null ? planet.uPosition : VectorLF3.zero;
+        if (drop.magnitude < 170.0) return 0;
+        return NewTrash(itemId, count, astro);
+    }
+    private int NewTrash(int itemId, int count, int astroId)
+    {
+        if (trashCursor >= trashPool.Length) Array.Resize(ref trashPool, trashPool.Length * 2);
+        trashPool[trashCursor] = new TrashData { nearPlanetId = astroId, itemId = itemId, count = count };
+        return trashCursor++;
+    }
+}
 public class SectorPhysics { }
 public class PlayerAction { public Player player; }
 public class PlayerAction_Build : PlayerAction
 {
     public EBlueprintMode blueprintMode;
 }
-public class PlayerAction_Combat : PlayerAction { }
-public class Mecha { }
-public class Bomb_Explosive
+public class PlayerAction_Combat : PlayerAction
 {
-    public int nearPlanetAstroId;
-    public VectorLF3 uPos;
-    public bool exploded;
-    public float blastRadius;
-    /// <summary>Stand-in: the bomb goes off within 270 units of its planet's centre; its blast reaches up to that height.</summary>
-    public void TickSkillLogic(SkillSystem skillSystem)
+    public int previewSteps;
+    /// <summary>
+    /// Stand-in: the bomb throw preview integrates the throw like a falling bomb (drag near 800, ground
+    /// sampling under 210) until it lands. Its locals sit in the game method's slots (astro 17,
+    /// radius 18, planet 19, distance 23), which the plug-in's transpiler checks; the spare slots
+    /// hold nothing.
+    /// </summary>
+    public void CalculateBombCurvePoints(ref VectorLF3 start, ref VectorLF3 velocity, long time)
     {
-        float distance = (float)(uPos - skillSystem.sector.galaxyAstros[nearPlanetAstroId].uPos).magnitude;
-        if (exploded || distance >= 270f) return;
-        exploded = true;
-        blastRadius = 270f - distance;
+        int spare0 = 0;
+        int spare1 = 0;
+        int spare2 = 0;
+        int spare3 = 0;
+        int spare4 = 0;
+        int spare5 = 0;
+        int spare6 = 0;
+        int spare7 = 0;
+        int spare8 = 0;
+        int spare9 = 0;
+        int spare10 = 0;
+        int spare11 = 0;
+        int spare12 = 0;
+        int spare13 = 0;
+        int spare14 = 0;
+        int spare15 = 0;
+        int spare16 = 0;
+        int astro = player.planetId;
+        double radius = 0.0;
+        PlanetData planet = GameMain.galaxy?.PlanetById(astro);
+        int spare20 = 0;
+        int spare21 = 0;
+        int spare22 = 0;
+        double distance = 0.0;
+        radius = planet != null ? planet.realRadius : 0.0;
+        VectorLF3 center = planet != null ? planet.uPosition : VectorLF3.zero;
+        VectorLF3 point = start;
+        VectorLF3 vel = velocity;
+        bool landed = false;
+        for (previewSteps = 0; previewSteps < 300 && !landed; previewSteps++)
+        {
+            distance = (point - center).magnitude;
+            double drag = 0.0;
+            if (distance < 800.0) drag = 10.0 * (800.0 - distance);
+            vel = vel * (1.0 - drag * 1e-6);
+            if (distance < 210.0) landed = true;
+            else point = point + vel * (1.0 / 60.0);
+        }
+        start = point;
+        previewSteps += spare0 + spare20;
     }
 }
-public class Bomb_Liquid
+public class Mecha { }
+public struct Bomb_Explosive
 {
     public int nearPlanetAstroId;
     public VectorLF3 uPos;
-    public bool spilled;
-    /// <summary>Stand-in: the liquid spills once within 270 units of its planet's centre.</summary>
-    public void TickSkillLogic(SkillSystem skillSystem)
+    public VectorLF3 uVel;
+    public float blastRadius1;
+    public bool exploded;
+    public bool grounded;
+    public bool burst;
+    public int life;
+    public int vegeHits;
+    /// <summary>
+    /// Stand-in: an explosive bomb; it also burns out above 270 past its blast radius. The bomb falls toward the nearest planet; near it (800) drag
+    /// grows, under 210 it samples the ground, a solid (shell at most 600) planet stops it, and it
+    /// bursts in the ground band (200 less its blast radius to 250). Its locals sit in the game
+    /// method's slots (galaxy 3, astro 109, radius 110, distance 112), which the plug-in's transpilers
+    /// check; the spare slots hold nothing.
+    /// </summary>
+    public void TickSkillLogic(SkillSystem skillSystem, long time)
     {
-        float distance = (float)(uPos - skillSystem.sector.galaxyAstros[nearPlanetAstroId].uPos).magnitude;
-        if (distance < 270f) spilled = true;
+        int spare0 = 0;
+        int spare1 = 0;
+        int spare2 = 0;
+        GalaxyData galaxy = skillSystem.sector.galaxy;
+        int spare4 = 0;
+        int spare5 = 0;
+        int spare6 = 0;
+        int spare7 = 0;
+        int spare8 = 0;
+        int spare9 = 0;
+        int spare10 = 0;
+        int spare11 = 0;
+        int spare12 = 0;
+        int spare13 = 0;
+        int spare14 = 0;
+        int spare15 = 0;
+        int spare16 = 0;
+        int spare17 = 0;
+        int spare18 = 0;
+        int spare19 = 0;
+        int spare20 = 0;
+        int spare21 = 0;
+        int spare22 = 0;
+        int spare23 = 0;
+        int spare24 = 0;
+        int spare25 = 0;
+        int spare26 = 0;
+        int spare27 = 0;
+        int spare28 = 0;
+        int spare29 = 0;
+        int spare30 = 0;
+        int spare31 = 0;
+        int spare32 = 0;
+        int spare33 = 0;
+        int spare34 = 0;
+        int spare35 = 0;
+        int spare36 = 0;
+        int spare37 = 0;
+        int spare38 = 0;
+        int spare39 = 0;
+        int spare40 = 0;
+        int spare41 = 0;
+        int spare42 = 0;
+        int spare43 = 0;
+        int spare44 = 0;
+        int spare45 = 0;
+        int spare46 = 0;
+        int spare47 = 0;
+        int spare48 = 0;
+        int spare49 = 0;
+        int spare50 = 0;
+        int spare51 = 0;
+        int spare52 = 0;
+        int spare53 = 0;
+        int spare54 = 0;
+        int spare55 = 0;
+        int spare56 = 0;
+        int spare57 = 0;
+        int spare58 = 0;
+        int spare59 = 0;
+        int spare60 = 0;
+        int spare61 = 0;
+        int spare62 = 0;
+        int spare63 = 0;
+        int spare64 = 0;
+        int spare65 = 0;
+        int spare66 = 0;
+        int spare67 = 0;
+        int spare68 = 0;
+        int spare69 = 0;
+        int spare70 = 0;
+        int spare71 = 0;
+        int spare72 = 0;
+        int spare73 = 0;
+        int spare74 = 0;
+        int spare75 = 0;
+        int spare76 = 0;
+        int spare77 = 0;
+        int spare78 = 0;
+        int spare79 = 0;
+        int spare80 = 0;
+        int spare81 = 0;
+        int spare82 = 0;
+        int spare83 = 0;
+        int spare84 = 0;
+        int spare85 = 0;
+        int spare86 = 0;
+        int spare87 = 0;
+        int spare88 = 0;
+        int spare89 = 0;
+        int spare90 = 0;
+        int spare91 = 0;
+        int spare92 = 0;
+        int spare93 = 0;
+        int spare94 = 0;
+        int spare95 = 0;
+        int spare96 = 0;
+        int spare97 = 0;
+        int spare98 = 0;
+        int spare99 = 0;
+        int spare100 = 0;
+        int spare101 = 0;
+        int spare102 = 0;
+        int spare103 = 0;
+        int spare104 = 0;
+        int spare105 = 0;
+        int spare106 = 0;
+        int spare107 = 0;
+        int spare108 = 0;
+        int astro = nearPlanetAstroId;
+        double radius = 0.0;
+        int spare111 = 0;
+        double distance = 0.0;
+        PlanetData planet = galaxy.PlanetById(astro);
+        radius = planet != null ? planet.realRadius : 0.0;
+        VectorLF3 center = planet != null ? planet.uPosition : VectorLF3.zero;
+        distance = (uPos - center).magnitude;
+        double shell = planet != null && planet.type == EPlanetType.Gas ? 800.0 : radius;
+        double drag = 0.0;
+        if (distance < 800.0) drag = 10.0 * (800.0 - distance);
+        uVel = uVel * (1.0 - drag * 1e-6);
+        if (distance < 210.0) grounded = true;
+        if (shell <= 600.0) { if (grounded) uVel = VectorLF3.zero; }
+        float altitude = (float)distance;
+        if (!exploded && altitude < 270f) exploded = true;
+        if (altitude > 270f + blastRadius1) life -= 1;
+        if (altitude > 200f - blastRadius1 && altitude < 250f) burst = true;
+        uPos = uPos + uVel * (1.0 / 60.0);
+        life -= spare0 + spare111;
+    }
+    /// <summary>
+    /// Stand-in: an explosive hitting the ground band (200 less its blast radius to 250) clears the
+    /// vegetation around the impact when it went off below 225.
+    /// </summary>
+    public void BombFactoryObjects(SkillSystem skillSystem, float height, ref SkillTarget target, ref Vector3 impact)
+    {
+        PlanetFactory factory = skillSystem.astroFactories?[nearPlanetAstroId];
+        if (factory == null) return;
+        float altitude = impact.magnitude;
+        VegeData[] vegePool = factory.vegePool;
+        vegeHits = 0;
+        if (altitude > 200f - blastRadius1 && altitude < 250f)
+        {
+            for (int k = 1; k < vegePool.Length; k++)
+            {
+                if (height < 225f)
+                {
+                    ref VegeData vege = ref vegePool[k];
+                    if (vege.id != 0 && (vege.pos - impact).sqrMagnitude < blastRadius1 * blastRadius1) { vege = default; vegeHits++; }
+                }
+            }
+        }
+    }
+}
+public struct Bomb_Liquid
+{
+    public int nearPlanetAstroId;
+    public VectorLF3 uPos;
+    public VectorLF3 uVel;
+    public float blastRadius1;
+    public bool exploded;
+    public bool grounded;
+    public bool burst;
+    public int life;
+    /// <summary>
+    /// Stand-in: a liquid bomb. The bomb falls toward the nearest planet; near it (800) drag
+    /// grows, under 210 it samples the ground, a solid (shell at most 600) planet stops it, and it
+    /// bursts in the ground band (200 less its blast radius to 250). Its locals sit in the game
+    /// method's slots (galaxy 3, astro 94, radius 95, distance 97), which the plug-in's transpilers
+    /// check; the spare slots hold nothing.
+    /// </summary>
+    public void TickSkillLogic(SkillSystem skillSystem, long time)
+    {
+        int spare0 = 0;
+        int spare1 = 0;
+        int spare2 = 0;
+        GalaxyData galaxy = skillSystem.sector.galaxy;
+        int spare4 = 0;
+        int spare5 = 0;
+        int spare6 = 0;
+        int spare7 = 0;
+        int spare8 = 0;
+        int spare9 = 0;
+        int spare10 = 0;
+        int spare11 = 0;
+        int spare12 = 0;
+        int spare13 = 0;
+        int spare14 = 0;
+        int spare15 = 0;
+        int spare16 = 0;
+        int spare17 = 0;
+        int spare18 = 0;
+        int spare19 = 0;
+        int spare20 = 0;
+        int spare21 = 0;
+        int spare22 = 0;
+        int spare23 = 0;
+        int spare24 = 0;
+        int spare25 = 0;
+        int spare26 = 0;
+        int spare27 = 0;
+        int spare28 = 0;
+        int spare29 = 0;
+        int spare30 = 0;
+        int spare31 = 0;
+        int spare32 = 0;
+        int spare33 = 0;
+        int spare34 = 0;
+        int spare35 = 0;
+        int spare36 = 0;
+        int spare37 = 0;
+        int spare38 = 0;
+        int spare39 = 0;
+        int spare40 = 0;
+        int spare41 = 0;
+        int spare42 = 0;
+        int spare43 = 0;
+        int spare44 = 0;
+        int spare45 = 0;
+        int spare46 = 0;
+        int spare47 = 0;
+        int spare48 = 0;
+        int spare49 = 0;
+        int spare50 = 0;
+        int spare51 = 0;
+        int spare52 = 0;
+        int spare53 = 0;
+        int spare54 = 0;
+        int spare55 = 0;
+        int spare56 = 0;
+        int spare57 = 0;
+        int spare58 = 0;
+        int spare59 = 0;
+        int spare60 = 0;
+        int spare61 = 0;
+        int spare62 = 0;
+        int spare63 = 0;
+        int spare64 = 0;
+        int spare65 = 0;
+        int spare66 = 0;
+        int spare67 = 0;
+        int spare68 = 0;
+        int spare69 = 0;
+        int spare70 = 0;
+        int spare71 = 0;
+        int spare72 = 0;
+        int spare73 = 0;
+        int spare74 = 0;
+        int spare75 = 0;
+        int spare76 = 0;
+        int spare77 = 0;
+        int spare78 = 0;
+        int spare79 = 0;
+        int spare80 = 0;
+        int spare81 = 0;
+        int spare82 = 0;
+        int spare83 = 0;
+        int spare84 = 0;
+        int spare85 = 0;
+        int spare86 = 0;
+        int spare87 = 0;
+        int spare88 = 0;
+        int spare89 = 0;
+        int spare90 = 0;
+        int spare91 = 0;
+        int spare92 = 0;
+        int spare93 = 0;
+        int astro = nearPlanetAstroId;
+        double radius = 0.0;
+        int spare96 = 0;
+        double distance = 0.0;
+        PlanetData planet = galaxy.PlanetById(astro);
+        radius = planet != null ? planet.realRadius : 0.0;
+        VectorLF3 center = planet != null ? planet.uPosition : VectorLF3.zero;
+        distance = (uPos - center).magnitude;
+        double shell = planet != null && planet.type == EPlanetType.Gas ? 800.0 : radius;
+        double drag = 0.0;
+        if (distance < 800.0) drag = 10.0 * (800.0 - distance);
+        uVel = uVel * (1.0 - drag * 1e-6);
+        if (distance < 210.0) grounded = true;
+        if (shell <= 600.0) { if (grounded) uVel = VectorLF3.zero; }
+        float altitude = (float)distance;
+        if (!exploded && altitude < 270f) exploded = true;
+        if (altitude > 200f - blastRadius1 && altitude < 250f) burst = true;
+        uPos = uPos + uVel * (1.0 / 60.0);
+        life -= spare0 + spare96;
     }
 }
 public class GeneralProjectile { }

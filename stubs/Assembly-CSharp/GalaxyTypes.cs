@@ -512,8 +512,20 @@ public class SpaceSector
 public class HashSystem
 {
     public int UpdateObjectHashAddress(int hashAddress, int objId, Vector3 pos, EObjectType type) { return hashAddress; }
-    public void ClearActiveBuckets() { }
-    public void GetBucketIdxesInArea(Vector3 center, float radius) { }
+    /// <summary>Stand-in: objects kept as id and position; a query marks the ids within range as active.</summary>
+    public List<int> ids = new List<int>();
+    public List<Vector3> positions = new List<Vector3>();
+    public int[] activeIds = new int[0];
+    public int activeCount;
+    public void AddObject(int objId, Vector3 pos) { ids.Add(objId); positions.Add(pos); }
+    public void ClearActiveBuckets() { activeCount = 0; }
+    public void GetBucketIdxesInArea(Vector3 center, float radius)
+    {
+        var found = new List<int>();
+        for (int i = 0; i < ids.Count; i++) if ((positions[i] - center).sqrMagnitude <= radius * radius) found.Add(ids[i]);
+        activeIds = found.ToArray();
+        activeCount = activeIds.Length;
+    }
 }
 public static class PlanetModelingManager
 {
