@@ -180,10 +180,268 @@ public struct EnemyUnitComponent
         }
         hash.ClearActiveBuckets();
     }
-    public void CheckVisible(StarData star, SpaceSector sector, ref VectorLF3 upos, ref VectorLF3 target, int astroId) { }
-    public void RunBehavior_Engage_SLancer(SpaceSector sector, EnemyDFHiveSystem hive, ref EnemyData enemy) { }
-    public void SeekToHive_Space() { }
-    public void SeekToTargetPoint_Space() { }
+    /// <summary>Stand-in: a ground ranger hovers between 212 and 225 from its planet's centre while engaging.</summary>
+    public void RunBehavior_Engage_GRanger(PlanetFactory factory, ref EnemyData enemy)
+    {
+        float maximum = 225f;
+        float minimum = 212f;
+        double height = enemy.pos.magnitude;
+        if (height > maximum) enemy.pos = enemy.pos.normalized * maximum;
+        else if (height < minimum) enemy.pos = enemy.pos.normalized * minimum;
+    }
+    /// <summary>Stand-in: a ground raider's height (ground plus lift) is held between 202 and 206.</summary>
+    public void RunBehavior_Engage_GRaider(PlanetFactory factory, ref EnemyData enemy)
+    {
+        float ground = (float)enemy.pos.magnitude;
+        float lift = enemy.vel.y;
+        if (ground + lift > 206f) lift = 206f - ground;
+        if (ground + lift < 202f) lift = 202f - ground;
+        enemy.vel.y = lift;
+    }
+    /// <summary>Stand-in: a ground guardian's height (ground plus lift) is held between 228 and 255.</summary>
+    public void RunBehavior_Engage_GGuardian(PlanetFactory factory, ref EnemyData enemy)
+    {
+        float ground = (float)enemy.pos.magnitude;
+        float lift = enemy.vel.y;
+        if (ground + lift > 255f) lift = 255f - ground;
+        if (ground + lift < 228f) lift = 228f - ground;
+        enemy.vel.y = lift;
+    }
+    /// <summary>Stand-in: the target is visible unless one of the star's astros (other than the ignored one) lies across the line to it.</summary>
+    public bool CheckVisible(StarData star, SpaceSector sector, ref VectorLF3 targetUPos, ref VectorLF3 selfUPos, int ignoreAstroId)
+    {
+        VectorLF3 direction = targetUPos - selfUPos;
+        double length = direction.magnitude;
+        int starAstroId = star.astroId;
+        for (int astro = starAstroId; astro < starAstroId + 100 && astro < sector.galaxyAstros.Length; astro++)
+        {
+            if (astro == ignoreAstroId) continue;
+            float radius = sector.galaxyAstros[astro].uRadius;
+            if (radius <= 0f) continue;
+            VectorLF3 offset = sector.galaxyAstros[astro].uPos - selfUPos;
+            double along = VectorLF3.Dot(offset, direction) / length;
+            if (along > 0.0 && along < length && (offset - direction * (along / length)).magnitude < radius) return false;
+        }
+        return true;
+    }
+    /// <summary>
+    /// Stand-in: an engaging space lancer is pushed away from the star's astros it comes within
+    /// 1000 of, then moves one tick. Its locals sit in the game method's slots (position 8, velocity
+    /// 10, force 28-30, star 41, first astro 42, astro 44), which the plug-in's transpiler checks;
+    /// the spare slots hold nothing.
+    /// </summary>
+    public void RunBehavior_Engage_SLancer(SpaceSector sector, EnemyDFHiveSystem hive, ref EnemyData enemy)
+    {
+        int spare0 = 0;
+        int spare1 = 0;
+        int spare2 = 0;
+        int spare3 = 0;
+        int spare4 = 0;
+        int spare5 = 0;
+        int spare6 = 0;
+        int spare7 = 0;
+        ref VectorLF3 localPosition = ref enemy.pos;
+        int spare9 = 0;
+        Vector3 velocity = enemy.vel;
+        int spare11 = 0;
+        int spare12 = 0;
+        int spare13 = 0;
+        int spare14 = 0;
+        int spare15 = 0;
+        int spare16 = 0;
+        int spare17 = 0;
+        int spare18 = 0;
+        int spare19 = 0;
+        int spare20 = 0;
+        int spare21 = 0;
+        int spare22 = 0;
+        int spare23 = 0;
+        int spare24 = 0;
+        int spare25 = 0;
+        int spare26 = 0;
+        int spare27 = 0;
+        float forceX = 0f;
+        float forceY = 0f;
+        float forceZ = 0f;
+        int spare31 = 0;
+        int spare32 = 0;
+        int spare33 = 0;
+        int spare34 = 0;
+        int spare35 = 0;
+        int spare36 = 0;
+        int spare37 = 0;
+        int spare38 = 0;
+        int spare39 = 0;
+        int spare40 = 0;
+        StarData star = hive.starData;
+        int firstAstro = star.astroId;
+        int spare43 = 0;
+        int astro = 0;
+        for (astro = firstAstro; astro < firstAstro + 100 && astro < sector.galaxyAstros.Length; astro++)
+        {
+            float radius = sector.galaxyAstros[astro].uRadius;
+            if (radius <= 0f) continue;
+            VectorLF3 away = localPosition - sector.galaxyAstros[astro].uPos;
+            double gap = away.magnitude - radius;
+            if (gap >= 1000.0) continue;
+            VectorLF3 push = away.normalized * ((1000.0 - gap) * 0.001);
+            forceX += (float)push.x;
+            forceY += (float)push.y;
+            forceZ += (float)push.z;
+        }
+        velocity = velocity + new Vector3(forceX, forceY, forceZ);
+        localPosition.x = localPosition.x + velocity.x * (1d / 60d);
+        localPosition.y = localPosition.y + velocity.y * (1d / 60d);
+        ref double z = ref localPosition.z;
+        z = z + velocity.z * (1d / 60d);
+        float speedX = velocity.x;
+        enemy.vel = new Vector3(speedX, velocity.y, velocity.z);
+        enemy.astroId += spare0 + spare9 + spare43;
+    }
+    /// <summary>
+    /// Stand-in: a space unit heads back to its hive, steering around the nearest astro ahead within a lookahead
+    /// margin. Its locals sit in the game method's slots (start 0, velocity 2, star 5, position 6,
+    /// heading 11, host id 14, nearest 25, margin 29, candidate 30, obstacle 36), which the
+    /// plug-in's transpilers check; the spare slots hold nothing.
+    /// </summary>
+    public void SeekToHive_Space(SpaceSector sector, EnemyDFHiveSystem hive, ref EnemyData enemy, PrefabDesc desc)
+    {
+        VectorLF3 start = enemy.pos;
+        int spare1 = 0;
+        ref Vector3 velocity = ref enemy.vel;
+        int spare3 = 0;
+        int spare4 = 0;
+        StarData star = hive.starData;
+        VectorLF3 position = enemy.pos;
+        int spare7 = 0;
+        int spare8 = 0;
+        int spare9 = 0;
+        int spare10 = 0;
+        Vector3 heading = velocity.normalized;
+        int spare12 = 0;
+        int spare13 = 0;
+        int hostId = star.astroId;
+        int spare15 = 0;
+        int spare16 = 0;
+        int spare17 = 0;
+        int spare18 = 0;
+        int spare19 = 0;
+        int spare20 = 0;
+        int spare21 = 0;
+        int spare22 = 0;
+        int spare23 = 0;
+        int spare24 = 0;
+        int nearest = -1;
+        int spare26 = 0;
+        int spare27 = 0;
+        int spare28 = 0;
+        float margin = 0f;
+        int candidate = 0;
+        int spare31 = 0;
+        int spare32 = 0;
+        int spare33 = 0;
+        int spare34 = 0;
+        int spare35 = 0;
+        ref AstroData obstacle = ref sector.galaxyAstros[hostId];
+        double speed = velocity.magnitude;
+        margin = 5000f * (float)speed;
+        double nearestDistance = double.MaxValue;
+        for (candidate = hostId + 1; candidate < sector.galaxyAstros.Length && candidate < hostId + 100; candidate++)
+        {
+            float radius = sector.galaxyAstros[candidate].uRadius;
+            if (radius <= 0f) continue;
+            VectorLF3 offset = sector.galaxyAstros[candidate].uPos - position;
+            double along = VectorLF3.Dot(offset, (VectorLF3)heading);
+            if (along > 0.0 && along < margin + radius && along < nearestDistance) { nearest = candidate; nearestDistance = along; }
+        }
+        if (nearest > 0)
+        {
+            obstacle = ref sector.galaxyAstros[nearest];
+            heading = (heading + (Vector3)(position - obstacle.uPos).normalized).normalized;
+            velocity = (Vector3)heading * (float)speed;
+        }
+        position.x = position.x + velocity.x * (1d / 60d);
+        position.y = position.y + velocity.y * (1d / 60d);
+        position.z = position.z + velocity.z * (1d / 60d);
+        double moved = (start - position).magnitude;
+        enemy.pos = position;
+        enemy.astroId = moved > 0.0 ? enemy.astroId : enemy.astroId + spare1 + spare3 + spare4;
+    }
+    /// <summary>
+    /// Stand-in: a space unit heads for its target point, steering around the nearest astro ahead within a lookahead
+    /// margin. Its locals sit in the game method's slots (start 0, velocity 2, star 5, position 6,
+    /// heading 12, host id 15, nearest 31, margin 35, candidate 36, obstacle 42), which the
+    /// plug-in's transpilers check; the spare slots hold nothing.
+    /// </summary>
+    public void SeekToTargetPoint_Space(SpaceSector sector, EnemyDFHiveSystem hive, ref EnemyData enemy, PrefabDesc desc)
+    {
+        VectorLF3 start = enemy.pos;
+        int spare1 = 0;
+        ref Vector3 velocity = ref enemy.vel;
+        int spare3 = 0;
+        int spare4 = 0;
+        StarData star = hive.starData;
+        VectorLF3 position = enemy.pos;
+        int spare7 = 0;
+        int spare8 = 0;
+        int spare9 = 0;
+        int spare10 = 0;
+        int spare11 = 0;
+        VectorLF3 heading = ((VectorLF3)velocity).normalized;
+        int spare13 = 0;
+        int spare14 = 0;
+        int hostId = star.astroId;
+        int spare16 = 0;
+        int spare17 = 0;
+        int spare18 = 0;
+        int spare19 = 0;
+        int spare20 = 0;
+        int spare21 = 0;
+        int spare22 = 0;
+        int spare23 = 0;
+        int spare24 = 0;
+        int spare25 = 0;
+        int spare26 = 0;
+        int spare27 = 0;
+        int spare28 = 0;
+        int spare29 = 0;
+        int spare30 = 0;
+        int nearest = -1;
+        int spare32 = 0;
+        int spare33 = 0;
+        int spare34 = 0;
+        float margin = 0f;
+        int candidate = 0;
+        int spare37 = 0;
+        int spare38 = 0;
+        int spare39 = 0;
+        int spare40 = 0;
+        int spare41 = 0;
+        ref AstroData obstacle = ref sector.galaxyAstros[hostId];
+        double speed = velocity.magnitude;
+        margin = 5000f * (float)speed;
+        double nearestDistance = double.MaxValue;
+        for (candidate = hostId + 1; candidate < sector.galaxyAstros.Length && candidate < hostId + 100; candidate++)
+        {
+            float radius = sector.galaxyAstros[candidate].uRadius;
+            if (radius <= 0f) continue;
+            VectorLF3 offset = sector.galaxyAstros[candidate].uPos - position;
+            double along = VectorLF3.Dot(offset, heading);
+            if (along > 0.0 && along < margin + radius && along < nearestDistance) { nearest = candidate; nearestDistance = along; }
+        }
+        if (nearest > 0)
+        {
+            obstacle = ref sector.galaxyAstros[nearest];
+            heading = (heading + (position - obstacle.uPos).normalized).normalized;
+            velocity = (Vector3)heading * (float)speed;
+        }
+        position.x = position.x + velocity.x * (1d / 60d);
+        position.y = position.y + velocity.y * (1d / 60d);
+        position.z = position.z + velocity.z * (1d / 60d);
+        double moved = (start - position).magnitude;
+        enemy.pos = position;
+        enemy.astroId = moved > 0.0 ? enemy.astroId : enemy.astroId + spare1 + spare3 + spare4;
+    }
 }
 public class DFRelayComponent
 {
@@ -1173,10 +1431,132 @@ public struct TurretComponent { public int id; public Vector3 muzzleWPos;
         float altitude = local.magnitude - 200f;
         return altitude < range && (local - muzzleWPos).sqrMagnitude <= range * range;
     } public Vector3 CalculateMuzzleWorldPosition(float muzzleY, ref EntityData entity) => entity.pos + entity.rot * new Vector3(0f, muzzleY, 0f); }
-public struct UnitComponent { public int id; }
+public struct UnitComponent
+{
+    public int id;
+    /// <summary>Stand-in: a laser drone hovers between 212 and 225 from the planet's centre while engaging.</summary>
+    public void RunBehavior_Engage_AttackLaser_Ground(PlanetFactory factory, Mecha mecha, PrefabDesc desc, ref CraftData craft, ref CombatSettings settings, ref CombatUpgradeData upgrades)
+    {
+        float maximum = 225f;
+        float minimum = 212f;
+        float height = (float)craft.pos.magnitude;
+        if (height > maximum) craft.pos = craft.pos.normalized * maximum;
+        else if (height < minimum) craft.pos = craft.pos.normalized * minimum;
+    }
+    /// <summary>Stand-in: a plasma drone hovers between 212 and 225 from the planet's centre while engaging.</summary>
+    public void RunBehavior_Engage_AttackPlasma_Ground(PlanetFactory factory, Mecha mecha, PrefabDesc desc, ref CraftData craft, ref CombatSettings settings, ref CombatUpgradeData upgrades)
+    {
+        float maximum = 225f;
+        float minimum = 212f;
+        float height = (float)craft.pos.magnitude;
+        if (height > maximum) craft.pos = craft.pos.normalized * maximum;
+        else if (height < minimum) craft.pos = craft.pos.normalized * minimum;
+    }
+    /// <summary>Stand-in: a shield drone hovers between 212 and 225 from the planet's centre while engaging.</summary>
+    public void RunBehavior_Engage_DefenseShield_Ground(PlanetFactory factory, Mecha mecha, PrefabDesc desc, ref CraftData craft, ref CombatSettings settings, ref CombatUpgradeData upgrades)
+    {
+        float maximum = 225f;
+        float minimum = 212f;
+        float height = (float)craft.pos.magnitude;
+        if (height > maximum) craft.pos = craft.pos.normalized * maximum;
+        else if (height < minimum) craft.pos = craft.pos.normalized * minimum;
+    }
+}
 public struct FleetComponent { public int id; }
-public struct DFTinderComponent { public int id; public void TinderSailLogic(SpaceSector sector, AstroData[] astroPoses, AstroData[] galaxyAstros, ref EnemyData enemy, ref AnimData anim) { } }
-public struct DFGTurretComponent { public int id; }
+public struct DFTinderComponent
+{
+    public int id;
+    public int targetHiveAstroId;
+    public float progress;
+    /// <summary>
+    /// Stand-in: a tinder sails toward its target hive, steering around the nearest astro ahead
+    /// within a lookahead margin, and is done on arrival. Its locals sit in the game method's slots
+    /// (heading 9, position 10, arrived 15, star 19, nearest 31, margin 35, candidate 36, obstacle
+    /// 42), which the plug-in's transpilers check; the spare slots hold nothing.
+    /// </summary>
+    public void TinderSailLogic(SpaceSector sector, AstroData[] astroPoses, AstroData[] galaxyAstros, ref EnemyData enemy, ref AnimData anim)
+    {
+        int spare0 = 0;
+        int spare1 = 0;
+        int spare2 = 0;
+        int spare3 = 0;
+        int spare4 = 0;
+        int spare5 = 0;
+        int spare6 = 0;
+        int spare7 = 0;
+        int spare8 = 0;
+        Vector3 heading = enemy.vel.normalized;
+        VectorLF3 position = enemy.pos;
+        int spare11 = 0;
+        int spare12 = 0;
+        int spare13 = 0;
+        int spare14 = 0;
+        bool arrived = false;
+        int spare16 = 0;
+        int spare17 = 0;
+        int spare18 = 0;
+        StarData star = sector.galaxy.StarById(enemy.astroId / 100);
+        int spare20 = 0;
+        int spare21 = 0;
+        int spare22 = 0;
+        int spare23 = 0;
+        int spare24 = 0;
+        int spare25 = 0;
+        int spare26 = 0;
+        int spare27 = 0;
+        int spare28 = 0;
+        int spare29 = 0;
+        int spare30 = 0;
+        int nearest = -1;
+        int spare32 = 0;
+        int spare33 = 0;
+        int spare34 = 0;
+        float margin = 0f;
+        int candidate = 0;
+        int spare37 = 0;
+        int spare38 = 0;
+        int spare39 = 0;
+        int spare40 = 0;
+        int spare41 = 0;
+        ref AstroData obstacle = ref astroPoses[0];
+        float speed = enemy.vel.magnitude;
+        margin = 5000f * speed;
+        int hostId = star.astroId;
+        double nearestDistance = double.MaxValue;
+        for (candidate = hostId + 1; candidate < astroPoses.Length && candidate < hostId + 100; candidate++)
+        {
+            float radius = astroPoses[candidate].uRadius;
+            if (radius <= 0f) continue;
+            VectorLF3 offset = astroPoses[candidate].uPos - position;
+            double along = VectorLF3.Dot(offset, (VectorLF3)heading);
+            if (along > 0.0 && along < margin + radius && along < nearestDistance) { nearest = candidate; nearestDistance = along; }
+        }
+        if (nearest > 0)
+        {
+            obstacle = ref astroPoses[nearest];
+            heading = (heading + (Vector3)(position - obstacle.uPos).normalized).normalized;
+        }
+        VectorLF3 toTarget = galaxyAstros[targetHiveAstroId].uPos - position;
+        arrived = toTarget.magnitude < speed;
+        enemy.pos.x = position.x + heading.x * speed;
+        enemy.pos.y = position.y + heading.y * speed;
+        enemy.pos.z = position.z + heading.z * speed;
+        if (arrived) progress = 1f;
+        anim.time += spare0;
+    }
+}
+public struct DFGTurretComponent
+{
+    public int id;
+    public Vector3 muzzle;
+    public Vector3 aimDirection;
+    public bool blocked;
+    /// <summary>Stand-in: a base turret's aim is blocked when the 200-long ray meets the ground sphere (197.6).</summary>
+    public void Aim(PlanetFactory factory, DFGBaseComponent baseComponent, EnemyBuilderComponent[] builders, EAggressiveLevel level, int targetId)
+    {
+        blocked = Phys.RayCastSphere(muzzle, aimDirection, 200f, Vector3.zero, 197.6f);
+    }
+}
 public struct EnemyBuilderComponent { public int id; }
 public class DFGBaseComponent { }
 public class ConstructionModuleComponent { }
@@ -1647,9 +2027,59 @@ public struct Bomb_Liquid
 public class GeneralProjectile { }
 public class GeneralMissile { }
 public class GeneralExpImpProjectile { }
-public class LocalGeneralProjectile { }
-public class LocalLaserOneShot { }
-public class LocalLaserContinuous { }
+public class LocalGeneralProjectile
+{
+    public int astroId;
+    public Vector3 pos;
+    public Vector3 vel;
+    public bool hitGround;
+    /// <summary>Stand-in: a projectile over a planet flies on until it drops inside the ground sphere (197.5, squared 39006.25).</summary>
+    public void TickSkillLogic(SkillSystem skillSystem)
+    {
+        PlanetFactory factory = skillSystem.astroFactories[astroId];
+        if (factory == null) return;
+        pos = pos + vel * (1f / 60f);
+        if (pos.x * pos.x + pos.y * pos.y + pos.z * pos.z < 39006.25f) hitGround = true;
+    }
+}
+public class LocalLaserOneShot
+{
+    public int astroId;
+    public Vector3 beginPos;
+    public Vector3 endPos;
+    public bool hitGround;
+    /// <summary>Stand-in: a one-shot laser on a planet stops where it meets the ground sphere (197.5).</summary>
+    public void TickSkillLogic(SkillSystem skillSystem, PlanetFactory[] factories)
+    {
+        int spare0 = 0, spare1 = 0, spare2 = 0, spare3 = 0;
+        PlanetFactory factory = skillSystem.astroFactories[astroId];
+        if (factory == null) return;
+        Vector3 origin = beginPos;
+        Vector3 direction = (endPos - beginPos).normalized;
+        Vector3 center = Vector3.zero;
+        RCHCPU hit = default;
+        hitGround = Phys.RayCastSphere(ref origin, ref direction, (endPos - beginPos).magnitude, ref center, 197.5f, ref hit);
+        if (hitGround) endPos = hit.point;
+        spare0 += spare1 + spare2 + spare3;
+    }
+}
+public class LocalLaserContinuous
+{
+    public int astroId;
+    public Vector3 beginPos;
+    public Vector3 endPos;
+    public bool hitGround;
+    /// <summary>Stand-in: a continuous laser on a planet stops where it meets the ground sphere (198.5).</summary>
+    public void TickSkillLogic(SkillSystem skillSystem, PlanetFactory[] factories)
+    {
+        Vector3 origin = beginPos;
+        Vector3 direction = (endPos - beginPos).normalized;
+        Vector3 center = Vector3.zero;
+        RCHCPU hit = default;
+        hitGround = Phys.RayCastSphere(ref origin, ref direction, (endPos - beginPos).magnitude, ref center, 198.5f, ref hit);
+        if (hitGround) endPos = hit.point;
+    }
+}
 public class SpaceLaserOneShot { }
 public class DysonSwarm { public StarData starData; public SailOrbit[] orbits = new SailOrbit[1]; }
 public struct SailOrbit { public float radius; public int count; }

@@ -320,6 +320,13 @@ public class UIEnemyBriefInfo : ManualBehaviour
 {
     public SpaceSector sector;
     public EnemyData enemyInfo;
+    public Vector3 markerPos;
+    /// <summary>Stand-in: the brief info marks a ground base at its drilling pit, 201 from the planet's centre.</summary>
+    protected override void _OnUpdate()
+    {
+        Vector3 up = (Vector3)enemyInfo.pos;
+        markerPos = up.normalized * 201f;
+    }
 }
 public class UIDispenserWindow : ManualBehaviour
 {
