@@ -777,6 +777,7 @@ public class StationComponent
 public class PlanetFactory
 {
     public PlanetData planet { get; set; }
+    public int index;
     public EntityData[] entityPool = new EntityData[1];
     public int entityCursor = 1;
     public int entityCount;
@@ -972,6 +973,7 @@ public class PlanetSimulator : MonoBehaviour
     public Material atmoMatLate;
     public Vector4 atmoMatRadiusParam;
     public Vector3 sunDirection;
+    public void SetPlanetData(PlanetData planet) { planetData = planet; }
     /// <summary>Stand-in: places the planet relative to the player and points its light away from its star.</summary>
     public void UpdateUniversalPosition(Vector3 playerLPos, VectorLF3 playerUPos, Vector3 cameraPos)
     {
@@ -1434,6 +1436,44 @@ public struct TurretComponent { public int id; public Vector3 muzzleWPos;
 public struct UnitComponent
 {
     public int id;
+    public int craftId;
+    public bool canFire;
+    /// <summary>Stand-in: a unit may fire while its craft is near its star (within 100000).</summary>
+    public void UpdateFireCondition(ref CraftData craft, SpaceSector sector, long time)
+    {
+        canFire = craft.astroId > 0 && craft.pos.magnitude < 100000.0;
+    }
+    /// <summary>Stand-in: the craft belongs to the planet it orbits or else to its star.</summary>
+    public void DetermineCraftAstroId(SpaceSector sector, ref CraftData craft)
+    {
+        int orbiting = FleetComponent.DetermineOrbitingAstro(sector, ref craft);
+        if (orbiting > 0) craft.astroId = orbiting;
+    }
+    /// <summary>Stand-in: a unit heading for a target inside an astro aims for a point just outside it.</summary>
+    public bool GetAstroAvoidanceTargetPos(SpaceSector sector, float speed, int targetAstroId, ref VectorLF3 targetUPos, ref CraftData craft)
+    {
+        if (targetAstroId <= 0 || targetAstroId >= sector.galaxyAstros.Length) return false;
+        VectorLF3 away = targetUPos - sector.galaxyAstros[targetAstroId].uPos;
+        double radius = sector.galaxyAstros[targetAstroId].uRadius + speed;
+        if (away.magnitude >= radius) return false;
+        targetUPos = sector.galaxyAstros[targetAstroId].uPos + away.normalized * radius;
+        return true;
+    }
+    /// <summary>Stand-in: the target is hidden when a planet of the star lies across the line from the craft.</summary>
+    public bool IsPlanetaryOcclusion(SpaceSector sector, int starAstroId, ref VectorLF3 targetUPos, ref CraftData craft)
+    {
+        VectorLF3 direction = targetUPos - craft.pos;
+        double length = direction.magnitude;
+        for (int astro = starAstroId + 1; astro < starAstroId + 100 && astro < sector.galaxyAstros.Length; astro++)
+        {
+            float radius = sector.galaxyAstros[astro].uRadius;
+            if (radius <= 0f) continue;
+            VectorLF3 offset = sector.galaxyAstros[astro].uPos - craft.pos;
+            double along = VectorLF3.Dot(offset, direction) / length;
+            if (along > 0.0 && along < length && (offset - direction * (along / length)).magnitude < radius) return true;
+        }
+        return false;
+    }
     /// <summary>Stand-in: a laser drone hovers between 212 and 225 from the planet's centre while engaging.</summary>
     public void RunBehavior_Engage_AttackLaser_Ground(PlanetFactory factory, Mecha mecha, PrefabDesc desc, ref CraftData craft, ref CombatSettings settings, ref CombatUpgradeData upgrades)
     {
@@ -1462,7 +1502,22 @@ public struct UnitComponent
         else if (height < minimum) craft.pos = craft.pos.normalized * minimum;
     }
 }
-public struct FleetComponent { public int id; }
+public struct FleetComponent
+{
+    public int id;
+    /// <summary>Stand-in: a fleet orbits the nearest planet of its star when within 400 of its surface; otherwise it stays with the star.</summary>
+    public static int DetermineOrbitingAstro(SpaceSector sector, ref CraftData craft)
+    {
+        StarData star = sector.galaxy.StarById(craft.astroId / 100);
+        if (star == null || star.planetCount == 0) return 0;
+        int starAstroId = star.astroId;
+        PlanetData planet;
+        double distance = 0.0;
+        planet = sector.GetNearestPlanet(starAstroId, ref distance, ref craft.pos, true);
+        if (distance < planet.realRadius + 400f) return planet.astroId;
+        return starAstroId;
+    }
+}
 public struct DFTinderComponent
 {
     public int id;
@@ -2083,7 +2138,56 @@ public class LocalLaserContinuous
 public class SpaceLaserOneShot { }
 public class DysonSwarm { public StarData starData; public SailOrbit[] orbits = new SailOrbit[1]; }
 public struct SailOrbit { public float radius; public int count; }
-public class CombatSpaceSystem { }
+public class CombatSpaceSystem
+{
+    public SpaceSector spaceSector;
+    public UnitComponent[] units = new UnitComponent[1];
+    public int unitCursor = 1;
+    public CraftData[] crafts = new CraftData[1];
+    /// <summary>
+    /// Stand-in: each tick every space unit checks whether it may fire, its craft moves one tick
+    /// and takes the astro it now belongs to. The craft reference sits in slot 25, as in the game's
+    /// method, which the plug-in's transpiler checks; the spare slots hold nothing.
+    /// </summary>
+    public void GameTick(long time)
+    {
+        int spare0 = 0;
+        int spare1 = 0;
+        int spare2 = 0;
+        int spare3 = 0;
+        int spare4 = 0;
+        int spare5 = 0;
+        int spare6 = 0;
+        int spare7 = 0;
+        int spare8 = 0;
+        int spare9 = 0;
+        int spare10 = 0;
+        int spare11 = 0;
+        int spare12 = 0;
+        int spare13 = 0;
+        int spare14 = 0;
+        int spare15 = 0;
+        int spare16 = 0;
+        int spare17 = 0;
+        int spare18 = 0;
+        int spare19 = 0;
+        int spare20 = 0;
+        int spare21 = 0;
+        int spare22 = 0;
+        ref UnitComponent unit = ref units[0];
+        int i = 0;
+        ref CraftData craft = ref crafts[0];
+        for (i = 1; i < unitCursor; i++)
+        {
+            unit = ref units[i];
+            craft = ref crafts[unit.craftId];
+            unit.UpdateFireCondition(ref craft, spaceSector, time);
+            craft.pos = craft.pos + (VectorLF3)craft.vel * (1.0 / 60.0);
+            unit.DetermineCraftAstroId(spaceSector, ref craft);
+        }
+        unitCursor += spare0;
+    }
+}
 public class GameLogic { }
 public class SpaceCapsule : MonoBehaviour { }
 public class LogisticDroneRenderer
@@ -2108,9 +2212,19 @@ public class LogisticDroneRenderer
         dronesBuffer.SetData(dronesArr, 0, 0, droneCount);
     }
 }
-public class PlayerFootsteps : MonoBehaviour { }
+public class PlayerFootsteps : MonoBehaviour
+{
+    public Player player;
+    public int played;
+    public void PlayFootstepEffect(bool water, float volume, bool sprint) { if (player != null && volume > 0f) played++; }
+}
 public class PlayerControlGizmo : MonoBehaviour { }
-public class ProductionStatistics { }
+public class ProductionStatistics
+{
+    public GameData gameData;
+    public int[] factoryStatPool = new int[0];
+    public void Init(GameData _gameData) { gameData = _gameData; factoryStatPool = new int[_gameData.factories.Length]; }
+}
 public class SunLightHandler : MonoBehaviour
 {
     public Light sunlight;

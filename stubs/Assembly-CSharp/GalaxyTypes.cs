@@ -126,6 +126,18 @@ public class GameData
         galaxy = UniverseGen.CreateGalaxy(_gameDesc);
         return galaxy != null;
     }
+    public void Export(BinaryWriter w) { gameDesc.Export(w); }
+    /// <summary>Stand-in: the planet's factory, made on first use in the next free slot.</summary>
+    public PlanetFactory GetOrCreateFactory(PlanetData planet)
+    {
+        if (planet.factory != null) return planet.factory;
+        if (factoryCount >= factories.Length) Array.Resize(ref factories, Math.Max(4, factories.Length * 2));
+        var factory = new PlanetFactory { planet = planet, index = factoryCount };
+        factories[factoryCount++] = factory;
+        planet.factory = factory;
+        planet.factoryIndex = factory.index;
+        return factory;
+    }
     public void Destroy()
     {
         if (history != null) history.UnregEvents();
@@ -283,6 +295,7 @@ public class PlanetData
     public PlanetRawData data;
     public PlanetAuxData aux;
     public PlanetFactory factory;
+    public int factoryIndex = -1;
     public byte[] modData;
     public Material terrainMaterial;
     public Material oceanMaterial;
@@ -306,6 +319,8 @@ public class PlanetRawData
     public VeinData[] veinPool = new VeinData[1];
     public int veinCursor = 1;
     public PlanetRawData(int precision) { this.precision = precision; }
+    /// <summary>Stand-in: the foundation plane level stored for a vertex.</summary>
+    public short GetModPlane(int index) { return (short)(modData != null && index >= 0 && index < modData.Length ? modData[index] : 0); }
     public float QueryHeight(Vector3 position) { return 0f; }
     public float QueryModifiedHeight(Vector3 position) { return QueryHeight(position); }
     public int AddVeinData(VeinData vein)
@@ -374,6 +389,21 @@ public static class StarGen
 public static class PlanetGen
 {
     public static float gasCoef = 1f;
+    /// <summary>Stand-in: the planet takes a theme drawn from those of its kind (gas or not).</summary>
+    public static void SetPlanetTheme(PlanetData planet, int[] themeIds, double rand1, double rand2, double rand3, double rand4, int theme_seed)
+    {
+        var candidates = new List<int>();
+        foreach (int id in themeIds)
+        {
+            ThemeProto proto = LDB.themes.Select(id);
+            if (proto != null && (planet.type == EPlanetType.Gas) == (proto.PlanetType == EPlanetType.Gas)) candidates.Add(id);
+        }
+        if (candidates.Count == 0) return;
+        int index = (int)(rand1 * candidates.Count) % candidates.Count;
+        planet.theme = candidates[index];
+        ThemeProto theme = LDB.themes.Select(planet.theme);
+        planet.type = theme.PlanetType;
+    }
     public static PlanetData CreatePlanet(GalaxyData galaxy, StarData star, GameDesc desc, int[] themeIds, int index, int orbitAround, int orbitIndex, int number, bool gasGiant, int infoSeed, int genSeed) { return null; }
 }
 public class DotNet35Random
@@ -395,7 +425,59 @@ public class GameSave
 {
     public static string SavePath(string saveName) { return System.IO.Path.Combine(GameConfig.gameSaveFolder, saveName + GameSave.saveExt); }
     public const string saveExt = ".dsv";
-    public static GameDesc LoadGameDesc(string saveName) { return null; }
+    public const string saveMagic = "TWSTANDINSAVE";
+    /// <summary>Stand-in save file: a marker, then the game data (its descriptor).</summary>
+    public static bool SaveCurrentGame(string saveName)
+    {
+        if (GameMain.data == null) return false;
+        Directory.CreateDirectory(GameConfig.gameSaveFolder);
+        using (var w = new BinaryWriter(File.Create(SavePath(saveName))))
+        {
+            w.Write(saveMagic);
+            GameMain.data.Export(w);
+        }
+        return true;
+    }
+    public static bool LoadCurrentGame(string saveName)
+    {
+        string path = SavePath(saveName);
+        if (!File.Exists(path)) return false;
+        using (var r = new BinaryReader(File.OpenRead(path)))
+        {
+            if (r.ReadString() != saveMagic) return false;
+            var data = new GameData();
+            data.Import(r);
+            GameMain.data = data;
+        }
+        return true;
+    }
+    public static GameDesc LoadGameDesc(string saveName)
+    {
+        string path = SavePath(saveName);
+        if (!File.Exists(path)) return null;
+        using (var r = new BinaryReader(File.OpenRead(path)))
+        {
+            if (r.ReadString() != saveMagic) return null;
+            var desc = new GameDesc();
+            desc.Import(r);
+            return desc;
+        }
+    }
+    /// <summary>Stand-in: autosaves rotate through five slots, the oldest dropped, the newest written to slot 0.</summary>
+    public static bool AutoSave()
+    {
+        string slot0 = SavePath("_autosave_0");
+        string slot1 = SavePath("_autosave_1");
+        string slot2 = SavePath("_autosave_2");
+        string slot3 = SavePath("_autosave_3");
+        string slot4 = SavePath("_autosave_4");
+        if (File.Exists(slot4)) File.Delete(slot4);
+        if (File.Exists(slot3)) File.Move(slot3, slot4);
+        if (File.Exists(slot2)) File.Move(slot2, slot3);
+        if (File.Exists(slot1)) File.Move(slot1, slot2);
+        if (File.Exists(slot0)) File.Move(slot0, slot1);
+        return SaveCurrentGame("_autosave_0");
+    }
 }
 public static class GameConfig
 {
@@ -500,7 +582,23 @@ public class SpaceSector
     public GalaxyData galaxy;
     public AstroData[] galaxyAstros;
     public static bool IsGalaxyAstro(int astroId) { return astroId > 0 && astroId < 1000000; }
-    public void TransformFromAstro_ref(int astroId, ref VectorLF3 upos, ref VectorLF3 lpos) { }
+    /// <summary>Stand-in: an astro-frame position in universe space (the astro's position added).</summary>
+    public void TransformFromAstro_ref(int astroId, ref VectorLF3 upos, ref VectorLF3 lpos) { upos = galaxyAstros[astroId].uPos + lpos; }
+    /// <summary>Stand-in: the star's planet nearest a position given in the star's frame, with its distance from the surface-less centre.</summary>
+    public PlanetData GetNearestPlanet(int starAstroId, ref double distance, ref VectorLF3 localPos, bool includeMoons)
+    {
+        StarData star = galaxy.StarById(starAstroId / 100);
+        PlanetData nearest = null;
+        distance = double.MaxValue;
+        VectorLF3 upos = galaxyAstros[starAstroId].uPos + localPos;
+        foreach (PlanetData planet in star.planets)
+        {
+            if (!includeMoons && planet.orbitAroundPlanet != null) continue;
+            double d = (upos - galaxyAstros[planet.astroId].uPos).magnitude;
+            if (d < distance) { distance = d; nearest = planet; }
+        }
+        return nearest;
+    }
     public void InverseTransformToAstro_ref(int astroId, ref VectorLF3 upos, ref VectorLF3 lpos) { }
     /// <summary>Stand-in: a universe pose as seen from an astro (its position offset removed).</summary>
     public void InverseTransformToAstro_ref(int astroId, ref VectorLF3 upos, ref Quaternion urot, ref VectorLF3 lpos, ref Quaternion lrot)

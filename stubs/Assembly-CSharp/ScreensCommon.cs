@@ -190,6 +190,8 @@ public class UIStarmapPlanet : ManualBehaviour
 public class UIPlanetDetail : ManualBehaviour
 {
     public PlanetData planet;
+    public void OnPlanetDataSet() { if (planet != null && nameInput != null) nameInput.text = planet.displayName; }
+    public void OnAstroNameChange(int astroId) { if (planet != null && planet.id == astroId) OnPlanetDataSet(); }
     public InputField nameInput;
     public UIInputField nameUIInput;
     public Text typeText;
