@@ -743,8 +743,30 @@ public class StationComponent
 {
     public int id;
     public int planetId;
-    public void CalcArrivalRemainingTime(AstroData[] astros, StationComponent other, float speed, float warpSpeed, int index) { }
-    public void CalcRemoteSingleTripTime(AstroData[] astros, StationComponent other, float speed, float warpSpeed, bool warp, int a, int b) { }
+    public ShipData[] workShipDatas = new ShipData[0];
+    public int workShipCount;
+    /// <summary>Stand-in: time left for a working ship, its remaining path measured beyond its home body's radius.</summary>
+    public float CalcArrivalRemainingTime(AstroData[] astroPoses, StationComponent otherStation, float shipSailSpeed, float shipWarpSpeed, int index)
+    {
+        double remaining = 0.0;
+        ShipData ship = workShipDatas[index];
+        double speed = Math.Max(1.0, ship.uSpeed > shipSailSpeed ? shipWarpSpeed : shipSailSpeed);
+        AstroData home = astroPoses[ship.planetA];
+        AstroData other = astroPoses[ship.planetB];
+        remaining = (ship.uPos - other.uPos).magnitude - home.uRadius;
+        if (remaining < home.uRadius) remaining = home.uRadius;
+        return (float)((remaining + home.uRadius) / speed);
+    }
+    /// <summary>Stand-in: one-way trip time to another station, the path measured from the home body's surface.</summary>
+    public float CalcRemoteSingleTripTime(AstroData[] astroPoses, StationComponent otherStation, float shipSailSpeed, float shipWarpSpeed, bool warp, int direction, int carries)
+    {
+        double distance = 0.0;
+        AstroData home = astroPoses[planetId];
+        AstroData other = astroPoses[otherStation.planetId];
+        distance = (home.uPos - other.uPos).magnitude - home.uRadius;
+        double speed = Math.Max(1.0, warp ? shipWarpSpeed : shipSailSpeed);
+        return (float)(distance / speed);
+    }
     public int gid;
     public DroneData[] workDroneDatas = new DroneData[0];
     public int workDroneCount;
@@ -754,7 +776,170 @@ public class StationComponent
     public SupplyDemandPair[] remotePairs = new SupplyDemandPair[0];
     public bool DispatchDemandShip(StationComponent other) { return other != null && other.planetId != planetId; }
     public bool DispatchSupplyShip(StationComponent other) { return other != null && other.planetId != planetId; }
-    public void InternalTickRemote(PlanetFactory factory, int timeGene, float shipSailSpeed, float shipWarpSpeed, int shipCarries, StationComponent[] gStationPool, AstroData[] astroPoses, VectorLF3 relativePos, Quaternion relativeRot, bool starmap, int[] consumeRegister) { }
+    /// <summary>
+    /// Stand-in: each working ship flies from its home body toward the other station's body,
+    /// moving with its home body's frame, steering around the nearest body ahead near either end.
+    /// Its locals sit in the game method's slots (home 11, ship 25, other 28, departure distance
+    /// 41, near departure 42, arriving 43, cadence 44, frame motion 46, step 47, steering speed
+    /// 56, obstacle 57-59, hosts 62-63, scan indices 66 and 72, steering obstacle 94), which the
+    /// plug-in's transpilers check; the spare slots hold nothing.
+    /// </summary>
+    public void InternalTickRemote(PlanetFactory factory, int timeGene, float shipSailSpeed, float shipWarpSpeed, int shipCarries, StationComponent[] gStationPool, AstroData[] astroPoses, ref VectorLF3 relativePos, ref Quaternion relativeRot, bool starmap, int[] consumeRegister)
+    {
+        int spare0 = 0;
+        int spare1 = 0;
+        int spare2 = 0;
+        int spare3 = 0;
+        int spare4 = 0;
+        int spare5 = 0;
+        int spare6 = 0;
+        int spare7 = 0;
+        int spare8 = 0;
+        int spare9 = 0;
+        int spare10 = 0;
+        ref AstroData home = ref astroPoses[0];
+        int spare12 = 0;
+        int spare13 = 0;
+        int spare14 = 0;
+        int spare15 = 0;
+        int spare16 = 0;
+        int spare17 = 0;
+        int spare18 = 0;
+        int spare19 = 0;
+        int spare20 = 0;
+        int spare21 = 0;
+        int spare22 = 0;
+        int spare23 = 0;
+        int spare24 = 0;
+        ref ShipData ship = ref workShipDatas.Length > 0 ? ref workShipDatas[0] : ref emptyShip;
+        int spare26 = 0;
+        int spare27 = 0;
+        ref AstroData other = ref astroPoses[0];
+        int spare29 = 0;
+        int spare30 = 0;
+        int spare31 = 0;
+        int spare32 = 0;
+        int spare33 = 0;
+        int spare34 = 0;
+        int spare35 = 0;
+        int spare36 = 0;
+        int spare37 = 0;
+        int spare38 = 0;
+        int spare39 = 0;
+        int spare40 = 0;
+        double departureDistanceSquared = 0.0;
+        bool nearDeparture = false;
+        bool arriving = false;
+        int cadence = 0;
+        int spare45 = 0;
+        VectorLF3 frameMotion = VectorLF3.zero;
+        double stepDistance = 0.0;
+        int spare48 = 0;
+        int spare49 = 0;
+        int spare50 = 0;
+        int spare51 = 0;
+        int spare52 = 0;
+        int spare53 = 0;
+        int spare54 = 0;
+        int spare55 = 0;
+        float steeringSpeed = 0f;
+        int obstacleId = 0;
+        double obstacleDot = 0.0;
+        double obstacleDistanceSquared = 0.0;
+        int spare60 = 0;
+        int spare61 = 0;
+        int sourceHost = 0;
+        int destinationHost = 0;
+        int spare64 = 0;
+        int spare65 = 0;
+        int sourceIndex = 0;
+        int spare67 = 0;
+        int spare68 = 0;
+        int spare69 = 0;
+        int spare70 = 0;
+        int spare71 = 0;
+        int destinationIndex = 0;
+        int spare73 = 0;
+        int spare74 = 0;
+        int spare75 = 0;
+        int spare76 = 0;
+        int spare77 = 0;
+        int spare78 = 0;
+        int spare79 = 0;
+        int spare80 = 0;
+        int spare81 = 0;
+        int spare82 = 0;
+        int spare83 = 0;
+        int spare84 = 0;
+        int spare85 = 0;
+        int spare86 = 0;
+        int spare87 = 0;
+        int spare88 = 0;
+        int spare89 = 0;
+        int spare90 = 0;
+        int spare91 = 0;
+        int spare92 = 0;
+        int spare93 = 0;
+        ref AstroData steeringObstacle = ref astroPoses[0];
+        double slack = shipCarries > 0 ? 0.0 : 1.0;
+        for (int s = 0; s < workShipCount; s++)
+        {
+            ship = ref workShipDatas[s];
+            home = ref astroPoses[ship.planetA];
+            other = ref astroPoses[ship.planetB];
+            cadence = (timeGene + s) % 8;
+            steeringSpeed = ship.uSpeed;
+            frameMotion = (home.uPosNext - home.uPos) * 0.0;
+            departureDistanceSquared = (ship.uPos - home.uPos).sqrMagnitude;
+            nearDeparture = departureDistanceSquared < home.uRadius * home.uRadius * 2.25 + slack;
+            arriving = (ship.uPos - other.uPos).sqrMagnitude < other.uRadius * other.uRadius * 4.0;
+            obstacleId = 0;
+            obstacleDot = 0.0;
+            obstacleDistanceSquared = double.MaxValue;
+            sourceHost = ship.planetA / 100 * 100;
+            destinationHost = ship.planetB / 100 * 100;
+            for (sourceIndex = sourceHost; sourceIndex < sourceHost + 10; sourceIndex++)
+            {
+                if (astroPoses[sourceIndex].uRadius > 0f && sourceIndex != ship.planetA)
+                {
+                    VectorLF3 toAstro = astroPoses[sourceIndex].uPos - ship.uPos;
+                    double along = VectorLF3.Dot(toAstro, (VectorLF3)ship.uVel) / Math.Max(1e-6, ship.uVel.magnitude);
+                    double distanceSquared = toAstro.sqrMagnitude;
+                    double lateralSquared = distanceSquared - along * along;
+                    double clearance = astroPoses[sourceIndex].uRadius + 200.0 + steeringSpeed * 0.5;
+                    bool inPath = along > 0.0 && lateralSquared < clearance * clearance;
+                    if (inPath && distanceSquared < obstacleDistanceSquared) { obstacleId = sourceIndex; obstacleDot = along; obstacleDistanceSquared = distanceSquared; }
+                }
+            }
+            for (destinationIndex = destinationHost; destinationIndex < destinationHost + 10; destinationIndex++)
+            {
+                if (astroPoses[destinationIndex].uRadius > 0f && destinationIndex != ship.planetB)
+                {
+                    VectorLF3 toAstro = astroPoses[destinationIndex].uPos - ship.uPos;
+                    double along = VectorLF3.Dot(toAstro, (VectorLF3)ship.uVel) / Math.Max(1e-6, ship.uVel.magnitude);
+                    double distanceSquared = toAstro.sqrMagnitude;
+                    double lateralSquared = distanceSquared - along * along;
+                    double clearance = astroPoses[destinationIndex].uRadius + 200.0 + steeringSpeed * 0.5;
+                    bool inPath = along > 0.0 && lateralSquared < clearance * clearance;
+                    if (inPath && distanceSquared < obstacleDistanceSquared) { obstacleId = destinationIndex; obstacleDot = along; obstacleDistanceSquared = distanceSquared; }
+                }
+            }
+            float turn = 0f;
+            if (obstacleId > 0 && !nearDeparture && !arriving && cadence == 0)
+            {
+                steeringObstacle = ref astroPoses[obstacleId];
+                turn = (float)(steeringObstacle.uRadius / Math.Sqrt(obstacleDistanceSquared));
+                ship.uVel = ship.uVel + (Vector3)(ship.uPos - steeringObstacle.uPos).normalized * turn * steeringSpeed;
+            }
+            stepDistance = ship.uSpeed * (1.0 / 60.0);
+            ship.uPos.x = ship.uPos.x + ship.uVel.x * stepDistance + frameMotion.x;
+            ship.uPos.y = ship.uPos.y + ship.uVel.y * stepDistance + frameMotion.y;
+            ship.uPos.z = ship.uPos.z + ship.uVel.z * stepDistance + frameMotion.z;
+            if (arriving) ship.direction = -ship.direction;
+        }
+        cadence += spare0 + spare26 + spare45 + spare60 + spare64;
+    }
+    private ShipData emptyShip;
     /// <summary>Stand-in: pairs supplies and demands of one item with each other station over routes banned in neither direction.</summary>
     public void RematchRemotePairs(StationComponent[] gStationPool)
     {

@@ -180,7 +180,7 @@ public class GalaxyData
         return star != null && i >= 0 && i < star.planets.Length ? star.planets[i] : null;
     }
     public void UpdatePoses(double time) { }
-    public void GameTick(GameData data, long time, long frame) { }
+    public void GameTick(GameData data, long gameTick, long frame) { UpdatePoses(gameTick / 60.0); }
     public void Free() { stars = null; astrosData = null; graphNodes = null; }
 }
 public class StarData

@@ -285,6 +285,17 @@ public class UIGoalSetting : ManualBehaviour
 public class UIBuildingGrid : MonoBehaviour
 {
     public Renderer gridRnd;
+    private Material material;
+    /// <summary>Stand-in: the build grid shows in build mode and draws within a depth window around the surface.</summary>
+    public void Update()
+    {
+        if (material == null) material = gridRnd != null ? gridRnd.sharedMaterial : null;
+        bool building = GameMain.mainPlayer?.controller?.cmd.type == ECommand.Build;
+        if (gridRnd != null) gridRnd.enabled = building;
+        if (material == null) return;
+        material.SetFloat("_ZMin", -10f);
+        material.SetFloat("_ZMax", 10f);
+    }
 }
 public class UIGame : ManualBehaviour
 {
