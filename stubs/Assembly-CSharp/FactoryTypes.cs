@@ -1206,7 +1206,14 @@ public class PlayerController
         if (PlayerMove_Sail.dndMode) gravity = VectorLF3.zero;
         universalGravity = gravity;
     }
-    public void UpdatePhysicsDirect() { }
+    public float groundHeight;
+    /// <summary>Stand-in: the ground under the player is the planet's terrain height, scaled with the planet.</summary>
+    public void UpdatePhysicsDirect()
+    {
+        PlanetData planet = gameData?.localPlanet;
+        if (planet?.data == null || player == null) return;
+        groundHeight = planet.data.QueryModifiedHeight(player.position) * gameData.localPlanet.scale;
+    }
 }
 public class PlayerMove_Sail : PlayerAction
 {
@@ -1265,7 +1272,13 @@ public class PlayerMove_Fly
 {
     public Player player;
     public float currentAltitude;
-    public void GameTick(long timei) { }
+    public bool walking;
+    /// <summary>Stand-in: flying low over ground (under 3 above it) switches to walking.</summary>
+    public void GameTick(long timei)
+    {
+        if (player == null) return;
+        if (currentAltitude < 3f) walking = true;
+    }
 }
 public class RaycastLogic
 {

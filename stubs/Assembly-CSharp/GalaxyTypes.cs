@@ -112,7 +112,7 @@ public class GameData
     public GameDesc gameDesc;
     public GalaxyData galaxy;
     public GameHistoryData history;
-    public PlanetData localPlanet;
+    public PlanetData localPlanet { get; set; }
     public StarData localStar;
     public Player mainPlayer;
     public bool guideRunning;
@@ -335,7 +335,7 @@ public class PlanetRawData
 public class PlanetAuxData
 {
     public PlanetData planet;
-    public PlanetAuxData(PlanetData planet) { this.planet = planet; }
+    public PlanetAuxData(PlanetData _planet) { planet = _planet; }
     public PlanetGrid mainGrid;
     public PlanetGrid[] customGrids;
     public PlanetGrid activeGrid;
@@ -654,7 +654,22 @@ public struct CombatSettings
 
 public abstract class PlanetAlgorithm
 {
-    public virtual void GenerateVeins() { }
+    public PlanetData planet;
+    protected const int VeinGroups = 6;
+    /// <summary>Stand-in: one vein per group at a random direction, kept where the ground stands at or above the planet's radius.</summary>
+    public virtual void GenerateVeins()
+    {
+        PlanetRawData data = planet.data;
+        var random = new DotNet35Random(planet.seed);
+        for (int group = 1; group <= VeinGroups; group++)
+        {
+            Vector3 direction = RandomDirection(random);
+            if (data.QueryHeight(direction) < planet.realRadius) continue;
+            data.AddVeinData(NewVein(group, direction * data.QueryHeight(direction)));
+        }
+    }
+    protected static Vector3 RandomDirection(DotNet35Random random) => new Vector3((float)random.NextDouble() * 2f - 1f, (float)random.NextDouble() * 2f - 1f, (float)random.NextDouble() * 2f - 1f).normalized;
+    protected static VeinData NewVein(int group, Vector3 pos) => new VeinData { type = (EVeinType)(1 + (group - 1) % 6), groupIndex = (short)group, amount = 1000, pos = pos };
 }
 public class PlanetAlgorithm0 : PlanetAlgorithm { }
 public class PlanetAlgorithm1 : PlanetAlgorithm { }
@@ -667,10 +682,56 @@ public class PlanetAlgorithm7 : PlanetAlgorithm { }
 public class PlanetAlgorithm8 : PlanetAlgorithm { }
 public class PlanetAlgorithm9 : PlanetAlgorithm { }
 public class PlanetAlgorithm10 : PlanetAlgorithm { }
-public class PlanetAlgorithm11 : PlanetAlgorithm { }
-public class PlanetAlgorithm12 : PlanetAlgorithm { }
-public class PlanetAlgorithm13 : PlanetAlgorithm { }
 public class PlanetAlgorithm14 : PlanetAlgorithm { }
+public class PlanetAlgorithm11 : PlanetAlgorithm
+{
+    /// <summary>Stand-in: veins on the northern half only.</summary>
+    public override void GenerateVeins()
+    {
+        PlanetRawData data = planet.data;
+        var random = new DotNet35Random(planet.seed);
+        for (int group = 1; group <= VeinGroups; group++)
+        {
+            Vector3 direction = RandomDirection(random);
+            if (direction.y < 0f) continue;
+            if (data.QueryHeight(direction) < planet.realRadius) continue;
+            data.AddVeinData(NewVein(group, direction * data.QueryHeight(direction)));
+        }
+    }
+}
+public class PlanetAlgorithm12 : PlanetAlgorithm
+{
+    /// <summary>Stand-in: veins near the equator only.</summary>
+    public override void GenerateVeins()
+    {
+        PlanetRawData data = planet.data;
+        var random = new DotNet35Random(planet.seed);
+        for (int group = 1; group <= VeinGroups; group++)
+        {
+            Vector3 direction = RandomDirection(random);
+            if (Mathf.Abs(direction.y) > 0.5f) continue;
+            if (data.QueryHeight(direction) < planet.realRadius) continue;
+            data.AddVeinData(NewVein(group, direction * data.QueryHeight(direction)));
+        }
+    }
+}
+public class PlanetAlgorithm13 : PlanetAlgorithm
+{
+    /// <summary>Stand-in: veins on the southern half only.</summary>
+    public override void GenerateVeins()
+    {
+        PlanetRawData data = planet.data;
+        var random = new DotNet35Random(planet.seed);
+        for (int group = 1; group <= VeinGroups; group++)
+        {
+            Vector3 direction = RandomDirection(random);
+            if (direction.y > 0f) continue;
+            if (data.QueryHeight(direction) < planet.realRadius) continue;
+            data.AddVeinData(NewVein(group, direction * data.QueryHeight(direction)));
+        }
+    }
+}
+
 public class ModeConfig
 {
     public long solarSailEnergyPerTick;
