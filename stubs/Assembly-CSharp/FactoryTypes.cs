@@ -1024,14 +1024,46 @@ public class PlanetPhysics
 public class PlanetGrid
 {
     public int segment;
-    public static int DetermineLngSegmentCountFromRad(float latRad, int segment) { return segment; }
+    public static int DetermineLngSegmentCountFromRad(float latRad, int segment) { return Math.Max(1, (int)(segment * Math.Cos(latRad) + 0.5)); }
+    /// <summary>Stand-in: the grid cell size around a point, its angular width never below a tenth of a milliradian times pi.</summary>
+    public Vector3 CalcLocalGridSize(Vector3 pos, Vector3 dir)
+    {
+        float span = (float)(Math.PI * 2.0 / segment);
+        float angular = Mathf.Max(span * Mathf.Abs(Vector3.Dot(pos.normalized, dir.normalized)), 0.0031415927f);
+        return new Vector3(angular, span, angular) * pos.magnitude;
+    }
 }
+/// <summary>Stand-in: the foundation lattice; one reform cell per grid point of the planet's four-aligned segment.</summary>
 public class PlatformSystem
 {
     public PlanetData planet;
+    public int segment;
     public int maxReformCount;
     public int[] reformOffsets;
     public byte[] reformData;
+    public PlatformSystem(PlanetData planet)
+    {
+        this.planet = planet;
+        segment = (int)(planet.radius / 4f + 0.1f) * 4;
+        Allocate(false);
+    }
+    public PlatformSystem(PlanetData planet, bool import)
+    {
+        this.planet = planet;
+        segment = (int)(planet.radius / 4f + 0.1f) * 4;
+        Allocate(import);
+    }
+    private void Allocate(bool import)
+    {
+        maxReformCount = segment * segment * 4;
+        reformOffsets = new int[segment / 2 + 1];
+        reformData = import ? new byte[0] : new byte[maxReformCount];
+    }
+    public void Import(System.IO.BinaryReader r)
+    {
+        int count = r.ReadInt32();
+        reformData = r.ReadBytes(count);
+    }
 }
 public class PowerSystem
 {
@@ -1334,7 +1366,15 @@ public class BuildTool_Click : BuildTool
         return ok;
     }
 }
-public class BuildTool_Path : BuildTool { }
+public class BuildTool_Path : BuildTool
+{
+    /// <summary>Stand-in: the width between two points, in grid cells of the planet's segment.</summary>
+    public float GetGridWidth(Vector3 begin, Vector3 end)
+    {
+        int segment = planet?.aux?.mainGrid?.segment ?? 200;
+        return Vector3.Angle(begin, end) * Mathf.Deg2Rad * segment / (float)(Math.PI * 2.0);
+    }
+}
 public class BuildTool_Addon : BuildTool
 {
     public int[] defaultParams = new int[4];
@@ -1843,6 +1883,8 @@ public class BlueprintUtils
 {
     public static float GetLatitudeRad(Vector3 pos) => (float)Math.Asin(Mathf.Clamp(pos.normalized.y, -1f, 1f));
     public static float GetLatitudeRadPerGrid(int segment) => (float)(Math.PI * 2.0 / segment);
+    public static int GetLongitudeSegmentCount(float latRad, int segment) => PlanetGrid.DetermineLngSegmentCountFromRad(latRad, segment);
+    public static int GetLongitudeSegmentCount(Vector3 direction, int segment) => GetLongitudeSegmentCount(GetLatitudeRad(direction), segment);
 }
 public class TrashSystem
 {

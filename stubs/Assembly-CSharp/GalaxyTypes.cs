@@ -335,7 +335,12 @@ public class PlanetRawData
 public class PlanetAuxData
 {
     public PlanetData planet;
-    public PlanetAuxData(PlanetData _planet) { planet = _planet; }
+    public PlanetAuxData(PlanetData _planet)
+    {
+        planet = _planet;
+        mainGrid = new PlanetGrid { segment = (int)(_planet.radius / 4f + 0.1f) * 4 };
+        activeGrid = mainGrid;
+    }
     public PlanetGrid mainGrid;
     public PlanetGrid[] customGrids;
     public PlanetGrid activeGrid;
