@@ -313,6 +313,7 @@ public class PlanetRawData
 {
     public int precision;
     public ushort[] heightData;
+    public int dataLength => heightData != null ? heightData.Length : 0;
     public Vector3[] vertices;
     public int[] indexMap;
     public byte[] modData;
@@ -421,6 +422,9 @@ public class DotNet35Random
 }
 public class SimplexNoise
 {
+    public int seed;
+    public SimplexNoise() { }
+    public SimplexNoise(int seed) { this.seed = seed; }
     public double Noise(double x, double y, double z) { return 0; }
     public double Noise3DFBM(double x, double y, double z, int octaves, double deltaAmp = 0.5, double deltaWLen = 2.0) { return 0; }
     public double Noise3DFBMInitialAmp(double x, double y, double z, int octaves, double deltaAmp, double deltaWLen, double initialAmp) { return 0; }
@@ -661,6 +665,8 @@ public abstract class PlanetAlgorithm
 {
     public PlanetData planet;
     protected const int VeinGroups = 6;
+    /// <summary>Stand-in: each algorithm raises the terrain from the planet's radius by its own sum of noise samples; modX scales the relief and modY lifts it.</summary>
+    public virtual void GenerateTerrain(double modX, double modY) { }
     /// <summary>Stand-in: one vein per group at a random direction, kept where the ground stands at or above the planet's radius.</summary>
     public virtual void GenerateVeins()
     {
@@ -676,20 +682,261 @@ public abstract class PlanetAlgorithm
     protected static Vector3 RandomDirection(DotNet35Random random) => new Vector3((float)random.NextDouble() * 2f - 1f, (float)random.NextDouble() * 2f - 1f, (float)random.NextDouble() * 2f - 1f).normalized;
     protected static VeinData NewVein(int group, Vector3 pos) => new VeinData { type = (EVeinType)(1 + (group - 1) % 6), groupIndex = (short)group, amount = 1000, pos = pos };
 }
-public class PlanetAlgorithm0 : PlanetAlgorithm { }
-public class PlanetAlgorithm1 : PlanetAlgorithm { }
-public class PlanetAlgorithm2 : PlanetAlgorithm { }
-public class PlanetAlgorithm3 : PlanetAlgorithm { }
-public class PlanetAlgorithm4 : PlanetAlgorithm { }
-public class PlanetAlgorithm5 : PlanetAlgorithm { }
-public class PlanetAlgorithm6 : PlanetAlgorithm { }
-public class PlanetAlgorithm7 : PlanetAlgorithm { }
-public class PlanetAlgorithm8 : PlanetAlgorithm { }
-public class PlanetAlgorithm9 : PlanetAlgorithm { }
-public class PlanetAlgorithm10 : PlanetAlgorithm { }
-public class PlanetAlgorithm14 : PlanetAlgorithm { }
+public class PlanetAlgorithm0 : PlanetAlgorithm
+{
+    public override void GenerateTerrain(double modX, double modY)
+    {
+        PlanetRawData data = planet.data;
+        var noise = new SimplexNoise(planet.seed + 0);
+        for (int i = 0; i < data.dataLength; i++)
+        {
+            Vector3 v = data.vertices[i];
+            double x = v.x * planet.radius, y = v.y * planet.radius, z = v.z * planet.radius;
+            double height = 0.0;
+            data.heightData[i] = (ushort)Math.Max(0.0, (planet.radius + height * modX + modY) * 100.0);
+        }
+    }
+}
+public class PlanetAlgorithm1 : PlanetAlgorithm
+{
+    public override void GenerateTerrain(double modX, double modY)
+    {
+        PlanetRawData data = planet.data;
+        var noise = new SimplexNoise(planet.seed + 1);
+        for (int i = 0; i < data.dataLength; i++)
+        {
+            Vector3 v = data.vertices[i];
+            double x = v.x * planet.radius, y = v.y * planet.radius, z = v.z * planet.radius;
+            double height = 0.0;
+            height += noise.Noise3DFBM(x * 0.008, y * 0.008, z * 0.008, 4) * 4.0;
+            height += noise.RidgedNoise(x * 0.016, y * 0.016, z * 0.016, 3, 0.5, 2.0, 0.8) * 2.0;
+            height += noise.Noise3DFBMInitialAmp(x * 0.024, y * 0.024, z * 0.024, 3, 0.5, 2.0, 0.6) * 1.333;
+            data.heightData[i] = (ushort)Math.Max(0.0, (planet.radius + height * modX + modY) * 100.0);
+        }
+    }
+}
+public class PlanetAlgorithm2 : PlanetAlgorithm
+{
+    public override void GenerateTerrain(double modX, double modY)
+    {
+        PlanetRawData data = planet.data;
+        var noise = new SimplexNoise(planet.seed + 2);
+        for (int i = 0; i < data.dataLength; i++)
+        {
+            Vector3 v = data.vertices[i];
+            double x = v.x * planet.radius, y = v.y * planet.radius, z = v.z * planet.radius;
+            double height = 0.0;
+            height += noise.RidgedNoise(x * 0.012, y * 0.012, z * 0.012, 3, 0.5, 2.0, 0.8) * 4.0;
+            height += noise.Noise3DFBMInitialAmp(x * 0.024, y * 0.024, z * 0.024, 3, 0.5, 2.0, 0.6) * 2.0;
+            data.heightData[i] = (ushort)Math.Max(0.0, (planet.radius + height * modX + modY) * 100.0);
+        }
+    }
+}
+public class PlanetAlgorithm3 : PlanetAlgorithm
+{
+    public override void GenerateTerrain(double modX, double modY)
+    {
+        PlanetRawData data = planet.data;
+        var noise = new SimplexNoise(planet.seed + 3);
+        for (int i = 0; i < data.dataLength; i++)
+        {
+            Vector3 v = data.vertices[i];
+            double x = v.x * planet.radius, y = v.y * planet.radius, z = v.z * planet.radius;
+            double height = 0.0;
+            height += noise.Noise3DFBMInitialAmp(x * 0.004, y * 0.004, z * 0.004, 3, 0.5, 2.0, 0.6) * 4.0;
+            height += noise.Noise(x * 0.008, y * 0.008, z * 0.008) * 2.0;
+            height += noise.Noise3DFBM(x * 0.012, y * 0.012, z * 0.012, 4) * 1.333;
+            height += noise.RidgedNoise(x * 0.016, y * 0.016, z * 0.016, 3, 0.5, 2.0, 0.8) * 1.0;
+            data.heightData[i] = (ushort)Math.Max(0.0, (planet.radius + height * modX + modY) * 100.0);
+        }
+    }
+}
+public class PlanetAlgorithm4 : PlanetAlgorithm
+{
+    public override void GenerateTerrain(double modX, double modY)
+    {
+        PlanetRawData data = planet.data;
+        var noise = new SimplexNoise(planet.seed + 4);
+        for (int i = 0; i < data.dataLength; i++)
+        {
+            Vector3 v = data.vertices[i];
+            double x = v.x * planet.radius, y = v.y * planet.radius, z = v.z * planet.radius;
+            double height = 0.0;
+            height += noise.Noise(x * 0.008, y * 0.008, z * 0.008) * 4.0;
+            height += noise.Noise3DFBM(x * 0.016, y * 0.016, z * 0.016, 4) * 2.0;
+            data.heightData[i] = (ushort)Math.Max(0.0, (planet.radius + height * modX + modY) * 100.0);
+        }
+    }
+}
+public class PlanetAlgorithm5 : PlanetAlgorithm
+{
+    public override void GenerateTerrain(double modX, double modY)
+    {
+        PlanetRawData data = planet.data;
+        var noise = new SimplexNoise(planet.seed + 5);
+        for (int i = 0; i < data.dataLength; i++)
+        {
+            Vector3 v = data.vertices[i];
+            double x = v.x * planet.radius, y = v.y * planet.radius, z = v.z * planet.radius;
+            double height = 0.0;
+            height += noise.Noise3DFBM(x * 0.012, y * 0.012, z * 0.012, 4) * 4.0;
+            height += noise.RidgedNoise(x * 0.024, y * 0.024, z * 0.024, 3, 0.5, 2.0, 0.8) * 2.0;
+            height += noise.Noise3DFBMInitialAmp(x * 0.036, y * 0.036, z * 0.036, 3, 0.5, 2.0, 0.6) * 1.333;
+            height += noise.Noise(x * 0.048, y * 0.048, z * 0.048) * 1.0;
+            height += noise.Noise3DFBM(x * 0.06, y * 0.06, z * 0.06, 4) * 0.8;
+            height += noise.RidgedNoise(x * 0.072, y * 0.072, z * 0.072, 3, 0.5, 2.0, 0.8) * 0.667;
+            height += noise.Noise3DFBMInitialAmp(x * 0.084, y * 0.084, z * 0.084, 3, 0.5, 2.0, 0.6) * 0.571;
+            height += noise.Noise(x * 0.096, y * 0.096, z * 0.096) * 0.5;
+            data.heightData[i] = (ushort)Math.Max(0.0, (planet.radius + height * modX + modY) * 100.0);
+        }
+    }
+}
+public class PlanetAlgorithm6 : PlanetAlgorithm
+{
+    public override void GenerateTerrain(double modX, double modY)
+    {
+        PlanetRawData data = planet.data;
+        var noise = new SimplexNoise(planet.seed + 6);
+        for (int i = 0; i < data.dataLength; i++)
+        {
+            Vector3 v = data.vertices[i];
+            double x = v.x * planet.radius, y = v.y * planet.radius, z = v.z * planet.radius;
+            double height = 0.0;
+            height += noise.RidgedNoise(x * 0.004, y * 0.004, z * 0.004, 3, 0.5, 2.0, 0.8) * 4.0;
+            height += noise.Noise3DFBMInitialAmp(x * 0.008, y * 0.008, z * 0.008, 3, 0.5, 2.0, 0.6) * 2.0;
+            height += noise.Noise(x * 0.012, y * 0.012, z * 0.012) * 1.333;
+            height += noise.Noise3DFBM(x * 0.016, y * 0.016, z * 0.016, 4) * 1.0;
+            height += noise.RidgedNoise(x * 0.02, y * 0.02, z * 0.02, 3, 0.5, 2.0, 0.8) * 0.8;
+            height += noise.Noise3DFBMInitialAmp(x * 0.024, y * 0.024, z * 0.024, 3, 0.5, 2.0, 0.6) * 0.667;
+            data.heightData[i] = (ushort)Math.Max(0.0, (planet.radius + height * modX + modY) * 100.0);
+        }
+    }
+}
+public class PlanetAlgorithm7 : PlanetAlgorithm
+{
+    public override void GenerateTerrain(double modX, double modY)
+    {
+        PlanetRawData data = planet.data;
+        var noise = new SimplexNoise(planet.seed + 7);
+        for (int i = 0; i < data.dataLength; i++)
+        {
+            Vector3 v = data.vertices[i];
+            double x = v.x * planet.radius, y = v.y * planet.radius, z = v.z * planet.radius;
+            double height = 0.0;
+            height += noise.Noise3DFBMInitialAmp(x * 0.008, y * 0.008, z * 0.008, 3, 0.5, 2.0, 0.6) * 4.0;
+            height += noise.Noise(x * 0.016, y * 0.016, z * 0.016) * 2.0;
+            height += noise.Noise3DFBM(x * 0.024, y * 0.024, z * 0.024, 4) * 1.333;
+            data.heightData[i] = (ushort)Math.Max(0.0, (planet.radius + height * modX + modY) * 100.0);
+        }
+    }
+}
+public class PlanetAlgorithm8 : PlanetAlgorithm
+{
+    public override void GenerateTerrain(double modX, double modY)
+    {
+        PlanetRawData data = planet.data;
+        var noise = new SimplexNoise(planet.seed + 8);
+        for (int i = 0; i < data.dataLength; i++)
+        {
+            Vector3 v = data.vertices[i];
+            double x = v.x * planet.radius, y = v.y * planet.radius, z = v.z * planet.radius;
+            double height = 0.0;
+            height += noise.Noise(x * 0.012, y * 0.012, z * 0.012) * 4.0;
+            data.heightData[i] = (ushort)Math.Max(0.0, (planet.radius + height * modX + modY) * 100.0);
+        }
+    }
+}
+public class PlanetAlgorithm9 : PlanetAlgorithm
+{
+    public override void GenerateTerrain(double modX, double modY)
+    {
+        PlanetRawData data = planet.data;
+        var noise = new SimplexNoise(planet.seed + 9);
+        for (int i = 0; i < data.dataLength; i++)
+        {
+            Vector3 v = data.vertices[i];
+            double x = v.x * planet.radius, y = v.y * planet.radius, z = v.z * planet.radius;
+            double height = 0.0;
+            height += noise.Noise3DFBM(x * 0.004, y * 0.004, z * 0.004, 4) * 4.0;
+            height += noise.RidgedNoise(x * 0.008, y * 0.008, z * 0.008, 3, 0.5, 2.0, 0.8) * 2.0;
+            height += noise.Noise3DFBMInitialAmp(x * 0.012, y * 0.012, z * 0.012, 3, 0.5, 2.0, 0.6) * 1.333;
+            height += noise.Noise(x * 0.016, y * 0.016, z * 0.016) * 1.0;
+            height += noise.Noise3DFBM(x * 0.02, y * 0.02, z * 0.02, 4) * 0.8;
+            height += noise.RidgedNoise(x * 0.024, y * 0.024, z * 0.024, 3, 0.5, 2.0, 0.8) * 0.667;
+            data.heightData[i] = (ushort)Math.Max(0.0, (planet.radius + height * modX + modY) * 100.0);
+        }
+    }
+}
+public class PlanetAlgorithm10 : PlanetAlgorithm
+{
+    public override void GenerateTerrain(double modX, double modY)
+    {
+        PlanetRawData data = planet.data;
+        var noise = new SimplexNoise(planet.seed + 10);
+        for (int i = 0; i < data.dataLength; i++)
+        {
+            Vector3 v = data.vertices[i];
+            double x = v.x * planet.radius, y = v.y * planet.radius, z = v.z * planet.radius;
+            double height = 0.0;
+            height += noise.RidgedNoise(x * 0.008, y * 0.008, z * 0.008, 3, 0.5, 2.0, 0.8) * 4.0;
+            height += noise.Noise3DFBMInitialAmp(x * 0.016, y * 0.016, z * 0.016, 3, 0.5, 2.0, 0.6) * 2.0;
+            height += noise.Noise(x * 0.024, y * 0.024, z * 0.024) * 1.333;
+            height += noise.Noise3DFBM(x * 0.032, y * 0.032, z * 0.032, 4) * 1.0;
+            height += noise.RidgedNoise(x * 0.04, y * 0.04, z * 0.04, 3, 0.5, 2.0, 0.8) * 0.8;
+            height += noise.Noise3DFBMInitialAmp(x * 0.048, y * 0.048, z * 0.048, 3, 0.5, 2.0, 0.6) * 0.667;
+            height += noise.Noise(x * 0.056, y * 0.056, z * 0.056) * 0.571;
+            height += noise.Noise3DFBM(x * 0.064, y * 0.064, z * 0.064, 4) * 0.5;
+            height += noise.RidgedNoise(x * 0.072, y * 0.072, z * 0.072, 3, 0.5, 2.0, 0.8) * 0.444;
+            height += noise.Noise3DFBMInitialAmp(x * 0.08, y * 0.08, z * 0.08, 3, 0.5, 2.0, 0.6) * 0.4;
+            height += noise.Noise(x * 0.088, y * 0.088, z * 0.088) * 0.364;
+            height += noise.Noise3DFBM(x * 0.096, y * 0.096, z * 0.096, 4) * 0.333;
+            data.heightData[i] = (ushort)Math.Max(0.0, (planet.radius + height * modX + modY) * 100.0);
+        }
+    }
+}
+public class PlanetAlgorithm14 : PlanetAlgorithm
+{
+    public override void GenerateTerrain(double modX, double modY)
+    {
+        PlanetRawData data = planet.data;
+        var noise = new SimplexNoise(planet.seed + 14);
+        for (int i = 0; i < data.dataLength; i++)
+        {
+            Vector3 v = data.vertices[i];
+            double x = v.x * planet.radius, y = v.y * planet.radius, z = v.z * planet.radius;
+            double height = 0.0;
+            height += noise.RidgedNoise(x * 0.012, y * 0.012, z * 0.012, 3, 0.5, 2.0, 0.8) * 4.0;
+            height += noise.Noise3DFBMInitialAmp(x * 0.024, y * 0.024, z * 0.024, 3, 0.5, 2.0, 0.6) * 2.0;
+            height += noise.Noise(x * 0.036, y * 0.036, z * 0.036) * 1.333;
+            height += noise.Noise3DFBM(x * 0.048, y * 0.048, z * 0.048, 4) * 1.0;
+            height += noise.RidgedNoise(x * 0.06, y * 0.06, z * 0.06, 3, 0.5, 2.0, 0.8) * 0.8;
+            height += noise.Noise3DFBMInitialAmp(x * 0.072, y * 0.072, z * 0.072, 3, 0.5, 2.0, 0.6) * 0.667;
+            height += noise.Noise(x * 0.084, y * 0.084, z * 0.084) * 0.571;
+            height += noise.Noise3DFBM(x * 0.096, y * 0.096, z * 0.096, 4) * 0.5;
+            height += noise.RidgedNoise(x * 0.108, y * 0.108, z * 0.108, 3, 0.5, 2.0, 0.8) * 0.444;
+            height += noise.Noise3DFBMInitialAmp(x * 0.12, y * 0.12, z * 0.12, 3, 0.5, 2.0, 0.6) * 0.4;
+            height += noise.Noise(x * 0.132, y * 0.132, z * 0.132) * 0.364;
+            data.heightData[i] = (ushort)Math.Max(0.0, (planet.radius + height * modX + modY) * 100.0);
+        }
+    }
+}
 public class PlanetAlgorithm11 : PlanetAlgorithm
 {
+    public override void GenerateTerrain(double modX, double modY)
+    {
+        PlanetRawData data = planet.data;
+        var noise = new SimplexNoise(planet.seed + 11);
+        for (int i = 0; i < data.dataLength; i++)
+        {
+            Vector3 v = data.vertices[i];
+            double x = v.x * planet.radius, y = v.y * planet.radius, z = v.z * planet.radius;
+            double height = 0.0;
+            height += noise.Noise3DFBMInitialAmp(x * 0.012, y * 0.012, z * 0.012, 3, 0.5, 2.0, 0.6) * 4.0;
+            height += noise.Noise(x * 0.024, y * 0.024, z * 0.024) * 2.0;
+            height += noise.Noise3DFBM(x * 0.036, y * 0.036, z * 0.036, 4) * 1.333;
+            data.heightData[i] = (ushort)Math.Max(0.0, (planet.radius + height * modX + modY) * 100.0);
+        }
+    }
     /// <summary>Stand-in: veins on the northern half only.</summary>
     public override void GenerateVeins()
     {
@@ -706,6 +953,21 @@ public class PlanetAlgorithm11 : PlanetAlgorithm
 }
 public class PlanetAlgorithm12 : PlanetAlgorithm
 {
+    public override void GenerateTerrain(double modX, double modY)
+    {
+        PlanetRawData data = planet.data;
+        var noise = new SimplexNoise(planet.seed + 12);
+        for (int i = 0; i < data.dataLength; i++)
+        {
+            Vector3 v = data.vertices[i];
+            double x = v.x * planet.radius, y = v.y * planet.radius, z = v.z * planet.radius;
+            double height = 0.0;
+            height += noise.Noise(x * 0.004, y * 0.004, z * 0.004) * 4.0;
+            height += noise.Noise3DFBM(x * 0.008, y * 0.008, z * 0.008, 4) * 2.0;
+            height += noise.RidgedNoise(x * 0.012, y * 0.012, z * 0.012, 3, 0.5, 2.0, 0.8) * 1.333;
+            data.heightData[i] = (ushort)Math.Max(0.0, (planet.radius + height * modX + modY) * 100.0);
+        }
+    }
     /// <summary>Stand-in: veins near the equator only.</summary>
     public override void GenerateVeins()
     {
@@ -722,6 +984,19 @@ public class PlanetAlgorithm12 : PlanetAlgorithm
 }
 public class PlanetAlgorithm13 : PlanetAlgorithm
 {
+    public override void GenerateTerrain(double modX, double modY)
+    {
+        PlanetRawData data = planet.data;
+        var noise = new SimplexNoise(planet.seed + 13);
+        for (int i = 0; i < data.dataLength; i++)
+        {
+            Vector3 v = data.vertices[i];
+            double x = v.x * planet.radius, y = v.y * planet.radius, z = v.z * planet.radius;
+            double height = 0.0;
+            height += noise.Noise3DFBM(x * 0.008, y * 0.008, z * 0.008, 4) * 4.0;
+            data.heightData[i] = (ushort)Math.Max(0.0, (planet.radius + height * modX + modY) * 100.0);
+        }
+    }
     /// <summary>Stand-in: veins on the southern half only.</summary>
     public override void GenerateVeins()
     {
