@@ -1081,7 +1081,17 @@ public class PowerSystem
             if (genPool[i].id == i && genPool[i].photovoltaic)
                 genPool[i].EnergyCap_PV(sun.x, sun.y, sun.z, luminosity);
     }
-    public float CalculateGeothermalStrength(Vector3 pos, Quaternion rot, int protoId) { return 1f; }
+    /// <summary>Stand-in: a geothermal plant is stronger the deeper three probes under and beside it find the ground below the magma level (195).</summary>
+    public float CalculateGeothermalStrength(Vector3 pos, Quaternion rot, int protoId)
+    {
+        PlanetRawData data = planet.data;
+        Vector3 side = rot * Vector3.right * 2f;
+        float centre = data.QueryModifiedHeight(pos);
+        float left = data.QueryModifiedHeight(pos - side);
+        float right = data.QueryModifiedHeight(pos + side);
+        float depth = 195f - Mathf.Min(centre, Mathf.Min(left, right));
+        return Mathf.Clamp01(depth / 5f);
+    }
     public void RequestDysonSpherePower() { }
 }
 public class CargoTraffic

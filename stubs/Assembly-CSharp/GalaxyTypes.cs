@@ -667,20 +667,39 @@ public abstract class PlanetAlgorithm
     protected const int VeinGroups = 6;
     /// <summary>Stand-in: each algorithm raises the terrain from the planet's radius by its own sum of noise samples; modX scales the relief and modY lifts it.</summary>
     public virtual void GenerateTerrain(double modX, double modY) { }
-    /// <summary>Stand-in: one vein per group at a random direction, kept where the ground stands at or above the planet's radius.</summary>
+    protected Vector3[] veinVectors = new Vector3[512];
+    protected EVeinType[] veinVectorTypes = new EVeinType[512];
+    protected int veinVectorCount;
+    protected List<Vector2> tmpVectors = new List<Vector2>();
+    protected List<Vector2> tmpGroupVectors = new List<Vector2>();
+    protected List<Vector2> tmpPlacedVectors = new List<Vector2>();
+    /// <summary>Stand-in: one vein group per kind at a random direction where the ground stands at or above the planet's radius; the centres are kept in veinVectors.</summary>
     public virtual void GenerateVeins()
     {
         PlanetRawData data = planet.data;
         var random = new DotNet35Random(planet.seed);
+        veinVectorCount = 0;
         for (int group = 1; group <= VeinGroups; group++)
         {
             Vector3 direction = RandomDirection(random);
             if (data.QueryHeight(direction) < planet.realRadius) continue;
-            data.AddVeinData(NewVein(group, direction * data.QueryHeight(direction)));
+            veinVectors[veinVectorCount] = direction;
+            veinVectorTypes[veinVectorCount] = (EVeinType)(1 + (group - 1) % 6);
+            veinVectorCount++;
         }
+        tmpVectors.Clear();
+        for (int i = 0; i < veinVectorCount; i++)
+        {
+            tmpVectors.Add(new Vector2(veinVectors[i].x, veinVectors[i].z));
+            Vector3 pos = veinVectors[i] * data.QueryHeight(veinVectors[i]);
+            data.AddVeinData(NewVein(i + 1, veinVectorTypes[i], pos));
+            data.EraseVegetableAtPoint(pos);
+        }
+        tmpGroupVectors.Clear();
+        tmpPlacedVectors.Clear();
     }
     protected static Vector3 RandomDirection(DotNet35Random random) => new Vector3((float)random.NextDouble() * 2f - 1f, (float)random.NextDouble() * 2f - 1f, (float)random.NextDouble() * 2f - 1f).normalized;
-    protected static VeinData NewVein(int group, Vector3 pos) => new VeinData { type = (EVeinType)(1 + (group - 1) % 6), groupIndex = (short)group, amount = 1000, pos = pos };
+    protected static VeinData NewVein(int group, EVeinType type, Vector3 pos) => new VeinData { type = type, groupIndex = (short)group, amount = 1000, pos = pos };
 }
 public class PlanetAlgorithm0 : PlanetAlgorithm
 {
@@ -814,6 +833,35 @@ public class PlanetAlgorithm6 : PlanetAlgorithm
 }
 public class PlanetAlgorithm7 : PlanetAlgorithm
 {
+    protected new Vector3[] veinVectors = new Vector3[512];
+    protected new EVeinType[] veinVectorTypes = new EVeinType[512];
+    protected new int veinVectorCount;
+    /// <summary>Stand-in: vein groups anywhere but the pole of a dry world.</summary>
+    public override void GenerateVeins()
+    {
+        PlanetRawData data = planet.data;
+        var random = new DotNet35Random(planet.seed);
+        veinVectorCount = 0;
+        for (int group = 1; group <= VeinGroups; group++)
+        {
+            Vector3 direction = RandomDirection(random);
+            if (planet.waterItemId == 0 && direction.y > 0.9f) continue;
+            if (data.QueryHeight(direction) < planet.realRadius) continue;
+            veinVectors[veinVectorCount] = direction;
+            veinVectorTypes[veinVectorCount] = (EVeinType)(1 + (group - 1) % 6);
+            veinVectorCount++;
+        }
+        tmpVectors.Clear();
+        for (int i = 0; i < veinVectorCount; i++)
+        {
+            tmpVectors.Add(new Vector2(veinVectors[i].x, veinVectors[i].z));
+            Vector3 pos = veinVectors[i] * data.QueryHeight(veinVectors[i]);
+            data.AddVeinData(NewVein(i + 1, veinVectorTypes[i], pos));
+            data.EraseVegetableAtPoint(pos);
+        }
+        tmpGroupVectors.Clear();
+        tmpPlacedVectors.Clear();
+    }
     public override void GenerateTerrain(double modX, double modY)
     {
         PlanetRawData data = planet.data;
@@ -937,18 +985,34 @@ public class PlanetAlgorithm11 : PlanetAlgorithm
             data.heightData[i] = (ushort)Math.Max(0.0, (planet.radius + height * modX + modY) * 100.0);
         }
     }
-    /// <summary>Stand-in: veins on the northern half only.</summary>
+    protected new Vector3[] veinVectors = new Vector3[512];
+    protected new EVeinType[] veinVectorTypes = new EVeinType[512];
+    protected new int veinVectorCount;
+    /// <summary>Stand-in: vein groups on the northern half only.</summary>
     public override void GenerateVeins()
     {
         PlanetRawData data = planet.data;
         var random = new DotNet35Random(planet.seed);
+        veinVectorCount = 0;
         for (int group = 1; group <= VeinGroups; group++)
         {
             Vector3 direction = RandomDirection(random);
             if (direction.y < 0f) continue;
             if (data.QueryHeight(direction) < planet.realRadius) continue;
-            data.AddVeinData(NewVein(group, direction * data.QueryHeight(direction)));
+            veinVectors[veinVectorCount] = direction;
+            veinVectorTypes[veinVectorCount] = (EVeinType)(1 + (group - 1) % 6);
+            veinVectorCount++;
         }
+        tmpVectors.Clear();
+        for (int i = 0; i < veinVectorCount; i++)
+        {
+            tmpVectors.Add(new Vector2(veinVectors[i].x, veinVectors[i].z));
+            Vector3 pos = veinVectors[i] * data.QueryHeight(veinVectors[i]);
+            data.AddVeinData(NewVein(i + 1, veinVectorTypes[i], pos));
+            data.EraseVegetableAtPoint(pos);
+        }
+        tmpGroupVectors.Clear();
+        tmpPlacedVectors.Clear();
     }
 }
 public class PlanetAlgorithm12 : PlanetAlgorithm
@@ -968,18 +1032,34 @@ public class PlanetAlgorithm12 : PlanetAlgorithm
             data.heightData[i] = (ushort)Math.Max(0.0, (planet.radius + height * modX + modY) * 100.0);
         }
     }
-    /// <summary>Stand-in: veins near the equator only.</summary>
+    protected new Vector3[] veinVectors = new Vector3[512];
+    protected new EVeinType[] veinVectorTypes = new EVeinType[512];
+    protected new int veinVectorCount;
+    /// <summary>Stand-in: vein groups near the equator only.</summary>
     public override void GenerateVeins()
     {
         PlanetRawData data = planet.data;
         var random = new DotNet35Random(planet.seed);
+        veinVectorCount = 0;
         for (int group = 1; group <= VeinGroups; group++)
         {
             Vector3 direction = RandomDirection(random);
             if (Mathf.Abs(direction.y) > 0.5f) continue;
             if (data.QueryHeight(direction) < planet.realRadius) continue;
-            data.AddVeinData(NewVein(group, direction * data.QueryHeight(direction)));
+            veinVectors[veinVectorCount] = direction;
+            veinVectorTypes[veinVectorCount] = (EVeinType)(1 + (group - 1) % 6);
+            veinVectorCount++;
         }
+        tmpVectors.Clear();
+        for (int i = 0; i < veinVectorCount; i++)
+        {
+            tmpVectors.Add(new Vector2(veinVectors[i].x, veinVectors[i].z));
+            Vector3 pos = veinVectors[i] * data.QueryHeight(veinVectors[i]);
+            data.AddVeinData(NewVein(i + 1, veinVectorTypes[i], pos));
+            data.EraseVegetableAtPoint(pos);
+        }
+        tmpGroupVectors.Clear();
+        tmpPlacedVectors.Clear();
     }
 }
 public class PlanetAlgorithm13 : PlanetAlgorithm
@@ -997,18 +1077,34 @@ public class PlanetAlgorithm13 : PlanetAlgorithm
             data.heightData[i] = (ushort)Math.Max(0.0, (planet.radius + height * modX + modY) * 100.0);
         }
     }
-    /// <summary>Stand-in: veins on the southern half only.</summary>
+    protected new Vector3[] veinVectors = new Vector3[512];
+    protected new EVeinType[] veinVectorTypes = new EVeinType[512];
+    protected new int veinVectorCount;
+    /// <summary>Stand-in: vein groups on the southern half only.</summary>
     public override void GenerateVeins()
     {
         PlanetRawData data = planet.data;
         var random = new DotNet35Random(planet.seed);
+        veinVectorCount = 0;
         for (int group = 1; group <= VeinGroups; group++)
         {
             Vector3 direction = RandomDirection(random);
             if (direction.y > 0f) continue;
             if (data.QueryHeight(direction) < planet.realRadius) continue;
-            data.AddVeinData(NewVein(group, direction * data.QueryHeight(direction)));
+            veinVectors[veinVectorCount] = direction;
+            veinVectorTypes[veinVectorCount] = (EVeinType)(1 + (group - 1) % 6);
+            veinVectorCount++;
         }
+        tmpVectors.Clear();
+        for (int i = 0; i < veinVectorCount; i++)
+        {
+            tmpVectors.Add(new Vector2(veinVectors[i].x, veinVectors[i].z));
+            Vector3 pos = veinVectors[i] * data.QueryHeight(veinVectors[i]);
+            data.AddVeinData(NewVein(i + 1, veinVectorTypes[i], pos));
+            data.EraseVegetableAtPoint(pos);
+        }
+        tmpGroupVectors.Clear();
+        tmpPlacedVectors.Clear();
     }
 }
 
