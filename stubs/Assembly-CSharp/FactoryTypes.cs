@@ -983,6 +983,101 @@ public class PlanetFactory
     public PlatformSystem platformSystem;
     public static PrefabDesc[] PrefabDescByModelIndex = new PrefabDesc[0];
     public void Import(int index, GameData data, System.IO.Stream s, System.IO.BinaryReader r) { }
+    public int lastMinerVeinCount;
+    /// <summary>
+    /// Stand-in: a miner built from a prebuild keeps the vein ids listed in its parameters (after
+    /// two leading ones for large miners); a product filter drops the veins of other products.
+    /// The prebuild reference sits in slot 67, the filter in 68, the vein count in 72 and the
+    /// first vein parameter in 73, as in the game's method, which the plug-in's transpiler checks;
+    /// the spare slots hold nothing.
+    /// </summary>
+    public void CreateEntityLogicComponents(int entityId, PrefabDesc desc, int prebuildId)
+    {
+        int spare0 = 0;
+        int spare1 = 0;
+        int spare2 = 0;
+        int spare3 = 0;
+        int spare4 = 0;
+        int spare5 = 0;
+        int spare6 = 0;
+        int spare7 = 0;
+        int spare8 = 0;
+        int spare9 = 0;
+        int spare10 = 0;
+        int spare11 = 0;
+        int spare12 = 0;
+        int spare13 = 0;
+        int spare14 = 0;
+        int spare15 = 0;
+        int spare16 = 0;
+        int spare17 = 0;
+        int spare18 = 0;
+        int spare19 = 0;
+        int spare20 = 0;
+        int spare21 = 0;
+        int spare22 = 0;
+        int spare23 = 0;
+        int spare24 = 0;
+        int spare25 = 0;
+        int spare26 = 0;
+        int spare27 = 0;
+        int spare28 = 0;
+        int spare29 = 0;
+        int spare30 = 0;
+        int spare31 = 0;
+        int spare32 = 0;
+        int spare33 = 0;
+        int spare34 = 0;
+        int spare35 = 0;
+        int spare36 = 0;
+        int spare37 = 0;
+        int spare38 = 0;
+        int spare39 = 0;
+        int spare40 = 0;
+        int spare41 = 0;
+        int spare42 = 0;
+        int spare43 = 0;
+        int spare44 = 0;
+        int spare45 = 0;
+        int spare46 = 0;
+        int spare47 = 0;
+        int spare48 = 0;
+        int spare49 = 0;
+        int spare50 = 0;
+        int spare51 = 0;
+        int spare52 = 0;
+        int spare53 = 0;
+        int spare54 = 0;
+        int spare55 = 0;
+        int spare56 = 0;
+        int spare57 = 0;
+        int spare58 = 0;
+        int spare59 = 0;
+        int spare60 = 0;
+        int spare61 = 0;
+        int spare62 = 0;
+        int spare63 = 0;
+        int spare64 = 0;
+        int spare65 = 0;
+        int spare66 = 0;
+        ref PrebuildData pending = ref prebuildPool[prebuildId];
+        int filterId = pending.filterId;
+        int spare69 = 0;
+        int spare70 = 0;
+        int spare71 = 0;
+        int veinCount = 0;
+        int start = 0;
+        if (desc == null || !desc.veinMiner || pending.parameters == null) return;
+        start = desc.isVeinCollector ? 2 : 0;
+        veinCount = Math.Max(0, pending.paramCount - start);
+        if (filterId != 0)
+        {
+            int end = start + veinCount;
+            for (int i = start; i < end; i++)
+                if (veinPool[pending.parameters[i]].productId != filterId) pending.parameters[i] = 0;
+        }
+        lastMinerVeinCount = veinCount + spare0 + spare69;
+    }
     public int AddEntityDataWithComponents(EntityData entity, int prebuildId) { return 0; }
     public void RemoveEntityWithComponents(int id, bool cascade) { }
     public void ReconstructTargetFinally(int id) { }
@@ -1339,13 +1434,14 @@ public class GraticulePoser
     public float altitudeMin;
     public float altitudeMax;
 }
-public enum EBuildCondition { Ok = 0, NeedEquator = 38 }
+public enum EBuildCondition { Ok = 0, NeedResource = 11, NeedEquator = 38 }
 public class BuildPreview
 {
     public EBuildCondition condition;
     public PrefabDesc desc;
     public int filterId;
     public Vector3 lpos;
+    public Quaternion lrot = Quaternion.identity;
     public BuildPreview output;
 }
 public class BuildTool
@@ -1353,6 +1449,7 @@ public class BuildTool
     public PlanetData planet;
     public PlanetFactory factory;
     public Vector3 cursorTarget;
+    public static int[] _tmp_ids = new int[1024];
     /// <summary>Stand-in: orbital collectors on a giant must sit within a tenth of its radius of the equator.</summary>
     protected static bool NeedsEquator(BuildPreview preview, PlanetData planet) => preview.desc != null && preview.desc.isCollectStation && planet != null && planet.type == EPlanetType.Gas;
 }
@@ -1360,20 +1457,59 @@ public class BuildTool_Click : BuildTool
 {
     public List<BuildPreview> buildPreviews = new List<BuildPreview>();
     public void CreatePrebuilds() { }
+    /// <summary>
+    /// Stand-in: orbital collectors on a giant must sit within a tenth of its radius of the
+    /// equator, and a miner needs a vein in reach (query radius 18 for large miners, 12 for small
+    /// ones). The preview sits in slot 10 and its pose in slot 15, as in the game's method, which
+    /// the plug-in's transpilers check; the spare slots hold nothing.
+    /// </summary>
     public bool CheckBuildConditions()
     {
-        bool ok = true;
+        int spare0 = 0;
+        int spare1 = 0;
+        int spare2 = 0;
+        int spare3 = 0;
+        int spare4 = 0;
+        int spare5 = 0;
+        int spare6 = 0;
+        int spare7 = 0;
+        int spare8 = 0;
+        int spare9 = 0;
+        BuildPreview preview = null;
+        int spare11 = 0;
+        int spare12 = 0;
+        int spare13 = 0;
+        int spare14 = 0;
+        Pose pose = default;
         float radius = planet != null ? planet.realRadius : 200f;
-        foreach (BuildPreview preview in buildPreviews)
+        bool ok = true;
+        NearColliderLogic colliders = planet?.physics?.nearColliderLogic;
+        for (int p = 0; p < buildPreviews.Count; p++)
         {
+            preview = buildPreviews[p];
             preview.condition = EBuildCondition.Ok;
+            pose = new Pose(preview.lpos, preview.lrot);
             if (NeedsEquator(preview, planet) && Mathf.Abs(cursorTarget.y) > radius * 0.1f)
             {
                 preview.condition = EBuildCondition.NeedEquator;
                 ok = false;
             }
+            if (preview.desc == null || !preview.desc.veinMiner || colliders == null) continue;
+            Vector3 center = pose.position + pose.forward * (preview.desc.isVeinCollector ? 6f : 2f);
+            int count = preview.desc.isVeinCollector
+                ? colliders.GetVeinsInAreaNonAlloc(center, 18f, ref _tmp_ids)
+                : colliders.GetVeinsInAreaNonAlloc(center, 12f, ref _tmp_ids);
+            bool firstInRange = count > 0 && MinerComponent.IsTargetVeinInRange(factory.veinPool[_tmp_ids[0]].pos, pose, preview.desc);
+            int inRange = firstInRange ? 1 : 0;
+            for (int k = 1; k < count; k++)
+                if (MinerComponent.IsTargetVeinInRange(factory.veinPool[_tmp_ids[k]].pos, pose, preview.desc)) inRange++;
+            if (inRange == 0)
+            {
+                preview.condition = EBuildCondition.NeedResource;
+                ok = false;
+            }
         }
-        return ok;
+        return ok && spare0 == 0;
     }
 }
 public class BuildTool_Path : BuildTool
@@ -1405,21 +1541,93 @@ public class BuildTool_BlueprintPaste : BuildTool
     public int estReformCount;
     public int estNeedSandCount;
     public EBlueprintPasteResult result;
+    /// <summary>
+    /// Stand-in: as the click tool, for each pasted building; a miner's veins are measured from
+    /// its large (slot 34) or small (slot 44) collection centre. The preview sits in slot 15 and
+    /// its pose in slot 20, as in the game's method, which the plug-in's transpilers check; the
+    /// spare slots hold nothing.
+    /// </summary>
     public bool CheckBuildConditions()
     {
-        bool ok = true;
+        int spare0 = 0;
+        int spare1 = 0;
+        int spare2 = 0;
+        int spare3 = 0;
+        int spare4 = 0;
+        int spare5 = 0;
+        int spare6 = 0;
+        int spare7 = 0;
+        int spare8 = 0;
+        int spare9 = 0;
+        int spare10 = 0;
+        int spare11 = 0;
+        int spare12 = 0;
+        int spare13 = 0;
+        int spare14 = 0;
+        BuildPreview preview = null;
+        int spare16 = 0;
+        int spare17 = 0;
+        int spare18 = 0;
+        int spare19 = 0;
+        Pose pose = default;
+        int spare21 = 0;
+        int spare22 = 0;
+        int spare23 = 0;
+        int spare24 = 0;
+        int spare25 = 0;
+        int spare26 = 0;
+        int spare27 = 0;
+        int spare28 = 0;
+        int spare29 = 0;
+        int spare30 = 0;
+        int spare31 = 0;
+        int spare32 = 0;
+        int spare33 = 0;
+        Vector3 largeCenter = Vector3.zero;
+        int spare35 = 0;
+        int spare36 = 0;
+        int spare37 = 0;
+        int spare38 = 0;
+        int spare39 = 0;
+        int spare40 = 0;
+        int spare41 = 0;
+        int spare42 = 0;
+        int spare43 = 0;
+        Vector3 smallCenter = Vector3.zero;
         float radius = planet != null ? planet.realRadius : 200f;
+        bool ok = true;
+        NearColliderLogic colliders = planet?.physics?.nearColliderLogic;
         for (int i = 0; i < bpCursor; i++)
         {
-            BuildPreview preview = bpPool[i];
+            preview = bpPool[i];
             preview.condition = EBuildCondition.Ok;
+            pose = new Pose(preview.lpos, preview.lrot);
             if (NeedsEquator(preview, planet) && Mathf.Abs(cursorTarget.y) > radius * 0.1f)
             {
                 preview.condition = EBuildCondition.NeedEquator;
                 ok = false;
             }
+            if (preview.desc == null || !preview.desc.veinMiner || colliders == null) continue;
+            largeCenter = pose.position + pose.forward * 6f;
+            smallCenter = pose.position + pose.forward * 2f;
+            int count = preview.desc.isVeinCollector
+                ? colliders.GetVeinsInAreaNonAlloc(largeCenter, 18f, ref _tmp_ids)
+                : colliders.GetVeinsInAreaNonAlloc(smallCenter, 12f, ref _tmp_ids);
+            int inRange = 0;
+            for (int k = 0; k < count; k++)
+            {
+                Vector3 offset = preview.desc.isVeinCollector
+                    ? factory.veinPool[_tmp_ids[k]].pos - largeCenter
+                    : factory.veinPool[_tmp_ids[k]].pos - smallCenter;
+                if (offset.sqrMagnitude <= (preview.desc.isVeinCollector ? 324f : 144f)) inRange++;
+            }
+            if (inRange == 0)
+            {
+                preview.condition = EBuildCondition.NeedResource;
+                ok = false;
+            }
         }
-        return ok;
+        return ok && spare0 == 0;
     }
     public bool usePalette;
     public void CreatePrebuilds() { }
@@ -2468,7 +2676,65 @@ public class PlayerFootsteps : MonoBehaviour
     public int played;
     public void PlayFootstepEffect(bool water, float volume, bool sprint) { if (player != null && volume > 0f) played++; }
 }
-public class PlayerControlGizmo : MonoBehaviour { }
+public class PlayerControlGizmo : MonoBehaviour
+{
+    public BuildPreview preview;
+    public PlanetFactory factory;
+    public int outlined;
+    /// <summary>
+    /// Stand-in: outlines the veins in reach of the miner being placed. The factory sits in slot 6
+    /// and the vein reference in slot 35, as in the game's method, which the plug-in's transpiler
+    /// checks; the spare slots hold nothing.
+    /// </summary>
+    public void OnOutlineDraw()
+    {
+        int spare0 = 0;
+        int spare1 = 0;
+        int spare2 = 0;
+        int spare3 = 0;
+        int spare4 = 0;
+        int spare5 = 0;
+        PlanetFactory planetFactory = factory;
+        int spare7 = 0;
+        int spare8 = 0;
+        int spare9 = 0;
+        int spare10 = 0;
+        int spare11 = 0;
+        int spare12 = 0;
+        int spare13 = 0;
+        int spare14 = 0;
+        int spare15 = 0;
+        int spare16 = 0;
+        int spare17 = 0;
+        int spare18 = 0;
+        int spare19 = 0;
+        int spare20 = 0;
+        int spare21 = 0;
+        int spare22 = 0;
+        int spare23 = 0;
+        int spare24 = 0;
+        int spare25 = 0;
+        int spare26 = 0;
+        int spare27 = 0;
+        int spare28 = 0;
+        int spare29 = 0;
+        int spare30 = 0;
+        int spare31 = 0;
+        int spare32 = 0;
+        int spare33 = 0;
+        int spare34 = 0;
+        ref VeinData vein = ref planetFactory.veinPool[0];
+        outlined = 0;
+        if (preview?.desc == null || !preview.desc.veinMiner) return;
+        Pose pose = new Pose(preview.lpos, preview.lrot);
+        for (int i = 1; i < planetFactory.veinCursor; i++)
+        {
+            vein = ref planetFactory.veinPool[i];
+            if (vein.id == i && MinerComponent.IsTargetVeinInRange(vein.pos, pose, preview.desc)) outlined++;
+        }
+        outlined += spare0;
+    }
+}
 public class ProductionStatistics
 {
     public GameData gameData;
