@@ -1083,12 +1083,74 @@ public class PlanetFactory
     public void ReconstructTargetFinally(int id) { }
     public void ReadObjectConn(int objId, int slot, out bool isOutput, out int otherObjId, out int otherSlot) { isOutput = false; otherObjId = 0; otherSlot = 0; }
     public void CheckDysonSphereConditionAfterConstruction() { }
-    public void FlattenTerrain() { }
-    public void FlattenTerrainOffline() { }
-    public void EndFlattenTerrain() { }
-    public void ComputeFlattenTerrainReform() { }
-    public void FlattenTerrainReform() { }
-    public void ComputeRestoreTerrainReform() { }
+    /// <summary>
+    /// Stand-in terrain reform: heights are stored in centimetres (radius * 100); a foundation
+    /// stands 0.2 above the radius and its planes come in steps of 1.3333333. Each method levels,
+    /// counts or restores the height samples within reach of a point.
+    /// </summary>
+    public int FlattenTerrain(Vector3 pos, float reach)
+    {
+        PlanetRawData data = planet.data;
+        ushort level = (ushort)(planet.realRadius * 100f);
+        int changed = 0;
+        for (int i = 0; i < data.dataLength; i++)
+            if ((data.vertices[i] * planet.realRadius - pos).sqrMagnitude < reach * reach && data.heightData[i] != level) { data.heightData[i] = level; changed++; }
+        lastReformPlane = Mathf.RoundToInt((pos.magnitude - 0.2f - planet.realRadius) / 1.3333333f);
+        return changed;
+    }
+    public int FlattenTerrainOffline(Vector3 pos, float reach)
+    {
+        PlanetRawData data = planet.data;
+        ushort level = (ushort)(planet.realRadius * 100f);
+        int changed = 0;
+        for (int i = 0; i < data.dataLength; i++)
+            if ((data.vertices[i] * planet.realRadius - pos).sqrMagnitude < reach * reach) { data.heightData[i] = level; changed++; }
+        lastReformPlane = Mathf.RoundToInt((pos.magnitude - 0.2f - planet.realRadius) / 1.3333333f);
+        return changed;
+    }
+    public void EndFlattenTerrain()
+    {
+        PlanetRawData data = planet.data;
+        int floor = (int)(planet.realRadius * 100f);
+        for (int i = 0; i < data.dataLength; i++)
+            if (data.heightData[i] < floor) data.heightData[i] = (ushort)floor;
+    }
+    public int ComputeFlattenTerrainReform(Vector3 pos, float reach)
+    {
+        PlanetRawData data = planet.data;
+        float radius = planet.realRadius;
+        float scale = planet.realRadius * 100f;
+        int target = Mathf.RoundToInt((radius + 0.2f) * 100f);
+        int sand = 0;
+        for (int i = 0; i < data.dataLength; i++)
+            if ((data.vertices[i] * (scale / 100f) - pos).sqrMagnitude < reach * reach) sand += Math.Abs(data.heightData[i] - target);
+        return sand;
+    }
+    public int FlattenTerrainReform(Vector3 pos, float reach)
+    {
+        PlanetRawData data = planet.data;
+        float radius = planet.realRadius;
+        float scale = planet.realRadius * 100f;
+        int target = Mathf.RoundToInt((radius + 0.2f) * 100f);
+        int sand = 0;
+        for (int i = 0; i < data.dataLength; i++)
+            if ((data.vertices[i] * (scale / 100f) - pos).sqrMagnitude < reach * reach) { sand += Math.Abs(data.heightData[i] - target); data.heightData[i] = (ushort)target; }
+        lastReformPlane = Mathf.RoundToInt((pos.magnitude - 0.2f - planet.realRadius) / 1.3333333f);
+        return sand;
+    }
+    public int ComputeRestoreTerrainReform(Vector3 pos, float reach)
+    {
+        PlanetRawData data = planet.data;
+        float radius = planet.realRadius;
+        float scale = planet.realRadius * 100f;
+        int target = Mathf.RoundToInt((radius + 0.2f) * 100f);
+        float sand = 0f;
+        for (int i = 0; i < data.dataLength; i++)
+            if ((data.vertices[i] * (scale / 100f) - pos).sqrMagnitude < reach * reach)
+                sand += Mathf.Max(0f, (float)data.heightData[i] - radius * 100f + 20f) + target * 0f;
+        return (int)sand;
+    }
+    public int lastReformPlane;
 }
 public class PlanetTransport
 {
@@ -1631,10 +1693,39 @@ public class BuildTool_BlueprintPaste : BuildTool
     }
     public bool usePalette;
     public void CreatePrebuilds() { }
-    public void DetermineReforms() { }
-    public void ComputeFlattenTerrainReform() { }
-    public void TryComputeFlattenTerrainReform() { }
-    public void TryComputeFlattenTerrainReformOnOrigin() { }
+    /// <summary>Stand-in: the pasted blueprint's foundations level the ground to 0.2 above the radius (heights in centimetres).</summary>
+    public int DetermineReforms()
+    {
+        int level = (int)(planet.realRadius * 100f);
+        estReformCount = 0;
+        for (int i = 0; i < bpCursor; i++) if (bpPool[i].desc != null && bpPool[i].lpos.magnitude * 100f > level) estReformCount++;
+        return estReformCount;
+    }
+    public int ComputeFlattenTerrainReform(Vector3 pos, float reach)
+    {
+        float radius = planet.realRadius;
+        return FlattenCost(pos, reach, planet.realRadius * 100f, Mathf.RoundToInt((radius + 0.2f) * 100f));
+    }
+    public bool TryComputeFlattenTerrainReform(Vector3 pos, float reach)
+    {
+        float radius = planet.realRadius;
+        estNeedSandCount = FlattenCost(pos, reach, planet.realRadius * 100f, Mathf.RoundToInt((radius + 0.2f) * 100f));
+        return estNeedSandCount >= 0;
+    }
+    public bool TryComputeFlattenTerrainReformOnOrigin(Vector3 pos, float reach)
+    {
+        float radius = planet.realRadius;
+        estNeedSandCount = FlattenCost(Vector3.zero + pos, reach, planet.realRadius * 100f, Mathf.RoundToInt((radius + 0.2f) * 100f));
+        return estNeedSandCount >= 0;
+    }
+    private int FlattenCost(Vector3 pos, float reach, float scale, int target)
+    {
+        PlanetRawData data = planet.data;
+        int sand = 0;
+        for (int i = 0; i < data.dataLength; i++)
+            if ((data.vertices[i] * (scale / 100f) - pos).sqrMagnitude < reach * reach) sand += Math.Abs(data.heightData[i] - target);
+        return sand;
+    }
 }
 public enum EBlueprintPasteResult { Success, Stage, SandCheck }
 public class BlueprintData

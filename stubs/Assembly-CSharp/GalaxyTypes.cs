@@ -229,6 +229,17 @@ public class StarData
 }
 public class PlanetData
 {
+    public float reformOverlayDiameter;
+    public int raisedVertexCount;
+    public bool modeled;
+    public float[] meshHeights;
+    /// <summary>Stand-in: a vertex's mesh height is its terrain height plus its foundation plane.</summary>
+    private void UpdateDirtyMeshVertices(int index)
+    {
+        if (meshHeights == null || meshHeights.Length != data.dataLength) meshHeights = new float[data.dataLength];
+        meshHeights[index] = data.heightData[index] * 0.01f + data.GetModPlane(index) * 1.3333333f;
+    }
+    public void RefreshVertex(int index) => UpdateDirtyMeshVertices(index);
     /// <summary>Stand-in: the position on its orbit at a time, in universe space.</summary>
     public void PredictUPose(double time, ref VectorLF3 uPos, ref Quaternion uRot)
     {
@@ -322,8 +333,31 @@ public class PlanetRawData
     public PlanetRawData(int precision) { this.precision = precision; }
     /// <summary>Stand-in: the foundation plane level stored for a vertex.</summary>
     public short GetModPlane(int index) { return (short)(modData != null && index >= 0 && index < modData.Length ? modData[index] : 0); }
-    public float QueryHeight(Vector3 position) { return 0f; }
-    public float QueryModifiedHeight(Vector3 position) { return QueryHeight(position); }
+    /// <summary>Stand-in: the height (in units) stored at the vertex nearest a direction; without height data, the base of 200.</summary>
+    public float QueryHeight(Vector3 position)
+    {
+        int index = IndexOf(position);
+        return index < 0 ? 200f : heightData[index] * 0.01f;
+    }
+    /// <summary>Stand-in: the terrain height plus the foundation plane raised at that vertex.</summary>
+    public float QueryModifiedHeight(Vector3 position)
+    {
+        int index = IndexOf(position);
+        return index < 0 ? 200f : heightData[index] * 0.01f + GetModPlane(index) * 1.3333333f;
+    }
+    public int IndexOf(Vector3 position)
+    {
+        if (heightData == null || vertices == null) return -1;
+        Vector3 direction = position.normalized;
+        int best = -1;
+        float bestDot = float.MinValue;
+        for (int i = 0; i < vertices.Length && i < heightData.Length; i++)
+        {
+            float dot = Vector3.Dot(vertices[i], direction);
+            if (dot > bestDot) { bestDot = dot; best = i; }
+        }
+        return best;
+    }
     public int AddVeinData(VeinData vein)
     {
         if (veinCursor >= veinPool.Length) Array.Resize(ref veinPool, veinPool.Length * 2);
@@ -636,12 +670,24 @@ public class HashSystem
 }
 public static class PlanetModelingManager
 {
+    public static Camera heightmapCamera;
+    public static RenderTexture heightmapTexture;
+    /// <summary>Stand-in: models a planet: counts its foundation-raised vertices, sizes the reform overlay sphere and captures its heightmap.</summary>
+    internal static void ModelingPlanetMain(PlanetData planet)
+    {
+        PlanetRawData data = planet.data;
+        planet.reformOverlayDiameter = (planet.realRadius + 0.2f + 0.025f) * 2f;
+        planet.raisedVertexCount = 0;
+        for (int i = 0; i < data.dataLength; i++) if (data.GetModPlane(i) > 0) planet.raisedVertexCount++;
+        if (heightmapCamera != null && heightmapTexture != null) heightmapCamera.RenderToCubemap(heightmapTexture, 63);
+        planet.modeled = true;
+    }
+    public static void ModelingPlanet(PlanetData planet) => ModelingPlanetMain(planet);
     public static int[] veinModelIndexs = new int[16];
     public static int[] veinModelCounts = new int[16];
     public static int[] veinProducts = new int[16];
     public static PlanetAlgorithm Algorithm(PlanetData planet) { return new PlanetAlgorithm0(); }
     public static void RequestScanStar(StarData star) { }
-    public static void ModelingPlanetMain(PlanetData planet) { }
 }
 public struct CombatSettings
 {
