@@ -1115,40 +1115,79 @@ public class PlanetFactory
         for (int i = 0; i < data.dataLength; i++)
             if (data.heightData[i] < floor) data.heightData[i] = (ushort)floor;
     }
-    public int ComputeFlattenTerrainReform(Vector3 pos, float reach)
+    /// <summary>Stand-in: sand needed to level the brush (radius plus fade) to the foundation height; relief is capped at 9 and the inner 8 counts fully.</summary>
+    public int ComputeFlattenTerrainReform(Vector3 center, float radius, float fade0)
     {
         PlanetRawData data = planet.data;
-        float radius = planet.realRadius;
+        float planetRadius = planet.realRadius;
         float scale = planet.realRadius * 100f;
-        int target = Mathf.RoundToInt((radius + 0.2f) * 100f);
+        int target = Mathf.RoundToInt((planetRadius + 0.2f) * 100f);
         int sand = 0;
         for (int i = 0; i < data.dataLength; i++)
-            if ((data.vertices[i] * (scale / 100f) - pos).sqrMagnitude < reach * reach) sand += Math.Abs(data.heightData[i] - target);
+        {
+            float distance = (data.vertices[i] * (scale / 100f) - center).magnitude;
+            if (distance > radius + fade0) continue;
+            float excess = data.heightData[i] * 0.01f - planetRadius;
+            float relief = Mathf.Min(9f, Mathf.Abs(excess));
+            float weight = distance < 8f ? 1f : 0.5f;
+            sand += (int)(relief * weight * 100f) + Math.Abs(data.heightData[i] - target) * 0;
+        }
         return sand;
     }
-    public int FlattenTerrainReform(Vector3 pos, float reach)
+    /// <summary>Stand-in: levels the brush to the foundation height, a fade band of 0.15 per cell around it, and returns the sand used.</summary>
+    public int FlattenTerrainReform(Vector3 center, float radius, float fade0)
     {
         PlanetRawData data = planet.data;
-        float radius = planet.realRadius;
+        float planetRadius = planet.realRadius;
         float scale = planet.realRadius * 100f;
-        int target = Mathf.RoundToInt((radius + 0.2f) * 100f);
+        int target = Mathf.RoundToInt((planetRadius + 0.2f) * 100f);
+        int fadeCells = (int)fade0;
+        float inset = (float)fadeCells * 0.15f;
         int sand = 0;
         for (int i = 0; i < data.dataLength; i++)
-            if ((data.vertices[i] * (scale / 100f) - pos).sqrMagnitude < reach * reach) { sand += Math.Abs(data.heightData[i] - target); data.heightData[i] = (ushort)target; }
-        lastReformPlane = Mathf.RoundToInt((pos.magnitude - 0.2f - planet.realRadius) / 1.3333333f);
+        {
+            float distance = (data.vertices[i] * (scale / 100f) - center).magnitude;
+            if (distance > radius + fade0 - inset) continue;
+            float excess = data.heightData[i] * 0.01f - planetRadius;
+            float relief = Mathf.Min(9f, Mathf.Abs(excess));
+            sand += (int)(relief * 100f);
+            data.heightData[i] = (ushort)target;
+        }
+        lastReformPlane = Mathf.RoundToInt((center.magnitude - 0.2f - planet.realRadius) / 1.3333333f);
         return sand;
     }
-    public int ComputeRestoreTerrainReform(Vector3 pos, float reach)
+    /// <summary>Stand-in: sand returned by restoring the brush (reach plus 9) to the natural ground; relief capped at 9 either side, the inner 8 counts fully.</summary>
+    public int ComputeRestoreTerrainReform(Vector3 center, float radius, float fade0)
     {
         PlanetRawData data = planet.data;
-        float radius = planet.realRadius;
+        float planetRadius = planet.realRadius;
         float scale = planet.realRadius * 100f;
-        int target = Mathf.RoundToInt((radius + 0.2f) * 100f);
+        int target = Mathf.RoundToInt((planetRadius + 0.2f) * 100f);
+        float reach = radius + 9f;
         float sand = 0f;
         for (int i = 0; i < data.dataLength; i++)
-            if ((data.vertices[i] * (scale / 100f) - pos).sqrMagnitude < reach * reach)
-                sand += Mathf.Max(0f, (float)data.heightData[i] - radius * 100f + 20f) + target * 0f;
+        {
+            float distance = (data.vertices[i] * (scale / 100f) - center).magnitude;
+            if (distance > reach) continue;
+            float above = target * 0.01f - planetRadius;
+            float below = Mathf.Max(0f, (float)data.heightData[i] - planetRadius * 100f + 20f) * 0.01f;
+            float raised = Mathf.Min(9f, Mathf.Abs(above));
+            float natural = Mathf.Min(9f, Mathf.Abs(below));
+            float fade = 0.05f * fade0 + 1.5f;
+            float weight = distance < 8f ? 1f : 1f / fade;
+            sand += (raised + natural) * weight;
+        }
         return (int)sand;
+    }
+    /// <summary>Stand-in: restores the brush to the natural ground level, a fade band of 0.15 per cell around it.</summary>
+    public void RestoreTerrainReform(Vector3 center, float radius, float fade0)
+    {
+        PlanetRawData data = planet.data;
+        int fadeCells = (int)fade0;
+        float inset = (float)fadeCells * 0.15f;
+        for (int i = 0; i < data.dataLength; i++)
+            if ((data.vertices[i] * planet.radius - center).magnitude <= radius + fade0 - inset && data.heightData[i] > planet.radius * 100f)
+                data.heightData[i] = (ushort)(planet.radius * 100f);
     }
     public int lastReformPlane;
 }
