@@ -983,6 +983,15 @@ public class PlanetFactory
     public PlatformSystem platformSystem;
     public static PrefabDesc[] PrefabDescByModelIndex = new PrefabDesc[0];
     public void Import(int index, GameData data, System.IO.Stream s, System.IO.BinaryReader r) { }
+    public GPUInstancingManager gpuiManager;
+    /// <summary>Stand-in: paving the whole planet sets every vein just above the new ground (0.07 over the radius) and uploads the vein instances again.</summary>
+    public void PlanetReformAll(int type, int color)
+    {
+        float height = planet.realRadius + 0.07f;
+        for (int i = 1; i < veinCursor; i++)
+            if (veinPool[i].id == i) veinPool[i].pos = veinPool[i].pos.normalized * height;
+        gpuiManager?.SyncAllGPUBuffer();
+    }
     public int lastMinerVeinCount;
     /// <summary>
     /// Stand-in: a miner built from a prebuild keeps the vein ids listed in its parameters (after
@@ -1535,7 +1544,7 @@ public class GraticulePoser
     public float altitudeMin;
     public float altitudeMax;
 }
-public enum EBuildCondition { Ok = 0, NeedResource = 11, NeedEquator = 38 }
+public enum EBuildCondition { Ok = 0, NeedResource = 11, OutOfReach = 17, NeedEquator = 38 }
 public class BuildPreview
 {
     public EBuildCondition condition;
@@ -1706,6 +1715,12 @@ public class BuildTool_BlueprintPaste : BuildTool
             if (NeedsEquator(preview, planet) && Mathf.Abs(cursorTarget.y) > radius * 0.1f)
             {
                 preview.condition = EBuildCondition.NeedEquator;
+                ok = false;
+            }
+            float stackHeight = preview.lpos.magnitude - 200.2f;
+            if (stackHeight > 40f)
+            {
+                preview.condition = EBuildCondition.OutOfReach;
                 ok = false;
             }
             if (preview.desc == null || !preview.desc.veinMiner || colliders == null) continue;
