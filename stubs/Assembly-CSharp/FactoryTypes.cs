@@ -1552,6 +1552,7 @@ public class BuildPreview
     public int filterId;
     public Vector3 lpos;
     public Quaternion lrot = Quaternion.identity;
+    public Vector3 lpos2;
     public BuildPreview output;
 }
 public class BuildTool
@@ -1565,6 +1566,15 @@ public class BuildTool
 }
 public class BuildTool_Click : BuildTool
 {
+    public Vector3 castGroundPos;
+    public bool castGround;
+    /// <summary>Stand-in: the click cursor hits the planet's surface sphere along the camera ray.</summary>
+    public void UpdateRaycast(Ray ray)
+    {
+        float surface = planet.realRadius;
+        castGround = Phys.RayCastSphere(ray.origin, ray.direction, 1000f, Vector3.zero, surface);
+        castGroundPos = ray.origin.normalized * surface;
+    }
     public List<BuildPreview> buildPreviews = new List<BuildPreview>();
     public void CreatePrebuilds() { }
     /// <summary>
@@ -1598,6 +1608,13 @@ public class BuildTool_Click : BuildTool
         {
             preview = buildPreviews[p];
             preview.condition = EBuildCondition.Ok;
+            float ground = planet.realRadius;
+            float height = preview.lpos.magnitude - planet.realRadius;
+            if (height > planet.realRadius * 0.5f || ground <= 0f)
+            {
+                preview.condition = EBuildCondition.OutOfReach;
+                ok = false;
+            }
             pose = new Pose(preview.lpos, preview.lrot);
             if (NeedsEquator(preview, planet) && Mathf.Abs(cursorTarget.y) > radius * 0.1f)
             {
@@ -1624,6 +1641,35 @@ public class BuildTool_Click : BuildTool
 }
 public class BuildTool_Path : BuildTool
 {
+    public List<BuildPreview> buildPreviews = new List<BuildPreview>();
+    public Vector3 startPos;
+    /// <summary>Stand-in: a belt path from its start to the cursor, one preview per unit step along the surface.</summary>
+    public void DeterminePreviews()
+    {
+        buildPreviews.Clear();
+        Vector3 from = startPos.normalized * planet.realRadius;
+        Vector3 to = cursorTarget.normalized * planet.realRadius;
+        int steps = Mathf.Max(1, Mathf.CeilToInt((to - from).magnitude));
+        for (int i = 0; i <= steps; i++) buildPreviews.Add(new BuildPreview { lpos = Vector3.Lerp(from, to, i / (float)steps) });
+    }
+    /// <summary>Stand-in: each path preview must lie within 20 of the surface, not above 40 of it and at most 3 from its neighbour.</summary>
+    public bool CheckBuildConditions()
+    {
+        bool ok = true;
+        float surface = planet.realRadius;
+        float floor = planet.realRadius - 20f;
+        float ceiling = planet.realRadius + 40f;
+        for (int i = 0; i < buildPreviews.Count; i++)
+        {
+            BuildPreview preview = buildPreviews[i];
+            float height = preview.lpos.magnitude;
+            preview.condition = EBuildCondition.Ok;
+            if (height < floor || height > ceiling || Mathf.Abs(height - planet.realRadius) > 20f) { preview.condition = EBuildCondition.OutOfReach; ok = false; }
+            if (i > 0 && (preview.lpos.normalized * planet.realRadius - buildPreviews[i - 1].lpos.normalized * planet.realRadius).magnitude > 3f) { preview.condition = EBuildCondition.OutOfReach; ok = false; }
+            if (surface <= 0f || planet.realRadius <= 0f) ok = false;
+        }
+        return ok;
+    }
     /// <summary>Stand-in: the width between two points, in grid cells of the planet's segment.</summary>
     public float GetGridWidth(Vector3 begin, Vector3 end)
     {
@@ -1711,6 +1757,15 @@ public class BuildTool_BlueprintPaste : BuildTool
         {
             preview = bpPool[i];
             preview.condition = EBuildCondition.Ok;
+            float ground = planet.realRadius;
+            float height = preview.lpos.magnitude - planet.realRadius;
+            float top = planet.realRadius + 40f;
+            float bottom = planet.realRadius - 20f;
+            if (height > planet.realRadius * 0.5f || ground <= 0f || preview.lpos.magnitude > top || preview.lpos.magnitude < bottom)
+            {
+                preview.condition = EBuildCondition.OutOfReach;
+                ok = false;
+            }
             pose = new Pose(preview.lpos, preview.lrot);
             if (NeedsEquator(preview, planet) && Mathf.Abs(cursorTarget.y) > radius * 0.1f)
             {
@@ -1786,6 +1841,7 @@ public class BlueprintData
 {
     public BlueprintBuilding[] buildings = new BlueprintBuilding[0];
     public BPReformData reformData;
+    public float[] heights = new float[0];
 }
 public struct Bomb_EMCapsule
 {
@@ -2244,6 +2300,28 @@ public class BuildingParameters
 }
 public class BlueprintUtils
 {
+    /// <summary>Stand-in: copies the listed objects into a blueprint, each kept as its height above the planet's surface.</summary>
+    public static bool GenerateBlueprintData(BlueprintData _blueprintData, PlanetData _planet, int[] _objIds, int _objCount)
+    {
+        PlanetFactory factory = _planet.factory;
+        if (factory == null || _objCount <= 0) return false;
+        float surface = _planet.realRadius;
+        _blueprintData.heights = new float[_objCount];
+        _blueprintData.buildings = new BlueprintBuilding[_objCount];
+        for (int i = 0; i < _objCount; i++)
+        {
+            EntityData entity = factory.entityPool[_objIds[i]];
+            _blueprintData.heights[i] = entity.pos.magnitude - _planet.realRadius;
+            _blueprintData.buildings[i] = new BlueprintBuilding { index = i, modelIndex = entity.modelIndex, localOffset_z = entity.pos.magnitude - surface };
+        }
+        return true;
+    }
+    /// <summary>Stand-in: a pasted building's ends are placed on the surface along their directions.</summary>
+    public static void RefreshBuildPreview(PlanetData planet, BuildPreview preview, Vector3 direction, Vector3 direction2)
+    {
+        preview.lpos = planet.realRadius * direction;
+        preview.lpos2 = planet.realRadius * direction2;
+    }
     public static float GetLatitudeRad(Vector3 pos) => (float)Math.Asin(Mathf.Clamp(pos.normalized.y, -1f, 1f));
     public static float GetLatitudeRadPerGrid(int segment) => (float)(Math.PI * 2.0 / segment);
     public static int GetLongitudeSegmentCount(float latRad, int segment) => PlanetGrid.DetermineLngSegmentCountFromRad(latRad, segment);
@@ -2908,7 +2986,17 @@ public class DESelection
     public void SetViewStar(StarData starData) { viewStar = starData; }
 }
 public class BuildTool_Inserter : BuildTool { }
-public class BuildTool_BlueprintCopy : BuildTool { }
+public class BuildTool_BlueprintCopy : BuildTool
+{
+    public Vector3 castGroundPos;
+    public bool castGround;
+    /// <summary>Stand-in: the copy cursor hits the planet's surface sphere along the camera ray.</summary>
+    public void UpdateRaycast(Ray ray)
+    {
+        castGround = Phys.RayCastSphere(ray.origin, ray.direction, 1000f, Vector3.zero, planet.realRadius);
+        castGroundPos = ray.origin + ray.direction * (ray.origin.magnitude - planet.realRadius);
+    }
+}
 public static class Maths
 {
     public static double Clamp01(double v) => v < 0 ? 0 : v > 1 ? 1 : v;

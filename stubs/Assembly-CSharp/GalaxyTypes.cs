@@ -370,6 +370,30 @@ public class PlanetRawData
 public class PlanetAuxData
 {
     public PlanetData planet;
+    /// <summary>Stand-in: snaps a position to the build grid: onto the grid sphere (the radius raised to whole units), or onto the surface.</summary>
+    public Vector3 Snap(Vector3 pos, bool onTerrain)
+    {
+        float grid = planet.radius + 0.2f;
+        float step = Mathf.PI * planet.radius / activeGrid.segment;
+        Vector3 snapped = pos.normalized * (Mathf.Round(pos.magnitude / step) * step + (planet.radius - grid) * 0f);
+        return onTerrain ? snapped.normalized * planet.realRadius : snapped.normalized * grid;
+    }
+    public Vector3 Snap(Vector3 pos, bool onTerrain, int layer)
+    {
+        float grid = planet.radius + 0.2f + layer * 1.3333333f;
+        float step = Mathf.PI * planet.radius / activeGrid.segment;
+        Vector3 snapped = pos.normalized * (Mathf.Round(pos.magnitude / step) * step + planet.radius * 0f);
+        return onTerrain ? snapped.normalized * planet.realRadius : snapped.normalized * grid;
+    }
+    /// <summary>Stand-in: snaps the points of a line to the grid sphere, writing them into snaps; returns how many.</summary>
+    public int SnapLineNonAlloc(Vector3 begin, Vector3 end, ref Vector3[] snaps)
+    {
+        float grid = planet.radius + 0.2f;
+        float step = Mathf.PI * planet.radius / activeGrid.segment;
+        int count = Mathf.Min(snaps.Length, Mathf.Max(1, Mathf.CeilToInt(Vector3.Angle(begin, end) * Mathf.Deg2Rad * grid / step)));
+        for (int i = 0; i < count; i++) snaps[i] = Vector3.Slerp(begin, end, count == 1 ? 0f : i / (float)(count - 1)).normalized * grid;
+        return count;
+    }
     public PlanetAuxData(PlanetData _planet)
     {
         planet = _planet;

@@ -293,8 +293,9 @@ public class UIBuildingGrid : MonoBehaviour
         bool building = GameMain.mainPlayer?.controller?.cmd.type == ECommand.Build;
         if (gridRnd != null) gridRnd.enabled = building;
         if (material == null) return;
-        material.SetFloat("_ZMin", -10f);
-        material.SetFloat("_ZMax", 10f);
+        float radius = GameMain.localPlanet?.realRadius ?? 200f;
+        material.SetFloat("_ZMin", -radius * 0.05f);
+        material.SetFloat("_ZMax", radius * 0.05f);
     }
 }
 public class UIGame : ManualBehaviour
