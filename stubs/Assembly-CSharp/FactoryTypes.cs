@@ -984,6 +984,21 @@ public class PlanetFactory
     public static PrefabDesc[] PrefabDescByModelIndex = new PrefabDesc[0];
     public void Import(int index, GameData data, System.IO.Stream s, System.IO.BinaryReader r) { }
     public GPUInstancingManager gpuiManager;
+    public Vector3 lastWreckPos;
+    public Vector3 lastPrebuildColliderSize;
+    /// <summary>Stand-in: a destroyed entity leaves its wreck resting just above the foundation plane (0.2 over the surface, plus 0.1).</summary>
+    public void KillEntityFinally(Player player, int entityId, ref CombatStat stat)
+    {
+        Vector3 pos = entityPool[entityId].pos;
+        float ground = planet.realRadius + 0.2f + 0.1f;
+        lastWreckPos = pos.magnitude < ground ? pos.normalized * ground : pos;
+        entityPool[entityId] = default;
+    }
+    /// <summary>Stand-in: a prebuild's collider is its model's size scaled by 1.00032.</summary>
+    public void PostRefreshPrebuildDisplay(int prebuildId)
+    {
+        lastPrebuildColliderSize = Vector3.one * 1.00032f;
+    }
     /// <summary>Stand-in: paving the whole planet sets every vein just above the new ground (0.07 over the radius) and uploads the vein instances again.</summary>
     public void PlanetReformAll(int type, int color)
     {
@@ -1303,6 +1318,13 @@ public class CargoTraffic
 {
     public PlanetFactory factory;
     public PlanetData planet;
+    public Vector3[] beltColliderSizes = new Vector3[1];
+    /// <summary>Stand-in: a belt's collider is half its segment long, wide and high (0.50016 of each).</summary>
+    public void AlterBeltRenderer(int beltId, Vector3 segment, float width, float height)
+    {
+        if (beltId >= beltColliderSizes.Length) Array.Resize(ref beltColliderSizes, beltId + 1);
+        beltColliderSizes[beltId] = new Vector3(width * 0.50016f, height * 0.50016f, 0f) + Vector3.forward * segment.magnitude * 0.50016f;
+    }
     public BeltComponent[] beltPool = new BeltComponent[1];
     public int beltCursor = 1;
     public CargoPath[] pathPool = new CargoPath[1];
@@ -1679,6 +1701,23 @@ public class BuildTool_Path : BuildTool
 }
 public class BuildTool_Addon : BuildTool
 {
+    public BuildPreview addonPreview = new BuildPreview();
+    public Vector3 castGroundPos;
+    /// <summary>Stand-in: an add-on's cursor sits on the foundation plane, 0.2 above the surface.</summary>
+    public void UpdateRaycast(Ray ray)
+    {
+        castGroundPos = ray.origin.normalized * (planet.realRadius + 0.2f);
+    }
+    /// <summary>Stand-in: an add-on must sit on or above the foundation plane (0.2 above the surface) and not far above the surface.</summary>
+    public bool CheckBuildConditions()
+    {
+        float height = addonPreview.lpos.magnitude;
+        float lower = planet.realRadius + 0.2f;
+        float depth = height - planet.realRadius;
+        float ceiling = depth * 0.5f + planet.realRadius;
+        addonPreview.condition = height < lower - 0.01f || height > ceiling + 40f ? EBuildCondition.OutOfReach : EBuildCondition.Ok;
+        return addonPreview.condition == EBuildCondition.Ok;
+    }
     public int[] defaultParams = new int[4];
     /// <summary>Stand-in: a hand-placed add-on starts with its prefab's charge power.</summary>
     public void SetDefaultParams(int itemId)
@@ -1761,6 +1800,11 @@ public class BuildTool_BlueprintPaste : BuildTool
             float height = preview.lpos.magnitude - planet.realRadius;
             float top = planet.realRadius + 40f;
             float bottom = planet.realRadius - 20f;
+            if (preview.desc != null && preview.desc.isInserter && preview.lpos.magnitude < planet.realRadius - 0.1f)
+            {
+                preview.condition = EBuildCondition.OutOfReach;
+                ok = false;
+            }
             if (height > planet.realRadius * 0.5f || ground <= 0f || preview.lpos.magnitude > top || preview.lpos.magnitude < bottom)
             {
                 preview.condition = EBuildCondition.OutOfReach;
@@ -2011,6 +2055,7 @@ public struct VegeData { public int id; public Vector3 pos; }
 public struct SkillTarget { public int id; public int astroId; }
 public struct CourierData { public Vector3 begin; public Vector3 end; public float t; public float maxt; public int direction; public int endId; public int itemId; public int itemCount; }
 public struct DeliveryLogisticOrder { public int otherId; public int itemId; public int thisOrdered; public int otherOrdered; }
+public struct CombatStat { public int hp; public int hpMax; }
 public struct SupplyDemandPair { public int supplyId; public int demandId; }
 public struct DFCarrierData { public VectorLF3 upos; public int astroId; }
 public struct RCHCPU { public Vector3 point; public float dist; }
@@ -2985,7 +3030,21 @@ public class DESelection
     public StarData viewStar;
     public void SetViewStar(StarData starData) { viewStar = starData; }
 }
-public class BuildTool_Inserter : BuildTool { }
+public class BuildTool_Inserter : BuildTool
+{
+    public List<BuildPreview> buildPreviews = new List<BuildPreview>();
+    /// <summary>Stand-in: an inserter's ends may not be buried more than 0.1 below the surface.</summary>
+    public bool CheckBuildConditions()
+    {
+        bool ok = true;
+        foreach (BuildPreview preview in buildPreviews)
+        {
+            preview.condition = EBuildCondition.Ok;
+            if (preview.lpos.magnitude < planet.realRadius - 0.1f) { preview.condition = EBuildCondition.OutOfReach; ok = false; }
+        }
+        return ok;
+    }
+}
 public class BuildTool_BlueprintCopy : BuildTool
 {
     public Vector3 castGroundPos;
