@@ -1552,6 +1552,16 @@ public class PlayerMove_Fly
 public class RaycastLogic
 {
     public PlanetData planet;
+    public Ray ray;
+    public bool hitSomething;
+    public Vector3 hitPoint;
+    /// <summary>Stand-in: each tick the pointer ray picks what it meets within 480.</summary>
+    public void GameTick()
+    {
+        float pickDistance = 480f;
+        hitSomething = Physics.Raycast(ray, out RaycastHit hit, pickDistance, -1, QueryTriggerInteraction.Collide);
+        hitPoint = hitSomething ? hit.point : ray.origin + ray.direction * pickDistance;
+    }
 }
 public class NearColliderLogic
 {
@@ -1736,6 +1746,15 @@ public class BuildTool_BlueprintPaste : BuildTool
     public int estReformCount;
     public int estNeedSandCount;
     public EBlueprintPasteResult result;
+    public bool castGround;
+    public Vector3 castGroundPos;
+    /// <summary>Stand-in: the paste cursor is where the camera ray meets the ground, at most 400 away.</summary>
+    public void UpdateRaycast(Ray ray)
+    {
+        RaycastHit hit;
+        castGround = Physics.Raycast(ray, out hit, 400f, 1 << 8, QueryTriggerInteraction.Collide);
+        if (castGround) castGroundPos = hit.point;
+    }
     /// <summary>
     /// Stand-in: as the click tool, for each pasted building; a miner's veins are measured from
     /// its large (slot 34) or small (slot 44) collection centre. The preview sits in slot 15 and
@@ -3049,11 +3068,14 @@ public class BuildTool_BlueprintCopy : BuildTool
 {
     public Vector3 castGroundPos;
     public bool castGround;
-    /// <summary>Stand-in: the copy cursor hits the planet's surface sphere along the camera ray.</summary>
+    /// <summary>Stand-in: the copy cursor is where the camera ray meets the ground, at most 400 away, else on the surface under the camera.</summary>
     public void UpdateRaycast(Ray ray)
     {
-        castGround = Phys.RayCastSphere(ray.origin, ray.direction, 1000f, Vector3.zero, planet.realRadius);
-        castGroundPos = ray.origin + ray.direction * (ray.origin.magnitude - planet.realRadius);
+        RaycastHit hit;
+        castGround = Physics.Raycast(ray, out hit, 400f, 1 << 8, QueryTriggerInteraction.Collide);
+        float surface = planet.realRadius;
+        castGroundPos = castGround ? hit.point : ray.origin + ray.direction * (ray.origin.magnitude - planet.realRadius);
+        if (castGroundPos.magnitude < surface) castGroundPos = castGroundPos.normalized * surface;
     }
 }
 public static class Maths

@@ -450,6 +450,10 @@ public class GameCamera : MonoBehaviour
     public static GameCamera instance;
     public static Camera main;
     public GraticulePoser blueprintPoser;
+    public bool blueprintMode;
+    public void Logic() { }
+    public void ResetBlueprintPoser() { blueprintMode = false; }
+    public void SyncBlueprintModeByPlanetMode() { blueprintMode = GameMain.localPlanet != null; }
 }
 public class GuideMissionStandardMode : CustomMission
 {
