@@ -1819,6 +1819,11 @@ public class BuildTool_BlueprintPaste : BuildTool
             float height = preview.lpos.magnitude - planet.realRadius;
             float top = planet.realRadius + 40f;
             float bottom = planet.realRadius - 20f;
+            if (preview.output != null && (preview.output.lpos - preview.lpos).sqrMagnitude > 5.3f)
+            {
+                preview.condition = EBuildCondition.OutOfReach;
+                ok = false;
+            }
             if (preview.desc != null && preview.desc.isInserter && preview.lpos.magnitude < planet.realRadius - 0.1f)
             {
                 preview.condition = EBuildCondition.OutOfReach;

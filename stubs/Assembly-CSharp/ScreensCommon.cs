@@ -474,6 +474,19 @@ public class GPUInstancingManager
 public class ConnGizmoRenderer
 {
     public PlanetFactory factory;
+    public Mesh dotMesh;
+    public Material mat_0;
+    public Material mat_1;
+    public ComputeBuffer argsBuffer_0;
+    public ComputeBuffer argsBuffer_1;
+    public int drawn;
+    /// <summary>Stand-in: draws the belt preview's major and minor connection dots.</summary>
+    public void Draw()
+    {
+        var bounds = new Bounds();
+        if (mat_0 != null) { Graphics.DrawMeshInstancedIndirect(dotMesh, 0, mat_0, bounds, argsBuffer_0, 0, null, UnityEngine.Rendering.ShadowCastingMode.Off, false, 0, null, UnityEngine.Rendering.LightProbeUsage.Off); drawn++; }
+        if (mat_1 != null) { Graphics.DrawMeshInstancedIndirect(dotMesh, 0, mat_1, bounds, argsBuffer_1, 0, null, UnityEngine.Rendering.ShadowCastingMode.Off, false, 0, null, UnityEngine.Rendering.LightProbeUsage.Off); drawn++; }
+    }
 }
 public class UIInputField : MonoBehaviour { public Text overText; }
 public class StarMaterials { public Material GetInstMaterial(StarData star) { return null; } }

@@ -178,6 +178,8 @@ namespace UnityEngine
     public static class Graphics
     {
         public static void DrawMeshInstancedIndirect(Mesh mesh, int submeshIndex, Material material, Bounds bounds, ComputeBuffer bufferWithArgs) { }
+        public static void DrawMeshInstancedIndirect(Mesh mesh, int submeshIndex, Material material, Bounds bounds, ComputeBuffer bufferWithArgs, int argsOffset,
+            MaterialPropertyBlock properties, UnityEngine.Rendering.ShadowCastingMode castShadows, bool receiveShadows, int layer, Camera camera, UnityEngine.Rendering.LightProbeUsage lightProbeUsage) { }
     }
 
     public enum KeyCode { None = 0, Escape = 27, F = 102, RightControl = 305, LeftControl = 306 }
