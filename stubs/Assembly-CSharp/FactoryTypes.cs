@@ -1746,6 +1746,16 @@ public class BuildTool_BlueprintPaste : BuildTool
     public int estReformCount;
     public int estNeedSandCount;
     public EBlueprintPasteResult result;
+    private HashSet<int> reformGridIds = new HashSet<int>();
+    private Dictionary<int, byte> tmpRemovedDFGBaseRuinIds = new Dictionary<int, byte>();
+    /// <summary>Stand-in: the paste needs a reform stage when its foundations change the ground or need sand.</summary>
+    public void CalculateReformData()
+    {
+        reformGridIds.Clear();
+        DetermineReforms();
+        for (int i = 0; i < estReformCount; i++) reformGridIds.Add(i);
+        result = estReformCount > 0 || estNeedSandCount > 0 ? EBlueprintPasteResult.Stage : EBlueprintPasteResult.Success;
+    }
     public bool castGround;
     public Vector3 castGroundPos;
     /// <summary>Stand-in: the paste cursor is where the camera ray meets the ground, at most 400 away.</summary>
@@ -1819,6 +1829,14 @@ public class BuildTool_BlueprintPaste : BuildTool
             float height = preview.lpos.magnitude - planet.realRadius;
             float top = planet.realRadius + 40f;
             float bottom = planet.realRadius - 20f;
+            float dx = preview.lpos2.x - preview.lpos.x;
+            float dz = preview.lpos2.z - preview.lpos.z;
+            float minimum = preview.desc != null && preview.desc.isInserter ? 1.5f : 0f;
+            if (Mathf.Sqrt(dx * dx + dz * dz) < minimum)
+            {
+                preview.condition = EBuildCondition.OutOfReach;
+                ok = false;
+            }
             if (preview.output != null && (preview.output.lpos - preview.lpos).sqrMagnitude > 5.3f)
             {
                 preview.condition = EBuildCondition.OutOfReach;
@@ -3065,6 +3083,10 @@ public class BuildTool_Inserter : BuildTool
         {
             preview.condition = EBuildCondition.Ok;
             if (preview.lpos.magnitude < planet.realRadius - 0.1f) { preview.condition = EBuildCondition.OutOfReach; ok = false; }
+            float dx = preview.lpos2.x - preview.lpos.x;
+            float dz = preview.lpos2.z - preview.lpos.z;
+            float minimum = 1.5f;
+            if (Mathf.Sqrt(dx * dx + dz * dz) < minimum) { preview.condition = EBuildCondition.OutOfReach; ok = false; }
         }
         return ok;
     }
