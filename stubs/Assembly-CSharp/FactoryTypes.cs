@@ -1104,7 +1104,8 @@ public class PlanetFactory
     }
     public int AddEntityDataWithComponents(EntityData entity, int prebuildId) { return 0; }
     public void RemoveEntityWithComponents(int id, bool cascade) { }
-    public void ReconstructTargetFinally(int id) { }
+    public int reconstructedCount;
+    public void ReconstructTargetFinally(int id) { prebuildPool[id].id = 0; reconstructedCount++; }
     public void ReadObjectConn(int objId, int slot, out bool isOutput, out int otherObjId, out int otherSlot) { isOutput = false; otherObjId = 0; otherSlot = 0; }
     public void CheckDysonSphereConditionAfterConstruction() { }
     /// <summary>
@@ -2358,7 +2359,24 @@ public struct DFGTurretComponent
 }
 public struct EnemyBuilderComponent { public int id; }
 public class DFGBaseComponent { }
-public class ConstructionModuleComponent { }
+public class ConstructionModuleComponent
+{
+    public float reconstructRange = 40f;
+    /// <summary>Stand-in: rebuilds at once every prebuild (negative hash id) within the module's range of the player.</summary>
+    public void AutoReconstructAllInstantly(PlanetFactory factory, Player player)
+    {
+        HashSystem hash = factory.hashSystemStatic;
+        Vector3 center = player.position;
+        float range = reconstructRange;
+        hash.GetBucketIdxesInArea(center, range);
+        for (int k = 0; k < hash.activeCount; k++)
+        {
+            int id = hash.activeIds[k];
+            if (id < 0 && -id < factory.prebuildCursor) factory.ReconstructTargetFinally(-id);
+        }
+        hash.ClearActiveBuckets();
+    }
+}
 public class CargoPath { public int id; public int pathLength; public Vector3[] pointPos = new Vector3[0]; public void PresentCargos() { } }
 public class BlueprintBuilding { public int index; public int areaIndex; public int modelIndex; public float localOffset_z; public float localOffset_z2; }
 public class BPReformData
