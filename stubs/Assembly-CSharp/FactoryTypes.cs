@@ -1726,6 +1726,8 @@ public class BuildTool_Addon : BuildTool
         float lower = planet.realRadius + 0.2f;
         float depth = height - planet.realRadius;
         float ceiling = depth * 0.5f + planet.realRadius;
+        Vector3 shape = SpraycoaterComponent.GetReshapeData(addonPreview.lpos, addonPreview.lrot);
+        if (shape.sqrMagnitude < 1e-6f) addonPreview.condition = EBuildCondition.OutOfReach;
         addonPreview.condition = height < lower - 0.01f || height > ceiling + 40f ? EBuildCondition.OutOfReach : EBuildCondition.Ok;
         return addonPreview.condition == EBuildCondition.Ok;
     }
@@ -1830,6 +1832,12 @@ public class BuildTool_BlueprintPaste : BuildTool
             float height = preview.lpos.magnitude - planet.realRadius;
             float top = planet.realRadius + 40f;
             float bottom = planet.realRadius - 20f;
+            Vector3 shape = preview.desc != null && preview.desc.isSpraycoater ? SpraycoaterComponent.GetReshapeData(preview.lpos, preview.lrot) : preview.lpos;
+            if (shape.sqrMagnitude < 1e-6f)
+            {
+                preview.condition = EBuildCondition.OutOfReach;
+                ok = false;
+            }
             float dx = preview.lpos2.x - preview.lpos.x;
             float dz = preview.lpos2.z - preview.lpos.z;
             float minimum = preview.desc != null && preview.desc.isInserter ? 1.5f : 0f;
@@ -2104,7 +2112,29 @@ public struct DFCarrierData { public VectorLF3 upos; public int astroId; }
 public struct RCHCPU { public Vector3 point; public float dist; }
 public struct CombatUpgradeData { public float kineticDamageScale; }
 public struct PowerConsumerComponent { public int id; public long workEnergyPerTick; public Vector3 plugPos; public float plugAlt; }
-public struct SpraycoaterComponent { public int id; public int entityId; public int incommingBeltId; public int outgoingBeltId; public int cargoBeltId; public int incBeltId; public static Vector3 GetReshapeData(Vector3 pos, Quaternion rot) => pos + rot * Vector3.forward; public void Reshape(PlanetFactory factory, AnimData[] animPool) { } }
+public struct SpraycoaterComponent { public int id; public int entityId; public int incommingBeltId; public int outgoingBeltId; public int cargoBeltId; public int incBeltId; public static Vector3 GetReshapeData(Vector3 pos, Quaternion rot) => pos + rot * Vector3.forward; public Vector3[] shapePoints; public Vector3 poleAnchor;
+    /// <summary>Stand-in: lays the coater's twelve belt contact points on the 200 sphere around its reshaped centre; at a pole the anchor is the pole itself.</summary>
+    public void Reshape(PlanetFactory factory, AnimData[] animPool)
+    {
+        if (shapePoints == null) shapePoints = new Vector3[12];
+        EntityData entity = factory.entityPool[entityId];
+        Vector3 centre = GetReshapeData(entity.pos, entity.rot);
+        Vector3 right = entity.rot * Vector3.right;
+        Vector3 forward = entity.rot * Vector3.forward;
+        poleAnchor = centre.y >= 0f ? new Vector3(0f, 200f, 0f) : new Vector3(0f, -200f, 0f);
+        shapePoints[0] = (centre + right * -1.5f + forward * -1f).normalized * 200f;
+        shapePoints[1] = (centre + right * -0.5f + forward * -1f).normalized * 200f;
+        shapePoints[2] = (centre + right * 0.5f + forward * -1f).normalized * 200f;
+        shapePoints[3] = (centre + right * 1.5f + forward * -1f).normalized * 200f;
+        shapePoints[4] = (centre + right * -1.5f + forward * 0f).normalized * 200f;
+        shapePoints[5] = (centre + right * -0.5f + forward * 0f).normalized * 200f;
+        shapePoints[6] = (centre + right * 0.5f + forward * 0f).normalized * 200f;
+        shapePoints[7] = (centre + right * 1.5f + forward * 0f).normalized * 200f;
+        shapePoints[8] = (centre + right * -1.5f + forward * 1f).normalized * 200f;
+        shapePoints[9] = (centre + right * -0.5f + forward * 1f).normalized * 200f;
+        shapePoints[10] = (centre + right * 0.5f + forward * 1f).normalized * 200f;
+        shapePoints[11] = (centre + right * 1.5f + forward * 1f).normalized * 200f;
+    } }
 public struct MinerComponent { public int id; public static bool IsTargetVeinInRange(Vector3 veinPos, Pose pose, PrefabDesc desc) { return (veinPos - pose.position).sqrMagnitude <= 100f; } }
 public struct EjectorComponent
 {

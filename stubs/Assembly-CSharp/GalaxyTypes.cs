@@ -591,6 +591,7 @@ public class PrefabDesc
     public bool isInserter;
     public bool isVeinCollector;
     public bool isCollectStation;
+    public bool isSpraycoater;
     public bool veinMiner;
     public bool oilMiner;
     public bool geothermal;
