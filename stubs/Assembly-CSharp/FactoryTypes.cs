@@ -1703,11 +1703,17 @@ public class BuildTool_Path : BuildTool
         }
         return ok;
     }
-    /// <summary>Stand-in: the width between two points, in grid cells of the planet's segment.</summary>
+    /// <summary>Stand-in: the width of a grid cell where a path runs: the latitude circle's circumference over its cells, blending into the polar meridian width (1.254) near the pole.</summary>
     public float GetGridWidth(Vector3 begin, Vector3 end)
     {
-        int segment = planet?.aux?.mainGrid?.segment ?? 200;
-        return Vector3.Angle(begin, end) * Mathf.Deg2Rad * segment / (float)(Math.PI * 2.0);
+        Vector3 dir = ((begin + end) * 0.5f).normalized;
+        float lat = Mathf.Abs(dir.y);
+        if (lat > 0.999f) return 1.254f;
+        int lngSegments = BlueprintUtils.GetLongitudeSegmentCount(dir, 200) * 5;
+        float circle = Mathf.Pow(1f - lat * lat, 0.5f) * 200f / 1256.6371f;
+        float keep = Mathf.Clamp01((0.999f - lat) * 10f);
+        float width = circle * 6.2831855f * 200f / Mathf.Max(1, lngSegments) * keep;
+        return width + (1f - keep) * 1.254f;
     }
 }
 public class BuildTool_Addon : BuildTool
@@ -2460,6 +2466,25 @@ public class BlueprintUtils
     public static float GetLatitudeRad(Vector3 pos) => (float)Math.Asin(Mathf.Clamp(pos.normalized.y, -1f, 1f));
     public static float GetLatitudeRadPerGrid(int segment) => (float)(Math.PI * 2.0 / segment);
     public static int GetLongitudeSegmentCount(float latRad, int segment) => PlanetGrid.DetermineLngSegmentCountFromRad(latRad, segment);
+    /// <summary>Stand-in: a direction snapped to the blueprint grid of a segment count, latitudes within half a cell of the equator kept on it.</summary>
+    public static Vector3 GetNormalizedDir(Vector3 dir, int segment)
+    {
+        float lat = GetLatitudeRad(dir);
+        float tolerance = GetLatitudeRadPerGrid(200) * 0.5f;
+        float step = GetLatitudeRadPerGrid(segment);
+        float snapped = Mathf.Abs(lat) < tolerance ? 0f : Mathf.Round(lat / step) * step;
+        float lng = Mathf.Atan2(dir.x, dir.z);
+        return new Vector3(Mathf.Cos(snapped) * Mathf.Sin(lng), Mathf.Sin(snapped), Mathf.Cos(snapped) * Mathf.Cos(lng));
+    }
+    public static Vector3 GetNormalizedPos(Vector3 pos, int segment)
+    {
+        float lat = GetLatitudeRad(pos);
+        float tolerance = GetLatitudeRadPerGrid(200) * 0.5f;
+        float step = GetLatitudeRadPerGrid(segment);
+        float snapped = Mathf.Abs(lat) < tolerance ? 0f : Mathf.Round(lat / step) * step;
+        float lng = Mathf.Atan2(pos.x, pos.z);
+        return new Vector3(Mathf.Cos(snapped) * Mathf.Sin(lng), Mathf.Sin(snapped), Mathf.Cos(snapped) * Mathf.Cos(lng)) * pos.magnitude;
+    }
     public static int GetLongitudeSegmentCount(Vector3 direction, int segment) => GetLongitudeSegmentCount(GetLatitudeRad(direction), segment);
 }
 public class TrashSystem
@@ -3005,7 +3030,19 @@ public class CombatSpaceSystem
     }
 }
 public class GameLogic { }
-public class SpaceCapsule : MonoBehaviour { }
+public class SpaceCapsule : MonoBehaviour
+{
+    public PlanetData targetPlanet;
+    public bool landed;
+    /// <summary>Stand-in: the landing capsule has landed once it is within 201 of its planet's centre.</summary>
+    private void LateUpdate()
+    {
+        if (targetPlanet == null) return;
+        Vector3 offset = transform.position;
+        float altitude = offset.magnitude - 201f;
+        landed = altitude <= 0f;
+    }
+}
 public class LogisticDroneRenderer
 {
     public PlanetTransport transport;
