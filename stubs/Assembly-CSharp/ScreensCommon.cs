@@ -382,7 +382,25 @@ public class UICombatSettingsDF : ManualBehaviour
 public class UIMessageBox : ManualBehaviour
 {
     public static int activeCount;
-    public static UIMessageBox Show(string title, string message, string button, int type) { activeCount++; return null; }
+    public string title;
+    public string message;
+    /// <summary>Stand-in: a message box opens in the dialog group until its button is pressed; without the group none can open.</summary>
+    public static UIMessageBox Show(string title, string message, string button, int type)
+    {
+        if (UIDialogGroup.Instance == null) return null;
+        var box = new GameObject("Message box").AddComponent<UIMessageBox>();
+        box.transform.SetParent(UIDialogGroup.Instance.transform, false);
+        box.title = title;
+        box.message = message;
+        activeCount++;
+        UIDialogGroup.Instance.shown.Add(box);
+        return box;
+    }
+    public void PressButton()
+    {
+        activeCount--;
+        Destroy(gameObject);
+    }
 }
 public class UIRoot : MonoBehaviour
 {
@@ -396,6 +414,8 @@ public class UIRealtimeTip : ManualBehaviour
 public class UIDialogGroup : MonoBehaviour
 {
     public static UIDialogGroup Instance;
+    public List<UIMessageBox> shown = new List<UIMessageBox>();
+    private void Awake() { Instance = this; }
 }
 public class UISailIndicator : ManualBehaviour
 {

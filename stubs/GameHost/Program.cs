@@ -12,9 +12,11 @@ Console.WriteLine("Host: loader root " + Paths.BepInExRootPath);
 
 // The loader finds the plug-in class in the built assembly and puts it on a GameObject; Awake runs.
 var plugins = Chainloader.LoadPlugins(Assembly.Load("TitanWorlds"));
+// The game's UI: notices open as message boxes in its dialog group.
+var dialogs = new GameObject("UI Root").AddComponent<UIDialogGroup>();
 // Frames: the runtime's Update checks the game version once the game reports it and shows queued notices.
 FrameLoop.RunFrames(90);
-Console.WriteLine("Host: message boxes shown " + UIMessageBox.activeCount);
+foreach (UIMessageBox box in dialogs.shown) Console.WriteLine("Host: message box \"" + box.title + "\": " + box.message);
 
 // Quit: the game's quit path runs, then the loader's objects are destroyed (OnDestroy).
 Application.quitting += DSPGame.HandleMonoApplicationQuit;

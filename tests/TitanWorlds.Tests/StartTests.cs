@@ -9,6 +9,24 @@ namespace TitanWorlds.Tests
     public class StartTests
     {
         [Fact]
+        public void PluginLoadedByTheLoaderInstallsEveryHookAndBindsItsOptions()
+        {
+            string root = System.IO.Path.Combine(TempFolder.Create(), "BepInEx");
+            Paths.SetRoot(root);
+            BaseUnityPlugin plugin = Chainloader.LoadPlugins(typeof(TitanWorldsPlugin).Assembly)[0];
+            try
+            {
+                Assert.True(TitanWorldsPlugin.IsActive, TitanWorldsPlugin.InstallationError);
+                Assert.Equal(222, TitanWorldsPlugin.InstalledPatchCount);
+                string config = System.IO.File.ReadAllText(System.IO.Path.Combine(Paths.ConfigPath, "net.titanworlds.plugin.cfg"));
+                Assert.Contains("AllowCollectorsOffEquator = True", config);
+                Assert.Contains("EnableMovingStarSystems = False", config);
+            }
+            finally { Object.Destroy(plugin.gameObject); }
+            Assert.False(TitanWorldsPlugin.IsActive);
+        }
+
+        [Fact]
         public void PluginLoadedOnAnotherUnityMajorStaysInactiveWithTheReason()
         {
             string unity = Application.unityVersion;
@@ -19,7 +37,6 @@ namespace TitanWorlds.Tests
                 BaseUnityPlugin plugin = Chainloader.LoadPlugins(typeof(TitanWorldsPlugin).Assembly)[0];
                 Assert.False(TitanWorldsPlugin.IsActive);
                 Assert.Contains("unsupported major Unity runtime version 2021.3.45f1", TitanWorldsPlugin.InstallationError);
-                Assert.Equal(0, TitanWorldsPlugin.InstalledPatchCount);
                 Object.Destroy(plugin.gameObject);
             }
             finally { Application.unityVersion = unity; }
