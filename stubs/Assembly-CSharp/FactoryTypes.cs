@@ -2097,6 +2097,7 @@ public class StarGraphNode
 {
     public int index;
     public VectorLF3 pos;
+    public List<StarGraphNode> conns = new List<StarGraphNode>();
 }
 public enum EObjectType { Entity, Prebuild, Vein, Vegetable }
 public enum EMinerType { None, Water, Vein, Oil }

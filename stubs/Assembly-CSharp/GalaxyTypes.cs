@@ -439,16 +439,88 @@ public class GameDesc
 public static class UniverseGen
 {
     public static int algoVersion = 20200403;
-    public static GalaxyData CreateGalaxy(GameDesc gameDesc) { return null; }
-    public static void CreateGalaxyStarGraph(GalaxyData galaxy) { }
+    /// <summary>
+    /// Stand-in galaxy generator, seeded by the descriptor: the birth star at the centre, the
+    /// others scattered 3 to 3 + count/4 light years out, each star's planets from its own seed.
+    /// </summary>
+    public static GalaxyData CreateGalaxy(GameDesc gameDesc)
+    {
+        var random = new DotNet35Random(gameDesc.galaxySeed);
+        int count = Math.Max(1, gameDesc.starCount);
+        var galaxy = new GalaxyData { seed = gameDesc.galaxySeed, starCount = count, stars = new StarData[count], astrosData = new AstroData[(count + 1) * 100] };
+        for (int i = 0; i < count; i++)
+        {
+            double distance = i == 0 ? 0.0 : 3.0 + random.NextDouble() * count / 4.0;
+            double angle = random.NextDouble() * Math.PI * 2.0;
+            double height = (random.NextDouble() - 0.5) * 2.0;
+            var pos = new VectorLF3(Math.Cos(angle) * distance, height, Math.Sin(angle) * distance);
+            EStarType type = i == 0 || random.NextDouble() > 0.1 ? EStarType.MainSeqStar : EStarType.GiantStar;
+            galaxy.stars[i] = StarGen.CreateStar(galaxy, pos, gameDesc, i + 1, random.Next(), type, i == 0 ? ESpectrType.G : ESpectrType.X);
+        }
+        foreach (StarData star in galaxy.stars) StarGen.CreateStarPlanets(galaxy, star, gameDesc);
+        galaxy.birthStarId = 1;
+        PlanetData birth = Array.Find(galaxy.stars[0].planets, planet => planet.type != EPlanetType.Gas);
+        galaxy.birthPlanetId = birth != null ? birth.id : 0;
+        foreach (StarData star in galaxy.stars)
+        {
+            galaxy.astrosData[star.astroId] = new AstroData { id = star.astroId, type = EAstroType.Star, uRadius = star.physicsRadius, uPos = star.uPosition, uPosNext = star.uPosition, uRot = Quaternion.identity, uRotNext = Quaternion.identity };
+            foreach (PlanetData planet in star.planets)
+                galaxy.astrosData[planet.astroId] = new AstroData { id = planet.astroId, type = EAstroType.Planet, parentId = star.astroId, uRadius = planet.realRadius, uPos = planet.uPosition, uPosNext = planet.uPosition, uRot = Quaternion.identity, uRotNext = Quaternion.identity };
+        }
+        CreateGalaxyStarGraph(galaxy);
+        return galaxy;
+    }
+    /// <summary>Stand-in: links each star to the stars within 5 light years.</summary>
+    public static void CreateGalaxyStarGraph(GalaxyData galaxy)
+    {
+        galaxy.graphNodes = new StarGraphNode[galaxy.stars.Length];
+        for (int i = 0; i < galaxy.stars.Length; i++) galaxy.graphNodes[i] = new StarGraphNode { index = i, pos = galaxy.stars[i].position };
+        for (int i = 0; i < galaxy.stars.Length; i++)
+            for (int j = i + 1; j < galaxy.stars.Length; j++)
+                if ((galaxy.stars[i].position - galaxy.stars[j].position).magnitude < 5.0) { galaxy.graphNodes[i].conns.Add(galaxy.graphNodes[j]); galaxy.graphNodes[j].conns.Add(galaxy.graphNodes[i]); }
+    }
 }
 public static class StarGen
 {
     public static bool[] hiveOrbitCondition = new bool[8];
     public static float[] hiveOrbitRadius = new float[8];
     public static int[] planet2HiveOrbitTable = new int[0];
-    public static StarData CreateStar(GalaxyData galaxy, VectorLF3 pos, GameDesc gameDesc, int id, int seed, EStarType needtype, ESpectrType needSpectr = ESpectrType.X) { return null; }
-    public static void CreateStarPlanets(GalaxyData galaxy, StarData star, GameDesc gameDesc) { }
+    /// <summary>Stand-in: a star of the needed type; its spectral class, if not given, drawn from its seed, and its mass, size and light from the class.</summary>
+    public static StarData CreateStar(GalaxyData galaxy, VectorLF3 pos, GameDesc gameDesc, int id, int seed, EStarType needtype, ESpectrType needSpectr = ESpectrType.X)
+    {
+        var random = new DotNet35Random(seed);
+        var star = new StarData { galaxy = galaxy, id = id, index = id - 1, seed = seed, position = pos, uPosition = pos * 2400000.0, type = needtype, name = "Star " + id };
+        star.spectr = needSpectr != ESpectrType.X ? needSpectr : (ESpectrType)random.Next(0, 5);
+        float[] masses = { 0.4f, 0.7f, 1f, 1.4f, 2.1f, 6f, 20f };
+        star.mass = masses[(int)star.spectr] * (0.9f + (float)random.NextDouble() * 0.2f) * (needtype == EStarType.GiantStar ? 1.5f : 1f);
+        star.luminosity = Mathf.Pow(star.mass, 3.5f) * (needtype == EStarType.GiantStar ? 20f : 1f);
+        star.radius = Mathf.Pow(star.mass, 0.8f) * (needtype == EStarType.GiantStar ? 5f : 1f);
+        star.temperature = 5800f * Mathf.Pow(star.luminosity / (star.radius * star.radius), 0.25f);
+        star.age = (float)random.NextDouble();
+        star.lifetime = 10000f / Mathf.Pow(star.mass, 2.5f);
+        star.habitableRadius = Mathf.Sqrt(star.luminosity);
+        star.lightBalanceRadius = star.habitableRadius * 1.7f;
+        star.orbitScaler = 1f;
+        star.dysonRadius = star.habitableRadius * 0.8f;
+        star.classFactor = (int)star.spectr - 2;
+        star.resourceCoef = 1f;
+        star.safetyFactor = 1f;
+        star.level = id - 1;
+        return star;
+    }
+    /// <summary>Stand-in: two to six planets on widening orbits, outer ones more often gas giants.</summary>
+    public static void CreateStarPlanets(GalaxyData galaxy, StarData star, GameDesc gameDesc)
+    {
+        var random = new DotNet35Random(star.seed);
+        int count = random.Next(2, 7);
+        star.planetCount = count;
+        star.planets = new PlanetData[count];
+        for (int i = 0; i < count; i++)
+        {
+            bool gas = i > 0 && random.NextDouble() < 0.15 + i * 0.1;
+            star.planets[i] = PlanetGen.CreatePlanet(galaxy, star, gameDesc, ThemeProto.themeIds, i, 0, i + 1, i + 1, gas, random.Next(), random.Next());
+        }
+    }
 }
 public static class PlanetGen
 {
@@ -468,15 +540,78 @@ public static class PlanetGen
         ThemeProto theme = LDB.themes.Select(planet.theme);
         planet.type = theme.PlanetType;
     }
-    public static PlanetData CreatePlanet(GalaxyData galaxy, StarData star, GameDesc desc, int[] themeIds, int index, int orbitAround, int orbitIndex, int number, bool gasGiant, int infoSeed, int genSeed) { return null; }
+    /// <summary>Stand-in: a planet (radius 200, or a gas giant of radius 80 at scale 10) on its star's orbitIndex-th orbit, with a theme of its kind.</summary>
+    public static PlanetData CreatePlanet(GalaxyData galaxy, StarData star, GameDesc desc, int[] themeIds, int index, int orbitAround, int orbitIndex, int number, bool gasGiant, int infoSeed, int genSeed)
+    {
+        var random = new DotNet35Random(infoSeed);
+        var planet = new PlanetData { galaxy = galaxy, star = star, index = index, id = star.id * 100 + index + 1, seed = genSeed, infoSeed = infoSeed, orbitAround = orbitAround, orbitIndex = orbitIndex, number = number };
+        planet.name = star.name + " " + (char)('a' + index);
+        planet.type = gasGiant ? EPlanetType.Gas : EPlanetType.Ocean;
+        planet.radius = gasGiant ? 80f : 200f;
+        planet.scale = gasGiant ? 10f : 1f;
+        planet.orbitRadius = star.orbitScaler * (0.3f + orbitIndex * 0.45f) * Mathf.Sqrt(star.mass);
+        planet.sunDistance = planet.orbitRadius;
+        planet.orbitalPeriod = 3600.0 * Math.Pow(planet.orbitRadius, 1.5) / Math.Sqrt(star.mass);
+        planet.orbitInclination = (random.NextDouble() - 0.5) * 10.0;
+        planet.orbitLongitude = random.NextDouble() * 360.0;
+        planet.orbitPhase = random.NextDouble() * 360.0;
+        planet.obliquity = (random.NextDouble() - 0.5) * 40.0;
+        planet.rotationPeriod = 600.0 + random.NextDouble() * 1800.0;
+        planet.luminosity = star.luminosity / (planet.orbitRadius * planet.orbitRadius);
+        planet.temperatureBias = Mathf.Clamp(1f - planet.orbitRadius / Mathf.Max(0.1f, star.habitableRadius), -1f, 1f);
+        planet.mod_x = random.NextDouble();
+        planet.mod_y = random.NextDouble();
+        double angle = planet.orbitPhase * Math.PI / 180.0;
+        planet.uPosition = star.uPosition + new VectorLF3(Math.Cos(angle) * planet.orbitRadius * 40000.0, 0.0, Math.Sin(angle) * planet.orbitRadius * 40000.0);
+        planet.uPositionNext = planet.uPosition;
+        SetPlanetTheme(planet, themeIds ?? new int[0], random.NextDouble(), random.NextDouble(), random.NextDouble(), random.NextDouble(), random.Next());
+        planet.algoId = gasGiant ? 0 : 1 + planet.theme % 13;
+        planet.typeString = planet.type.ToString();
+        return planet;
+    }
 }
+/// <summary>Stand-in: the subtractive seeded generator of the .NET 3.5 class library's Random, so a seed gives the same sequence on every runtime.</summary>
 public class DotNet35Random
 {
-    public DotNet35Random(int seed) { }
-    public int Next() { return 0; }
-    public int Next(int max) { return 0; }
-    public int Next(int min, int max) { return min; }
-    public double NextDouble() { return 0; }
+    private const int Big = int.MaxValue;
+    private const int SeedBase = 161803398;
+    private readonly int[] seeds = new int[56];
+    private int next;
+    private int nextPrime = 21;
+    public DotNet35Random(int seed)
+    {
+        int value = SeedBase - (seed == int.MinValue ? int.MaxValue : Math.Abs(seed));
+        seeds[55] = value;
+        int previous = 1;
+        for (int i = 1; i < 55; i++)
+        {
+            int index = 21 * i % 55;
+            seeds[index] = previous;
+            previous = value - previous;
+            if (previous < 0) previous += Big;
+            value = seeds[index];
+        }
+        for (int round = 1; round < 5; round++)
+            for (int i = 1; i < 56; i++)
+            {
+                seeds[i] -= seeds[1 + (i + 30) % 55];
+                if (seeds[i] < 0) seeds[i] += Big;
+            }
+    }
+    private int Sample()
+    {
+        if (++next >= 56) next = 1;
+        if (++nextPrime >= 56) nextPrime = 1;
+        int result = seeds[next] - seeds[nextPrime];
+        if (result == Big) result--;
+        if (result < 0) result += Big;
+        seeds[next] = result;
+        return result;
+    }
+    public int Next() => Sample();
+    public int Next(int max) => (int)(NextDouble() * max);
+    public int Next(int min, int max) => min + (int)(NextDouble() * ((long)max - min));
+    public double NextDouble() => Sample() * (1.0 / Big);
 }
 public class SimplexNoise
 {
@@ -581,7 +716,21 @@ public class Configs
 public static class LDB
 {
     public static ProtoSet<ItemProto> items = new ProtoSet<ItemProto>();
-    public static ProtoSet<ThemeProto> themes = new ProtoSet<ThemeProto>();
+    /// <summary>Stand-in theme table: a few surface kinds and giants, with the temperatures the theme rules read.</summary>
+    public static ProtoSet<ThemeProto> themes = new ProtoSet<ThemeProto>
+    {
+        dataArray = new[]
+        {
+            new ThemeProto { ID = 1, Name = "Temperate ocean", PlanetType = EPlanetType.Ocean, Distribute = EThemeDistribute.Birth, Temperature = 0f },
+            new ThemeProto { ID = 2, Name = "Gas giant", PlanetType = EPlanetType.Gas, Temperature = 2f },
+            new ThemeProto { ID = 3, Name = "Ice giant", PlanetType = EPlanetType.Gas, Temperature = -2f },
+            new ThemeProto { ID = 6, Name = "Arid desert", PlanetType = EPlanetType.Desert, Temperature = 2f },
+            new ThemeProto { ID = 8, Name = "Ocean", PlanetType = EPlanetType.Ocean, Temperature = 0f },
+            new ThemeProto { ID = 9, Name = "Lava", PlanetType = EPlanetType.Vocano, Temperature = 5f },
+            new ThemeProto { ID = 10, Name = "Ice field", PlanetType = EPlanetType.Ice, Temperature = -5f },
+            new ThemeProto { ID = 13, Name = "Volcanic ash", PlanetType = EPlanetType.Vocano, Temperature = 4f },
+        }
+    };
     public static ProtoSet<VeinProto> veins = new ProtoSet<VeinProto>();
 }
 public class PrefabDesc
@@ -613,7 +762,7 @@ public class Proto
 public class ThemeProto : Proto
 {
     public Material[] atmosMat;
-    public static int[] themeIds;
+    public static int[] themeIds = { 1, 2, 3, 6, 8, 9, 10, 13 };
     public EPlanetType PlanetType;
     public EThemeDistribute Distribute;
     public float Temperature;

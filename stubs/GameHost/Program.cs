@@ -18,6 +18,16 @@ var dialogs = new GameObject("UI Root").AddComponent<UIDialogGroup>();
 FrameLoop.RunFrames(90);
 foreach (UIMessageBox box in dialogs.shown) Console.WriteLine("Host: message box \"" + box.title + "\": " + box.message);
 
+// A new game from the seed and star count given (after the folder): the game generates the galaxy through the plug-in's hooks.
+string[] numbers = Array.FindAll(args, a => int.TryParse(a, out _));
+var desc = new GameDesc { galaxyAlgo = UniverseGen.algoVersion, galaxySeed = numbers.Length > 0 ? int.Parse(numbers[0]) : 1234, starCount = numbers.Length > 1 ? int.Parse(numbers[1]) : 32, resourceMultiplier = 1f, isPeaceMode = true };
+GameMain.data = new GameData();
+bool started = GameMain.data.NewGame(desc);
+Console.WriteLine("Host: new game seed " + desc.galaxySeed + ", " + desc.starCount + " stars: " + (started ? "generated" : "failed"));
+if (started)
+    foreach (StarData star in GameMain.data.galaxy.stars)
+        Console.WriteLine("  " + star.displayName + " (" + star.typeString + "): " + string.Join(", ", Array.ConvertAll(star.planets, p => p.displayName + " r=" + p.realRadius)));
+
 // Quit: the game's quit path runs, then the loader's objects are destroyed (OnDestroy).
 Application.quitting += DSPGame.HandleMonoApplicationQuit;
 Application.Quit();
