@@ -647,9 +647,8 @@ public class GameSave
         using (var r = new BinaryReader(File.OpenRead(path)))
         {
             if (r.ReadString() != saveMagic) return false;
-            var data = new GameData();
-            data.Import(r);
-            GameMain.data = data;
+            GameMain.data = new GameData();
+            GameMain.data.Import(r);
         }
         return true;
     }

@@ -28,6 +28,16 @@ if (started)
     foreach (StarData star in GameMain.data.galaxy.stars)
         Console.WriteLine("  " + star.displayName + " (" + star.typeString + "): " + string.Join(", ", Array.ConvertAll(star.planets, p => p.displayName + " r=" + p.realRadius)));
 
+// Save and load it back: the same galaxy must come out of the load.
+GameConfig.gameSaveFolder = Path.Combine(root, "saves");
+if (started)
+{
+    string savedHash = TitanWorlds.Plugin.TitanWorldsPlugin.LastSnapshotHash;
+    bool saved = GameSave.SaveCurrentGame("host-example");
+    bool loaded = saved && GameSave.LoadCurrentGame("host-example");
+    Console.WriteLine("Host: saved " + saved + ", loaded " + loaded + ", same galaxy " + (loaded && TitanWorlds.Plugin.TitanWorldsPlugin.LastSnapshotHash == savedHash));
+}
+
 // Quit: the game's quit path runs, then the loader's objects are destroyed (OnDestroy).
 Application.quitting += DSPGame.HandleMonoApplicationQuit;
 Application.Quit();

@@ -31,5 +31,29 @@ namespace TitanWorlds.Tests
                 UnityEngine.Object.Destroy(plugin.gameObject);
             }
         }
+
+        [Fact]
+        public void SavedGameLoadsBackThroughTheHooksToTheSameGalaxy()
+        {
+            string folder = TempFolder.Create();
+            Paths.SetRoot(Path.Combine(folder, "BepInEx"));
+            GameConfig.gameSaveFolder = Path.Combine(folder, "saves");
+            BaseUnityPlugin plugin = Chainloader.LoadPlugins(typeof(TitanWorldsPlugin).Assembly)[0];
+            try
+            {
+                GameMain.data = new GameData();
+                Assert.True(GameMain.data.NewGame(new GameDesc { galaxyAlgo = UniverseGen.algoVersion, galaxySeed = 5, starCount = 16, resourceMultiplier = 1f }));
+                string generated = TitanWorldsPlugin.LastSnapshotHash;
+                Assert.True(GameSave.SaveCurrentGame("round-trip"));
+                Assert.True(GameSave.LoadCurrentGame("round-trip"));
+                Assert.Equal("Load", TitanWorldsPlugin.LastContext);
+                Assert.Equal(generated, TitanWorldsPlugin.LastSnapshotHash);
+            }
+            finally
+            {
+                GameMain.data = null;
+                UnityEngine.Object.Destroy(plugin.gameObject);
+            }
+        }
     }
 }
