@@ -423,7 +423,7 @@ public class GameDesc
     public int playerProto;
     public bool isPeaceMode;
     public bool isSandboxMode;
-    public int[] savedThemeIds;
+    public int[] savedThemeIds = ThemeProto.themeIds;
     public CombatSettings combatSettings;
     public void Export(BinaryWriter w)
     {
@@ -441,7 +441,8 @@ public static class UniverseGen
     public static int algoVersion = 20200403;
     /// <summary>
     /// Stand-in galaxy generator, seeded by the descriptor: the birth star at the centre, the
-    /// others scattered 3 to 3 + count/4 light years out, each star's planets from its own seed.
+    /// others scattered 3 to 3 + count/4 light years out and at least 2 apart, each star's planets
+    /// from its own seed.
     /// </summary>
     public static GalaxyData CreateGalaxy(GameDesc gameDesc)
     {
@@ -450,16 +451,25 @@ public static class UniverseGen
         var galaxy = new GalaxyData { seed = gameDesc.galaxySeed, starCount = count, stars = new StarData[count], astrosData = new AstroData[(count + 1) * 100] };
         for (int i = 0; i < count; i++)
         {
-            double distance = i == 0 ? 0.0 : 3.0 + random.NextDouble() * count / 4.0;
-            double angle = random.NextDouble() * Math.PI * 2.0;
-            double height = (random.NextDouble() - 0.5) * 2.0;
-            var pos = new VectorLF3(Math.Cos(angle) * distance, height, Math.Sin(angle) * distance);
+            VectorLF3 pos = VectorLF3.zero;
+            for (int attempt = 0; i > 0 && attempt < 100; attempt++)
+            {
+                double distance = 3.0 + random.NextDouble() * count / 4.0;
+                double angle = random.NextDouble() * Math.PI * 2.0;
+                double height = (random.NextDouble() - 0.5) * 2.0;
+                pos = new VectorLF3(Math.Cos(angle) * distance, height, Math.Sin(angle) * distance);
+                bool clear = true;
+                for (int j = 0; j < i && clear; j++) clear = (galaxy.stars[j].position - pos).magnitude >= 2.0;
+                if (clear) break;
+            }
             EStarType type = i == 0 || random.NextDouble() > 0.1 ? EStarType.MainSeqStar : EStarType.GiantStar;
             galaxy.stars[i] = StarGen.CreateStar(galaxy, pos, gameDesc, i + 1, random.Next(), type, i == 0 ? ESpectrType.G : ESpectrType.X);
         }
         foreach (StarData star in galaxy.stars) StarGen.CreateStarPlanets(galaxy, star, gameDesc);
         galaxy.birthStarId = 1;
-        PlanetData birth = Array.Find(galaxy.stars[0].planets, planet => planet.type != EPlanetType.Gas);
+        // The birth world is the birth star's first moon, or without moons its first rocky planet.
+        PlanetData birth = Array.Find(galaxy.stars[0].planets, planet => planet.orbitAroundPlanet != null)
+            ?? Array.Find(galaxy.stars[0].planets, planet => planet.type != EPlanetType.Gas);
         galaxy.birthPlanetId = birth != null ? birth.id : 0;
         foreach (StarData star in galaxy.stars)
         {
@@ -540,7 +550,7 @@ public static class PlanetGen
         ThemeProto theme = LDB.themes.Select(planet.theme);
         planet.type = theme.PlanetType;
     }
-    /// <summary>Stand-in: a planet (radius 200, or a gas giant of radius 80 at scale 10) on its star's orbitIndex-th orbit, with a theme of its kind.</summary>
+    /// <summary>Stand-in: a planet (radius 200, or a gas giant of radius 80 at scale 10) on its star's orbitIndex-th orbit, or a moon of the primary numbered orbitAround, with a theme of its kind.</summary>
     public static PlanetData CreatePlanet(GalaxyData galaxy, StarData star, GameDesc desc, int[] themeIds, int index, int orbitAround, int orbitIndex, int number, bool gasGiant, int infoSeed, int genSeed)
     {
         var random = new DotNet35Random(infoSeed);
@@ -549,8 +559,12 @@ public static class PlanetGen
         planet.type = gasGiant ? EPlanetType.Gas : EPlanetType.Ocean;
         planet.radius = gasGiant ? 80f : 200f;
         planet.scale = gasGiant ? 10f : 1f;
-        planet.orbitRadius = star.orbitScaler * (0.3f + orbitIndex * 0.45f) * Mathf.Sqrt(star.mass);
-        planet.sunDistance = planet.orbitRadius;
+        if (orbitAround > 0 && star.planets != null)
+            foreach (PlanetData primary in star.planets)
+                if (primary != null && primary.orbitAround == 0 && primary.number == orbitAround) { planet.orbitAroundPlanet = primary; break; }
+        PlanetData parent = planet.orbitAroundPlanet;
+        planet.orbitRadius = parent != null ? 0.05f + orbitIndex * 0.03f : star.orbitScaler * (0.3f + orbitIndex * 0.45f) * Mathf.Sqrt(star.mass);
+        planet.sunDistance = parent != null ? parent.orbitRadius : planet.orbitRadius;
         planet.orbitalPeriod = 3600.0 * Math.Pow(planet.orbitRadius, 1.5) / Math.Sqrt(star.mass);
         planet.orbitInclination = (random.NextDouble() - 0.5) * 10.0;
         planet.orbitLongitude = random.NextDouble() * 360.0;
@@ -562,10 +576,16 @@ public static class PlanetGen
         planet.mod_x = random.NextDouble();
         planet.mod_y = random.NextDouble();
         double angle = planet.orbitPhase * Math.PI / 180.0;
-        planet.uPosition = star.uPosition + new VectorLF3(Math.Cos(angle) * planet.orbitRadius * 40000.0, 0.0, Math.Sin(angle) * planet.orbitRadius * 40000.0);
+        planet.uPosition = (parent != null ? parent.uPosition : star.uPosition) + new VectorLF3(Math.Cos(angle) * planet.orbitRadius * 40000.0, 0.0, Math.Sin(angle) * planet.orbitRadius * 40000.0);
         planet.uPositionNext = planet.uPosition;
         SetPlanetTheme(planet, themeIds ?? new int[0], random.NextDouble(), random.NextDouble(), random.NextDouble(), random.NextDouble(), random.Next());
         planet.algoId = gasGiant ? 0 : 1 + planet.theme % 13;
+        if (gasGiant)
+        {
+            planet.gasItems = planet.theme == 3 ? new[] { 1120, 1011 } : new[] { 1120, 1121 };
+            planet.gasSpeeds = new[] { 0.5f + (float)random.NextDouble() * 0.5f, 0.1f + (float)random.NextDouble() * 0.1f };
+            planet.gasHeatValues = new[] { 4000000f, 9000000f };
+        }
         planet.typeString = planet.type.ToString();
         return planet;
     }

@@ -18,6 +18,21 @@ var dialogs = new GameObject("UI Root").AddComponent<UIDialogGroup>();
 FrameLoop.RunFrames(90);
 foreach (UIMessageBox box in dialogs.shown) Console.WriteLine("Host: message box \"" + box.title + "\": " + box.message);
 
+// A profile named by --tw-profile=NAME that the loader's config folder lacks is first saved there
+// (as the setup window's profiles tab would), holding the default new-generation settings.
+string profileSwitch = Array.Find(args, a => a.StartsWith("--tw-profile="));
+if (profileSwitch != null)
+{
+    string name = profileSwitch.Substring("--tw-profile=".Length).Trim();
+    if (!File.Exists(Path.Combine(TitanWorlds.Configuration.ProfileStore.ConfigDirectory, "profiles", name + ".json")))
+    {
+        var profile = TitanWorlds.Models.P2Profile.CreateNewGeneration();
+        profile.Name = name;
+        TitanWorlds.Configuration.ProfileStore.WriteProfileFile(profile);
+        Console.WriteLine("Host: saved profile " + name);
+    }
+}
+
 // A new game from the seed and star count given (after the folder): the game generates the galaxy through the plug-in's hooks.
 string[] numbers = Array.FindAll(args, a => int.TryParse(a, out _));
 var desc = new GameDesc { galaxyAlgo = UniverseGen.algoVersion, galaxySeed = numbers.Length > 0 ? int.Parse(numbers[0]) : 1234, starCount = numbers.Length > 1 ? int.Parse(numbers[1]) : 32, resourceMultiplier = 1f, isPeaceMode = true };
