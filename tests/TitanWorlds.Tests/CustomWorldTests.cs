@@ -62,5 +62,14 @@ namespace TitanWorlds.Tests
             Assert.ThrowsAny<Exception>(() => GameSave.LoadCurrentGame("custom"));
             Assert.Contains("metadata", TitanWorldsPlugin.LastFailure);
         }
+
+        [Fact]
+        public void WorldWhoseSaveChangedAfterItsSidecarWasWrittenIsRefused()
+        {
+            Assert.True(GameSave.SaveCurrentGame("changed"));
+            File.AppendAllText(GameSave.SavePath("changed"), "edited elsewhere");
+            Assert.ThrowsAny<Exception>(() => GameSave.LoadCurrentGame("changed"));
+            Assert.Contains("metadata", TitanWorldsPlugin.LastFailure);
+        }
     }
 }
