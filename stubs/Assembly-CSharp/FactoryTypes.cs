@@ -590,7 +590,7 @@ public class DFRelayComponent
         int spare23 = 0;
         int astro = 0;
         if (!realized) return;
-        for (astro = starAstroId; astro < astroPoses.Length && astro < starAstroId + 100; astro++)
+        for (astro = starAstroId; astro < astroPoses.Length && astro < starAstroId + 10; astro++)
         {
             float radius = astroPoses[astro].uRadius;
             VectorLF3 offset = point - astroPoses[astro].uPos;
@@ -1354,6 +1354,15 @@ public class SkillSystem
 public class DysonSphere
 {
     public StarData starData;
+    public int rocketTargets;
+    /// <summary>Stand-in: rockets fly from the star's planets (its first ten astros) to the sphere.</summary>
+    public void RocketGameTick(AstroData[] astros)
+    {
+        int starAstro = starData.astroId;
+        rocketTargets = 0;
+        for (int j = starAstro + 1; j < starAstro + 10; j++)
+            if (astros[j].uRadius > 0f) rocketTargets++;
+    }
     public float minOrbitRadius;
     public float maxOrbitRadius;
     public float defOrbitRadius;
@@ -2062,6 +2071,19 @@ public struct Bomb_EMCapsule
         double radius = 0.0;
         int spare96 = 0;
         double distance = 0.0;
+        {
+            // The bomb falls toward the nearest of its star's first eight planets.
+            int starAstro = astro / 100 * 100;
+            double best = double.MaxValue;
+            for (int j = starAstro + 1; j <= starAstro + 8; j++)
+            {
+                PlanetData candidate = galaxy.PlanetById(j);
+                if (candidate == null) continue;
+                double gap = (uPos - candidate.uPosition).sqrMagnitude;
+                if (gap < best) { best = gap; astro = j; }
+            }
+            nearPlanetAstroId = astro;
+        }
         PlanetData planet = galaxy.PlanetById(astro);
         radius = planet != null ? planet.realRadius : 0.0;
         VectorLF3 center = planet != null ? planet.uPosition : VectorLF3.zero;
@@ -2508,6 +2530,18 @@ public class TrashSystem
         int spare4 = 0;
         int spare5 = 0;
         int astro = trash.nearPlanetId;
+        {
+            // Trash falls toward the nearest of its star's first eight planets.
+            int starAstro = astro / 100 * 100;
+            double best = double.MaxValue;
+            for (int j = starAstro + 1; j <= starAstro + 8 && j < astroPoses.Length; j++)
+            {
+                if (astroPoses[j].uRadius <= 0f) continue;
+                double gap = (trash.uPos - astroPoses[j].uPos).sqrMagnitude;
+                if (gap < best) { best = gap; astro = j; }
+            }
+            trash.nearPlanetId = astro;
+        }
         double radius = astro > 0 && astro < astroPoses.Length ? astroPoses[astro].uRadius : 0.0;
         int spare8 = 0;
         double distance = 0.0;
@@ -2553,7 +2587,12 @@ public class TrashSystem
         return trashCursor++;
     }
 }
-public class SectorPhysics { }
+public class SectorPhysics
+{
+    /// <summary>Stand-in: a physics block's hash packs the astro slot (low 4 bits) with the block index.</summary>
+    public int HashPhysBlock(int astroId, int block) => block << 4 | astroId % 100 & 0x0F;
+    public int PossibleAstroIdByHash(int starAstroId, int hash) => starAstroId + (hash & 0x0F);
+}
 public class PlayerAction { public Player player; }
 public class PlayerAction_Build : PlayerAction
 {
@@ -2561,6 +2600,34 @@ public class PlayerAction_Build : PlayerAction
 }
 public class PlayerAction_Combat : PlayerAction
 {
+    public int targetAstroId;
+    /// <summary>Stand-in: a hated target can be attacked when it is on one of the local star's astros (the next eight).</summary>
+    public bool CanAttackHatredTarget(int astroId)
+    {
+        int starAstro = player.planetId / 100 * 100;
+        for (int j = starAstro; j < starAstro + 8; j++) if (j == astroId) return true;
+        return false;
+    }
+    /// <summary>Stand-in: the automatic target is the first of the local star's astros (the next eight) holding one.</summary>
+    public int SearchTarget(AstroData[] astros)
+    {
+        int starAstro = player.planetId / 100 * 100;
+        for (int j = starAstro; j < starAstro + 8; j++) if (astros[j].uRadius > 0f && j != player.planetId) return targetAstroId = j;
+        return targetAstroId = 0;
+    }
+    public int SearchTargetManually(AstroData[] astros, VectorLF3 aim)
+    {
+        int starAstro = player.planetId / 100 * 100;
+        double best = double.MaxValue;
+        targetAstroId = 0;
+        for (int j = starAstro; j < starAstro + 8; j++)
+        {
+            if (astros[j].uRadius <= 0f) continue;
+            double distance = (astros[j].uPos - aim).sqrMagnitude;
+            if (distance < best) { best = distance; targetAstroId = j; }
+        }
+        return targetAstroId;
+    }
     public int previewSteps;
     /// <summary>
     /// Stand-in: the bomb throw preview integrates the throw like a falling bomb (drag near 800, ground
@@ -2588,6 +2655,18 @@ public class PlayerAction_Combat : PlayerAction
         int spare15 = 0;
         int spare16 = 0;
         int astro = player.planetId;
+        {
+            // The throw aims at the nearest of the star's first eight planets to its start.
+            int starAstro = astro / 100 * 100;
+            double best = double.MaxValue;
+            for (int j = starAstro + 1; j <= starAstro + 8; j++)
+            {
+                PlanetData candidate = GameMain.galaxy?.PlanetById(j);
+                if (candidate == null) continue;
+                double gap = (start - candidate.uPosition).sqrMagnitude;
+                if (gap < best) { best = gap; astro = j; }
+            }
+        }
         double radius = 0.0;
         PlanetData planet = GameMain.galaxy?.PlanetById(astro);
         int spare20 = 0;
@@ -2746,6 +2825,19 @@ public struct Bomb_Explosive
         double radius = 0.0;
         int spare111 = 0;
         double distance = 0.0;
+        {
+            // The bomb falls toward the nearest of its star's first eight planets.
+            int starAstro = astro / 100 * 100;
+            double best = double.MaxValue;
+            for (int j = starAstro + 1; j <= starAstro + 8; j++)
+            {
+                PlanetData candidate = galaxy.PlanetById(j);
+                if (candidate == null) continue;
+                double gap = (uPos - candidate.uPosition).sqrMagnitude;
+                if (gap < best) { best = gap; astro = j; }
+            }
+            nearPlanetAstroId = astro;
+        }
         PlanetData planet = galaxy.PlanetById(astro);
         radius = planet != null ? planet.realRadius : 0.0;
         VectorLF3 center = planet != null ? planet.uPosition : VectorLF3.zero;
@@ -2904,6 +2996,19 @@ public struct Bomb_Liquid
         double radius = 0.0;
         int spare96 = 0;
         double distance = 0.0;
+        {
+            // The bomb falls toward the nearest of its star's first eight planets.
+            int starAstro = astro / 100 * 100;
+            double best = double.MaxValue;
+            for (int j = starAstro + 1; j <= starAstro + 8; j++)
+            {
+                PlanetData candidate = galaxy.PlanetById(j);
+                if (candidate == null) continue;
+                double gap = (uPos - candidate.uPosition).sqrMagnitude;
+                if (gap < best) { best = gap; astro = j; }
+            }
+            nearPlanetAstroId = astro;
+        }
         PlanetData planet = galaxy.PlanetById(astro);
         radius = planet != null ? planet.realRadius : 0.0;
         VectorLF3 center = planet != null ? planet.uPosition : VectorLF3.zero;
@@ -2921,9 +3026,60 @@ public struct Bomb_Liquid
         life -= spare0 + spare96;
     }
 }
-public class GeneralProjectile { }
-public class GeneralMissile { }
-public class GeneralExpImpProjectile { }
+public class GeneralProjectile
+{
+    public int nearPlanetAstroId;
+    public VectorLF3 uPos;
+    /// <summary>Stand-in: a projectile tracks the nearest of its star's first eight planets.</summary>
+    public void TickSkillLogic(SkillSystem skillSystem)
+    {
+        AstroData[] astros = skillSystem.sector.galaxyAstros;
+        int starAstro = nearPlanetAstroId / 100 * 100;
+        double best = double.MaxValue;
+        for (int j = starAstro + 1; j <= starAstro + 8; j++)
+        {
+            if (astros[j].uRadius <= 0f) continue;
+            double distance = (uPos - astros[j].uPos).sqrMagnitude;
+            if (distance < best) { best = distance; nearPlanetAstroId = j; }
+        }
+    }
+}
+public class GeneralMissile
+{
+    public int nearPlanetAstroId;
+    public VectorLF3 uPos;
+    /// <summary>Stand-in: a missile tracks the nearest of its star's first eight planets.</summary>
+    public void TickSkillLogic(SkillSystem skillSystem)
+    {
+        AstroData[] astros = skillSystem.sector.galaxyAstros;
+        int starAstro = nearPlanetAstroId / 100 * 100;
+        double best = double.MaxValue;
+        for (int j = starAstro + 1; j <= starAstro + 8; j++)
+        {
+            if (astros[j].uRadius <= 0f) continue;
+            double distance = (uPos - astros[j].uPos).sqrMagnitude;
+            if (distance < best) { best = distance; nearPlanetAstroId = j; }
+        }
+    }
+}
+public class GeneralExpImpProjectile
+{
+    public int nearPlanetAstroId;
+    public VectorLF3 uPos;
+    /// <summary>Stand-in: an explosive projectile tracks the nearest of its star's first eight planets.</summary>
+    public void TickSkillLogic(SkillSystem skillSystem)
+    {
+        AstroData[] astros = skillSystem.sector.galaxyAstros;
+        int starAstro = nearPlanetAstroId / 100 * 100;
+        double best = double.MaxValue;
+        for (int j = starAstro + 1; j <= starAstro + 8; j++)
+        {
+            if (astros[j].uRadius <= 0f) continue;
+            double distance = (uPos - astros[j].uPos).sqrMagnitude;
+            if (distance < best) { best = distance; nearPlanetAstroId = j; }
+        }
+    }
+}
 public class LocalGeneralProjectile
 {
     public int astroId;
@@ -2977,7 +3133,24 @@ public class LocalLaserContinuous
         if (hitGround) endPos = hit.point;
     }
 }
-public class SpaceLaserOneShot { }
+public class SpaceLaserOneShot
+{
+    public int nearPlanetAstroId;
+    public VectorLF3 uPos;
+    /// <summary>Stand-in: a space laser shot tracks the nearest of its star's first eight planets.</summary>
+    public void TickSkillLogic(SkillSystem skillSystem)
+    {
+        AstroData[] astros = skillSystem.sector.galaxyAstros;
+        int starAstro = nearPlanetAstroId / 100 * 100;
+        double best = double.MaxValue;
+        for (int j = starAstro + 1; j <= starAstro + 8; j++)
+        {
+            if (astros[j].uRadius <= 0f) continue;
+            double distance = (uPos - astros[j].uPos).sqrMagnitude;
+            if (distance < best) { best = distance; nearPlanetAstroId = j; }
+        }
+    }
+}
 public class DysonSwarm { public StarData starData; public SailOrbit[] orbits = new SailOrbit[1]; }
 public struct SailOrbit { public float radius; public int count; }
 public class CombatSpaceSystem
@@ -3030,7 +3203,17 @@ public class CombatSpaceSystem
         unitCursor += spare0;
     }
 }
-public class GameLogic { }
+public class GameLogic
+{
+    public GameData data;
+    public int rocketsTicked;
+    /// <summary>Stand-in: the parallel rocket tick visits the spheres of the stars ahead of each rocket's star (the next ten).</summary>
+    public void _dyson_sphere_rocket_parallel(int starIndex)
+    {
+        for (int j = starIndex; j < starIndex + 10 && j < data.dysonSpheres.Length; j++)
+            if (data.dysonSpheres[j] != null) rocketsTicked++;
+    }
+}
 public class SpaceCapsule : MonoBehaviour
 {
     public PlanetData targetPlanet;

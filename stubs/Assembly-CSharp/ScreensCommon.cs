@@ -222,6 +222,22 @@ public class UIStarDetail : ManualBehaviour
 public class UISpaceGuide : ManualBehaviour
 {
     public GalaxyData galaxy;
+    public int visibleEntries;
+    /// <summary>Stand-in: a guide entry is shown for the local star's astros (the next ten).</summary>
+    public bool CheckVisible(int astroId)
+    {
+        int starAstro = GameMain.localStar != null ? GameMain.localStar.astroId : 0;
+        for (int j = starAstro; j < starAstro + 10; j++) if (j == astroId) return true;
+        return false;
+    }
+    /// <summary>Stand-in: counts the guide entries of the local star's astros (up to ten) and of the moons among them.</summary>
+    protected override void _OnLateUpdate()
+    {
+        int starAstro = GameMain.localStar != null ? GameMain.localStar.astroId : 0;
+        visibleEntries = 0;
+        for (int j = starAstro + 1; j <= starAstro + 10; j++) if (galaxy?.PlanetById(j) != null) visibleEntries++;
+        for (int j = starAstro + 1; j <= starAstro + 10; j++) if (galaxy?.PlanetById(j)?.orbitAroundPlanet != null) visibleEntries++;
+    }
 }
 public class UISpaceGuideEntry : ManualBehaviour
 {

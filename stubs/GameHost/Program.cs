@@ -26,7 +26,7 @@ if (profileSwitch != null)
     string name = profileSwitch.Substring("--tw-profile=".Length).Trim();
     if (!File.Exists(Path.Combine(TitanWorlds.Configuration.ProfileStore.ConfigDirectory, "profiles", name + ".json")))
     {
-        var profile = TitanWorlds.Models.P2Profile.CreateNewGeneration();
+        var profile = TitanWorlds.Models.P2Profile.CreateNewGeneration(TitanWorlds.Models.PlanetaryLayout.CreatePeripheral());
         profile.Name = name;
         TitanWorlds.Configuration.ProfileStore.WriteProfileFile(profile);
         Console.WriteLine("Host: saved profile " + name);

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace TitanWorlds.Tests
 {
-    /// <summary>A Titan Worlds world: the globally selected profile shapes the new game.</summary>
+    /// <summary>A Titan Worlds world: the globally selected profile (a natural layout) shapes the new game.</summary>
     public class CustomWorldTests : IDisposable
     {
         private readonly BaseUnityPlugin plugin;
@@ -21,7 +21,7 @@ namespace TitanWorlds.Tests
             string folder = TempFolder.Create();
             Paths.SetRoot(Path.Combine(folder, "BepInEx"));
             GameConfig.gameSaveFolder = Path.Combine(folder, "saves");
-            P2Profile profile = P2Profile.CreateNewGeneration();
+            P2Profile profile = P2Profile.CreateNewGeneration(PlanetaryLayout.CreatePeripheral());
             profile.Name = "World";
             ProfileStore.WriteProfileFile(profile);
             ProfileStore.SelectProfile("World");
@@ -37,10 +37,11 @@ namespace TitanWorlds.Tests
         }
 
         [Fact]
-        public void SelectedProfileBuildsTheWorldFromAContractThatSurvivesJson()
+        public void SelectedProfileBuildsAWorldWithEnlargedPlanetsFromAContractThatSurvivesJson()
         {
             P2Contract contract = P2Runtime.ContractFor(GameMain.data.galaxy);
             Assert.NotNull(contract);
+            Assert.Contains(GameMain.data.galaxy.stars, star => System.Array.Exists(star.planets, planet => planet.type != EPlanetType.Gas && planet.realRadius > 200f));
             Assert.True(P2Contract.DescriptorIsCustom(GameMain.data.gameDesc));
             string json = P2ContractJson.ToCanonicalJson(contract);
             P2Contract back = P2ContractJson.FromJson(JsonValue.Parse(json));
