@@ -684,20 +684,21 @@ public class GameSave
             return desc;
         }
     }
-    /// <summary>Stand-in: autosaves rotate through five slots, the oldest dropped, the newest written to slot 0.</summary>
+    /// <summary>Stand-in: an autosave is written to a temporary slot, then the four slots rotate (the oldest dropped) and the new one becomes slot 0.</summary>
     public static bool AutoSave()
     {
+        string temp = SavePath("_autosave_tmp");
         string slot0 = SavePath("_autosave_0");
         string slot1 = SavePath("_autosave_1");
         string slot2 = SavePath("_autosave_2");
         string slot3 = SavePath("_autosave_3");
-        string slot4 = SavePath("_autosave_4");
-        if (File.Exists(slot4)) File.Delete(slot4);
-        if (File.Exists(slot3)) File.Move(slot3, slot4);
+        if (!SaveCurrentGame("_autosave_tmp")) return false;
+        if (File.Exists(slot3)) File.Delete(slot3);
         if (File.Exists(slot2)) File.Move(slot2, slot3);
         if (File.Exists(slot1)) File.Move(slot1, slot2);
         if (File.Exists(slot0)) File.Move(slot0, slot1);
-        return SaveCurrentGame("_autosave_0");
+        File.Move(temp, slot0);
+        return true;
     }
 }
 public static class GameConfig

@@ -51,6 +51,10 @@ if (started)
     bool saved = GameSave.SaveCurrentGame("host-example");
     bool loaded = saved && GameSave.LoadCurrentGame("host-example");
     Console.WriteLine("Host: saved " + saved + ", loaded " + loaded + ", same galaxy " + (loaded && TitanWorlds.Plugin.TitanWorldsPlugin.LastSnapshotHash == savedHash));
+    // Two autosaves: the game's slot rotation moves the first to slot 1, and the plug-in turns the sidecars with it.
+    GameSave.AutoSave();
+    GameSave.AutoSave();
+    Console.WriteLine("Host: autosave files " + string.Join(", ", Array.ConvertAll(Directory.GetFiles(GameConfig.gameSaveFolder, "_autosave_*"), Path.GetFileName)));
 }
 
 // Quit: the game's quit path runs, then the loader's objects are destroyed (OnDestroy).
