@@ -107,7 +107,7 @@ public class UIGalaxySelect : ManualBehaviour
     public RectTransform backBtnRect;
     public RectTransform startButtonRect;
     public Text startButtonText;
-    public GameDesc gameDesc;
+    private GameDesc gameDesc;
     public GalaxyData galaxyData;
     /// <summary>Stand-in: the screen's own preview galaxy, generated from its descriptor.</summary>
     public void SetStarmapGalaxy() { galaxyData = UniverseGen.CreateGalaxy(gameDesc); }

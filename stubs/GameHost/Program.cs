@@ -18,6 +18,35 @@ var dialogs = new GameObject("UI Root").AddComponent<UIDialogGroup>();
 FrameLoop.RunFrames(90);
 foreach (UIMessageBox box in dialogs.shown) Console.WriteLine("Host: message box \"" + box.title + "\": " + box.message);
 
+// The new-game screen: opening it runs the plug-in's hook, which adds its launcher and setup window.
+var canvas = new GameObject("Canvas", typeof(RectTransform)).AddComponent<Canvas>();
+var screen = new GameObject("Galaxy select", typeof(RectTransform)).AddComponent<UIGalaxySelect>();
+screen.transform.SetParent(canvas.transform, false);
+screen.backBtnRect = new GameObject("Back", typeof(RectTransform)).GetComponent<RectTransform>();
+screen.backBtnRect.SetParent(screen.transform, false);
+screen.startButtonRect = new GameObject("Start", typeof(RectTransform)).GetComponent<RectTransform>();
+screen.startButtonRect.SetParent(screen.transform, false);
+screen.startButtonText = new GameObject("Start text", typeof(RectTransform)).AddComponent<UnityEngine.UI.Text>();
+screen.GoalSetting = new GameObject("Goal setting").AddComponent<UIGoalSetting>();
+screen.GoalSetting.gameObject.SetActive(false);
+screen.uiCombat = new GameObject("Combat settings").AddComponent<UICombatSettingsDF>();
+screen.uiCombat.gameObject.SetActive(false);
+screen._Open();
+FrameLoop.RunFrames(30);
+// The launcher beside Back opens the setup window.
+foreach (UnityEngine.UI.Button button in canvas.GetComponentsInChildren<UnityEngine.UI.Button>())
+    if (button.GetComponentInChildren<UnityEngine.UI.Text>()?.text == "Titan Worlds") button.onClick.Invoke();
+// The game's UI updates the open screen every frame; the window's preview runs after its quiet period.
+for (int frame = 0; frame < 60; frame++)
+{
+    screen._Update();
+    FrameLoop.RunFrame();
+}
+Console.WriteLine("Host: new-game screen open, setup window controls: " + canvas.GetComponentsInChildren<UnityEngine.UI.Button>().Length + " buttons, " + canvas.GetComponentsInChildren<UnityEngine.UI.InputField>().Length + " inputs");
+foreach (UnityEngine.UI.Text text in canvas.GetComponentsInChildren<UnityEngine.UI.Text>())
+    if (text.text.Contains("system") || text.text.Contains("Preview")) Console.WriteLine("Host:   window shows \"" + text.text.Replace("\n", " ") + "\"");
+screen._Close();
+
 // A profile named by --tw-profile=NAME that the loader's config folder lacks is first saved there
 // (as the setup window's profiles tab would), holding the default new-generation settings.
 string profileSwitch = Array.Find(args, a => a.StartsWith("--tw-profile="));
