@@ -118,13 +118,13 @@ namespace TitanWorlds.Models
         }
 
         /// <summary>
-        /// A natural-layout profile stamped with the generator that matches the layout's version.
+        /// A new-generation profile holding a natural layout. It keeps the multiplier stamp that
+        /// new-game settings require; the contract prepared from it takes the layout's stamp.
         /// </summary>
         public static P2Profile CreateNewGeneration(PlanetaryLayout layout)
         {
             P2Profile profile = CreateNewGeneration();
             profile.PlanetaryLayout = layout;
-            profile.GeneratorVersionStamp = layout.GeneratorVersion(false);
             return profile;
         }
 

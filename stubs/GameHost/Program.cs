@@ -18,6 +18,21 @@ var dialogs = new GameObject("UI Root").AddComponent<UIDialogGroup>();
 FrameLoop.RunFrames(90);
 foreach (UIMessageBox box in dialogs.shown) Console.WriteLine("Host: message box \"" + box.title + "\": " + box.message);
 
+// A profile named by --tw-profile=NAME that the loader's config folder lacks is first saved there
+// (as the setup window's profiles tab would), holding the default new-generation settings.
+string profileSwitch = Array.Find(args, a => a.StartsWith("--tw-profile="));
+if (profileSwitch != null)
+{
+    string name = profileSwitch.Substring("--tw-profile=".Length).Trim();
+    if (!File.Exists(Path.Combine(TitanWorlds.Configuration.ProfileStore.ConfigDirectory, "profiles", name + ".json")))
+    {
+        var profile = TitanWorlds.Models.P2Profile.CreateNewGeneration(TitanWorlds.Models.PlanetaryLayout.CreatePeripheral());
+        profile.Name = name;
+        TitanWorlds.Configuration.ProfileStore.WriteProfileFile(profile);
+        Console.WriteLine("Host: saved profile " + name);
+    }
+}
+
 // The new-game screen: opening it runs the plug-in's hook, which adds its launcher and setup window.
 var canvas = new GameObject("Canvas", typeof(RectTransform)).AddComponent<Canvas>();
 var screen = new GameObject("Galaxy select", typeof(RectTransform)).AddComponent<UIGalaxySelect>();
@@ -46,21 +61,6 @@ Console.WriteLine("Host: new-game screen open, setup window controls: " + canvas
 foreach (UnityEngine.UI.Text text in canvas.GetComponentsInChildren<UnityEngine.UI.Text>())
     if (text.text.Contains("system") || text.text.Contains("Preview")) Console.WriteLine("Host:   window shows \"" + text.text.Replace("\n", " ") + "\"");
 screen._Close();
-
-// A profile named by --tw-profile=NAME that the loader's config folder lacks is first saved there
-// (as the setup window's profiles tab would), holding the default new-generation settings.
-string profileSwitch = Array.Find(args, a => a.StartsWith("--tw-profile="));
-if (profileSwitch != null)
-{
-    string name = profileSwitch.Substring("--tw-profile=".Length).Trim();
-    if (!File.Exists(Path.Combine(TitanWorlds.Configuration.ProfileStore.ConfigDirectory, "profiles", name + ".json")))
-    {
-        var profile = TitanWorlds.Models.P2Profile.CreateNewGeneration(TitanWorlds.Models.PlanetaryLayout.CreatePeripheral());
-        profile.Name = name;
-        TitanWorlds.Configuration.ProfileStore.WriteProfileFile(profile);
-        Console.WriteLine("Host: saved profile " + name);
-    }
-}
 
 // A new game from the seed and star count given (after the folder): the game generates the galaxy through the plug-in's hooks.
 string[] numbers = Array.FindAll(args, a => int.TryParse(a, out _));
