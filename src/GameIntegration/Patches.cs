@@ -226,6 +226,8 @@ namespace TitanWorlds.GameIntegration
                 patchCount += 6;
                 patchCount += MasterMechanics.Install(harmony);
                 patchCount += MasterStarmapRoster.Install(harmony);
+                patchCount += StarmapBadgePatches.Install(harmony);
+                patchCount += StarmapFinderPatches.Install(harmony);
                 patchCount += CentralStarPresentation.Install(harmony);
                 patchCount += CentralStarmapPresentation.Install(harmony);
                 patchCount += CentralStarmapMembers.Install(harmony);
@@ -343,6 +345,8 @@ namespace TitanWorlds.GameIntegration
             TryCleanup(nameof(CentralMultiStarRuntime), CentralMultiStarRuntime.Clear);
             TryCleanup(nameof(P2Runtime), P2Runtime.Clear);
             TryCleanup(nameof(MasterStarmapRoster), MasterStarmapRoster.DisposeAll);
+            TryCleanup(nameof(StarmapFinderPatches), StarmapFinderPatches.DisposeAll);
+            TryCleanup(nameof(StarmapBadgePatches), StarmapBadgePatches.DisposeAll);
             TryCleanup(nameof(CentralStarPresentation), CentralStarPresentation.DisposeAll);
             TryCleanup(nameof(CentralStarmapPresentation), CentralStarmapPresentation.DisposeAll);
             TryCleanup(nameof(CentralStarmapMembers), CentralStarmapMembers.DisposeAll);

@@ -47,6 +47,7 @@ namespace TitanWorlds.GameIntegration
 
         internal static void UpdateMoonParent(UIPlanetDetail __instance)
         {
+            PlanetSizeBadge.UpdateFor(__instance);
             Text anchor = __instance.orbitRadiusValueTextEx;
             if (anchor == null || anchor.transform.parent == null) return;
             Transform panel = anchor.transform.parent;

@@ -33,10 +33,65 @@ public class UIStarmap : ManualBehaviour
     public VectorLF3 fastTravelRightTarget;
     public PlanetData fastTravelRightTargetPlanet;
     public StarData fastTravelRightTargetStar;
-    protected override void _OnOpen() { }
-    protected override void _OnLateUpdate() { }
-    protected override void _OnClose() { }
-    protected override void _OnFree() { }
+    public UIStarmapPlanet[] planetUIs = new UIStarmapPlanet[0];
+    /// <summary>Stand-in: opening the map makes a named label for each star and planet of the galaxy under the map screen.</summary>
+    protected override void _OnOpen()
+    {
+        GalaxyData galaxy = GameMain.galaxy;
+        var stars = new List<UIStarmapStar>();
+        var planets = new List<UIStarmapPlanet>();
+        for (int i = 0; galaxy != null && i < galaxy.starCount; i++)
+        {
+            StarData star = galaxy.stars[i];
+            UIStarmapStar starUI = Label<UIStarmapStar>(star.displayName);
+            starUI.starmap = this; starUI.star = star; starUI.nameText = starUI.GetComponentInChildren<Text>();
+            starUI._Init(star);
+            stars.Add(starUI);
+            foreach (PlanetData planet in star.planets)
+            {
+                UIStarmapPlanet planetUI = Label<UIStarmapPlanet>(planet.displayName);
+                planetUI.starmap = this; planetUI.planet = planet; planetUI.nameText = planetUI.GetComponentInChildren<Text>();
+                planetUI._Init(planet);
+                planets.Add(planetUI);
+            }
+        }
+        starUIs = stars.ToArray();
+        planetUIs = planets.ToArray();
+        isFullOpened = true;
+    }
+    private T Label<T>(string name) where T : ManualBehaviour
+    {
+        T label = new GameObject(name, typeof(RectTransform)).AddComponent<T>();
+        label.transform.SetParent(starmapScreenUI.transform, false);
+        var text = new GameObject("name", typeof(RectTransform)).AddComponent<Text>();
+        text.transform.SetParent(label.transform, false);
+        text.text = name;
+        return label;
+    }
+    /// <summary>Stand-in: each frame the map checks the hover, refreshes the cursor panel and lets its camera move.</summary>
+    protected override void _OnUpdate()
+    {
+        MouseHoverCheck();
+        UpdateCursorView();
+        if (screenCameraController != null) screenCameraController.CameraControl();
+    }
+    protected override void _OnLateUpdate()
+    {
+        foreach (UIStarmapStar star in starUIs) star._LateUpdate();
+        foreach (UIStarmapPlanet planet in planetUIs) planet._LateUpdate();
+    }
+    protected override void _OnClose() { isFullOpened = false; }
+    /// <summary>Stand-in: freeing the map frees and removes its labels.</summary>
+    protected override void _OnFree()
+    {
+        foreach (UIStarmapStar star in starUIs) { star._Free(); Destroy(star.gameObject); }
+        foreach (UIStarmapPlanet planet in planetUIs) { planet._Free(); Destroy(planet.gameObject); }
+        starUIs = new UIStarmapStar[0];
+        planetUIs = new UIStarmapPlanet[0];
+    }
+    protected override void _OnDestroy() { }
+    public void FadeOut() { isFullOpened = false; }
+    public void ChangingToMilkyWay() { isChangingToMilkyWay = true; }
     public Text cursorViewText;
     /// <summary>Stand-in: the cursor panel names the hovered star, the focused star and the local star, with the hovered star's type.</summary>
     public void UpdateCursorView()
@@ -154,6 +209,7 @@ public class UIStarmapStar : ManualBehaviour
     public UIStarmapStarObject starObject;
     public bool projected;
     public Vector2 projectedCoord;
+    protected override void _OnInit() { }
     /// <summary>Stand-in: the label shows unless a collider other than the star's own lies between it and the camera.</summary>
     protected override void _OnLateUpdate()
     {
@@ -186,6 +242,9 @@ public class UIStarmapPlanet : ManualBehaviour
     public PlanetData planet;
     public Text nameText;
     public Button bubbleBtn;
+    protected override void _OnInit() { }
+    protected override void _OnLateUpdate() { }
+    protected override void _OnFree() { }
 }
 public class UIPlanetDetail : ManualBehaviour
 {
@@ -460,6 +519,9 @@ public class StarmapCamera : MonoBehaviour
     public StarData viewStar;
     public double minDist;
     public double maxDist;
+    public Vector2 orbitAngles;
+    /// <summary>Stand-in: while the rotate button is held the camera turns by the mouse's move this frame.</summary>
+    public void CameraControl() { if (VFInput._cameraRTSRotateButton.pressing) orbitAngles += VFInput.mouseMoveAxis; }
     public void SetViewTarget(PlanetData planet, StarData star, EnemyDFHiveSystem hive, Player player, VectorLF3 pos, Quaternion rot, double minDist, double maxDist, bool immediate, bool keepRotation) => SetViewTarget(planet, star, hive, player, pos, minDist, maxDist, immediate, keepRotation);
     public void SetViewTarget(PlanetData planet, StarData star, EnemyDFHiveSystem hive, Player player, VectorLF3 pos, double minDist, double maxDist, bool immediate, bool keepRotation) { viewPlanet = planet; viewStar = star; this.minDist = minDist; this.maxDist = maxDist; }
 }

@@ -72,6 +72,29 @@ if (started)
     foreach (StarData star in GameMain.data.galaxy.stars)
         Console.WriteLine("  " + star.displayName + " (" + star.typeString + "): " + string.Join(", ", Array.ConvertAll(star.planets, p => p.displayName + " r=" + p.realRadius)));
 
+// The star map on the new galaxy: opening it runs the plug-in's finder, badge and roster hooks.
+if (started)
+{
+    var starmap = new GameObject("Starmap", typeof(RectTransform)).AddComponent<UIStarmap>();
+    starmap.transform.SetParent(canvas.transform, false);
+    starmap.starmapScreenUI = new GameObject("Starmap screen", typeof(RectTransform));
+    starmap.starmapScreenUI.transform.SetParent(starmap.transform, false);
+    starmap._Open();
+    starmap._Update();
+    starmap._LateUpdate();
+    foreach (UnityEngine.UI.Button button in canvas.GetComponentsInChildren<UnityEngine.UI.Button>())
+        if (button.name == "Titan Worlds Finder Toggle") button.onClick.Invoke();
+    // Typing in the finder's search box lists the matching bodies, 32 to a page.
+    var search = Array.Find(canvas.GetComponentsInChildren<UnityEngine.UI.InputField>(), f => f.name == "Search");
+    search.text = "Star 1";
+    var texts = canvas.GetComponentsInChildren<UnityEngine.UI.Text>();
+    Console.WriteLine("Host: star map finder \"" + search.text + "\": " + Array.Find(texts, t => t.text.EndsWith(" matches")).text
+        + ", first " + string.Join(", ", Array.ConvertAll(Array.FindAll(texts, t => t.transform.parent.name.StartsWith("Result ") && t.fontSize == 16), t => t.text)[..3])
+        + "; size badges on " + Array.FindAll(canvas.GetComponentsInChildren<RectTransform>(), r => r.name == "Titan Worlds starmap badge").Length + " labels");
+    starmap._Close();
+    starmap._Free();
+}
+
 // Save and load it back: the same galaxy must come out of the load.
 GameConfig.gameSaveFolder = Path.Combine(root, "saves");
 if (started)

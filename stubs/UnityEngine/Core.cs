@@ -91,11 +91,11 @@ namespace UnityEngine
 
         public T GetComponentInChildren<T>() => gameObject != null ? gameObject.GetComponentInChildren<T>() : default;
 
-        public T GetComponentInChildren<T>(bool includeInactive) => GetComponentInChildren<T>();
+        public T GetComponentInChildren<T>(bool includeInactive) => gameObject != null ? gameObject.GetComponentInChildren<T>(includeInactive) : default;
 
         public T[] GetComponentsInChildren<T>() => gameObject != null ? gameObject.GetComponentsInChildren<T>() : new T[0];
 
-        public T[] GetComponentsInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>();
+        public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject != null ? gameObject.GetComponentsInChildren<T>(includeInactive) : new T[0];
 
         public T GetComponentInParent<T>() => gameObject != null ? gameObject.GetComponentInParent<T>() : default;
 

@@ -119,21 +119,23 @@ namespace UnityEngine
 
         public T[] GetComponents<T>() => components.OfType<T>().ToArray();
 
-        public T GetComponentInChildren<T>() => GetComponentsInChildren<T>().FirstOrDefault();
+        public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
 
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
             var found = new List<T>();
-            Collect(found);
+            Collect(found, includeInactive);
             return found.ToArray();
         }
 
-        private void Collect<T>(List<T> found)
+        /// <summary>Stand-in: an inactive object and its children are skipped unless inactive ones are asked for.</summary>
+        private void Collect<T>(List<T> found, bool includeInactive)
         {
+            if (!includeInactive && !activeSelf) return;
             found.AddRange(components.Where(c => !c.destroyed).OfType<T>());
             foreach (Transform child in transform.Children)
             {
-                child.gameObject.Collect(found);
+                child.gameObject.Collect(found, includeInactive);
             }
         }
 
