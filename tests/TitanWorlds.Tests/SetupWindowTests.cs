@@ -11,40 +11,73 @@ namespace TitanWorlds.Tests
 {
     public class SetupWindowTests
     {
-        [Fact]
-        public void LauncherOnTheNewGameScreenOpensTheWindowWhosePreviewIsComputed()
+        /// <summary>The new-game screen as the game builds it, opened, with the launcher pressed and a second of frames so the preview runs.</summary>
+        private static UIGalaxySelect OpenWindow(Canvas canvas)
+        {
+            var screen = new GameObject("Galaxy select", typeof(RectTransform)).AddComponent<UIGalaxySelect>();
+            screen.transform.SetParent(canvas.transform, false);
+            screen.backBtnRect = new GameObject("Back", typeof(RectTransform)).GetComponent<RectTransform>();
+            screen.backBtnRect.SetParent(screen.transform, false);
+            screen.startButtonRect = new GameObject("Start", typeof(RectTransform)).GetComponent<RectTransform>();
+            screen.startButtonRect.SetParent(screen.transform, false);
+            screen.startButtonText = new GameObject("Start text", typeof(RectTransform)).AddComponent<Text>();
+            screen.GoalSetting = new GameObject("Goal setting").AddComponent<UIGoalSetting>();
+            screen.GoalSetting.galaxySelect = screen;
+            screen.GoalSetting.gameObject.SetActive(false);
+            screen.uiCombat = new GameObject("Combat settings").AddComponent<UICombatSettingsDF>();
+            screen.uiCombat.gameObject.SetActive(false);
+            screen._Open();
+
+            Button launcher = canvas.GetComponentsInChildren<Button>().Single(b => b.GetComponentInChildren<Text>()?.text == "Titan Worlds");
+            launcher.onClick.Invoke();
+            for (int frame = 0; frame < 60; frame++) { screen._Update(); FrameLoop.RunFrame(); }
+            return screen;
+        }
+
+        private static void WithWindow(System.Action<Canvas, UIGalaxySelect> job)
         {
             Paths.SetRoot(Path.Combine(TempFolder.Create(), "BepInEx"));
             BaseUnityPlugin plugin = Chainloader.LoadPlugins(typeof(TitanWorldsPlugin).Assembly)[0];
             var canvas = new GameObject("Canvas", typeof(RectTransform)).AddComponent<Canvas>();
             try
             {
-                var screen = new GameObject("Galaxy select", typeof(RectTransform)).AddComponent<UIGalaxySelect>();
-                screen.transform.SetParent(canvas.transform, false);
-                screen.backBtnRect = new GameObject("Back", typeof(RectTransform)).GetComponent<RectTransform>();
-                screen.backBtnRect.SetParent(screen.transform, false);
-                screen.startButtonRect = new GameObject("Start", typeof(RectTransform)).GetComponent<RectTransform>();
-                screen.startButtonRect.SetParent(screen.transform, false);
-                screen.startButtonText = new GameObject("Start text", typeof(RectTransform)).AddComponent<Text>();
-                screen.GoalSetting = new GameObject("Goal setting").AddComponent<UIGoalSetting>();
-                screen.GoalSetting.gameObject.SetActive(false);
-                screen.uiCombat = new GameObject("Combat settings").AddComponent<UICombatSettingsDF>();
-                screen.uiCombat.gameObject.SetActive(false);
-                screen._Open();
-
-                Button launcher = canvas.GetComponentsInChildren<Button>().Single(b => b.GetComponentInChildren<Text>()?.text == "Titan Worlds");
-                launcher.onClick.Invoke();
-                for (int frame = 0; frame < 60; frame++) { screen._Update(); FrameLoop.RunFrame(); }
-
-                Assert.Contains(canvas.GetComponentsInChildren<Text>(), text => text.text.StartsWith("● Preview ready"));
-                Assert.NotEmpty(canvas.GetComponentsInChildren<InputField>());
+                UIGalaxySelect screen = OpenWindow(canvas);
+                job(canvas, screen);
                 screen._Close();
             }
             finally
             {
+                GameMain.data = null;
                 Object.Destroy(canvas.gameObject);
                 Object.Destroy(plugin.gameObject);
             }
+        }
+
+        [Fact]
+        public void LauncherOnTheNewGameScreenOpensTheWindowWhosePreviewIsComputed()
+        {
+            WithWindow((canvas, screen) =>
+            {
+                Assert.Contains(canvas.GetComponentsInChildren<Text>(), text => text.text.StartsWith("● Preview ready"));
+                Assert.NotEmpty(canvas.GetComponentsInChildren<InputField>());
+            });
+        }
+
+        [Fact]
+        public void StartingFromTheWindowHandsThePreviewedDescriptorToGoalSelectionAndOnToTheNewGame()
+        {
+            WithWindow((canvas, screen) =>
+            {
+                string previewed = TitanWorldsPlugin.LastSnapshotHash;
+                canvas.GetComponentsInChildren<Button>().Single(b => b.GetComponentInChildren<Text>()?.text == "Start new game ▶").onClick.Invoke();
+                Assert.True(screen.GoalSetting.active);
+                GameDesc handed = screen.GoalSetting.gameDesc;
+                screen.GoalSetting.OnGoalButtonClick(0);
+                Assert.Equal("NewGame", TitanWorldsPlugin.LastContext);
+                Assert.Same(handed, GameMain.data.gameDesc);
+                Assert.Equal(handed.starCount, GameMain.data.galaxy.starCount);
+                Assert.Equal(previewed, TitanWorldsPlugin.LastSnapshotHash);
+            });
         }
     }
 }
