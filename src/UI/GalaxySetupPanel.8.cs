@@ -222,7 +222,7 @@ internal sealed partial class GalaxySetupPanel : System.IDisposable
             // parses to 42 and is stored back as "42".
             if (string.IsNullOrWhiteSpace(value) || !int.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out var parsed) ||
                 parsed < 0 || parsed > 99999999)
-                _numberErrors[Number.Seed] = SyntaxError(L("Galaxy seed", "星系种子"), 0, 99999999, _zh);
+                { _numberErrors[Number.Seed] = SyntaxError(L("Galaxy seed", "星系种子"), 0, 99999999, _zh); SchedulePreview(); }
             else
             {
                 _draft.Seed = parsed;
@@ -251,14 +251,15 @@ internal sealed partial class GalaxySetupPanel : System.IDisposable
             {
                 _numberText[Number.Stars] = value;
                 // Typed star counts go through `NumberEditor.Parse` with the same 20–80 bounds. On
-                // failure the draft keeps its last valid count.
+                // failure the draft keeps its last valid count and the last preview is dropped, so
+                // the game cannot start from it.
                 if (NumberEditor.Parse(value, 20, 80, out var parsed))
                 {
                     _draft.StarCount = parsed;
                     ClearInputError(Number.Stars);
                     SchedulePreview();
                 }
-                else _numberErrors[Number.Stars] = SyntaxError(L("Stars in galaxy", "星系中恒星"), 20, 80, _zh);
+                else { _numberErrors[Number.Stars] = SyntaxError(L("Stars in galaxy", "星系中恒星"), 20, 80, _zh); SchedulePreview(); }
                 RenderTab();
             }, null, null, null, out _, out var starInput);
         TrackInputCancellation(starInput);

@@ -79,5 +79,38 @@ namespace TitanWorlds.Tests
                 Assert.Equal(previewed, TitanWorldsPlugin.LastSnapshotHash);
             });
         }
+
+        private static void Type(InputField field, string text)
+        {
+            field.ActivateInputField();
+            field.text = text;
+            field.DeactivateInputField();
+        }
+
+        private static bool Shows(Canvas canvas, string text) => canvas.GetComponentsInChildren<Text>().Any(label => label.text == text);
+
+        [Theory]
+        [InlineData(1033, "Stars in galaxy requires a whole number from 20 to 80.", "Start new game ▶")]
+        [InlineData(2052, "星系中恒星：请输入 20–80 的整数。", "开始新游戏 ▶")]
+        public void TypedStarCountEditsTheDraftAndAnOutOfRangeOneShowsItsMessageAndBlocksStart(int language, string message, string start)
+        {
+            Localization.CurrentLanguageLCID = language;
+            try
+            {
+                WithWindow((canvas, screen) =>
+                {
+                    Type(canvas.GetComponentsInChildren<InputField>().Single(field => field.text == "64"), "99");
+                    Assert.True(Shows(canvas, message));
+                    Assert.False(canvas.GetComponentsInChildren<Button>().Single(b => b.GetComponentInChildren<Text>()?.text == start).interactable);
+
+                    Type(canvas.GetComponentsInChildren<InputField>().Single(field => field.text == "99"), "40");
+                    for (int frame = 0; frame < 60; frame++) { screen._Update(); FrameLoop.RunFrame(); }
+                    Assert.False(Shows(canvas, message));
+                    canvas.GetComponentsInChildren<Button>().Single(b => b.GetComponentInChildren<Text>()?.text == start).onClick.Invoke();
+                    Assert.Equal(40, screen.GoalSetting.gameDesc.starCount);
+                });
+            }
+            finally { Localization.CurrentLanguageLCID = 1033; }
+        }
     }
 }
