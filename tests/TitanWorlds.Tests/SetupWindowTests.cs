@@ -112,5 +112,31 @@ namespace TitanWorlds.Tests
             }
             finally { Localization.CurrentLanguageLCID = 1033; }
         }
+
+        private static void Press(Canvas canvas, string label) =>
+            canvas.GetComponentsInChildren<Button>().First(b => b.GetComponentInChildren<Text>()?.text == label).onClick.Invoke();
+
+        [Fact]
+        public void SeedHunterStopsOnTheFirstMatchingSeedOrWhenCancelled()
+        {
+            WithWindow((canvas, screen) =>
+            {
+                Press(canvas, "▸ Seed hunter");
+                Press(canvas, "Starting system");
+                Press(canvas, "Ocean");
+                Press(canvas, "Hunt seed");
+                for (int frame = 0; frame < 600 && Shows(canvas, "Stop"); frame++) { screen._Update(); FrameLoop.RunFrame(); }
+                Assert.False(Shows(canvas, "Stop"));
+                Assert.DoesNotContain(canvas.GetComponentsInChildren<InputField>(), field => field.text == "1");
+                for (int frame = 0; frame < 60; frame++) { screen._Update(); FrameLoop.RunFrame(); }
+
+                Press(canvas, "Reset");
+                Press(canvas, "Black hole");
+                Press(canvas, "Hunt seed");
+                screen._Update();
+                Press(canvas, "Stop");
+                Assert.Contains(canvas.GetComponentsInChildren<Text>(), label => label.text.StartsWith("Hunt stopped after "));
+            });
+        }
     }
 }
