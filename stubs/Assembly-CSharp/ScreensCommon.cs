@@ -166,7 +166,8 @@ public class UIGalaxySelect : ManualBehaviour
     public GalaxyData galaxyData;
     /// <summary>Stand-in: the screen's own preview galaxy, generated from its descriptor.</summary>
     public void SetStarmapGalaxy() { galaxyData = UniverseGen.CreateGalaxy(gameDesc); }
-    protected override void _OnOpen() { if (gameDesc == null) gameDesc = new GameDesc { galaxySeed = 1, starCount = 64, galaxyAlgo = UniverseGen.algoVersion }; SetStarmapGalaxy(); }
+    /// <summary>Stand-in: the screen's descriptor is shared with goal selection and previewed on the screen's map.</summary>
+    protected override void _OnOpen() { if (gameDesc == null) gameDesc = new GameDesc { galaxySeed = 1, starCount = 64, galaxyAlgo = UniverseGen.algoVersion }; if (GoalSetting != null) GoalSetting.gameDesc = gameDesc; SetStarmapGalaxy(); }
     protected override void _OnUpdate() { }
     protected override void _OnLateUpdate() { }
     protected override void _OnClose() { }

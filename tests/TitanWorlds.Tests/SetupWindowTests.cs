@@ -34,9 +34,10 @@ namespace TitanWorlds.Tests
             return screen;
         }
 
-        private static void WithWindow(System.Action<Canvas, UIGalaxySelect> job)
+        private static void WithWindow(System.Action<Canvas, UIGalaxySelect> job, System.Action prepare = null)
         {
             Paths.SetRoot(Path.Combine(TempFolder.Create(), "BepInEx"));
+            prepare?.Invoke();
             BaseUnityPlugin plugin = Chainloader.LoadPlugins(typeof(TitanWorldsPlugin).Assembly)[0];
             var canvas = new GameObject("Canvas", typeof(RectTransform)).AddComponent<Canvas>();
             try
@@ -136,6 +137,56 @@ namespace TitanWorlds.Tests
                 screen._Update();
                 Press(canvas, "Stop");
                 Assert.Contains(canvas.GetComponentsInChildren<Text>(), label => label.text.StartsWith("Hunt stopped after "));
+            });
+        }
+
+        [Fact]
+        public void ProfilesTabSavesADraftLoadsItBackAndDeletesItInTheConfigFolder()
+        {
+            WithWindow((canvas, screen) =>
+            {
+                string folder = Path.Combine(TitanWorlds.Configuration.ProfileStore.ConfigDirectory, "user-profiles");
+                Press(canvas, "Profiles");
+                Type(canvas.GetComponentsInChildren<InputField>().Single(field => (field.placeholder as Text)?.text == "Profile name"), "Alpha");
+                Press(canvas, "Save as");
+                Assert.Single(Directory.GetFiles(folder));
+
+                Press(canvas, "← Back to editor");
+                Type(canvas.GetComponentsInChildren<InputField>().Single(field => field.text == "64"), "40");
+                Press(canvas, "Profiles");
+                Press(canvas, "Alpha");
+                Press(canvas, "Load into current draft");
+                Press(canvas, "Confirm");
+                Press(canvas, "← Back to editor");
+                Assert.Contains(canvas.GetComponentsInChildren<InputField>(), field => field.text == "64");
+
+                Press(canvas, "Profiles");
+                Press(canvas, "Delete");
+                Press(canvas, "Confirm");
+                Assert.Empty(Directory.GetFiles(folder));
+            });
+        }
+
+        [Fact]
+        public void LegacyGlobalProfileBlocksTheGamesOwnStartUntilIgnoredInTheWindow()
+        {
+            WithWindow((canvas, screen) =>
+            {
+                Assert.True(Shows(canvas, "Old profile selection"));
+                Press(canvas, "Close");
+                screen.ApplySetting();
+                Assert.False(screen.GoalSetting.active);
+
+                Press(canvas, "Titan Worlds");
+                Press(canvas, "Ignore old selection for this game");
+                Assert.False(Shows(canvas, "Old profile selection"));
+                Press(canvas, "Close");
+                screen.ApplySetting();
+                Assert.True(screen.GoalSetting.active);
+            }, () =>
+            {
+                TitanWorlds.Configuration.ProfileStore.WriteProfileFile(new TitanWorlds.Models.P2Profile { Name = "Old" });
+                TitanWorlds.Configuration.ProfileStore.SelectProfile("Old");
             });
         }
     }
