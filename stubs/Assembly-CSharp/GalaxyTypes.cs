@@ -124,6 +124,8 @@ public class GameData
     {
         gameDesc = _gameDesc;
         galaxy = UniverseGen.CreateGalaxy(_gameDesc);
+        // Stand-in: one Dyson sphere slot per star.
+        if (galaxy != null) dysonSpheres = new DysonSphere[galaxy.starCount];
         return galaxy != null;
     }
     public void Export(BinaryWriter w) { gameDesc.Export(w); }
@@ -149,6 +151,7 @@ public class GameData
         gameDesc = new GameDesc();
         gameDesc.Import(r);
         galaxy = UniverseGen.CreateGalaxy(gameDesc);
+        if (galaxy != null) dysonSpheres = new DysonSphere[galaxy.starCount];
     }
     /// <summary>Stand-in: the star nearest the player and, within it, the nearest planet.</summary>
     public void GetNearestStarPlanet(ref StarData nearestStar, ref PlanetData nearestPlanet)
@@ -529,6 +532,13 @@ public static class StarGen
         {
             bool gas = i > 0 && random.NextDouble() < 0.15 + i * 0.1;
             star.planets[i] = PlanetGen.CreatePlanet(galaxy, star, gameDesc, ThemeProto.themeIds, i, 0, i + 1, i + 1, gas, random.Next(), random.Next());
+        }
+        // Stand-in: the eight dark-fog hive slots orbit beyond the planets.
+        star.hiveAstroOrbits = new AstroOrbitData[8];
+        for (int h = 0; h < 8; h++)
+        {
+            float radius = star.orbitScaler * (0.3f + (count + 1 + h) * 0.45f) * Mathf.Sqrt(star.mass);
+            star.hiveAstroOrbits[h] = new AstroOrbitData { orbitRadius = radius, orbitInclination = (float)(random.NextDouble() * 20.0), orbitLongitude = (float)(random.NextDouble() * 360.0), orbitPhase = (float)(random.NextDouble() * 360.0), orbitalPeriod = 3600.0 * Math.Pow(radius, 1.5) / Math.Sqrt(star.mass) };
         }
     }
 }

@@ -1,0 +1,78 @@
+using System.IO;
+using System.Linq;
+using BepInEx;
+using BepInEx.Bootstrap;
+using TitanWorlds.GameIntegration;
+using TitanWorlds.Plugin;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace TitanWorlds.Tests
+{
+    /// <summary>Worlds started from the setup window, run through the game's ticks and simulators.</summary>
+    public class RuntimeTests
+    {
+        private static void StartFromWindow(System.Action<Canvas> edit)
+        {
+            var canvas = new GameObject("Canvas", typeof(RectTransform)).AddComponent<Canvas>();
+            var screen = new GameObject("Galaxy select", typeof(RectTransform)).AddComponent<UIGalaxySelect>();
+            screen.transform.SetParent(canvas.transform, false);
+            screen.backBtnRect = new GameObject("Back", typeof(RectTransform)).GetComponent<RectTransform>();
+            screen.backBtnRect.SetParent(screen.transform, false);
+            screen.startButtonRect = new GameObject("Start", typeof(RectTransform)).GetComponent<RectTransform>();
+            screen.startButtonRect.SetParent(screen.transform, false);
+            screen.startButtonText = new GameObject("Start text", typeof(RectTransform)).AddComponent<Text>();
+            screen.GoalSetting = new GameObject("Goal setting").AddComponent<UIGoalSetting>();
+            screen.GoalSetting.galaxySelect = screen;
+            screen.GoalSetting.gameObject.SetActive(false);
+            screen.uiCombat = new GameObject("Combat settings").AddComponent<UICombatSettingsDF>();
+            screen.uiCombat.gameObject.SetActive(false);
+            screen._Open();
+            Button Labelled(string text) => canvas.GetComponentsInChildren<Button>().First(b => b.GetComponentInChildren<Text>()?.text == text);
+            Labelled("Titan Worlds").onClick.Invoke();
+            edit(canvas);
+            for (int frame = 0; frame < 60; frame++) { screen._Update(); FrameLoop.RunFrame(); }
+            Labelled("Start new game ▶").onClick.Invoke();
+            screen.GoalSetting.OnGoalButtonClick(0);
+            screen._Close();
+            Object.Destroy(canvas.gameObject);
+        }
+
+        [Fact]
+        public void RogueStartAnchorStarGivesNoLightAndGetsNoDysonSphere()
+        {
+            Paths.SetRoot(Path.Combine(TempFolder.Create(), "BepInEx"));
+            BaseUnityPlugin plugin = Chainloader.LoadPlugins(typeof(TitanWorldsPlugin).Assembly)[0];
+            try
+            {
+                StartFromWindow(canvas =>
+                {
+                    canvas.GetComponentsInChildren<Button>().First(b => b.GetComponentInChildren<Text>()?.text == "▸ Advanced & experimental").onClick.Invoke();
+                    Transform row = canvas.GetComponentsInChildren<Text>().Single(t => t.text == "Rogue start (experimental)").transform;
+                    while (row.Find("Toggle switch") == null) row = row.parent;
+                    row.Find("Toggle switch").GetComponentInChildren<Button>().onClick.Invoke();
+                });
+                StarData anchor = GameMain.data.galaxy.stars.Single(VirtualAnchorRuntime.IsAnchor);
+                StarData other = GameMain.data.galaxy.stars.First(star => star != anchor);
+                Assert.Null(GameMain.data.CreateDysonSphere(anchor.index));
+                Assert.NotNull(GameMain.data.CreateDysonSphere(other.index));
+
+                var anchorLight = new GameObject("Anchor star").AddComponent<StarSimulator>();
+                anchorLight.starData = anchor;
+                anchorLight.sunLight = new GameObject("Anchor sun").AddComponent<Light>();
+                var otherLight = new GameObject("Other star").AddComponent<StarSimulator>();
+                otherLight.starData = other;
+                otherLight.sunLight = new GameObject("Other sun").AddComponent<Light>();
+                FrameLoop.RunFrame();
+                Assert.False(anchorLight.sunLight.enabled);
+                Assert.True(otherLight.sunLight.enabled);
+            }
+            finally
+            {
+                GameMain.data = null;
+                Object.Destroy(plugin.gameObject);
+            }
+        }
+    }
+}
