@@ -100,6 +100,22 @@ public class GameMain : MonoBehaviour
     {
         universeSimulator = new GameObject("Universe").AddComponent<UniverseSimulator>();
         universeSimulator.galaxyData = galaxy;
+        // Stand-in: a star prefab with its sun light as a child, and one simulator made from it per star.
+        StarSimulator prefab = new GameObject("Star prefab").AddComponent<StarSimulator>();
+        prefab.sunLight = new GameObject("Sun light").AddComponent<Light>();
+        prefab.sunLight.transform.SetParent(prefab.transform, false);
+        prefab.gameObject.SetActive(false);
+        universeSimulator.starPrefab = prefab;
+        universeSimulator.starSimulators = new StarSimulator[galaxy.starCount];
+        for (int i = 0; i < galaxy.starCount; i++)
+        {
+            StarSimulator star = Instantiate(prefab, universeSimulator.transform);
+            star.universeSimulator = universeSimulator;
+            star.sunLight = star.GetComponentInChildren<Light>(true);
+            star.SetStarData(galaxy.stars[i]);
+            star.gameObject.SetActive(true);
+            universeSimulator.starSimulators[i] = star;
+        }
     }
     private void OnDestroy()
     {
@@ -216,7 +232,7 @@ public class StarData
     public float color;
     public float age;
     public float lifetime;
-    public int level;
+    public float level;
     public float acdiskRadius;
     public float lightBalanceRadius;
     public float habitableRadius;
@@ -506,10 +522,10 @@ public static class StarGen
         star.spectr = needSpectr != ESpectrType.X ? needSpectr : (ESpectrType)random.Next(0, 5);
         float[] masses = { 0.4f, 0.7f, 1f, 1.4f, 2.1f, 6f, 20f };
         star.mass = masses[(int)star.spectr] * (0.9f + (float)random.NextDouble() * 0.2f) * (needtype == EStarType.GiantStar ? 1.5f : 1f);
-        star.luminosity = Mathf.Pow(star.mass, 3.5f) * (needtype == EStarType.GiantStar ? 20f : 1f);
+        star.luminosity = Mathf.Pow(star.mass, 2f) * (needtype == EStarType.GiantStar ? 2f : 1f);
         star.radius = Mathf.Pow(star.mass, 0.8f) * (needtype == EStarType.GiantStar ? 5f : 1f);
         star.temperature = 5800f * Mathf.Pow(star.luminosity / (star.radius * star.radius), 0.25f);
-        star.age = (float)random.NextDouble();
+        star.age = 0.05f + 0.9f * (float)random.NextDouble();
         star.lifetime = 10000f / Mathf.Pow(star.mass, 2.5f);
         star.habitableRadius = Mathf.Sqrt(star.luminosity);
         star.lightBalanceRadius = star.habitableRadius * 1.7f;
@@ -518,7 +534,7 @@ public static class StarGen
         star.classFactor = (int)star.spectr - 2;
         star.resourceCoef = 1f;
         star.safetyFactor = 1f;
-        star.level = id - 1;
+        star.level = (float)random.NextDouble();
         return star;
     }
     /// <summary>Stand-in: two to six planets on widening orbits, outer ones more often gas giants.</summary>

@@ -74,5 +74,44 @@ namespace TitanWorlds.Tests
                 Object.Destroy(plugin.gameObject);
             }
         }
+
+        [Fact]
+        public void CentralBinaryMembersMoveBetweenTicksOfTheUniverse()
+        {
+            Paths.SetRoot(Path.Combine(TempFolder.Create(), "BepInEx"));
+            BaseUnityPlugin plugin = Chainloader.LoadPlugins(typeof(TitanWorldsPlugin).Assembly)[0];
+            try
+            {
+                StartFromWindow(canvas =>
+                {
+                    canvas.GetComponentsInChildren<Button>().First(b => b.GetComponentInChildren<Text>()?.text == "▸ Advanced & experimental").onClick.Invoke();
+                    canvas.GetComponentsInChildren<Button>().First(b => b.GetComponentInChildren<Text>()?.text == "Master mode").onClick.Invoke();
+                    canvas.GetComponentsInChildren<Button>().First(b => b.GetComponentInChildren<Text>()?.text == "Central binary").onClick.Invoke();
+                });
+                GalaxyData galaxy = GameMain.data.galaxy;
+                CentralMultiStarSystem system = CentralMultiStarRuntime.Enumerate(galaxy).First();
+                GameMain.data.localStar = system.Host;
+                GameMain.data.mainPlayer = new Player { uPosition = system.Host.uPosition };
+                GameCamera.main = new GameObject("Main camera").AddComponent<Camera>();
+                GameMain.CreateUniverseSimulator(galaxy);
+                UniverseSimulator universe = GameMain.universeSimulator;
+                GameMain.gameTick = 0;
+                universe.GameTick(0.0);
+                StarSimulator companion = universe.GetComponentsInChildren<StarSimulator>().Single(star => star.starData == system.VisualMembers[1]);
+                VectorLF3 before = system.VisualMembers[1].uPosition;
+                Vector3 drawn = companion.transform.position;
+                GameMain.gameTick = 36000;
+                universe.GameTick(600.0);
+                Assert.NotEqual(before, system.VisualMembers[1].uPosition);
+                Assert.NotEqual(drawn, companion.transform.position);
+            }
+            finally
+            {
+                GameMain.data = null;
+                GameMain.gameTick = 0;
+                GameCamera.main = null;
+                Object.Destroy(plugin.gameObject);
+            }
+        }
     }
 }
