@@ -76,7 +76,7 @@ namespace TitanWorlds.Tests
         }
 
         [Fact]
-        public void CentralBinaryMembersMoveBetweenTicksOfTheUniverse()
+        public void CentralBinaryMembersMoveBetweenUniverseTicksAndItsHostGivesTheSystemsDysonLuminosity()
         {
             Paths.SetRoot(Path.Combine(TempFolder.Create(), "BepInEx"));
             BaseUnityPlugin plugin = Chainloader.LoadPlugins(typeof(TitanWorldsPlugin).Assembly)[0];
@@ -104,6 +104,11 @@ namespace TitanWorlds.Tests
                 universe.GameTick(600.0);
                 Assert.NotEqual(before, system.VisualMembers[1].uPosition);
                 Assert.NotEqual(drawn, companion.transform.position);
+
+                // The host's Dyson luminosity is the whole system's, not its own star's.
+                float own = (float)System.Math.Round(System.Math.Pow(system.Host.luminosity, 0.33) * 1000.0) / 1000f;
+                Assert.Equal((float)system.Contract.DysonLumino, system.Host.dysonLumino);
+                Assert.True(system.Host.dysonLumino > own);
             }
             finally
             {
