@@ -38,13 +38,20 @@ public class UIStarmap : ManualBehaviour
     protected override void _OnOpen()
     {
         GalaxyData galaxy = GameMain.galaxy;
+        // Each star label makes its map object from this template.
+        var objects = new GameObject("Star objects");
+        objects.transform.SetParent(transform, false);
+        UIStarmapStarObject template = new GameObject("Star object").AddComponent<UIStarmapStarObject>();
+        template.transform.SetParent(objects.transform, false);
+        template.starmap = this;
+        template.gameObject.SetActive(false);
         var stars = new List<UIStarmapStar>();
         var planets = new List<UIStarmapPlanet>();
         for (int i = 0; galaxy != null && i < galaxy.starCount; i++)
         {
             StarData star = galaxy.stars[i];
             UIStarmapStar starUI = Label<UIStarmapStar>(star.displayName);
-            starUI.starmap = this; starUI.star = star; starUI.nameText = starUI.GetComponentInChildren<Text>();
+            starUI.starmap = this; starUI.star = star; starUI.objPrefab = template; starUI.nameText = starUI.GetComponentInChildren<Text>();
             starUI._Init(star);
             stars.Add(starUI);
             foreach (PlanetData planet in star.planets)
@@ -84,7 +91,7 @@ public class UIStarmap : ManualBehaviour
     /// <summary>Stand-in: freeing the map frees and removes its labels.</summary>
     protected override void _OnFree()
     {
-        foreach (UIStarmapStar star in starUIs) { star._Free(); Destroy(star.gameObject); }
+        foreach (UIStarmapStar star in starUIs) { star._Free(); if (star.starObject != null) Destroy(star.starObject.gameObject); Destroy(star.gameObject); }
         foreach (UIStarmapPlanet planet in planetUIs) { planet._Free(); Destroy(planet.gameObject); }
         starUIs = new UIStarmapStar[0];
         planetUIs = new UIStarmapPlanet[0];
@@ -210,7 +217,14 @@ public class UIStarmapStar : ManualBehaviour
     public UIStarmapStarObject starObject;
     public bool projected;
     public Vector2 projectedCoord;
-    protected override void _OnInit() { }
+    /// <summary>Stand-in: the label makes its star's map object from the map's template.</summary>
+    protected override void _OnInit()
+    {
+        if (objPrefab == null) return;
+        starObject = Instantiate(objPrefab, objPrefab.transform.parent);
+        starObject._Init(star);
+        starObject.gameObject.SetActive(true);
+    }
     /// <summary>Stand-in: the label shows unless a collider other than the star's own lies between it and the camera.</summary>
     protected override void _OnLateUpdate()
     {
@@ -227,6 +241,7 @@ public class UIStarmapStarObject : ManualBehaviour
 {
     public StarData star;
     public UIStarmap starmap;
+    protected override void _OnInit() { star = data as StarData; }
     /// <summary>Stand-in: the map object sits at the star's position scaled to map space around the view target.</summary>
     protected override void _OnLateUpdate()
     {

@@ -76,7 +76,7 @@ namespace TitanWorlds.Tests
         }
 
         [Fact]
-        public void CentralBinaryMembersMoveBetweenUniverseTicksAndItsHostGivesTheSystemsDysonLuminosity()
+        public void CentralBinaryMembersMoveBetweenUniverseTicksAndItsHostGivesTheSystemsDysonLuminosityAndMemberBadge()
         {
             Paths.SetRoot(Path.Combine(TempFolder.Create(), "BepInEx"));
             BaseUnityPlugin plugin = Chainloader.LoadPlugins(typeof(TitanWorldsPlugin).Assembly)[0];
@@ -109,6 +109,18 @@ namespace TitanWorlds.Tests
                 float own = (float)System.Math.Round(System.Math.Pow(system.Host.luminosity, 0.33) * 1000.0) / 1000f;
                 Assert.Equal((float)system.Contract.DysonLumino, system.Host.dysonLumino);
                 Assert.True(system.Host.dysonLumino > own);
+
+                // On the star map the host's label carries the member count.
+                var map = new GameObject("Starmap", typeof(RectTransform)).AddComponent<UIStarmap>();
+                map.starmapScreenUI = new GameObject("Starmap screen", typeof(RectTransform));
+                map.starmapScreenUI.transform.SetParent(map.transform, false);
+                map._Open();
+                map._LateUpdate();
+                Text host = map.starUIs.Single(label => label.star == system.Host).nameText;
+                Assert.Equal(system.VisualMembers.Length + "S", host.transform.Find("Titan Worlds starmap badge").Find("Caption").GetComponent<Text>().text);
+                Assert.Null(map.starUIs.First(label => !CentralMultiStarRuntime.TryGet(label.star, out _)).nameText.transform.Find("Titan Worlds starmap badge"));
+                map._Free();
+                map._Destroy();
             }
             finally
             {
