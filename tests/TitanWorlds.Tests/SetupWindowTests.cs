@@ -189,5 +189,23 @@ namespace TitanWorlds.Tests
                 TitanWorlds.Configuration.ProfileStore.SelectProfile("Old");
             });
         }
+
+        [Fact]
+        public void PreviewListsTheSystemsAFilterNarrowsThemAndOneShowsItsDetail()
+        {
+            WithWindow((canvas, screen) =>
+            {
+                Press(canvas, "Browse systems ↓");
+                System.Func<string[]> rows = () => canvas.GetComponentsInChildren<Button>().Select(b => b.GetComponentInChildren<Text>()?.text).Where(t => t != null && t.StartsWith("#") && t.EndsWith("›")).ToArray();
+                Assert.Equal(64, rows().Length);
+                Press(canvas, "Rocky ≥3×");
+                Assert.Empty(rows());
+                Assert.True(Shows(canvas, "No systems match this filter."));
+                Press(canvas, "All");
+                Press(canvas, rows()[2]);
+                Assert.True(Shows(canvas, "System detail · 3 / 64"));
+                Assert.Contains(canvas.GetComponentsInChildren<Text>(), label => label.text.StartsWith("System #3 · "));
+            });
+        }
     }
 }
