@@ -276,6 +276,7 @@ namespace TitanWorlds.GameIntegration
                 patchCount += GeothermalPatches.Install(harmony);
                 patchCount += ScaledVeinClusters.Install(harmony);
                 patchCount += ScaledMinerRangePatches.Install(harmony);
+                patchCount += BirthPointPatches.Install(harmony);
                 FoundationPlanePatches.Install(harmony, compatibilityDiagnostics);
                 FoundationSurfacePatches.Install(harmony);
                 BuildSurfacePlane.Install(harmony);

@@ -337,6 +337,35 @@ public class PlanetData
     public static PlanetData GetUnloadedCopy(PlanetData planet) { return (PlanetData)planet.MemberwiseClone(); }
     public static void ReleaseCopy(PlanetData copy) { if (copy != null) copy.data = null; }
     public void RegenerateRawDataTerrainOnlyImmediately() { }
+    /// <summary>
+    /// Stand-in: the start site. A seeded direction, moved up to 0.1 off, is kept when eight probes
+    /// 0.03 around it stand above the dry threshold (0.2 over the radius); the capsule lands on the
+    /// ground or 1.45 over the datum, whichever is higher, and the two resource points sit a small
+    /// jittered offset to either side.
+    /// </summary>
+    public void GenBirthPoints(PlanetRawData rawData, int _birthSeed)
+    {
+        var random = new DotNet35Random(_birthSeed);
+        Vector3 up = new Vector3((float)random.NextDouble() - 0.5f, (float)random.NextDouble() - 0.5f, (float)random.NextDouble() - 0.5f).normalized;
+        Vector2 shift = new Vector2((float)random.NextDouble() - 0.5f, (float)random.NextDouble() - 0.5f) * 0.1f;
+        Vector3 right = Vector3.Cross(up, Mathf.Abs(up.y) > 0.9f ? Vector3.forward : Vector3.up).normalized;
+        Vector3 forward = Vector3.Cross(right, up);
+        up = (up + right * shift.x + forward * shift.y).normalized;
+        float dry = realRadius + 0.2f;
+        Vector3[] probes = { up + right * 0.03f, up - right * 0.03f, up + forward * 0.03f, up - forward * 0.03f,
+            up + (right + forward) * 0.03f, up + (right - forward) * 0.03f, up - (right + forward) * 0.03f, up - (right - forward) * 0.03f };
+        int dryProbes = 0;
+        foreach (Vector3 probe in probes)
+            if (rawData.QueryHeight(probe.normalized) > dry) dryProbes++;
+        float ground = Mathf.Max(rawData.QueryHeight(up), dryProbes == probes.Length ? dry : 0f);
+        birthPoint = up * Mathf.Max(ground, realRadius + 0.2f + 1.45f);
+        Vector2 copper = new Vector2((float)random.NextDouble() * 0.06f, 0f);
+        float lift = (float)random.NextDouble() * 0.06f;
+        copper.y += lift;
+        float height = birthPoint.magnitude;
+        birthResourcePoint0 = (up + right * copper.x + forward * copper.y).normalized * height;
+        birthResourcePoint1 = (up - right * copper.x - forward * copper.y).normalized * height;
+    }
     public void SummarizeVeinAmountsByFilter(ref long[] amounts, HashSet<int> hashes, int filter) { }
 }
 public class PlanetRawData

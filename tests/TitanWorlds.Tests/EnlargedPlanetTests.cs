@@ -45,5 +45,18 @@ namespace TitanWorlds.Tests
             Assert.False(tool.CheckBuildConditions());
             Assert.Equal(EBuildCondition.NeedEquator, preview.condition);
         }
+
+        [Fact]
+        public void StartSiteResourcesOnAnEnlargedBirthPlanetStayWithinTheVanillaTravel()
+        {
+            var galaxy = new GalaxyData { birthPlanetId = 101 };
+            var birth = new PlanetData { id = 101, galaxy = galaxy, scale = 2.5f };
+            for (int seed = 1; seed <= 20; seed++)
+            {
+                birth.GenBirthPoints(new PlanetRawData(200), seed);
+                Assert.InRange((birth.birthResourcePoint0 - birth.birthPoint).magnitude, 15.5f, 34.5f);
+                Assert.True(birth.birthPoint.magnitude > birth.realRadius);
+            }
+        }
     }
 }
