@@ -277,6 +277,7 @@ namespace TitanWorlds.GameIntegration
                 patchCount += ScaledVeinClusters.Install(harmony);
                 patchCount += ScaledMinerRangePatches.Install(harmony);
                 patchCount += BirthPointPatches.Install(harmony);
+                patchCount += BirthGuidePatches.Install(harmony);
                 FoundationPlanePatches.Install(harmony, compatibilityDiagnostics);
                 FoundationSurfacePatches.Install(harmony);
                 BuildSurfacePlane.Install(harmony);

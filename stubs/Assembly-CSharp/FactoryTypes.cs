@@ -1345,6 +1345,26 @@ public class EnemyDFHiveSystem
     public SpaceSector sector;
     public StarData starData;
     public int rtseed;
+    /// <summary>Stand-in: a relay may land where the point, projected onto the planet's 200.2 shell, has ground reaching that shell's 0.2 margin.</summary>
+    public bool CheckRelayCoLandingCondition(int astroId, double x, double y, double z)
+    {
+        double length = Math.Sqrt(x * x + y * y + z * z);
+        double shell = 200.2 / length;
+        return RelayLands(astroId, length, new Vector3((float)(x * shell), (float)(y * shell), (float)(z * shell)));
+    }
+    /// <summary>Stand-in: the relay's search point, projected onto the 200.2 shell, must have ground reaching that shell's 0.2 margin.</summary>
+    public bool CheckRelayCoLandingCondition(int astroId, DFRelayComponent relay, bool strict)
+    {
+        double length = relay.searchPoint.magnitude;
+        double shell = 200.2 / length;
+        return RelayLands(astroId, length, relay.searchPoint * (float)shell);
+    }
+    private bool RelayLands(int astroId, double length, Vector3 point)
+    {
+        PlanetData planet = sector?.galaxy?.PlanetById(astroId);
+        if (planet?.data == null || length <= 0) return false;
+        return planet.data.QueryHeight(point.normalized) >= point.magnitude - 0.2f;
+    }
 }
 public class SkillSystem
 {

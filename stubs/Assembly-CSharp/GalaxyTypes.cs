@@ -1013,6 +1013,15 @@ public class PlanetAlgorithm0 : PlanetAlgorithm
 }
 public class PlanetAlgorithm1 : PlanetAlgorithm
 {
+    public int vegetableCount;
+    /// <summary>Stand-in: plants grow where the ground stands more than 0.15 over the planet's sea-level radius.</summary>
+    public void GenerateVegetables()
+    {
+        PlanetRawData data = planet.data;
+        vegetableCount = 0;
+        for (int i = 0; data != null && i < data.dataLength; i++)
+            if (data.heightData[i] * 0.01f > planet.radius + 0.15f) vegetableCount++;
+    }
     public override void GenerateTerrain(double modX, double modY)
     {
         PlanetRawData data = planet.data;

@@ -579,6 +579,75 @@ public class GuideMissionStandardMode : CustomMission
         StarData star = localPlanet?.star;
         if (star != null) flybyRadius = star.physicsRadius * 1.25f;
     }
+    public Vector3 capsuleLPos;
+    public CameraPose cameraPose = new CameraPose();
+    /// <summary>Stand-in: the landing capsule stands 0.2 above the ground at the birth point.</summary>
+    public void CreateSpaceCapsuleVegetable()
+    {
+        if (localPlanet == null) return;
+        capsuleLPos = localPlanet.birthPoint.normalized * (localPlanet.realRadius + 0.2f);
+    }
+    /// <summary>
+    /// Stand-in: the opening guide's camera blends from the flyby orbit to a close-up above the
+    /// landing site (0.2 over the ground), each view taken 0.62 of the way between the site's zenith
+    /// and the pole. The spare locals hold the slots the game's method keeps its blend (28), camera
+    /// radius (37) and close-up camera (42) in, which the plug-in's transpiler checks.
+    /// </summary>
+    public void GameTick(long time)
+    {
+        int spare0 = 0;
+        int spare1 = 0;
+        int spare2 = 0;
+        int spare3 = 0;
+        int spare4 = 0;
+        int spare5 = 0;
+        int spare6 = 0;
+        int spare7 = 0;
+        int spare8 = 0;
+        int spare9 = 0;
+        int spare10 = 0;
+        int spare11 = 0;
+        int spare12 = 0;
+        int spare13 = 0;
+        int spare14 = 0;
+        int spare15 = 0;
+        int spare16 = 0;
+        int spare17 = 0;
+        int spare18 = 0;
+        int spare19 = 0;
+        int spare20 = 0;
+        int spare21 = 0;
+        int spare22 = 0;
+        int spare23 = 0;
+        int spare24 = 0;
+        int spare25 = 0;
+        int spare26 = 0;
+        int spare27 = 0;
+        float blend = Mathf.Clamp01(time / 600f);
+        int spare29 = 0;
+        int spare30 = 0;
+        int spare31 = 0;
+        int spare32 = 0;
+        int spare33 = 0;
+        int spare34 = 0;
+        int spare35 = 0;
+        int spare36 = 0;
+        float cameraRadius = localPlanet.realRadius + 0.2f + flybyRadius * (1f - blend);
+        int spare38 = 0;
+        int spare39 = 0;
+        int spare40 = 0;
+        int spare41 = 0;
+        Vector3 closeupCamera;
+        Vector3 site = localPlanet.birthPoint.normalized;
+        Vector3 pole = Vector3.up;
+        closeupLPos = site * (localPlanet.realRadius + 0.2f);
+        closeupCamera = Vector3.Slerp(site, pole, 0.62f) * cameraRadius;
+        Vector3 farCamera = Vector3.Slerp(pole, site, 0.62f) * cameraRadius;
+        Vector3 landing = site * (localPlanet.realRadius + 0.2f);
+        cameraPose.position = Vector3.Slerp(farCamera, closeupCamera, blend);
+        Vector3 look = closeupLPos - cameraPose.position;
+        cameraPose.rotation = Quaternion.LookRotation(look, landing);
+    }
 }
 public class GPUInstancingManager
 {

@@ -47,7 +47,7 @@ namespace TitanWorlds.Tests
         }
 
         [Fact]
-        public void StartSiteResourcesOnAnEnlargedBirthPlanetStayWithinTheVanillaTravel()
+        public void StartSiteResourcesAndCapsuleOnAnEnlargedBirthPlanetKeepTheVanillaTravelAndLift()
         {
             var galaxy = new GalaxyData { birthPlanetId = 101 };
             var birth = new PlanetData { id = 101, galaxy = galaxy, scale = 2.5f };
@@ -57,6 +57,11 @@ namespace TitanWorlds.Tests
                 Assert.InRange((birth.birthResourcePoint0 - birth.birthPoint).magnitude, 15.5f, 34.5f);
                 Assert.True(birth.birthPoint.magnitude > birth.realRadius);
             }
+
+            // The opening guide sets the landing capsule down on the same lifted datum.
+            var guide = new GuideMissionStandardMode { localPlanet = birth };
+            guide.CreateSpaceCapsuleVegetable();
+            Assert.Equal(birth.realRadius + 0.2f * birth.scale, guide.capsuleLPos.magnitude, 3);
         }
     }
 }

@@ -17,7 +17,7 @@ namespace TitanWorlds.Tests
             try
             {
                 Assert.True(TitanWorldsPlugin.IsActive, TitanWorldsPlugin.InstallationError);
-                Assert.Equal(241, TitanWorldsPlugin.InstalledPatchCount);
+                Assert.Equal(246, TitanWorldsPlugin.InstalledPatchCount);
                 string config = System.IO.File.ReadAllText(System.IO.Path.Combine(Paths.ConfigPath, "net.titanworlds.plugin.cfg"));
                 Assert.Contains("AllowCollectorsOffEquator = True", config);
                 Assert.Contains("EnableMovingStarSystems = False", config);
