@@ -16,24 +16,10 @@ namespace TitanWorlds.Tests
         private static void StartFromWindow(System.Action<Canvas> edit)
         {
             var canvas = new GameObject("Canvas", typeof(RectTransform)).AddComponent<Canvas>();
-            var screen = new GameObject("Galaxy select", typeof(RectTransform)).AddComponent<UIGalaxySelect>();
-            screen.transform.SetParent(canvas.transform, false);
-            screen.backBtnRect = new GameObject("Back", typeof(RectTransform)).GetComponent<RectTransform>();
-            screen.backBtnRect.SetParent(screen.transform, false);
-            screen.startButtonRect = new GameObject("Start", typeof(RectTransform)).GetComponent<RectTransform>();
-            screen.startButtonRect.SetParent(screen.transform, false);
-            screen.startButtonText = new GameObject("Start text", typeof(RectTransform)).AddComponent<Text>();
-            screen.GoalSetting = new GameObject("Goal setting").AddComponent<UIGoalSetting>();
-            screen.GoalSetting.galaxySelect = screen;
-            screen.GoalSetting.gameObject.SetActive(false);
-            screen.uiCombat = new GameObject("Combat settings").AddComponent<UICombatSettingsDF>();
-            screen.uiCombat.gameObject.SetActive(false);
-            screen._Open();
-            Button Labelled(string text) => canvas.GetComponentsInChildren<Button>().First(b => b.GetComponentInChildren<Text>()?.text == text);
-            Labelled("Titan Worlds").onClick.Invoke();
+            UIGalaxySelect screen = SetupWindowTests.OpenWindow(canvas);
             edit(canvas);
             for (int frame = 0; frame < 60; frame++) { screen._Update(); FrameLoop.RunFrame(); }
-            Labelled("Start new game ▶").onClick.Invoke();
+            SetupWindowTests.Press(canvas, "Start new game ▶");
             screen.GoalSetting.OnGoalButtonClick(0);
             screen._Close();
             Object.Destroy(canvas.gameObject);
@@ -48,7 +34,7 @@ namespace TitanWorlds.Tests
             {
                 StartFromWindow(canvas =>
                 {
-                    canvas.GetComponentsInChildren<Button>().First(b => b.GetComponentInChildren<Text>()?.text == "▸ Advanced & experimental").onClick.Invoke();
+                    SetupWindowTests.Press(canvas, "▸ Advanced & experimental");
                     Transform row = canvas.GetComponentsInChildren<Text>().Single(t => t.text == "Rogue start (experimental)").transform;
                     while (row.Find("Toggle switch") == null) row = row.parent;
                     row.Find("Toggle switch").GetComponentInChildren<Button>().onClick.Invoke();
@@ -84,9 +70,9 @@ namespace TitanWorlds.Tests
             {
                 StartFromWindow(canvas =>
                 {
-                    canvas.GetComponentsInChildren<Button>().First(b => b.GetComponentInChildren<Text>()?.text == "▸ Advanced & experimental").onClick.Invoke();
-                    canvas.GetComponentsInChildren<Button>().First(b => b.GetComponentInChildren<Text>()?.text == "Master mode").onClick.Invoke();
-                    canvas.GetComponentsInChildren<Button>().First(b => b.GetComponentInChildren<Text>()?.text == "Central binary").onClick.Invoke();
+                    SetupWindowTests.Press(canvas, "▸ Advanced & experimental");
+                    SetupWindowTests.Press(canvas, "Master mode");
+                    SetupWindowTests.Press(canvas, "Central binary");
                 });
                 GalaxyData galaxy = GameMain.data.galaxy;
                 CentralMultiStarSystem system = CentralMultiStarRuntime.Enumerate(galaxy).First();

@@ -12,7 +12,7 @@ namespace TitanWorlds.Tests
     public class SetupWindowTests
     {
         /// <summary>The new-game screen as the game builds it, opened, with the launcher pressed and a second of frames so the preview runs.</summary>
-        private static UIGalaxySelect OpenWindow(Canvas canvas)
+        internal static UIGalaxySelect OpenWindow(Canvas canvas)
         {
             var screen = new GameObject("Galaxy select", typeof(RectTransform)).AddComponent<UIGalaxySelect>();
             screen.transform.SetParent(canvas.transform, false);
@@ -114,7 +114,7 @@ namespace TitanWorlds.Tests
             finally { Localization.CurrentLanguageLCID = 1033; }
         }
 
-        private static void Press(Canvas canvas, string label) =>
+        internal static void Press(Canvas canvas, string label) =>
             canvas.GetComponentsInChildren<Button>().First(b => b.GetComponentInChildren<Text>()?.text == label).onClick.Invoke();
 
         [Fact]
