@@ -497,6 +497,7 @@ public class UIRoot : MonoBehaviour
 {
     public UIGame uiGame;
     public static UIRoot instance;
+    private void Awake() { instance = this; }
 }
 public class UIRealtimeTip : ManualBehaviour
 {

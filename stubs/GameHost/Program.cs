@@ -75,8 +75,14 @@ if (started)
 // The star map on the new galaxy: opening it runs the plug-in's finder, badge and roster hooks.
 if (started)
 {
+    // The game's UI root, whose star detail lends its text style to the plug-in's map panels.
+    UIRoot ui = new GameObject("UI Root").AddComponent<UIRoot>();
+    ui.uiGame = new GameObject("Game UI").AddComponent<UIGame>();
+    ui.uiGame.starDetail = new GameObject("Star detail").AddComponent<UIStarDetail>();
+    ui.uiGame.starDetail.typeText = new GameObject("Type", typeof(RectTransform)).AddComponent<UnityEngine.UI.Text>();
     var starmap = new GameObject("Starmap", typeof(RectTransform)).AddComponent<UIStarmap>();
     starmap.transform.SetParent(canvas.transform, false);
+    starmap.screenCanvas = canvas;
     starmap.starmapScreenUI = new GameObject("Starmap screen", typeof(RectTransform));
     starmap.starmapScreenUI.transform.SetParent(starmap.transform, false);
     starmap._Open();

@@ -76,13 +76,18 @@ namespace TitanWorlds.Tests
             Assert.Contains("metadata", TitanWorldsPlugin.LastFailure);
         }
 
-        /// <summary>The game's star map on the world, as its UI opens it: a 1920×1080 screen and a camera.</summary>
-        private static UIStarmap OpenStarmap()
+        /// <summary>The game's star map on the world, as its UI opens it: a 1920×1080 screen canvas, a camera and the game UI's star detail.</summary>
+        internal static UIStarmap OpenStarmap()
         {
+            UIRoot root = new GameObject("UI Root").AddComponent<UIRoot>();
+            root.uiGame = new GameObject("Game UI").AddComponent<UIGame>();
+            root.uiGame.starDetail = new GameObject("Star detail").AddComponent<UIStarDetail>();
+            root.uiGame.starDetail.typeText = new GameObject("Type", typeof(RectTransform)).AddComponent<Text>();
             var map = new GameObject("Starmap", typeof(RectTransform)).AddComponent<UIStarmap>();
             map.starmapScreenUI = new GameObject("Starmap screen", typeof(RectTransform));
             map.starmapScreenUI.transform.SetParent(map.transform, false);
             ((RectTransform)map.starmapScreenUI.transform).sizeDelta = new Vector2(1920f, 1080f);
+            map.screenCanvas = map.starmapScreenUI.AddComponent<Canvas>();
             map.screenCameraController = new GameObject("Starmap camera").AddComponent<StarmapCamera>();
             map.screenCameraController.uiStarmap = map;
             map._Open();
@@ -90,8 +95,9 @@ namespace TitanWorlds.Tests
             return map;
         }
 
-        private static void Close(UIStarmap map)
+        internal static void Close(UIStarmap map)
         {
+            UnityEngine.Object.Destroy(UIRoot.instance.gameObject);
             map._Close();
             map._Free();
             map._Destroy();

@@ -9,6 +9,7 @@ using TitanWorlds.GameIntegration;
 using TitanWorlds.Models;
 using TitanWorlds.Plugin;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace TitanWorlds.Tests
@@ -93,6 +94,21 @@ namespace TitanWorlds.Tests
             nearest = first;
             GameMain.data.GetNearestStarPlanet(ref nearest, ref planet);
             Assert.Same(second, nearest);
+        }
+
+        [Fact]
+        public void StarMapShowsAButtonPerMemberAndOneFocusesItsStar()
+        {
+            GalaxyData galaxy = Load();
+            GameMain.data.localStar = galaxy.stars[0];
+            UIStarmap map = CustomWorldTests.OpenStarmap();
+            try
+            {
+                Assert.Contains(map.screenCanvas.GetComponentsInChildren<Text>(), t => t.text == "Starting system · 2 stars");
+                map.screenCanvas.GetComponentsInChildren<Button>().Single(b => b.GetComponentInChildren<Text>().text == "B · " + galaxy.stars[1].displayName).onClick.Invoke();
+                Assert.Same(galaxy.stars[1], map.focusStar.star);
+            }
+            finally { CustomWorldTests.Close(map); }
         }
 
         [Fact]

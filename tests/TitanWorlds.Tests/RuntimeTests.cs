@@ -62,7 +62,7 @@ namespace TitanWorlds.Tests
         }
 
         [Fact]
-        public void CentralBinaryMembersMoveBetweenUniverseTicksAndItsHostGivesTheSystemsDysonLuminosityAndMemberBadge()
+        public void CentralBinaryMembersMoveBetweenUniverseTicksAndItsHostGivesTheSystemsDysonLuminosityMemberBadgeAndMapCard()
         {
             Paths.SetRoot(Path.Combine(TempFolder.Create(), "BepInEx"));
             BaseUnityPlugin plugin = Chainloader.LoadPlugins(typeof(TitanWorldsPlugin).Assembly)[0];
@@ -96,17 +96,16 @@ namespace TitanWorlds.Tests
                 Assert.Equal((float)system.Contract.DysonLumino, system.Host.dysonLumino);
                 Assert.True(system.Host.dysonLumino > own);
 
-                // On the star map the host's label carries the member count.
-                var map = new GameObject("Starmap", typeof(RectTransform)).AddComponent<UIStarmap>();
-                map.starmapScreenUI = new GameObject("Starmap screen", typeof(RectTransform));
-                map.starmapScreenUI.transform.SetParent(map.transform, false);
-                map._Open();
-                map._LateUpdate();
-                Text host = map.starUIs.Single(label => label.star == system.Host).nameText;
-                Assert.Equal(system.VisualMembers.Length + "S", host.transform.Find("Titan Worlds starmap badge").Find("Caption").GetComponent<Text>().text);
-                Assert.Null(map.starUIs.First(label => !CentralMultiStarRuntime.TryGet(label.star, out _)).nameText.transform.Find("Titan Worlds starmap badge"));
-                map._Free();
-                map._Destroy();
+                // On the star map the host's label carries the member count, and a card heads the members.
+                UIStarmap map = CustomWorldTests.OpenStarmap();
+                try
+                {
+                    Text host = map.starUIs.Single(label => label.star == system.Host).nameText;
+                    Assert.Equal(system.VisualMembers.Length + "S", host.transform.Find("Titan Worlds starmap badge").Find("Caption").GetComponent<Text>().text);
+                    Assert.Null(map.starUIs.First(label => !CentralMultiStarRuntime.TryGet(label.star, out _)).nameText.transform.Find("Titan Worlds starmap badge"));
+                    Assert.Contains(map.screenCanvas.GetComponentsInChildren<Text>(), t => t.text == "Central system · " + system.VisualMembers.Length + " stars");
+                }
+                finally { CustomWorldTests.Close(map); }
             }
             finally
             {
