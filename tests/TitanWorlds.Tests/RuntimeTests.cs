@@ -115,5 +115,39 @@ namespace TitanWorlds.Tests
                 Object.Destroy(plugin.gameObject);
             }
         }
+
+        [Fact]
+        public void APlayerBesideACentralBinarysCompanionIsPulledByTheMembersNotTheHostAlone()
+        {
+            Paths.SetRoot(Path.Combine(TempFolder.Create(), "BepInEx"));
+            BaseUnityPlugin plugin = Chainloader.LoadPlugins(typeof(TitanWorldsPlugin).Assembly)[0];
+            try
+            {
+                StartFromWindow(canvas =>
+                {
+                    SetupWindowTests.Press(canvas, "▸ Advanced & experimental");
+                    SetupWindowTests.Press(canvas, "Master mode");
+                    SetupWindowTests.Press(canvas, "Central binary");
+                });
+                CentralMultiStarSystem system = CentralMultiStarRuntime.Enumerate(GameMain.data.galaxy).First();
+                StarData companion = system.VisualMembers[1];
+                Assert.True(CentralMultiStarRuntime.TryGetMembers(system.Host, out CentralStarKinematics members));
+                VectorLF3 across = companion.uPosition - system.Host.uPosition;
+                VectorLF3 beside = new VectorLF3(-across.z, 0.0, across.x).normalized * (companion.physicsRadius * 2.0);
+                GameMain.data.localStar = system.Host;
+                var controller = new PlayerController { gameData = GameMain.data, player = new Player { uPosition = companion.uPosition + beside } };
+                controller.ApplyGravity();
+
+                Assert.Equal(members.Gravity(controller.player.uPosition), controller.universalGravity);
+                VectorLF3 pull = controller.universalGravity.normalized;
+                double towardCompanion = VectorLF3.Dot(pull, (companion.uPosition - controller.player.uPosition).normalized);
+                Assert.True(towardCompanion > VectorLF3.Dot(pull, (system.Host.uPosition - controller.player.uPosition).normalized));
+            }
+            finally
+            {
+                GameMain.data = null;
+                Object.Destroy(plugin.gameObject);
+            }
+        }
     }
 }
