@@ -1,5 +1,7 @@
+using System.Collections.Generic;
 using BepInEx;
 using BepInEx.Bootstrap;
+using BepInEx.Logging;
 using TitanWorlds.Plugin;
 using UnityEngine;
 using Xunit;
@@ -41,5 +43,29 @@ namespace TitanWorlds.Tests
             }
             finally { Application.unityVersion = unity; }
         }
+
+        [Fact]
+        public void QuitWithAnotherBuildOfTheStationTipsModLoadedTouchesNothingOfIt()
+        {
+            Paths.SetRoot(System.IO.Path.Combine(TempFolder.Create(), "BepInEx"));
+            BaseUnityPlugin plugin = Chainloader.LoadPlugins(typeof(TitanWorldsPlugin).Assembly)[0];
+            BaseUnityPlugin other = Chainloader.LoadPlugins(typeof(StartTests).Assembly)[0];
+            var lines = new List<string>();
+            System.Action<LogLevel, string, string> written = (level, source, text) => lines.Add(text);
+            ManualLogSource.LineWritten += written;
+            try { DSPGame.HandleMonoApplicationQuit(); }
+            finally
+            {
+                ManualLogSource.LineWritten -= written;
+                Chainloader.PluginInfos.Remove(other.Info.Metadata.GUID);
+                Object.Destroy(other.gameObject);
+                Object.Destroy(plugin.gameObject);
+            }
+            Assert.DoesNotContain(lines, line => line.StartsWith("TW_UXASSIST"));
+        }
     }
+
+    /// <summary>A build of the station-tips mod other than the one the plug-in knows, under that mod's id.</summary>
+    [BepInPlugin("org.soardev.uxassist", "Station tips mod", "0.0.1")]
+    public class OtherStationTipsBuild : BaseUnityPlugin { }
 }
