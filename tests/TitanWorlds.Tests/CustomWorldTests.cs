@@ -2,8 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using BepInEx;
-using BepInEx.Bootstrap;
-using TitanWorlds.Configuration;
 using TitanWorlds.Diagnostics;
 using TitanWorlds.GameIntegration;
 using TitanWorlds.Models;
@@ -21,14 +19,7 @@ namespace TitanWorlds.Tests
 
         public CustomWorldTests()
         {
-            string folder = TempFolder.Create();
-            Paths.SetRoot(Path.Combine(folder, "BepInEx"));
-            GameConfig.gameSaveFolder = Path.Combine(folder, "saves");
-            P2Profile profile = P2Profile.CreateNewGeneration(PlanetaryLayout.CreatePeripheral());
-            profile.Name = "World";
-            ProfileStore.WriteProfileFile(profile);
-            ProfileStore.SelectProfile("World");
-            plugin = Chainloader.LoadPlugins(typeof(TitanWorldsPlugin).Assembly)[0];
+            plugin = SelectedProfile.Load(P2Profile.CreateNewGeneration(PlanetaryLayout.CreatePeripheral()), "World");
             GameMain.data = new GameData();
             Assert.True(GameMain.data.NewGame(new GameDesc { galaxyAlgo = UniverseGen.algoVersion, galaxySeed = 42, starCount = 20, resourceMultiplier = 1f, isPeaceMode = true }));
         }

@@ -1,10 +1,7 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using BepInEx;
-using BepInEx.Bootstrap;
-using TitanWorlds.Configuration;
 using TitanWorlds.GameIntegration;
 using TitanWorlds.Models;
 using TitanWorlds.Plugin;
@@ -25,14 +22,7 @@ namespace TitanWorlds.Tests
 
         public MovingGroupTests()
         {
-            string folder = TempFolder.Create();
-            Paths.SetRoot(Path.Combine(folder, "BepInEx"));
-            GameConfig.gameSaveFolder = Path.Combine(folder, "saves");
-            P2Profile profile = P2Profile.CreateNewGeneration();
-            profile.Name = "Wide";
-            ProfileStore.WriteProfileFile(profile);
-            ProfileStore.SelectProfile("Wide");
-            plugin = Chainloader.LoadPlugins(typeof(TitanWorldsPlugin).Assembly)[0];
+            plugin = SelectedProfile.Load(P2Profile.CreateNewGeneration(), "Wide");
             MovingStars = true;
             typeof(P2Runtime).GetField("_selectedMaster", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, MasterDesign.CreateNewTemplate(2));
             GameMain.data = new GameData();

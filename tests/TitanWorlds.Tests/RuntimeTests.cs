@@ -13,6 +13,32 @@ namespace TitanWorlds.Tests
     /// <summary>Worlds started from the setup window, run through the game's ticks and simulators.</summary>
     public class RuntimeTests
     {
+        /// <summary>Loads the plug-in, starts a new game from the setup window after the edit, runs the checks, then quits the world.</summary>
+        private static void InWorldStartedFromWindow(System.Action<Canvas> edit, System.Action checks)
+        {
+            Paths.SetRoot(Path.Combine(TempFolder.Create(), "BepInEx"));
+            BaseUnityPlugin plugin = Chainloader.LoadPlugins(typeof(TitanWorldsPlugin).Assembly)[0];
+            try
+            {
+                StartFromWindow(edit);
+                checks();
+            }
+            finally
+            {
+                GameMain.data = null;
+                GameMain.gameTick = 0;
+                GameCamera.main = null;
+                Object.Destroy(plugin.gameObject);
+            }
+        }
+
+        private static void CentralBinary(Canvas canvas)
+        {
+            SetupWindowTests.Press(canvas, "▸ Advanced & experimental");
+            SetupWindowTests.Press(canvas, "Master mode");
+            SetupWindowTests.Press(canvas, "Central binary");
+        }
+
         private static void StartFromWindow(System.Action<Canvas> edit)
         {
             var canvas = new GameObject("Canvas", typeof(RectTransform)).AddComponent<Canvas>();
@@ -28,17 +54,14 @@ namespace TitanWorlds.Tests
         [Fact]
         public void RogueStartAnchorStarGivesNoLightAndGetsNoDysonSphere()
         {
-            Paths.SetRoot(Path.Combine(TempFolder.Create(), "BepInEx"));
-            BaseUnityPlugin plugin = Chainloader.LoadPlugins(typeof(TitanWorldsPlugin).Assembly)[0];
-            try
+            InWorldStartedFromWindow(canvas =>
             {
-                StartFromWindow(canvas =>
-                {
-                    SetupWindowTests.Press(canvas, "▸ Advanced & experimental");
-                    Transform row = canvas.GetComponentsInChildren<Text>().Single(t => t.text == "Rogue start (experimental)").transform;
-                    while (row.Find("Toggle switch") == null) row = row.parent;
-                    row.Find("Toggle switch").GetComponentInChildren<Button>().onClick.Invoke();
-                });
+                SetupWindowTests.Press(canvas, "▸ Advanced & experimental");
+                Transform row = canvas.GetComponentsInChildren<Text>().Single(t => t.text == "Rogue start (experimental)").transform;
+                while (row.Find("Toggle switch") == null) row = row.parent;
+                row.Find("Toggle switch").GetComponentInChildren<Button>().onClick.Invoke();
+            }, () =>
+            {
                 StarData anchor = GameMain.data.galaxy.stars.Single(VirtualAnchorRuntime.IsAnchor);
                 StarData other = GameMain.data.galaxy.stars.First(star => star != anchor);
                 Assert.Null(GameMain.data.CreateDysonSphere(anchor.index));
@@ -53,27 +76,14 @@ namespace TitanWorlds.Tests
                 FrameLoop.RunFrame();
                 Assert.False(anchorLight.sunLight.enabled);
                 Assert.True(otherLight.sunLight.enabled);
-            }
-            finally
-            {
-                GameMain.data = null;
-                Object.Destroy(plugin.gameObject);
-            }
+            });
         }
 
         [Fact]
         public void CentralBinaryMembersMoveBetweenUniverseTicksAndItsHostGivesTheSystemsDysonLuminosityMemberBadgeAndMapCard()
         {
-            Paths.SetRoot(Path.Combine(TempFolder.Create(), "BepInEx"));
-            BaseUnityPlugin plugin = Chainloader.LoadPlugins(typeof(TitanWorldsPlugin).Assembly)[0];
-            try
+            InWorldStartedFromWindow(CentralBinary, () =>
             {
-                StartFromWindow(canvas =>
-                {
-                    SetupWindowTests.Press(canvas, "▸ Advanced & experimental");
-                    SetupWindowTests.Press(canvas, "Master mode");
-                    SetupWindowTests.Press(canvas, "Central binary");
-                });
                 GalaxyData galaxy = GameMain.data.galaxy;
                 CentralMultiStarSystem system = CentralMultiStarRuntime.Enumerate(galaxy).First();
                 GameMain.data.localStar = system.Host;
@@ -106,29 +116,14 @@ namespace TitanWorlds.Tests
                     Assert.Contains(map.screenCanvas.GetComponentsInChildren<Text>(), t => t.text == "Central system · " + system.VisualMembers.Length + " stars");
                 }
                 finally { CustomWorldTests.Close(map); }
-            }
-            finally
-            {
-                GameMain.data = null;
-                GameMain.gameTick = 0;
-                GameCamera.main = null;
-                Object.Destroy(plugin.gameObject);
-            }
+            });
         }
 
         [Fact]
         public void APlayerBesideACentralBinarysCompanionIsPulledByTheMembersNotTheHostAlone()
         {
-            Paths.SetRoot(Path.Combine(TempFolder.Create(), "BepInEx"));
-            BaseUnityPlugin plugin = Chainloader.LoadPlugins(typeof(TitanWorldsPlugin).Assembly)[0];
-            try
+            InWorldStartedFromWindow(CentralBinary, () =>
             {
-                StartFromWindow(canvas =>
-                {
-                    SetupWindowTests.Press(canvas, "▸ Advanced & experimental");
-                    SetupWindowTests.Press(canvas, "Master mode");
-                    SetupWindowTests.Press(canvas, "Central binary");
-                });
                 CentralMultiStarSystem system = CentralMultiStarRuntime.Enumerate(GameMain.data.galaxy).First();
                 StarData companion = system.VisualMembers[1];
                 Assert.True(CentralMultiStarRuntime.TryGetMembers(system.Host, out CentralStarKinematics members));
@@ -142,12 +137,7 @@ namespace TitanWorlds.Tests
                 VectorLF3 pull = controller.universalGravity.normalized;
                 double towardCompanion = VectorLF3.Dot(pull, (companion.uPosition - controller.player.uPosition).normalized);
                 Assert.True(towardCompanion > VectorLF3.Dot(pull, (system.Host.uPosition - controller.player.uPosition).normalized));
-            }
-            finally
-            {
-                GameMain.data = null;
-                Object.Destroy(plugin.gameObject);
-            }
+            });
         }
     }
 }

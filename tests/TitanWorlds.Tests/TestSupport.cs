@@ -1,5 +1,10 @@
 using System;
 using System.IO;
+using BepInEx;
+using BepInEx.Bootstrap;
+using TitanWorlds.Configuration;
+using TitanWorlds.Models;
+using TitanWorlds.Plugin;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -14,6 +19,21 @@ namespace TitanWorlds.Tests
             string path = Path.Combine(Path.GetTempPath(), "tw-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(path);
             return path;
+        }
+    }
+
+    /// <summary>A fresh loader root and save folder, a profile saved and selected as the game's global one, and the plug-in loaded.</summary>
+    internal static class SelectedProfile
+    {
+        internal static BaseUnityPlugin Load(P2Profile profile, string name)
+        {
+            string folder = TempFolder.Create();
+            Paths.SetRoot(Path.Combine(folder, "BepInEx"));
+            GameConfig.gameSaveFolder = Path.Combine(folder, "saves");
+            profile.Name = name;
+            ProfileStore.WriteProfileFile(profile);
+            ProfileStore.SelectProfile(name);
+            return Chainloader.LoadPlugins(typeof(TitanWorldsPlugin).Assembly)[0];
         }
     }
 }
