@@ -436,12 +436,13 @@ public class UIEnemyBriefInfo : ManualBehaviour
 public class UIDispenserWindow : ManualBehaviour
 {
     /// <summary>Stand-in: the charge slider shows the dispenser's charge power in steps of 5000.</summary>
-    public void OnDispenserIdChange()
+    public void OnDispenserIdChange() => ShowChargePower(transport, factory, dispenserId, maxChargePowerSlider);
+    internal static void ShowChargePower(PlanetTransport transport, PlanetFactory factory, int dispenserId, Slider slider)
     {
         DispenserComponent dispenser = transport?.dispenserPool[dispenserId];
-        if (dispenser == null || maxChargePowerSlider == null) return;
-        maxChargePowerSlider.maxValue = 100f;
-        maxChargePowerSlider.value = factory.powerSystem.consumerPool[dispenser.pcId].workEnergyPerTick / 5000f;
+        if (dispenser == null || slider == null) return;
+        slider.maxValue = 100f;
+        slider.value = factory.powerSystem.consumerPool[dispenser.pcId].workEnergyPerTick / 5000f;
     }
     public int dispenserId;
     public PlanetFactory factory;
@@ -450,14 +451,8 @@ public class UIDispenserWindow : ManualBehaviour
 }
 public class UIControlPanelDispenserInspector : ManualBehaviour
 {
-    /// <summary>Stand-in: the charge slider shows the dispenser's charge power in steps of 5000.</summary>
-    public void OnDispenserIdChange()
-    {
-        DispenserComponent dispenser = transport?.dispenserPool[dispenserId];
-        if (dispenser == null || maxChargePowerSlider == null) return;
-        maxChargePowerSlider.maxValue = 100f;
-        maxChargePowerSlider.value = factory.powerSystem.consumerPool[dispenser.pcId].workEnergyPerTick / 5000f;
-    }
+    /// <summary>Stand-in: the charge slider shows the dispenser's charge power, as the dispenser window does.</summary>
+    public void OnDispenserIdChange() => UIDispenserWindow.ShowChargePower(transport, factory, dispenserId, maxChargePowerSlider);
     public int dispenserId;
     public PlanetFactory factory;
     public PlanetTransport transport;
