@@ -30,10 +30,12 @@ namespace TitanWorlds.UI
         {
             // Both buttons share one row, and the selected flag mirrors the current mode, so
             // exactly one of the pair is drawn as selected; the callback receives true for the
-            // exact button and false for the range button.
+            // exact button and false for the range button. The typed fields under the key are
+            // dropped, the preview is queued and the settings are redrawn in the new mode.
             RectTransform row = SetupControls.Row(content);
-            _controls.StyledButton(row, exactLabel, ()=>change(true), 0, 32f, active: exact);
-            _controls.StyledButton(row, rangeLabel, ()=>change(false), 0, 32f, active: !exact);
+            Action<bool> choose = makeExact => { change(makeExact); ClearPlanetaryInputs(key); SchedulePreview(); RedrawMasterSettings(); };
+            _controls.StyledButton(row, exactLabel, ()=>choose(true), 0, 32f, active: exact);
+            _controls.StyledButton(row, rangeLabel, ()=>choose(false), 0, 32f, active: !exact);
         }
 
         private void RenderMoonParent(

@@ -114,6 +114,28 @@ namespace TitanWorlds.Tests
             finally { Localization.CurrentLanguageLCID = 1033; }
         }
 
+        [Fact]
+        public void FixedPrimaryCountRedrawsAsOneCountFieldAndEveryOuterSystemInThePreviewHasThatMany()
+        {
+            WithWindow((canvas, screen) =>
+            {
+                Press(canvas, "Expert");
+                Press(canvas, "More planets");
+                Transform Primaries() => canvas.GetComponentsInChildren<Transform>().First(t => t.name == "outside.planetary.primaries.");
+                Primaries().GetComponentsInChildren<Button>().First(b => b.GetComponentInChildren<Text>()?.text == "Fixed count").onClick.Invoke();
+                Assert.Contains(Primaries().GetComponentsInChildren<Text>(), t => t.text == "Count");
+                Type(Primaries().GetComponentInChildren<InputField>(), "3");
+                for (int frame = 0; frame < 60; frame++) { screen._Update(); FrameLoop.RunFrame(); }
+                string[] outer = canvas.GetComponentsInChildren<Text>().Where(t => t.text.StartsWith("Rocky ") && t.transform.parent.name == "Row").Skip(1).Select(t => t.text).ToArray();
+                Assert.NotEmpty(outer);
+                Assert.All(outer, row =>
+                {
+                    var counts = System.Text.RegularExpressions.Regex.Match(row, @"^Rocky (\d+) · Giants (\d+)");
+                    Assert.Equal(3, int.Parse(counts.Groups[1].Value) + int.Parse(counts.Groups[2].Value));
+                });
+            });
+        }
+
         internal static void Press(Canvas canvas, string label) =>
             canvas.GetComponentsInChildren<Button>().First(b => b.GetComponentInChildren<Text>()?.text == label).onClick.Invoke();
 
