@@ -136,7 +136,8 @@ internal static class ExpandedSystemGenerator
                 if (!restoring)
                     body.Surface = AstrophysicalThemeRules.FreezeSurface(
                         body,
-                        planet.windStrength);
+                        planet.windStrength,
+                        P2Profile.IsBirthSizeGenerator(world.GeneratorVersion));
                 planet.windStrength = body.Surface.WindStrength;
                 ScaledTerrainReliefPatches.Register(planet, body.Surface);
             }

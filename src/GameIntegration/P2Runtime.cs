@@ -278,12 +278,12 @@ namespace TitanWorlds.GameIntegration {
                         ? "titanworlds-master-varied-surface-1"
                         : "titanworlds-gen-5";
                 // A layout without a master also gets a separate natural birth profile with the
-                // same stamp. That profile copies the rocky and giant size tables only when sizes
-                // are randomized.
+                // same stamp and the outer layout's birth size. That profile copies the rocky and
+                // giant size tables only when sizes are randomized.
                 if (layout && designClone == null) {
                     naturalClone = P2Profile.CreateNewGeneration();
                     naturalClone.GeneratorVersionStamp = clone.GeneratorVersionStamp;
-                    naturalClone.PlanetaryLayout = PlanetaryLayout.CreateBirth(randomized);
+                    naturalClone.PlanetaryLayout = PlanetaryLayout.CreateBirth(clone.PlanetaryLayout);
                     if (randomized) {
                         naturalClone.PlanetaryLayout.RockySizes = clone.PlanetaryLayout.RockySizes.Clone();
                         naturalClone.PlanetaryLayout.GiantSizes = clone.PlanetaryLayout.GiantSizes.Clone();

@@ -61,12 +61,12 @@ namespace TitanWorlds.Generation
             return ContractFactory.MixSeed(seed, planetId, VolcanismStream) / 2147483648.0 < chance;
         }
 
-        internal static AstrophysicalSurface FreezeSurface(BodyContract body, float wind)
+        internal static AstrophysicalSurface FreezeSurface(BodyContract body, float wind, bool birthSize = false)
         {
             // Example: radius 400 gives ratio 2, so wind × 1.15 is rounded to 2 decimals, then
-            // 1.25, 2^0.4 ≈ 1.32, 2^-1.15 ≈ 0.45 and 0.5. Birth, gas and baseline-size bodies keep
-            // all factors at 1.
-            if (body.Birth || body.Gas || body.ActualRadius <= 200.0)
+            // 1.25, 2^0.4 ≈ 1.32, 2^-1.15 ≈ 0.45 and 0.5. Gas and baseline-size bodies keep all
+            // factors at 1, and so does the birth world unless a birth-size generator sized it.
+            if ((body.Birth && !birthSize) || body.Gas || body.ActualRadius <= 200.0)
                 return new AstrophysicalSurface(wind, 1, 1, 1, 1);
             float ratio = (float)(body.ActualRadius / 200.0);
             return new AstrophysicalSurface(

@@ -122,12 +122,15 @@ namespace TitanWorlds.Generation
                     "body.sizeCategory",
                     "the final native category differs from the body role.");
             // Default half steps are the profile's giant or terrestrial size, fixed at 2 for the
-            // birth world and for moons.
+            // birth world and for moons. A birth-size layout gives the birth world its chosen
+            // size instead.
             int steps = gas
                 ? profile.GiantSizeSteps
                 : body.Birth || body.IsMoon
                     ? 2
                     : profile.TerrestrialSizeSteps;
+            if (body.Birth && P2Profile.IsBirthSizeGenerator(profile.GeneratorVersionStamp))
+                steps = profile.PlanetaryLayout.BirthSizeSteps;
             // Natural layouts recover the half step from the planned radius and require the
             // configured distribution to allow it. Moons take this path only when
             // RandomizeAllSizes is set, and the birth world never does. Example: GasScale 20 gives

@@ -80,6 +80,21 @@ namespace TitanWorlds.Tests
         }
 
         [Fact]
+        public void ABirthWorldSizeChosenInTheWindowMakesTheStartingPlanetThatLarge()
+        {
+            InWorldStartedFromWindow(canvas =>
+            {
+                SetupWindowTests.Press(canvas, "Expert");
+                SetupWindowTests.Press(canvas, "More planets");
+                SetupWindowTests.Press(canvas, "3×");
+            }, () =>
+            {
+                PlanetData birth = GameMain.data.galaxy.PlanetById(GameMain.data.galaxy.birthPlanetId);
+                Assert.Equal(TitanWorlds.Models.SizeChoices.EffectiveRadius(TitanWorlds.Models.PlanetSizeCategory.Rocky, 6), birth.realRadius, 3);
+            });
+        }
+
+        [Fact]
         public void CentralBinaryMembersMoveBetweenUniverseTicksAndItsHostGivesTheSystemsDysonLuminosityMemberBadgeAndMapCard()
         {
             InWorldStartedFromWindow(CentralBinary, () =>
