@@ -41,7 +41,8 @@ namespace TitanWorlds.Diagnostics
         }
 
         public static JsonValue Number(long value) => new JsonValue(Kind.Number) { NumberValue = value, _text = value.ToString(CultureInfo.InvariantCulture) };
-        public static JsonValue Number(float value) => Number((double)value, value.ToString("R", CultureInfo.InvariantCulture));
+        /// <summary>Written as the widened double, so a reader gets exactly the float's value back.</summary>
+        public static JsonValue Number(float value) => Number((double)value);
         public static JsonValue Number(double value) => Number(value, value.ToString("R", CultureInfo.InvariantCulture));
 
         private static JsonValue Number(double value, string text)

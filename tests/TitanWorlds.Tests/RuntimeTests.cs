@@ -16,7 +16,9 @@ namespace TitanWorlds.Tests
         /// <summary>Loads the plug-in, starts a new game from the setup window after the edit, runs the checks, then quits the world.</summary>
         private static void InWorldStartedFromWindow(System.Action<Canvas> edit, System.Action checks)
         {
-            Paths.SetRoot(Path.Combine(TempFolder.Create(), "BepInEx"));
+            string folder = TempFolder.Create();
+            Paths.SetRoot(Path.Combine(folder, "BepInEx"));
+            GameConfig.gameSaveFolder = Path.Combine(folder, "saves");
             BaseUnityPlugin plugin = Chainloader.LoadPlugins(typeof(TitanWorldsPlugin).Assembly)[0];
             try
             {
@@ -131,6 +133,19 @@ namespace TitanWorlds.Tests
                     Assert.Contains(map.screenCanvas.GetComponentsInChildren<Text>(), t => t.text == "Central system · " + system.VisualMembers.Length + " stars");
                 }
                 finally { CustomWorldTests.Close(map); }
+            });
+        }
+
+        [Fact]
+        public void ACentralBinaryWorldLoadsBackFromItsSaveAsTheSameGalaxy()
+        {
+            InWorldStartedFromWindow(CentralBinary, () =>
+            {
+                string generated = TitanWorldsPlugin.LastSnapshotHash;
+                Assert.True(GameSave.SaveCurrentGame("binary"));
+                Assert.True(GameSave.LoadCurrentGame("binary"), TitanWorldsPlugin.LastFailure);
+                Assert.Equal(generated, TitanWorldsPlugin.LastSnapshotHash);
+                Assert.NotEmpty(CentralMultiStarRuntime.Enumerate(GameMain.data.galaxy));
             });
         }
 
