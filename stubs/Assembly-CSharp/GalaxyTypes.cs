@@ -477,11 +477,13 @@ public class GameDesc
     {
         w.Write(galaxyAlgo); w.Write(galaxySeed); w.Write(starCount); w.Write(resourceMultiplier); w.Write(playerProto);
         w.Write(isPeaceMode); w.Write(isSandboxMode); w.Write(starNameLCID);
+        combatSettings.Export(w);
     }
     public void Import(BinaryReader r)
     {
         galaxyAlgo = r.ReadInt32(); galaxySeed = r.ReadInt32(); starCount = r.ReadInt32(); resourceMultiplier = r.ReadSingle(); playerProto = r.ReadInt32();
         isPeaceMode = r.ReadBoolean(); isSandboxMode = r.ReadBoolean(); starNameLCID = r.ReadInt32();
+        combatSettings.Import(r);
     }
 }
 public static class UniverseGen
@@ -953,6 +955,8 @@ public struct CombatSettings
     public static bool operator !=(CombatSettings a, CombatSettings b) => !a.Equals(b);
     public override bool Equals(object obj) => obj is CombatSettings o && aggressiveness == o.aggressiveness && initialLevel == o.initialLevel && initialGrowth == o.initialGrowth && initialColonize == o.initialColonize && maxDensity == o.maxDensity && growthSpeedFactor == o.growthSpeedFactor && powerThreatFactor == o.powerThreatFactor && battleThreatFactor == o.battleThreatFactor && battleExpFactor == o.battleExpFactor;
     public override int GetHashCode() => aggressiveness.GetHashCode() ^ maxDensity.GetHashCode();
+    public void Export(BinaryWriter w) { foreach (float value in new[] { aggressiveness, initialLevel, initialGrowth, initialColonize, maxDensity, growthSpeedFactor, powerThreatFactor, battleThreatFactor, battleExpFactor }) w.Write(value); }
+    public void Import(BinaryReader r) { aggressiveness = r.ReadSingle(); initialLevel = r.ReadSingle(); initialGrowth = r.ReadSingle(); initialColonize = r.ReadSingle(); maxDensity = r.ReadSingle(); growthSpeedFactor = r.ReadSingle(); powerThreatFactor = r.ReadSingle(); battleThreatFactor = r.ReadSingle(); battleExpFactor = r.ReadSingle(); }
     public void SetDefault() { aggressiveness = 1f; initialLevel = 0f; initialGrowth = 1f; initialColonize = 1f; maxDensity = 1f; growthSpeedFactor = 1f; powerThreatFactor = 1f; battleThreatFactor = 1f; battleExpFactor = 1f; }
 }
 
