@@ -198,7 +198,19 @@ public class GalaxyData
         int i = planetId % 100 - 1;
         return star != null && i >= 0 && i < star.planets.Length ? star.planets[i] : null;
     }
-    public void UpdatePoses(double time) { }
+    /// <summary>Stand-in: each planet's pose on its orbit, now and one tick on, around its star (a moon around its planet), kept in its astro record.</summary>
+    public void UpdatePoses(double time)
+    {
+        for (int i = 0; stars != null && i < starCount; i++)
+            foreach (PlanetData planet in stars[i].planets)
+            {
+                PlanetData parent = planet.orbitAroundPlanet;
+                planet.uPosition = planet.OrbitPosition(time, parent != null ? parent.uPosition : stars[i].uPosition);
+                planet.uPositionNext = planet.OrbitPosition(time + 1.0 / 60.0, parent != null ? parent.uPositionNext : stars[i].uPosition);
+                astrosData[planet.id].uPos = planet.uPosition;
+                astrosData[planet.id].uPosNext = planet.uPositionNext;
+            }
+    }
     public void GameTick(GameData data, long gameTick, long frame) { UpdatePoses(gameTick / 60.0); }
     public void Free() { stars = null; astrosData = null; graphNodes = null; }
 }
@@ -262,10 +274,14 @@ public class PlanetData
     /// <summary>Stand-in: the position on its orbit at a time, in universe space.</summary>
     public void PredictUPose(double time, ref VectorLF3 uPos, ref Quaternion uRot)
     {
-        double angle = orbitalPeriod > 0 ? time / orbitalPeriod * 2.0 * Math.PI + orbitPhase * Math.PI / 180.0 : 0.0;
-        VectorLF3 center = orbitAroundPlanet != null ? orbitAroundPlanet.uPosition : star != null ? star.uPosition : VectorLF3.zero;
-        uPos = center + new VectorLF3(Math.Cos(angle) * orbitRadius * 40000.0, 0.0, Math.Sin(angle) * orbitRadius * 40000.0);
+        uPos = OrbitPosition(time, orbitAroundPlanet != null ? orbitAroundPlanet.uPosition : star != null ? star.uPosition : VectorLF3.zero);
         uRot = Quaternion.identity;
+    }
+    /// <summary>Stand-in: the point of its orbit at a time around a centre.</summary>
+    internal VectorLF3 OrbitPosition(double time, VectorLF3 center)
+    {
+        double angle = orbitalPeriod > 0 ? time / orbitalPeriod * 2.0 * Math.PI + orbitPhase * Math.PI / 180.0 : 0.0;
+        return center + new VectorLF3(Math.Cos(angle) * orbitRadius * 40000.0, 0.0, Math.Sin(angle) * orbitRadius * 40000.0);
     }
     public AmbientDesc ambientDesc;
     public PlanetPhysics physics;

@@ -63,6 +63,8 @@ namespace TitanWorlds.Tests
             Assert.Equal(fixedStar, galaxy.stars[2].uPosition);
             Assert.Equal(moved.magnitude, (GameMain.data.mainPlayer.uPosition - player).magnitude, 3);
             Assert.Equal(galaxy.stars[1].uPosition, galaxy.astrosData[galaxy.stars[1].astroId].uPos);
+            // A member's planets keep their orbit around where the star will be one tick on.
+            Assert.Equal(landed.orbitRadius * 40000.0, (landed.uPositionNext - galaxy.astrosData[galaxy.stars[1].astroId].uPosNext).magnitude, 3);
         }
 
         [Fact]
