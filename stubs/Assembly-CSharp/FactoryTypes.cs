@@ -1392,13 +1392,16 @@ public class DysonSphere
     public long energyGenPerNode;
     public long energyGenPerFrame;
     public long energyGenPerShell;
-    /// <summary>Stand-in: a sphere's orbit range lies outside the star's physics radius and its yields follow the star's dyson luminosity.</summary>
+    /// <summary>Stand-in: a sphere's orbit range lies outside the star's physics radius, it avoids the innermost planet's orbit and its yields follow the star's dyson luminosity.</summary>
     public void Init(GameData data, StarData star)
     {
         starData = star;
         minOrbitRadius = star.physicsRadius * 1.5f;
         maxOrbitRadius = star.physicsRadius * 40f;
         defOrbitRadius = (minOrbitRadius + maxOrbitRadius) * 0.5f;
+        avoidOrbitRadius = float.MaxValue;
+        foreach (PlanetData planet in star.planets)
+            if (planet.orbitAroundPlanet == null) avoidOrbitRadius = Math.Min(avoidOrbitRadius, planet.orbitRadius * 40000f);
         energyGenPerSail = (long)(400 * star.dysonLumino);
         energyGenPerNode = (long)(1500 * star.dysonLumino);
         energyGenPerFrame = (long)(1500 * star.dysonLumino);

@@ -97,7 +97,7 @@ namespace TitanWorlds.Tests
         }
 
         [Fact]
-        public void CentralBinaryMembersMoveBetweenUniverseTicksAndItsHostGivesTheSystemsDysonLuminosityMemberBadgeAndMapCard()
+        public void CentralBinaryMembersMoveBetweenUniverseTicksAndItsHostGivesTheSystemsDysonLuminosityAndIntervalMemberBadgeAndMapCard()
         {
             InWorldStartedFromWindow(CentralBinary, () =>
             {
@@ -122,6 +122,10 @@ namespace TitanWorlds.Tests
                 float own = (float)System.Math.Round(System.Math.Pow(system.Host.luminosity, 0.33) * 1000.0) / 1000f;
                 Assert.Equal((float)system.Contract.DysonLumino, system.Host.dysonLumino);
                 Assert.True(system.Host.dysonLumino > own);
+                // Its Dyson sphere spans the system's frozen Dyson interval.
+                DysonSphere sphere = GameMain.data.CreateDysonSphere(system.Host.index);
+                Assert.Equal(System.Math.Ceiling(system.Contract.MinimumDysonAu * 40000d), sphere.minOrbitRadius);
+                Assert.Equal(System.Math.Floor(system.Contract.MaximumDysonAu * 40000d), sphere.maxOrbitRadius);
 
                 // On the star map the host's label carries the member count, and a card heads the members.
                 UIStarmap map = CustomWorldTests.OpenStarmap();
