@@ -711,10 +711,44 @@ public class SimplexNoise
     public int seed;
     public SimplexNoise() { }
     public SimplexNoise(int seed) { this.seed = seed; }
-    public double Noise(double x, double y, double z) { return 0; }
-    public double Noise3DFBM(double x, double y, double z, int octaves, double deltaAmp = 0.5, double deltaWLen = 2.0) { return 0; }
-    public double Noise3DFBMInitialAmp(double x, double y, double z, int octaves, double deltaAmp, double deltaWLen, double initialAmp) { return 0; }
-    public double RidgedNoise(double x, double y, double z, int octaves, double deltaAmp, double deltaWLen, double startAmp) { return 0; }
+    /// <summary>Stand-in (not the game's algorithm): smooth seeded value noise in -1..1, blended between the values hashed at the eight lattice corners around the point.</summary>
+    public double Noise(double x, double y, double z)
+    {
+        int xi = (int)Math.Floor(x), yi = (int)Math.Floor(y), zi = (int)Math.Floor(z);
+        double u = Fade(x - xi), v = Fade(y - yi), w = Fade(z - zi), sum = 0.0;
+        for (int corner = 0; corner < 8; corner++)
+        {
+            int dx = corner & 1, dy = (corner >> 1) & 1, dz = corner >> 2;
+            sum += (dx == 1 ? u : 1 - u) * (dy == 1 ? v : 1 - v) * (dz == 1 ? w : 1 - w) * Lattice(xi + dx, yi + dy, zi + dz);
+        }
+        return sum;
+    }
+    public double Noise3DFBM(double x, double y, double z, int octaves, double deltaAmp = 0.5, double deltaWLen = 2.0) => Noise3DFBMInitialAmp(x, y, z, octaves, deltaAmp, deltaWLen, 1.0);
+    /// <summary>Stand-in: octaves of noise, each at deltaWLen times the frequency and deltaAmp times the amplitude of the last.</summary>
+    public double Noise3DFBMInitialAmp(double x, double y, double z, int octaves, double deltaAmp, double deltaWLen, double initialAmp)
+    {
+        double sum = 0.0, amplitude = initialAmp, frequency = 1.0;
+        for (int i = 0; i < octaves; i++, amplitude *= deltaAmp, frequency *= deltaWLen) sum += amplitude * Noise(x * frequency, y * frequency, z * frequency);
+        return sum;
+    }
+    /// <summary>Stand-in: octaves of ridges (one less the folded noise, squared).</summary>
+    public double RidgedNoise(double x, double y, double z, int octaves, double deltaAmp, double deltaWLen, double startAmp)
+    {
+        double sum = 0.0, amplitude = startAmp, frequency = 1.0;
+        for (int i = 0; i < octaves; i++, amplitude *= deltaAmp, frequency *= deltaWLen)
+        {
+            double ridge = 1.0 - Math.Abs(Noise(x * frequency, y * frequency, z * frequency));
+            sum += amplitude * ridge * ridge;
+        }
+        return sum;
+    }
+    private static double Fade(double t) => t * t * (3.0 - 2.0 * t);
+    private double Lattice(int x, int y, int z)
+    {
+        uint h = unchecked((uint)(x * 73856093 ^ y * 19349663 ^ z * 83492791 ^ seed * 668265263));
+        h ^= h >> 13; h = unchecked(h * 1274126177u); h ^= h >> 16;
+        return h / (double)uint.MaxValue * 2.0 - 1.0;
+    }
 }
 public class GameSave
 {
@@ -953,7 +987,19 @@ public static class PlanetModelingManager
     public static int[] veinModelIndexs = new int[16];
     public static int[] veinModelCounts = new int[16];
     public static int[] veinProducts = new int[16];
-    public static PlanetAlgorithm Algorithm(PlanetData planet) { return new PlanetAlgorithm0(); }
+    private static readonly Func<PlanetAlgorithm>[] Algorithms =
+    {
+        () => new PlanetAlgorithm0(), () => new PlanetAlgorithm1(), () => new PlanetAlgorithm2(), () => new PlanetAlgorithm3(), () => new PlanetAlgorithm4(),
+        () => new PlanetAlgorithm5(), () => new PlanetAlgorithm6(), () => new PlanetAlgorithm7(), () => new PlanetAlgorithm8(), () => new PlanetAlgorithm9(),
+        () => new PlanetAlgorithm10(), () => new PlanetAlgorithm11(), () => new PlanetAlgorithm12(), () => new PlanetAlgorithm13(), () => new PlanetAlgorithm14()
+    };
+    /// <summary>Stand-in: the planet's own algorithm (by its algorithm id), bound to the planet.</summary>
+    public static PlanetAlgorithm Algorithm(PlanetData planet)
+    {
+        PlanetAlgorithm algorithm = Algorithms[planet.algoId >= 0 && planet.algoId < Algorithms.Length ? planet.algoId : 0]();
+        algorithm.planet = planet;
+        return algorithm;
+    }
     public static void RequestScanStar(StarData star) { }
 }
 public struct CombatSettings

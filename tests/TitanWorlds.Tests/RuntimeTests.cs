@@ -97,6 +97,26 @@ namespace TitanWorlds.Tests
         }
 
         [Fact]
+        public void AnEnlargedRockyWorldUnderAstrophysicalRulesGetsGentlerTerrainThanTheSameWorldUnregistered()
+        {
+            InWorldStartedFromWindow(canvas => SetupWindowTests.Press(canvas, "Large worlds"), () =>
+            {
+                GalaxyData galaxy = GameMain.data.galaxy;
+                PlanetData planet = galaxy.stars.SelectMany(star => star.planets).First(p => p.type != EPlanetType.Gas && p.scale > 1.5f && p.id != galaxy.birthPlanetId && p.waterItemId == 0);
+                var unregistered = new PlanetData { seed = planet.seed, radius = planet.radius, scale = planet.scale, algoId = planet.algoId };
+                float Relief(PlanetData world)
+                {
+                    // The loaded planet's height map over a spiral of surface directions.
+                    Vector3[] directions = Enumerable.Range(0, 400).Select(i => { float y = 1f - (i + 0.5f) / 200f, r = Mathf.Sqrt(1f - y * y); return new Vector3(Mathf.Cos(i * 2.4f) * r, y, Mathf.Sin(i * 2.4f) * r); }).ToArray();
+                    world.data = new PlanetRawData(200) { vertices = directions, heightData = new ushort[directions.Length] };
+                    PlanetModelingManager.Algorithm(world).GenerateTerrain(planet.mod_x, planet.mod_y);
+                    return world.data.heightData.Max() - (float)world.data.heightData.Min();
+                }
+                Assert.True(Relief(planet) < Relief(unregistered));
+            });
+        }
+
+        [Fact]
         public void CentralBinaryMembersMoveBetweenUniverseTicksAndItsHostGivesTheSystemsDysonLuminosityAndIntervalMemberBadgeAndMapCard()
         {
             InWorldStartedFromWindow(CentralBinary, () =>
