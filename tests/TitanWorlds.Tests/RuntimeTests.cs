@@ -96,6 +96,29 @@ namespace TitanWorlds.Tests
             });
         }
 
+        /// <summary>Loads a planet as the game does: a height map over a spiral of surface directions, raised by the planet's own algorithm.</summary>
+        private static PlanetAlgorithm LoadTerrain(PlanetData planet, double modX, double modY)
+        {
+            Vector3[] directions = Enumerable.Range(0, 400).Select(i => { float y = 1f - (i + 0.5f) / 200f, r = Mathf.Sqrt(1f - y * y); return new Vector3(Mathf.Cos(i * 2.4f) * r, y, Mathf.Sin(i * 2.4f) * r); }).ToArray();
+            planet.data = new PlanetRawData(200) { vertices = directions, heightData = new ushort[directions.Length] };
+            planet.aux = new PlanetAuxData(planet);
+            PlanetAlgorithm algorithm = PlanetModelingManager.Algorithm(planet);
+            algorithm.GenerateTerrain(modX, modY);
+            return algorithm;
+        }
+
+        [Fact]
+        public void AnEnlargedWorldGetsMoreVeinClustersThanTheNativeGroups()
+        {
+            InWorldStartedFromWindow(canvas => SetupWindowTests.Press(canvas, "Large worlds"), () =>
+            {
+                PlanetData planet = GameMain.data.galaxy.stars.SelectMany(star => star.planets).First(p => p.algoId == 7 && p.scale >= 3f);
+                LoadTerrain(planet, planet.mod_x, planet.mod_y).GenerateVeins();
+                // The stand-in game's own generator makes at most one vein per group, six in all.
+                Assert.True(planet.data.veinCursor - 1 > 6);
+            });
+        }
+
         [Fact]
         public void AnEnlargedRockyWorldUnderAstrophysicalRulesGetsGentlerTerrainThanTheSameWorldUnregistered()
         {
@@ -106,10 +129,7 @@ namespace TitanWorlds.Tests
                 var unregistered = new PlanetData { seed = planet.seed, radius = planet.radius, scale = planet.scale, algoId = planet.algoId };
                 float Relief(PlanetData world)
                 {
-                    // The loaded planet's height map over a spiral of surface directions.
-                    Vector3[] directions = Enumerable.Range(0, 400).Select(i => { float y = 1f - (i + 0.5f) / 200f, r = Mathf.Sqrt(1f - y * y); return new Vector3(Mathf.Cos(i * 2.4f) * r, y, Mathf.Sin(i * 2.4f) * r); }).ToArray();
-                    world.data = new PlanetRawData(200) { vertices = directions, heightData = new ushort[directions.Length] };
-                    PlanetModelingManager.Algorithm(world).GenerateTerrain(planet.mod_x, planet.mod_y);
+                    LoadTerrain(world, planet.mod_x, planet.mod_y);
                     return world.data.heightData.Max() - (float)world.data.heightData.Min();
                 }
                 Assert.True(Relief(planet) < Relief(unregistered));
