@@ -54,7 +54,7 @@ namespace TitanWorlds.Tests
         }
 
         [Fact]
-        public void RogueStartAnchorStarGivesNoLightAndGetsNoDysonSphere()
+        public void RogueStartAnchorStarGivesNoLightGetsNoDysonSphereAndLoadsBackFromItsSave()
         {
             InWorldStartedFromWindow(canvas =>
             {
@@ -78,6 +78,13 @@ namespace TitanWorlds.Tests
                 FrameLoop.RunFrame();
                 Assert.False(anchorLight.sunLight.enabled);
                 Assert.True(otherLight.sunLight.enabled);
+
+                // The anchor world loads back from its save and sidecar as the same galaxy.
+                string generated = TitanWorldsPlugin.LastSnapshotHash;
+                Assert.True(GameSave.SaveCurrentGame("rogue"));
+                Assert.True(GameSave.LoadCurrentGame("rogue"), TitanWorldsPlugin.LastFailure);
+                Assert.Equal(generated, TitanWorldsPlugin.LastSnapshotHash);
+                Assert.Single(GameMain.data.galaxy.stars, VirtualAnchorRuntime.IsAnchor);
             });
         }
 
