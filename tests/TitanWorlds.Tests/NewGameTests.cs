@@ -35,9 +35,7 @@ namespace TitanWorlds.Tests
         [Fact]
         public void SavedGameLoadsBackThroughTheHooksToTheSameGalaxy()
         {
-            string folder = TempFolder.Create();
-            Paths.SetRoot(Path.Combine(folder, "BepInEx"));
-            GameConfig.gameSaveFolder = Path.Combine(folder, "saves");
+            TempFolder.UseForGame();
             BaseUnityPlugin plugin = Chainloader.LoadPlugins(typeof(TitanWorldsPlugin).Assembly)[0];
             try
             {

@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
@@ -16,9 +15,7 @@ namespace TitanWorlds.Tests
         /// <summary>Loads the plug-in, starts a new game from the setup window after the edit, runs the checks, then quits the world.</summary>
         private static void InWorldStartedFromWindow(System.Action<Canvas> edit, System.Action checks)
         {
-            string folder = TempFolder.Create();
-            Paths.SetRoot(Path.Combine(folder, "BepInEx"));
-            GameConfig.gameSaveFolder = Path.Combine(folder, "saves");
+            TempFolder.UseForGame();
             BaseUnityPlugin plugin = Chainloader.LoadPlugins(typeof(TitanWorldsPlugin).Assembly)[0];
             try
             {

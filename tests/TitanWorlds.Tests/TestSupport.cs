@@ -20,6 +20,14 @@ namespace TitanWorlds.Tests
             Directory.CreateDirectory(path);
             return path;
         }
+
+        /// <summary>A fresh folder holding the loader's root and the game's save folder.</summary>
+        internal static void UseForGame()
+        {
+            string folder = Create();
+            Paths.SetRoot(Path.Combine(folder, "BepInEx"));
+            GameConfig.gameSaveFolder = Path.Combine(folder, "saves");
+        }
     }
 
     /// <summary>A fresh loader root and save folder, a profile saved and selected as the game's global one, and the plug-in loaded.</summary>
@@ -27,9 +35,7 @@ namespace TitanWorlds.Tests
     {
         internal static BaseUnityPlugin Load(P2Profile profile, string name)
         {
-            string folder = TempFolder.Create();
-            Paths.SetRoot(Path.Combine(folder, "BepInEx"));
-            GameConfig.gameSaveFolder = Path.Combine(folder, "saves");
+            TempFolder.UseForGame();
             profile.Name = name;
             ProfileStore.WriteProfileFile(profile);
             ProfileStore.SelectProfile(name);
