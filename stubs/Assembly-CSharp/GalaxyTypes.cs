@@ -1043,7 +1043,7 @@ public abstract class PlanetAlgorithm
         for (int group = 1; group <= VeinGroups; group++)
         {
             Vector3 direction = RandomDirection(random);
-            if (data.QueryHeight(direction) < planet.realRadius) continue;
+            if (data.QueryHeight(direction) < planet.radius) continue;
             veinVectors[veinVectorCount] = direction;
             veinVectorTypes[veinVectorCount] = (EVeinType)(1 + (group - 1) % 6);
             veinVectorCount++;
@@ -1368,7 +1368,7 @@ public class PlanetAlgorithm11 : PlanetAlgorithm
         {
             Vector3 direction = RandomDirection(random);
             if (direction.y < 0f) continue;
-            if (data.QueryHeight(direction) < planet.realRadius) continue;
+            if (data.QueryHeight(direction) < planet.radius) continue;
             veinVectors[veinVectorCount] = direction;
             veinVectorTypes[veinVectorCount] = (EVeinType)(1 + (group - 1) % 6);
             veinVectorCount++;
@@ -1415,7 +1415,7 @@ public class PlanetAlgorithm12 : PlanetAlgorithm
         {
             Vector3 direction = RandomDirection(random);
             if (Mathf.Abs(direction.y) > 0.5f) continue;
-            if (data.QueryHeight(direction) < planet.realRadius) continue;
+            if (data.QueryHeight(direction) < planet.radius) continue;
             veinVectors[veinVectorCount] = direction;
             veinVectorTypes[veinVectorCount] = (EVeinType)(1 + (group - 1) % 6);
             veinVectorCount++;
@@ -1460,7 +1460,7 @@ public class PlanetAlgorithm13 : PlanetAlgorithm
         {
             Vector3 direction = RandomDirection(random);
             if (direction.y > 0f) continue;
-            if (data.QueryHeight(direction) < planet.realRadius) continue;
+            if (data.QueryHeight(direction) < planet.radius) continue;
             veinVectors[veinVectorCount] = direction;
             veinVectorTypes[veinVectorCount] = (EVeinType)(1 + (group - 1) % 6);
             veinVectorCount++;

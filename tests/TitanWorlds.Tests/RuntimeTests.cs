@@ -116,7 +116,7 @@ namespace TitanWorlds.Tests
         {
             InWorldStartedFromWindow(canvas => SetupWindowTests.Press(canvas, "Large worlds"), () =>
             {
-                PlanetData planet = GameMain.data.galaxy.stars.SelectMany(star => star.planets).First(p => p.algoId == 7 && p.scale >= 3f);
+                PlanetData planet = GameMain.data.galaxy.stars.SelectMany(star => star.planets).First(p => p.algoId == 1 && p.scale >= 3f);
                 LoadTerrain(planet, planet.mod_x, planet.mod_y).GenerateVeins();
                 // The stand-in game's own generator makes at most one vein per group, six in all.
                 Assert.True(planet.data.veinCursor - 1 > 6);
