@@ -167,14 +167,16 @@ namespace TitanWorlds.GameIntegration
         }
 
         /// <summary>
-        /// Runs after all other Import postfixes and leaves native-radius and gas planets alone. A
+        /// Runs after all other Import postfixes and leaves gas planets and planets with native
+        /// radius and native grid segment alone. A
         /// coater is reshaped only when its slot is live, its entity is in range, live and points
         /// back to it, and both belts pass HasBeltEntity; any inconsistent coater is skipped.
         /// </summary>
         private static void AfterFactoryImport(PlanetFactory __instance)
         {
             PlanetData planet = __instance.planet;
-            if (planet == null || planet.type == EPlanetType.Gas || planet.realRadius == NativeRadius) return;
+            if (planet == null || planet.type == EPlanetType.Gas ||
+                (planet.realRadius == NativeRadius && GridSegment(planet) == NativeGridSegment)) return;
             CargoTraffic traffic = __instance.cargoTraffic;
             if (traffic?.spraycoaterPool == null) return;
             for (int id = 1; id < traffic.spraycoaterCursor; ++id)
