@@ -138,15 +138,7 @@ namespace TitanWorlds.Preview
                     "F3", CultureInfo.InvariantCulture);
             // Produces one line of space-separated key=value pairs.
             return FormattableString.Invariant(
-                $"debounceMs={DebounceMilliseconds:F3} " +
-                $"frameWaitMs={FrameWaitMilliseconds:F3} " +
-                $"topologyMs={TopologyMilliseconds:F3} " +
-                $"validationMs={ValidationMilliseconds:F3} " +
-                $"displayModelMs={DisplayModelMilliseconds:F3} " +
-                $"controlsMs={ControlsRefreshMilliseconds:F3} " +
-                $"syncMs={SynchronousWorkMilliseconds:F3} " +
-                $"totalMs={TotalMilliseconds:F3} " +
-                $"frameMs={unityFrame}");
+                $"debounceMs={DebounceMilliseconds:F3} frameWaitMs={FrameWaitMilliseconds:F3} topologyMs={TopologyMilliseconds:F3} validationMs={ValidationMilliseconds:F3} displayModelMs={DisplayModelMilliseconds:F3} controlsMs={ControlsRefreshMilliseconds:F3} syncMs={SynchronousWorkMilliseconds:F3} totalMs={TotalMilliseconds:F3} frameMs={unityFrame}");
         }
 
         private static double Elapsed(long start, long end)
