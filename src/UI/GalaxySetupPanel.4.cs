@@ -155,7 +155,7 @@ namespace TitanWorlds.UI
             Action<string> edit, Func<int, string> stepText, Action<string> commit = null)
         {
             _controls.StepperRow(content, label, range, shown, charLimit, inputWidth, edit, commit,
-                () => commit?.Invoke(stepText(-1)), () => commit?.Invoke(stepText(1)), true, true, out var input);
+                () => (commit ?? edit)(stepText(-1)), () => (commit ?? edit)(stepText(1)), true, true, out var input);
             TrackInputCancellation(input);
         }
 
@@ -502,11 +502,11 @@ namespace TitanWorlds.UI
                 // Raising the minimum to or past the maximum pushes the maximum one above it; for
                 // example, min 3 and max 6 with min set to 6 gives max 7. The field caps the
                 // minimum at maximum − 1, so the bumped maximum stays in range. On rejection,
-                // Minimum is restored.
-                int previous = counts.Minimum; counts.Minimum = value; if (counts.Maximum <= value) counts.Maximum = value + 1;
+                // both Minimum and Maximum are restored.
+                int previous = counts.Minimum, previousMaximum = counts.Maximum; counts.Minimum = value; if (counts.Maximum <= value) counts.Maximum = value + 1;
                 if (!ConstrainWeightedBound(key, counts, true, minimum, maximum, _masterNumberText, _masterNumberErrors, label: title + " " + L("minimum", "最小值"), parentContribution: _zh ? title + " 范围（最小 1，最大 " + maximum + "）· 请把范围设在父体上下限内，并保留至少一个正权重。" : title + " range (minimum 1, maximum " + maximum + ") · Keep the range within the parent bounds and keep at least one positive weight."))
                 {
-                    counts.Minimum = previous;
+                    counts.Minimum = previous; counts.Maximum = previousMaximum;
                     weights?.gameObject.SetActive(false);
                 }
             });
@@ -514,11 +514,11 @@ namespace TitanWorlds.UI
             {
                 // This mirrors the minimum handler: lowering the maximum to or below the minimum
                 // pulls the minimum to one below it, and the floor of minimum + 1 keeps that in
-                // range.
-                int previous = counts.Maximum; counts.Maximum = value; if (counts.Minimum >= value) counts.Minimum = value - 1;
+                // range. On rejection, both Maximum and Minimum are restored.
+                int previous = counts.Maximum, previousMinimum = counts.Minimum; counts.Maximum = value; if (counts.Minimum >= value) counts.Minimum = value - 1;
                 if (!ConstrainWeightedBound(key, counts, false, minimum, maximum, _masterNumberText, _masterNumberErrors, label: title + " " + L("maximum", "最大值"), parentContribution: _zh ? title + " 范围（最小 1，最大 " + maximum + "）· 请把范围设在父体上下限内，并保留至少一个正权重。" : title + " range (minimum 1, maximum " + maximum + ") · Keep the range within the parent bounds and keep at least one positive weight."))
                 {
-                    counts.Maximum = previous;
+                    counts.Maximum = previous; counts.Minimum = previousMinimum;
                     weights?.gameObject.SetActive(false);
                 }
             });

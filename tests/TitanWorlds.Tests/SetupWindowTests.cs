@@ -115,7 +115,7 @@ namespace TitanWorlds.Tests
         }
 
         [Fact]
-        public void FixedPrimaryCountRedrawsAsOneCountFieldAndEveryOuterSystemInThePreviewHasThatMany()
+        public void FixedPrimaryCountRedrawsAsOneCountFieldAndEveryOuterSystemInThePreviewHasThatManyAsTypedOrStepped()
         {
             WithWindow((canvas, screen) =>
             {
@@ -124,15 +124,21 @@ namespace TitanWorlds.Tests
                 Transform Primaries() => canvas.GetComponentsInChildren<Transform>().First(t => t.name == "outside.planetary.primaries.");
                 Primaries().GetComponentsInChildren<Button>().First(b => b.GetComponentInChildren<Text>()?.text == "Fixed count").onClick.Invoke();
                 Assert.Contains(Primaries().GetComponentsInChildren<Text>(), t => t.text == "Count");
-                Type(Primaries().GetComponentInChildren<InputField>(), "3");
-                for (int frame = 0; frame < 60; frame++) { screen._Update(); FrameLoop.RunFrame(); }
-                string[] outer = canvas.GetComponentsInChildren<Text>().Where(t => t.text.StartsWith("Rocky ") && t.transform.parent.name == "Row").Skip(1).Select(t => t.text).ToArray();
-                Assert.NotEmpty(outer);
-                Assert.All(outer, row =>
+                void ExpectOuterSystemsWith(int count)
                 {
-                    var counts = System.Text.RegularExpressions.Regex.Match(row, @"^Rocky (\d+) · Giants (\d+)");
-                    Assert.Equal(3, int.Parse(counts.Groups[1].Value) + int.Parse(counts.Groups[2].Value));
-                });
+                    for (int frame = 0; frame < 60; frame++) { screen._Update(); FrameLoop.RunFrame(); }
+                    string[] outer = canvas.GetComponentsInChildren<Text>().Where(t => t.text.StartsWith("Rocky ") && t.transform.parent.name == "Row").Skip(1).Select(t => t.text).ToArray();
+                    Assert.NotEmpty(outer);
+                    Assert.All(outer, row =>
+                    {
+                        var counts = System.Text.RegularExpressions.Regex.Match(row, @"^Rocky (\d+) · Giants (\d+)");
+                        Assert.Equal(count, int.Parse(counts.Groups[1].Value) + int.Parse(counts.Groups[2].Value));
+                    });
+                }
+                Type(Primaries().GetComponentInChildren<InputField>(), "3");
+                ExpectOuterSystemsWith(3);
+                Primaries().GetComponentsInChildren<Button>().Single(b => b.GetComponentInChildren<Text>()?.text == "+").onClick.Invoke();
+                ExpectOuterSystemsWith(4);
             });
         }
 
