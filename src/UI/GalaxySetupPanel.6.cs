@@ -213,8 +213,15 @@ internal sealed partial class GalaxySetupPanel : IDisposable
         var moonsByParent = system.Bodies.Where(body => body.IsMoon).ToLookup(body => body.ParentId);
         foreach (var primary in system.Bodies.Where(body => !body.IsMoon).OrderBy(body => body.OrbitIndex))
         {
-            RenderBodyRow(table, system, primary, false, primaryOrigin);
-            foreach (var moon in moonsByParent[primary.Id].OrderBy(body => body.OrbitIndex)) RenderBodyRow(table, system, moon, false, primaryOrigin);
+            var primaryTarget = _nav.MatchesBody(system.StarId, primary.Id);
+            var primaryRow = RenderBodyRow(table, system, primary, primaryTarget, primaryOrigin);
+            if (primaryTarget) target = primaryRow;
+            foreach (var moon in moonsByParent[primary.Id].OrderBy(body => body.OrbitIndex))
+            {
+                var moonTarget = _nav.MatchesBody(system.StarId, moon.Id);
+                var moonRow = RenderBodyRow(table, system, moon, moonTarget, primaryOrigin);
+                if (moonTarget) target = moonRow;
+            }
         }
         return target!;
     }

@@ -142,6 +142,18 @@ namespace TitanWorlds.Tests
             });
         }
 
+        [Fact]
+        public void LocatingTheLargestRockyWorldOpensItsSystemWithThatBodyRowMarkedAsTarget()
+        {
+            WithWindow((canvas, screen) =>
+            {
+                Press(canvas, "Large worlds");
+                for (int frame = 0; frame < 60; frame++) { screen._Update(); FrameLoop.RunFrame(); }
+                Press(canvas, "Locate");
+                Assert.Contains(canvas.GetComponentsInChildren<Text>(), text => text.text == "★ Target");
+            });
+        }
+
         internal static void Press(Canvas canvas, string label) =>
             canvas.GetComponentsInChildren<Button>().First(b => b.GetComponentInChildren<Text>()?.text == label).onClick.Invoke();
 
