@@ -19,10 +19,10 @@ internal sealed class OrbitChart : MaskableGraphic
     private static readonly Color[] Colors = { new(0.34f, 0.70f, 0.91f), new(0.94f, 0.62f, 0.32f), new(0.69f, 0.53f, 0.88f), new(0.40f, 0.79f, 0.56f) };
 
     /// <summary>
-    /// The index is not wrapped, so it must be 0 to 3; a fifth trajectory makes the array access
-    /// throw during OnPopulateMesh.
+    /// The index wraps around the four colors, so it must not be negative; a fifth trajectory
+    /// reuses the first hue.
     /// </summary>
-    internal static Color ColorFor(int index) => Colors[index];
+    internal static Color ColorFor(int index) => Colors[index % Colors.Length];
 
     internal static readonly Color CriticalColor = new(0.88f, 0.48f, 0.52f);
     internal static readonly Color PlanetColor = new(0.80f, 0.86f, 0.98f);
