@@ -274,11 +274,11 @@ internal sealed partial class GalaxySetupPanel : IDisposable
     {
         // One shared mapping for every badge, so the same multiplier always gets
         // the same colour family.
-        DspTheme.SizeBadgeColors(multiplier, out var borderColor, out var fillColor, out var textColor);
+        DspTheme.SizeBadgeColors(multiplier, out var fillColor, out var borderColor, out var textColor);
         var text = PreviewHighlights.FormatMultiplier(multiplier, radius);
         // A fallback replaces the text in all cases; otherwise "—" from FormatMultiplier becomes
         // Unknown, and the prefix is only added to a known value.
-        var badge = _controls.Badge(parent, fallback ?? (text == "—" ? L("Unknown", "尺寸未知") : prefix + text), borderColor, fillColor, textColor, 21, width);
+        var badge = _controls.Badge(parent, fallback ?? (text == "—" ? L("Unknown", "尺寸未知") : prefix + text), fillColor, borderColor, textColor, 21, width);
         // Lock the badge to the same width as the column it labels.
         badge.GetComponent<LayoutElement>().preferredWidth = width;
     }

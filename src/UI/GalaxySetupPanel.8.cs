@@ -471,8 +471,8 @@ internal sealed partial class GalaxySetupPanel : System.IDisposable
         // Minus is enabled only above 2 and plus only below 10, matching the range `SetBirthSize`
         // accepts.
         _controls.StyledButton(row, "−", () => Step(-1), 30, 28).interactable = steps > 2;
-        DspTheme.SizeBadgeColors(SizeChoices.Multiplier(steps), out var background, out var foreground, out var border);
-        _controls.Badge(row, BirthSizeValue(steps), background, foreground, border, 24, 110);
+        DspTheme.SizeBadgeColors(SizeChoices.Multiplier(steps), out var fillColor, out var borderColor, out var textColor);
+        _controls.Badge(row, BirthSizeValue(steps), fillColor, borderColor, textColor, 24, 110);
         _controls.StyledButton(row, "+", () => Step(1), 30, 28).interactable = steps < 10;
         var choices = SetupControls.Row(parent);
         choices.gameObject.name = "Birth size choices"; SetupControls.Size(choices, 26, 0);
@@ -593,8 +593,8 @@ internal sealed partial class GalaxySetupPanel : System.IDisposable
                 : (double?)null;
             var size = multiplier.HasValue ? PreviewHighlights.FormatMultiplier(multiplier, counter.Radius)
                 : hasRadius ? L("R ", "半径 ") + counter.Radius.ToString("0.##", CultureInfo.InvariantCulture) : L("Unknown", "尺寸未知");
-            DspTheme.SizeBadgeColors(multiplier, out var background, out var foreground, out var border);
-            _controls.Badge(row, size + " · " + counter.Count.ToString(), background, foreground, border, 22);
+            DspTheme.SizeBadgeColors(multiplier, out var fillColor, out var borderColor, out var textColor);
+            _controls.Badge(row, size + " · " + counter.Count.ToString(), fillColor, borderColor, textColor, 22);
         }
         // `section` stays null only when there are no counters, so an empty preview gets a message
         // instead of an empty card.
