@@ -28,9 +28,9 @@ namespace TitanWorlds.GameIntegration
 
         private const string HarmonyId = "net.titanworlds.plugin.countconsumers";
         /// <summary>
-        /// Replacement bounds: LastPlanetSlot is used where the native constant is 8 and
-        /// ExclusiveLimit where it is 10, so a bound base + 10 becomes base + 33; both fit in a
-        /// signed byte, which Transform relies on when it emits ldc.i4.s.
+        /// Replacement bounds: LastPlanetSlot is used where the native bound includes its last
+        /// slot and ExclusiveLimit where it excludes it, so j < base + 10 becomes j < base + 33;
+        /// both fit in a signed byte, which Transform relies on when it emits ldc.i4.s.
         /// </summary>
         private const int LastPlanetSlot = 32;
         private const int ExclusiveLimit = 33;
