@@ -213,14 +213,11 @@ internal sealed partial class GalaxySetupPanel : IDisposable
         var moonsByParent = system.Bodies.Where(body => body.IsMoon).ToLookup(body => body.ParentId);
         foreach (var primary in system.Bodies.Where(body => !body.IsMoon).OrderBy(body => body.OrbitIndex))
         {
-            var primaryTarget = _nav.MatchesBody(system.StarId, primary.Id);
-            var primaryRow = RenderBodyRow(table, system, primary, primaryTarget, primaryOrigin);
-            if (primaryTarget) target = primaryRow;
-            foreach (var moon in moonsByParent[primary.Id].OrderBy(body => body.OrbitIndex))
+            foreach (var body in moonsByParent[primary.Id].OrderBy(moon => moon.OrbitIndex).Prepend(primary))
             {
-                var moonTarget = _nav.MatchesBody(system.StarId, moon.Id);
-                var moonRow = RenderBodyRow(table, system, moon, moonTarget, primaryOrigin);
-                if (moonTarget) target = moonRow;
+                var isTarget = _nav.MatchesBody(system.StarId, body.Id);
+                var row = RenderBodyRow(table, system, body, isTarget, primaryOrigin);
+                if (isTarget) target = row;
             }
         }
         return target!;
